@@ -1,0 +1,288 @@
+using System;
+using System.Text;
+using System.Collections.Generic;
+using GarriLor.Library;
+using Newtonsoft.Json.Linq;
+using RabbitMQ.Client;
+using RabbitMQ.Client.Events;
+using Newtonsoft.Json;
+using GarriLor.Configs;
+using System.Collections.Concurrent;
+using System.Linq.Expressions;
+
+namespace GarriLor
+{
+    public class RPCHandler
+    {
+        private readonly AMQPConnection _amqpConnection;
+        private readonly Dictionary<string, RPCAction> _functions;
+        private IModel _channel;
+        private Dictionary<string, EventingBasicConsumer> _consumers;
+        private Dictionary<string, string> _consumerTags;
+        private readonly Dictionary<string, List<string>> _exchangeWithQueues;
+        private ILog _logger;
+        private readonly Crypto _crypto;
+        public event EventHandler<EventArgs> OnConnect;
+        public event EventHandler<DisconnectEventArgs> OnDisconnect;
+        private object _channelLock = new object();
+
+        // ack/nack tracking
+        private System.Collections.Concurrent.ConcurrentDictionary<ulong, string> outstandingConfirms = new System.Collections.Concurrent.ConcurrentDictionary<ulong, string>();
+        private bool DisconnectEventReported = true;
+
+        // the rpc handler's constructor is responsible for instantiating the underlying connection but not actually 
+        // creating the connection
+        public RPCHandler(Dictionary<string, List<string>> exchangeWithQueues, Dictionary<string, RPCAction> functionMap, Dictionary<string, string> decryptionKeys, AMQPConfig amqpconfig,  ILog log = null)
+        {
+            _logger = log;
+            _amqpConnection = new AMQPConnection(amqpconfig, _logger);
+            _amqpConnection.ConnectionRecovered += RecreateQueues;
+            _crypto = new Crypto(decryptionKeys);
+            _functions = functionMap;
+            _exchangeWithQueues = exchangeWithQueues;
+            _consumers = new Dictionary<string, EventingBasicConsumer>();
+            _consumerTags = new Dictionary<string, string>();
+        }
+
+        public void Connect()
+        {
+            _amqpConnection.OnDisconnect += AMQPDisconnectHandler;
+            _amqpConnection.Start();
+            _channel = _amqpConnection.Channel;
+            _channel.ConfirmSelect();
+            CreateExchangeWithQueues();
+            SetAcknowledgements();
+        }
+
+        public void Stop()
+        {
+            _amqpConnection.Stop();
+        }
+
+        private void RecreateQueues(object sender, EventArgs e)
+        {
+            _logger?.LogDebug("Recreating exchanges and queues and channels.");
+            _channel = _amqpConnection.Channel;
+            _consumers.Clear();
+            _consumerTags.Clear();
+            CreateExchangeWithQueues();
+        }
+
+        private void AMQPDisconnectHandler(object sender, DisconnectEventArgs e)
+        {
+            if (!DisconnectEventReported)
+                OnDisconnect?.Invoke(this, e);
+            DisconnectEventReported = true;
+        }
+
+        private void CreateExchangeWithQueues()
+        {
+            bool setupFailed = false;
+            _logger?.LogDebug($"Creating all exchanges and queues.");
+            try
+            {
+                foreach (KeyValuePair<string, List<string>> kvp in _exchangeWithQueues)
+                {
+                    string exchangeName = kvp.Key;
+                    List<string> queuesName = kvp.Value;
+                    bool createExchange = !string.IsNullOrEmpty(exchangeName);
+                    _logger?.LogDebug($"Creating Exchange: {exchangeName}.");
+                    if (createExchange)
+                        _channel.ExchangeDeclare(exchangeName, ExchangeType.Fanout, false, true, default(IDictionary<string, object>));
+                    foreach (string queueName in queuesName)
+                    {
+                        _logger?.LogDebug($"Creating and binding queue: {queueName}.");
+                        _channel.QueueDeclare(queueName, false, false, true, default(IDictionary<string, object>));
+                        if (createExchange)
+                            _channel.QueueBind(queueName, exchangeName, string.Empty, default(IDictionary<string, object>));
+                        if (!_consumers.ContainsKey(queueName))
+                        {
+                            EventingBasicConsumer consumer = new EventingBasicConsumer(_channel);
+                            string tag = _channel.BasicConsume(queueName, true, consumer);
+                            _logger?.LogDebug($"Added consumer with tag: {tag}.");
+                            consumer.Received += Consumer_Received;
+                            consumer.Shutdown += Consumer_Shutdown;
+                            _consumers.Add(queueName, consumer);
+                            _consumerTags.Add(tag, queueName);
+                        }
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                _logger?.LogError($"Error creating exchanges and queues: {e.Message}");
+                setupFailed = true;
+                // Do NOT rethrow
+            }
+            // Only call OnConnect after setup is fully finished.
+            if (!setupFailed)
+            {
+                OnConnect?.Invoke(this, new EventArgs());
+                DisconnectEventReported = false;
+            }
+        }
+        private void SetAcknowledgements() {
+            _logger?.LogDebug("Setting Acknowledgements");
+            _channel.BasicAcks += (object sender, BasicAckEventArgs ea) => {
+                // code when message is confirmed
+                ulong tag = ea.DeliveryTag;
+                outstandingConfirms.TryRemove(tag, out string correlationId);
+                _logger?.LogDebug($"Received ack for CorrelationId: {correlationId}");
+                AcknowledgementHandler.Release(correlationId);
+            };
+            _channel.BasicNacks += (object sender, BasicNackEventArgs ea) => {
+                // code when message is nack-ed
+                ulong tag = ea.DeliveryTag;
+                outstandingConfirms.TryRemove(tag, out string correlationId);
+                _logger?.LogError($"Failed to send message with CorrelationId: {correlationId}");
+                AcknowledgementHandler.Release(correlationId);
+                throw new Exception($"Failed to send message with CorrelationId: {correlationId}");
+            };
+        }
+
+        private void Consumer_Received(object sender, BasicDeliverEventArgs e)
+        {
+            EventingBasicConsumer consumer = sender as EventingBasicConsumer;
+            _logger?.LogDebug($"Consumer with tag: {consumer.ConsumerTag} received a message");
+            System.Threading.Tasks.Task.Run(() => PerformAction(e.Body, e.BasicProperties, e.DeliveryTag)).ConfigureAwait(false);
+        }
+
+        private void Consumer_Shutdown(object sender, ShutdownEventArgs e)
+        {
+            EventingBasicConsumer consumer = sender as EventingBasicConsumer;
+            _logger?.LogDebug($"Consumer closed with tag: {consumer.ConsumerTag}");
+            if (_channel.IsOpen) {
+                try {
+                    if (_consumerTags.TryGetValue(consumer.ConsumerTag, out string original) &&
+                        _consumers.TryGetValue(original, out EventingBasicConsumer record) &&
+                        record.ConsumerTag.Equals(consumer.ConsumerTag)) {
+                        var newConsumer = new EventingBasicConsumer(_channel);
+                        var newTag = _channel.BasicConsume(original, true, newConsumer);
+                        _consumers[original] = newConsumer;
+                        _consumerTags.Add(newTag, original);
+                    }
+                    _consumerTags.Remove(consumer.ConsumerTag);
+                }
+                catch (Exception ex) {
+                    _logger?.LogError($"Error shutting down consumer: {ex.GetBaseException().Message}");
+                    throw new Exception("Error in DLL. Please check error logs.");
+                }
+            }
+        }
+
+        // Parses the message, gets the action and parameters, and calls the function
+        private void PerformAction(byte[] body, IBasicProperties basicProperties, ulong deliveryTag)
+        {
+            // Message reception
+            bool isEncrypted = true;
+            JObject parsedMessage = ParseMessage(body, basicProperties.CorrelationId, ref isEncrypted);
+            MessageReader.GetActionAndParams(parsedMessage, out string action, out JObject actionParams,
+                out string method, out string version);
+            _logger?.LogDebug($"{action} command received.");
+
+            // in progress methods
+            AcknowledgementHandler.NewHandle(basicProperties.CorrelationId);
+
+            // Call requested function
+            try
+            {
+                CallFunction(action, actionParams, method, version, basicProperties, isEncrypted);
+                _logger?.LogDebug($"CallFunction {action}: executed successfully.");
+            }
+            catch (Exception ex)
+            {
+                _logger?.LogError($"Error performing function: {action}. Reason: {ex.GetBaseException().Message}.");
+                var response = HelperFunctions.Error(new Exception($"Error performing function: {action}. Reason: {ex.GetBaseException().Message}."));
+                Reply(basicProperties, response, isEncrypted);
+            }
+            finally
+            {
+                AcknowledgementHandler.DisposeHandle(basicProperties.CorrelationId);
+            }
+        }
+
+        private JObject ParseMessage(byte[] body, string correlationId, ref bool isEncrypted)
+        {
+            var parsedMessage = Encoding.UTF8.GetString(body);
+            try
+            {
+                parsedMessage = _crypto.Decrypt2(correlationId, parsedMessage);
+                _logger?.LogDebug("Parsed message is encrypted.");
+                _logger?.LogTrace($"Message: {parsedMessage}");
+                return JObject.Parse(parsedMessage);
+            }
+            catch
+            {
+                _logger?.LogDebug("Parsed message is not encrypted.");
+                _logger?.LogTrace($"Message: {parsedMessage}");
+                isEncrypted = false;
+                return JObject.Parse(parsedMessage);
+            }
+        }
+
+        // Calls the requested function
+        private void CallFunction(string action, JObject actionParams, string method, string version, IBasicProperties basicProperties
+            , bool isEncrypted)
+        {
+            _logger?.LogDebug($"Parsing action parameters and executing function {action}.");
+            RPCAction function;
+            var lookupKey = (string.IsNullOrEmpty(version) || version == "v1p0") ? $"{action}-v1" : $"{action}-{version}";
+
+            if (_functions.TryGetValue(lookupKey, out function))
+            {
+                Sender sender = new Sender(basicProperties, isEncrypted);
+                sender.SendData += Sender_SendData;
+                function(actionParams, method, sender);
+            }
+            else
+            {
+                Reply(basicProperties, HelperFunctions.Error(new Exception($"404:Action '{action}' not found.")), isEncrypted);
+            }
+        }
+
+        // There is data ready to be sent because the function in the FP called Sender.Invoke
+        private void Sender_SendData(object obj, EventArgs e)
+        {
+            _logger?.LogDebug("Data ready to be sent. SendData event triggered.");
+            Sender sender  = obj as Sender;
+            try
+            {
+                Reply(sender.BasicProperties, sender.Data, sender.IsEncrypted);
+                _logger?.LogDebug($"Data was sent successfully.");
+            }
+            catch(Exception ex)
+            {
+                _logger?.LogError($"Error sending data: {ex.GetBaseException().Message}.");
+            }
+        }
+
+        // Makes the reply and transmits it to the consumer who made the original request
+        private void Reply(IBasicProperties basicProperties, JObject response, bool isEncrypted)
+        {
+            _logger?.LogDebug($"Replying...");
+            var responseText = JsonConvert.SerializeObject(response);
+            _logger?.LogTrace($"Data: {responseText}.");
+            byte[] body;
+            if (isEncrypted)
+            {
+                _logger?.LogDebug($"Encrypting data.");
+                body = Encoding.UTF8.GetBytes(_crypto.Encrypt2(basicProperties.CorrelationId, responseText));
+            }
+            else
+            {
+                body = Encoding.UTF8.GetBytes(responseText);
+            }
+
+            // Basic Publish back to reply queue + reply channel
+            lock (_channelLock)
+            {
+                _logger?.LogDebug($"Publishing data. Routing Key: {basicProperties.ReplyTo}. CorrelationID: {basicProperties.CorrelationId}. ThreadId: {System.Threading.Thread.CurrentThread.ManagedThreadId}");
+                var props = _channel.CreateBasicProperties();
+                props.CorrelationId = basicProperties.CorrelationId;
+                ulong seqNo = _channel.NextPublishSeqNo;
+                _channel.BasicPublish("", basicProperties.ReplyTo, props, body);
+                outstandingConfirms.TryAdd(seqNo, props.CorrelationId);
+            }
+        }
+    }
+}
