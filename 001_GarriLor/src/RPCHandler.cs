@@ -16,7 +16,7 @@ namespace GarriLor
     {
         private readonly AMQPConnection _amqpConnection;
         private readonly Dictionary<string, RPCAction> _functions;
-        private IModel _channel;
+        internal IModel _channel;
         private Dictionary<string, EventingBasicConsumer> _consumers;
         private Dictionary<string, string> _consumerTags;
         private readonly Dictionary<string, List<string>> _exchangeWithQueues;
@@ -25,6 +25,7 @@ namespace GarriLor
         public event EventHandler<EventArgs> OnConnect;
         public event EventHandler<DisconnectEventArgs> OnDisconnect;
         private object _channelLock = new object();
+        private readonly ushort _maxPrefetchCount;
 
         // ack/nack tracking
         private System.Collections.Concurrent.ConcurrentDictionary<ulong, string> outstandingConfirms = new System.Collections.Concurrent.ConcurrentDictionary<ulong, string>();
@@ -32,9 +33,11 @@ namespace GarriLor
 
         // the rpc handler's constructor is responsible for instantiating the underlying connection but not actually 
         // creating the connection
-        public RPCHandler(Dictionary<string, List<string>> exchangeWithQueues, Dictionary<string, RPCAction> functionMap, Dictionary<string, string> decryptionKeys, AMQPConfig amqpconfig,  ILog log = null)
+        public RPCHandler(Dictionary<string, List<string>> exchangeWithQueues, Dictionary<string, RPCAction> functionMap, Dictionary<string, string> decryptionKeys, AMQPConfig amqpconfig,  ILog log = null, ushort? heartBeatSec = null, ushort maxPrefetchCount = 0)
         {
             _logger = log;
+            _maxPrefetchCount = maxPrefetchCount;
+            if (heartBeatSec.HasValue) amqpconfig.Heartbeat = heartBeatSec;
             _amqpConnection = new AMQPConnection(amqpconfig, _logger);
             _amqpConnection.ConnectionRecovered += RecreateQueues;
             _crypto = new Crypto(decryptionKeys);
@@ -44,11 +47,20 @@ namespace GarriLor
             _consumerTags = new Dictionary<string, string>();
         }
 
-        public void Connect()
+        /// <summary>
+        /// A client-side handler: no queues to consume, only the connection and channel.
+        /// </summary>
+        internal RPCHandler(AMQPConfig amqpconfig, Dictionary<string, string> decryptionKeys, ILog log)
+            : this(new Dictionary<string, List<string>>(), new Dictionary<string, RPCAction>(), decryptionKeys, amqpconfig, log)
+        {
+        }
+
+        public void Connect(bool attemptCleanup = true)
         {
             _amqpConnection.OnDisconnect += AMQPDisconnectHandler;
-            _amqpConnection.Start();
+            _amqpConnection.Start(attemptCleanup);
             _channel = _amqpConnection.Channel;
+            if (_maxPrefetchCount > 0) _channel.BasicQos(0, _maxPrefetchCount, false);
             _channel.ConfirmSelect();
             CreateExchangeWithQueues();
             SetAcknowledgements();
@@ -201,7 +213,7 @@ namespace GarriLor
             }
         }
 
-        private JObject ParseMessage(byte[] body, string correlationId, ref bool isEncrypted)
+        internal JObject ParseMessage(byte[] body, string correlationId, ref bool isEncrypted)
         {
             var parsedMessage = Encoding.UTF8.GetString(body);
             try
@@ -230,9 +242,9 @@ namespace GarriLor
 
             if (_functions.TryGetValue(lookupKey, out function))
             {
-                Sender sender = new Sender(basicProperties, isEncrypted);
+                Sender sender = new RMQSender(basicProperties, isEncrypted);
                 sender.SendData += Sender_SendData;
-                function(actionParams, method, sender);
+                function.Invoke(actionParams, method, sender);
             }
             else
             {

@@ -37,7 +37,7 @@ namespace GarriLor.Library
                 return null;
             }
 
-            using (AesCng aesAlg = new AesCng())
+            using (Aes aesAlg = Aes.Create())
             {
                 aesAlg.GenerateIV();
                 aesAlg.BlockSize = 128;
@@ -118,7 +118,7 @@ namespace GarriLor.Library
                 var rfc2898DeriveBytes = new Rfc2898DeriveBytes(passOut, original_IV, 2145, HashAlgorithmName.SHA256);
                 byte[] Key = rfc2898DeriveBytes.GetBytes(32);
 
-                using (AesCng aesKey = new AesCng())
+                using (Aes aesKey = Aes.Create())
                 {
                     aesKey.BlockSize = 128;
                     aesKey.Key = Key;

@@ -14,6 +14,10 @@ namespace GarriLor.Library
         public string Key { get { return Name + "-" + Version; } }
         public bool Chunked { get; }
         public string[] Methods { get;}
+        /// <summary>
+        /// The name of the handler the action runs.
+        /// </summary>
+        public string Method { get { return Function.Method.Name; } }
 
         private System.Delegate Function;
 
@@ -22,7 +26,7 @@ namespace GarriLor.Library
         /// Version "v2"; without a dash the version is "v1". Only the first two dash-separated
         /// pieces are used, so "a-b-c" drops "c".
         /// </summary>
-        public RPCAction(string name, System.Delegate function, bool chunked = false, string[] methods = null)
+        public RPCAction(string name, System.Delegate function, bool group = false, string[] methods = null)
         {
             if(name.Contains('-'))
             {
@@ -36,16 +40,16 @@ namespace GarriLor.Library
                 this.Version = "v1";
             }
             this.Function = function;
-            this.Chunked = chunked;
+            this.Chunked = group;
             this.Methods = methods;
         }
 
-        public RPCAction(string name, string version, System.Delegate function, bool chunked=false, string[] methods = null)
+        public RPCAction(string name, string version, System.Delegate function, bool group = false, string[] methods = null)
         {
             this.Name = name;
             this.Version = version;
             this.Function = function;
-            this.Chunked = chunked;
+            this.Chunked = group;
             this.Methods = methods;
         }
 

@@ -11,15 +11,42 @@ namespace GarriLor.Library
     /// </summary>
     public class Sender
     {
-        internal JObject Data { get; private set; }
+        internal JObject Data { get; set; }
         internal bool IsEncrypted { get; private set; }
         internal IBasicProperties BasicProperties { get; private set; }
+        internal MessageProperties MessageProperty { get; private set; }
+        public string CorrelationId { get { return MessageProperty.CorrelationId; } }
+        /// <summary>
+        /// Milliseconds since the request reached this sender.
+        /// </summary>
+        public long TimeElapsed { get { return timer.ElapsedMilliseconds; } }
+        protected System.Diagnostics.Stopwatch timer = System.Diagnostics.Stopwatch.StartNew();
 
         internal event EventHandler<System.EventArgs> SendData;
-        internal Sender(IBasicProperties basicProperties, bool isEncrypted)
+        public event EventHandler<SenderSentEventArgs> JobDone;
+        internal Sender(IBasicProperties basicProperties, bool isEncrypted) : this(new MessageProperties(basicProperties), isEncrypted)
         {
             this.BasicProperties = basicProperties;
+        }
+
+        internal Sender(MessageProperties messageProperties, bool isEncrypted)
+        {
+            this.MessageProperty = messageProperties;
             this.IsEncrypted = isEncrypted;
+        }
+
+        /// <summary>
+        /// Holds the reply back until the previous one of this request is acknowledged.
+        /// </summary>
+        protected void OnSendData(EventArgs e)
+        {
+            AcknowledgementHandler.WaitUntilAcknowledgement(CorrelationId);
+            this.SendData?.Invoke(this, e);
+        }
+
+        protected void OnJobDone(SenderSentEventArgs e)
+        {
+            this.JobDone?.Invoke(this, e);
         }
 
         /// <summary>
@@ -27,7 +54,7 @@ namespace GarriLor.Library
         /// sent ahead of the ack. Any failure is replaced by a generic exception, hiding the inner
         /// one.
         /// </summary>
-        public void Send(string action, int status, object resultObj)
+        public virtual void Send(string action, int status, object resultObj)
         {
             JToken jToken = JToken.FromObject(resultObj);
             this.Data = new JObject();
@@ -37,8 +64,7 @@ namespace GarriLor.Library
 
             try
             {
-                AcknowledgementHandler.WaitUntilAcknowledgement(BasicProperties.CorrelationId);
-                this.SendData?.Invoke(this, new EventArgs());
+                OnSendData(new EventArgs());
             }
             catch
             {

@@ -60,7 +60,7 @@ namespace ADBusinessLogic.Library
                 return null;
             }
 
-            using (AesCng aesAlg = new AesCng())
+            using (Aes aesAlg = Aes.Create())
             {
 
                 // The first IV becomes the salt, and the second call produces the real IV. Both
@@ -116,7 +116,7 @@ namespace ADBusinessLogic.Library
                 return null;
             }
 
-            using (AesCng aesAlg = new AesCng())
+            using (Aes aesAlg = Aes.Create())
             {
 
                 aesAlg.GenerateIV();
@@ -207,7 +207,7 @@ namespace ADBusinessLogic.Library
                 Rfc2898DeriveBytes rfc = new Rfc2898DeriveBytes(password, salt, 2145, HashAlgorithmName.SHA256 );
                 byte[] key = rfc.GetBytes(32);
 
-                using (AesCng aes = new AesCng())
+                using (Aes aes = Aes.Create())
                 {
                     aes.BlockSize = 128;
                     aes.Key = key;

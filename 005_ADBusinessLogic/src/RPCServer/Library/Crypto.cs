@@ -31,7 +31,7 @@ namespace RPCServer.Library
                 return null;
             }
 
-            using (AesCng aes = new AesCng())
+            using (Aes aes = Aes.Create())
             {
 
                 //IV is 16 bytes, AES Block Size
@@ -88,7 +88,7 @@ namespace RPCServer.Library
                 return null;
             }
 
-            using (AesCng aes = new AesCng())
+            using (Aes aes = Aes.Create())
             {
 
                 //IV is 16 bytes, AES Block Size
@@ -171,7 +171,7 @@ namespace RPCServer.Library
                 var recoverd = new Rfc2898DeriveBytes(salty, iv1Recovered, 2145, HashAlgorithmName.SHA256);
                 byte[] finalkey = recoverd.GetBytes(32);
 
-                using (var aes = new AesCng())
+                using (Aes aes = Aes.Create())
                 {
                     aes.BlockSize = 128;
                     aes.Key = finalkey;
