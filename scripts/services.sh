@@ -5,6 +5,7 @@
 set -euo pipefail
 S=${SERVICES_DIR:-$(cd "$(dirname "$0")/.." && pwd)/.services}
 case "$S" in /*) ;; *) S=$PWD/$S ;; esac
+export SERVICES_DIR=$S   # every process started here carries it: a recorded pid counts only while it does
 P=$S/pids CERTS=$S/certs RMQ=$S/rabbitmq MDB=$S/mariadb AD=$S/ad SSHD=$S/ssh
 RMQ_USER=${RMQ_USER:-dorrivio} RMQ_PASS=${RMQ_PASS:-dorrivio-pass}
 DB_NAME=${DB_NAME:-LaunchPad} DB_USER=${DB_USER:-dorrivio} DB_PASS=${DB_PASS:-dorrivio-pass}
@@ -12,7 +13,7 @@ REALM=CORP.EXAMPLE.TEST DOMAIN=CORP AD_ADMIN_PW='Passw0rd!Admin' BASE_DN=DC=corp
 SSH_PASS='Tunnel#Pass1'
 CA_NAME=dorrivio-test-ca-$(printf %s "$S" | sha1sum | cut -c1-8)   # one trust-store entry per state folder
 die() { echo "services.sh: ERROR: $*" >&2; exit 1; }
-running() { [ -s "$P/$1.pid" ] && kill -0 "$(cat "$P/$1.pid")" 2>/dev/null; }
+running() { [ -s "$P/$1.pid" ] && grep -qxzF "SERVICES_DIR=$S" "/proc/$(cat "$P/$1.pid")/environ" 2>/dev/null; }
 bg() { # name log cmd... : own session (so stop can end the whole group), no stdin, output to a log
   local n=$1 log=$2; shift 2; setsid "$@" </dev/null >"$log" 2>&1 & echo $! > "$P/$n.pid"; }
 wait_for() { # name timeout-s check... : poll until the check passes, fail early if the process died
@@ -22,7 +23,7 @@ wait_for() { # name timeout-s check... : poll until the check passes, fail early
   done; }
 stop_one() { # TERM the process group the pid leads, KILL it after 30 s
   local f=$P/$1.pid pid; [ -s "$f" ] || return 0; pid=$(cat "$f")
-  if kill -0 "$pid" 2>/dev/null; then
+  if running "$1"; then
     kill -TERM -- "-$pid" 2>/dev/null || kill -TERM "$pid"
     for _ in $(seq 150); do kill -0 -- "-$pid" 2>/dev/null || kill -0 "$pid" 2>/dev/null || break; sleep 0.2; done
     kill -KILL -- "-$pid" 2>/dev/null || true; echo "stopped $1 (pid $pid)"
