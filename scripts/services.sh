@@ -5,7 +5,6 @@
 set -euo pipefail
 S=${SERVICES_DIR:-$(cd "$(dirname "$0")/.." && pwd)/.services}
 case "$S" in /*) ;; *) S=$PWD/$S ;; esac
-export SERVICES_DIR=$S   # every process started here carries it: a recorded pid counts only while it does
 P=$S/pids CERTS=$S/certs RMQ=$S/rabbitmq MDB=$S/mariadb AD=$S/ad SSHD=$S/ssh
 RMQ_USER=${RMQ_USER:-dorrivio} RMQ_PASS=${RMQ_PASS:-dorrivio-pass}
 DB_NAME=${DB_NAME:-LaunchPad} DB_USER=${DB_USER:-dorrivio} DB_PASS=${DB_PASS:-dorrivio-pass}
@@ -13,16 +12,17 @@ REALM=CORP.EXAMPLE.TEST DOMAIN=CORP AD_ADMIN_PW='Passw0rd!Admin' BASE_DN=DC=corp
 SSH_PASS='Tunnel#Pass1'
 CA_NAME=dorrivio-test-ca-$(printf %s "$S" | sha1sum | cut -c1-8)   # one trust-store entry per state folder
 die() { echo "services.sh: ERROR: $*" >&2; exit 1; }
-running() { [ -s "$P/$1.pid" ] && grep -qxzF "SERVICES_DIR=$S" "/proc/$(cat "$P/$1.pid")/environ" 2>/dev/null; }
+stime() { sed 's/.*) //' "/proc/$1/stat" 2>/dev/null | cut -d' ' -f20; }   # start time: tells a reused pid apart
+running() { local pid st; read -r pid st 2>/dev/null < "$P/$1.pid" && [ -n "$st" ] && [ "$(stime "$pid")" = "$st" ]; }
 bg() { # name log cmd... : own session (so stop can end the whole group), no stdin, output to a log
-  local n=$1 log=$2; shift 2; setsid "$@" </dev/null >"$log" 2>&1 & echo $! > "$P/$n.pid"; }
+  local n=$1 log=$2; shift 2; setsid "$@" </dev/null >"$log" 2>&1 & echo "$! $(stime $!)" > "$P/$n.pid"; }
 wait_for() { # name timeout-s check... : poll until the check passes, fail early if the process died
   local n=$1 end=$(( $(date +%s) + $2 )); shift 2
   until "$@" >/dev/null 2>&1; do
     running "$n" || die "$n exited (logs under $S)"; [ "$(date +%s)" -lt "$end" ] || die "$n not ready in time"; sleep 0.2
   done; }
 stop_one() { # TERM the process group the pid leads, KILL it after 30 s
-  local f=$P/$1.pid pid; [ -s "$f" ] || return 0; pid=$(cat "$f")
+  local f=$P/$1.pid pid; [ -s "$f" ] || return 0; pid=$(cut -d' ' -f1 "$f")
   if running "$1"; then
     kill -TERM -- "-$pid" 2>/dev/null || kill -TERM "$pid"
     for _ in $(seq 150); do kill -0 -- "-$pid" 2>/dev/null || kill -0 "$pid" 2>/dev/null || break; sleep 0.2; done
@@ -157,6 +157,7 @@ start_ad() {
 }
 ad_job=
 running samba || { start_ad >"$S/ad-start.log" 2>&1 & ad_job=$!; }
+trap '[ -z "$ad_job" ] || wait "$ad_job" 2>/dev/null || true' EXIT   # a failed start ends only after the AD job did
 
 # ---- OpenSSH on 127.0.0.1:2222 (own config and host key) for user tunnel (password and ed25519 key)
 id tunnel >/dev/null 2>&1 || useradd -m -s /bin/bash tunnel
