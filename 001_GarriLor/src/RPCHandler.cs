@@ -75,9 +75,27 @@ namespace GarriLor
         {
             _logger?.LogDebug("Recreating exchanges and queues and channels.");
             _channel = _amqpConnection.Channel;
+            _channel.ConfirmSelect();
+            if (_maxPrefetchCount > 0) _channel.BasicQos(0, _maxPrefetchCount, false);
+            // Confirms of the old channel never come: release the replies waiting on them.
+            foreach (ulong tag in outstandingConfirms.Keys) ReleaseConfirm(tag);
+            SetAcknowledgements();
             _consumers.Clear();
             _consumerTags.Clear();
             CreateExchangeWithQueues();
+        }
+
+        /// <summary>
+        /// Releases the reply waiting on this delivery tag, or on every tag up to it when the broker
+        /// confirms several messages at once.
+        /// </summary>
+        private void ReleaseConfirm(ulong deliveryTag, bool multiple = false)
+        {
+            foreach (ulong tag in multiple ? outstandingConfirms.Keys.Where(k => k <= deliveryTag).ToList() : new List<ulong> { deliveryTag })
+            {
+                outstandingConfirms.TryRemove(tag, out string correlationId);
+                if (correlationId != null) AcknowledgementHandler.Release(correlationId);
+            }
         }
 
         private void AMQPDisconnectHandler(object sender, DisconnectEventArgs e)
@@ -137,18 +155,14 @@ namespace GarriLor
             _logger?.LogDebug("Setting Acknowledgements");
             _channel.BasicAcks += (object sender, BasicAckEventArgs ea) => {
                 // code when message is confirmed
-                ulong tag = ea.DeliveryTag;
-                outstandingConfirms.TryRemove(tag, out string correlationId);
-                _logger?.LogDebug($"Received ack for CorrelationId: {correlationId}");
-                AcknowledgementHandler.Release(correlationId);
+                _logger?.LogDebug($"Received ack for delivery tag: {ea.DeliveryTag}");
+                ReleaseConfirm(ea.DeliveryTag, ea.Multiple);
             };
             _channel.BasicNacks += (object sender, BasicNackEventArgs ea) => {
                 // code when message is nack-ed
-                ulong tag = ea.DeliveryTag;
-                outstandingConfirms.TryRemove(tag, out string correlationId);
-                _logger?.LogError($"Failed to send message with CorrelationId: {correlationId}");
-                AcknowledgementHandler.Release(correlationId);
-                throw new Exception($"Failed to send message with CorrelationId: {correlationId}");
+                _logger?.LogError($"Failed to send message with delivery tag: {ea.DeliveryTag}");
+                ReleaseConfirm(ea.DeliveryTag, ea.Multiple);
+                throw new Exception($"Failed to send message with delivery tag: {ea.DeliveryTag}");
             };
         }
 
@@ -187,10 +201,12 @@ namespace GarriLor
         {
             // Message reception
             bool isEncrypted = true;
-            JObject parsedMessage = ParseMessage(body, basicProperties.CorrelationId, ref isEncrypted);
-            MessageReader.GetActionAndParams(parsedMessage, out string action, out JObject actionParams,
-                out string method, out string version);
-            _logger?.LogDebug($"{action} command received.");
+            string action = null;
+            if (basicProperties.CorrelationId == null)
+            {
+                _logger?.LogError("Request without CorrelationId dropped: its reply could not be matched.");
+                return;
+            }
 
             // in progress methods
             AcknowledgementHandler.NewHandle(basicProperties.CorrelationId);
@@ -198,6 +214,10 @@ namespace GarriLor
             // Call requested function
             try
             {
+                JObject parsedMessage = ParseMessage(body, basicProperties.CorrelationId, ref isEncrypted);
+                MessageReader.GetActionAndParams(parsedMessage, out action, out JObject actionParams,
+                    out string method, out string version);
+                _logger?.LogDebug($"{action} command received.");
                 CallFunction(action, actionParams, method, version, basicProperties, isEncrypted);
                 _logger?.LogDebug($"CallFunction {action}: executed successfully.");
             }
@@ -292,8 +312,9 @@ namespace GarriLor
                 var props = _channel.CreateBasicProperties();
                 props.CorrelationId = basicProperties.CorrelationId;
                 ulong seqNo = _channel.NextPublishSeqNo;
-                _channel.BasicPublish("", basicProperties.ReplyTo, props, body);
+                // Recorded before publishing, so a fast confirm finds its entry.
                 outstandingConfirms.TryAdd(seqNo, props.CorrelationId);
+                _channel.BasicPublish("", basicProperties.ReplyTo, props, body);
             }
         }
     }

@@ -1,0 +1,32 @@
+using GarriLor.Configs;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// Connection details of the services scripts/services.sh starts (read from its env file).
+    /// </summary>
+    internal static class Services
+    {
+        static readonly Dictionary<string, string> values = Load();
+
+        static Dictionary<string, string> Load()
+        {
+            var file = Environment.GetEnvironmentVariable("SERVICES_ENV")
+                ?? Path.Combine(AppContext.BaseDirectory, "../../../../../.services/services.env");
+            var d = new Dictionary<string, string>();
+            foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(file), @"(\w+)=('[^']*'|""[^""]*""|\S+)"))
+                d[m.Groups[1].Value] = m.Groups[2].Value.Trim('\'', '"');
+            return d;
+        }
+
+        public static string Get(string name) => Environment.GetEnvironmentVariable(name) ?? values[name];
+
+        public static AMQPConfig Amqp(string queue) =>
+            new AMQPConfig(url: Get("RMQ_HOST"), userName: Get("RMQ_USER"), password: Get("RMQ_PASS"), virtualHost: Get("RMQ_VHOST"), consumerGroupName: queue);
+
+        public static readonly Dictionary<string, string> Keys = new Dictionary<string, string>
+        {
+            { "0", "test-key-zero" }, { "1", "test-key-one" }, { "2", "test-key-two" }, { "3", "test-key-three" }
+        };
+    }
+}
