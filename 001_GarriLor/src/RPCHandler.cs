@@ -24,6 +24,10 @@ namespace GarriLor
         private readonly Crypto _crypto;
         public event EventHandler<EventArgs> OnConnect;
         public event EventHandler<DisconnectEventArgs> OnDisconnect;
+        /// <summary>
+        /// When set, each action's status and time are recorded in it when its job is done.
+        /// </summary>
+        public PerformanceTrackCache PerformanceCache { get; set; }
         private object _channelLock = new object();
         private readonly ushort _maxPrefetchCount;
 
@@ -264,6 +268,7 @@ namespace GarriLor
             {
                 Sender sender = new RMQSender(basicProperties, isEncrypted);
                 sender.SendData += Sender_SendData;
+                sender.JobDone += (s, e) => PerformanceCache?.AddToCache(function, e);
                 function.Invoke(actionParams, method, sender);
             }
             else

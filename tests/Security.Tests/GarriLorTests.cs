@@ -36,12 +36,15 @@ namespace Security.Tests
                 seenMethod = method;
                 sender.Send("response", 200, string.Concat(Enumerable.Repeat(text, times)));
             })));
+            handler.PerformanceCache = new PerformanceTrackCache("test", 1, 10, 5);
             try
             {
                 var reply = (JObject)Call(queue, ResponseType.SingleResponse, "echo", new JObject { { "text", "ab" }, { "times", 3 } });
                 Assert.Equal(200, (int)reply["status"]);
                 Assert.Equal("ababab", (string)reply["response"]);
                 Assert.Equal("m1", seenMethod);
+                // The dispatch records the finished job for the performance data.
+                Assert.Equal(1, handler.PerformanceCache.GetActionCache().Single(kv => kv.Key.Contains("|echo|200|v2|") && kv.Key.EndsWith("count")).Value);
 
                 // An unknown action gets the 404 reply.
                 reply = (JObject)Call(queue, ResponseType.SingleResponse, "nothing", null);
