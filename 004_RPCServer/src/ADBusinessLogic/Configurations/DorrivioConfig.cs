@@ -181,4 +181,8 @@ public class DorrivioConfig
     ///     This is a nullable bool property for the path enforement config for the drive cache
     /// </summary>
     public bool? EnforceDrivePathContainment { get; set; }
+    /// <summary>
+    ///     The Sentry DSN errors are reported to. Empty reports nothing.
+    /// </summary>
+    public string SentryDSN { get; set; }
 }

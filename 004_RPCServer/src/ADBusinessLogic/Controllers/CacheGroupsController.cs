@@ -5,6 +5,7 @@ using System.ComponentModel.DataAnnotations;
 using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
 using System.DirectoryServices.Protocols;
+using SearchOption = System.DirectoryServices.Protocols.SearchOption;
 using System.Globalization;
 using System.Linq;
 using System.Net;
@@ -18,10 +19,9 @@ using RPCServer.Library;
 using static System.Net.Mime.MediaTypeNames;
 using ByteSizeLib;
 using MySql.Data.MySqlClient;
-using GarriLor.Properties;
 using System.Diagnostics;
-using RPCServer.Library.DataObjects;
 using Newtonsoft.Json.Linq;
+using ADBusinessLogic.Models;
 
 namespace ADBusinessLogic.Controllers
 {
@@ -57,7 +57,7 @@ namespace ADBusinessLogic.Controllers
                     { "hash", string.Empty }
                 };
 
-                client = new RpcClient(RPCServer.Library.Configs.rpcConfig.GetSecuredAMQPConfig(true), RPCServer.Library.Configs.rpcConfig.encKeys, ResponseType.reply);
+                client = new RpcClient(RPCServer.Library.Configs.rpcConfig.GetSecuredAMQPConfig(true), RPCServer.Library.Configs.rpcConfig.encKeys, ResponseType.JObjectChunk);
                 // .Result blocks until the reply arrives. A reply that is not a JSON array fails
                 // the cast and lands in the catch.
                 GroupsList = ((JArray)client.RpcAnyAsync("listAllDBGroups", input).Result).ToObject<List<string>>();
@@ -162,9 +162,9 @@ namespace ADBusinessLogic.Controllers
                         // Pass the dc and domain the UI chose down, so the matching domain
                         // is searched first and asked through the chosen domain controller.
                         var result = CacheGroupInSQL(GUID, method, overrideThreshold, null, dc, domainName);
-                        if (result == GroupCacheResult.NotFound)
+                        if (result == CacheGroupsOutcome.NotFound)
                             notFound++;
-                        else if (result == GroupCacheResult.HeldByThreshold)
+                        else if (result == CacheGroupsOutcome.HeldByThreshold)
                             heldByThreshold++;
                     }
                     catch (Exception e)
@@ -294,7 +294,7 @@ namespace ADBusinessLogic.Controllers
             MySqlConnection conn = null;
             try
             {
-                conn = DBConnector.Connect();
+                conn = DBConnector.Connect(false);
 
                 MySqlCommand comm = conn.CreateCommand();
 
@@ -366,14 +366,14 @@ namespace ADBusinessLogic.Controllers
             }
         }
 
-        public static GroupCacheResult CacheGroupInSQL(string groupGUID, string method = "am", bool overrideThreshold = false, AutoResetEvent autoResetEvent = null, string dc = "", string domainName = "")
+        public static CacheGroupsOutcome CacheGroupInSQL(string groupGUID, string method = "am", bool overrideThreshold = false, AutoResetEvent autoResetEvent = null, string dc = "", string domainName = "")
         {
             // A blank method falls to the switch default, which is manual recursion, hence "mr" in
             // this log line.
             ControllerLog.WriteLog($"Caching group {groupGUID} using {(String.IsNullOrWhiteSpace(method) ? "mr" : method)} method", LogType.Trace);
             ControllerLog.WriteLog("Caching using " + method + " method", LogType.Trace);
 
-            var domains = DCManager.domains ?? RPCServer.Library.Configs.dorrivioConfig.Domains?.Keys;
+            var domains = (IEnumerable<string>)DCManager.domains ?? RPCServer.Library.Configs.dorrivioConfig.Domains?.Keys;
             // Walk the chosen domain first when the caller named one; the others stay in the loop so a group that does not live there still resolves. The UI passes a domain name of either shape (bare for LDAPS-FQDN credentials, FQDN for AD-only) or none at all.
             List<string> searchOrder = GroupDomainSearchPlan.Build(domainName, domains);
             // With no domain named this stays null, so no domain matches below and the dc override
@@ -423,8 +423,8 @@ namespace ADBusinessLogic.Controllers
                     // The members gathered above sit in tempgroupcache until ClearGroupCache moves
                     // them into groupcache and closes the cache transaction.
                     return ClearGroupCache(groupGUID, overrideThreshold)
-                        ? GroupCacheResult.HeldByThreshold
-                        : GroupCacheResult.Cached;
+                        ? CacheGroupsOutcome.HeldByThreshold
+                        : CacheGroupsOutcome.Cached;
                 }
                 catch (Exception e)
                 {
@@ -440,7 +440,7 @@ namespace ADBusinessLogic.Controllers
             }
 
             ControllerLog.WriteLog("Group " + groupGUID + " was not found in any configured domain; nothing was cached.", LogType.Warn);
-            return GroupCacheResult.NotFound;
+            return CacheGroupsOutcome.NotFound;
         }
 
         /// <summary>
@@ -783,10 +783,10 @@ namespace ADBusinessLogic.Controllers
         }
 
         // Returns whether the removal threshold left the live cache untouched
-        // (the GroupCacheResult.HeldByThreshold value above).
+        // (CacheGroupsOutcome.HeldByThreshold).
         public static bool ClearGroupCache(string GroupGuid, bool overrideThreshold = false)
         {
-            MySqlConnection conn = DBConnector.Connect();
+            MySqlConnection conn = DBConnector.Connect(false);
 
             bool thresholdHit = false;
 
@@ -850,7 +850,7 @@ namespace ADBusinessLogic.Controllers
         {
             try
             {
-                using (MySqlConnection conn = DBConnector.Connect())
+                using (MySqlConnection conn = DBConnector.Connect(false))
                 {
                     using (MySqlCommand comm = conn.CreateCommand())
                     {
@@ -935,7 +935,7 @@ namespace ADBusinessLogic.Controllers
         // Duplicate members are ignored without logging
         public static void InsertGroupMember(string groupName, string groupGUID, string domain, string userGUID, string whenChanged, string accountEnabled)
         {
-            MySqlConnection conn = DBConnector.Connect();
+            MySqlConnection conn = DBConnector.Connect(false);
             try
             {
                 string query = "INSERT INTO `TempGroupCache` (`groupName`, `groupGUID`, `domain`, `userGUID`, `whenChanged`, `accountEnabled`) " +
@@ -972,7 +972,7 @@ namespace ADBusinessLogic.Controllers
         /// </summary>
         public static void LogDCNameCachinGroup(string groupGUID, string DomainDc)
         {
-            MySqlConnection conn = DBConnector.Connect();
+            MySqlConnection conn = DBConnector.Connect(false);
             try
             {
                 string query = @"UPDATE `groupcacheinfo` SET `CachedByDC` = @cachedByDc WHERE `groupGUID` = @groupGuid";
@@ -1004,7 +1004,7 @@ namespace ADBusinessLogic.Controllers
         {
             string query = "SELECT COUNT(*) from `groupcacheinfo` WHERE CacheEnd IS NULL AND CacheStart >= NOW() - INTERVAL 4 HOUR";
 
-            using (MySqlConnection conn = DBConnector.Connect())
+            using (MySqlConnection conn = DBConnector.Connect(false))
             {
                 using (MySqlCommand comm = conn.CreateCommand())
                 {
@@ -1038,7 +1038,7 @@ namespace ADBusinessLogic.Controllers
                 string query = "SELECT * from `groupcacheinfo` GROUP BY `groupGuid` ORDER BY lastSynced ASC";
                 DateTime now = DateTime.Now;
 
-                using (MySqlConnection conn = DBConnector.Connect())
+                using (MySqlConnection conn = DBConnector.Connect(false))
                 {
                     using (MySqlCommand comm = conn.CreateCommand())
                     {
@@ -1353,7 +1353,7 @@ namespace ADBusinessLogic.Controllers
             }
 
             try{
-                using (MySqlConnection conn = DBConnector.Connect()){
+                using (MySqlConnection conn = DBConnector.Connect(false)){
                     using (MySqlTransaction transaction = conn.BeginTransaction()){
                         using (MySqlCommand comm = conn.CreateCommand()){
 
@@ -1388,13 +1388,6 @@ namespace ADBusinessLogic.Controllers
             }
         }
 
-        public enum GroupCacheResult
-        {
-            Cached = 0,
-            HeldByThreshold = 1,
-            NotFound = 2,
-        }
-
         /// <summary>
         /// NotRun covers three cases: the lock was not obtained, the 23-hour budget ran out, or an
         /// unexpected error occurred.
@@ -1416,5 +1409,15 @@ namespace ADBusinessLogic.Controllers
             End = 1,
             EndWithoutSync = 2,
         }
+    }
+}
+
+namespace ADBusinessLogic.Models
+{
+    public enum CacheGroupsOutcome
+    {
+        Cached = 0,
+        HeldByThreshold = 1,
+        NotFound = 2,
     }
 }

@@ -8,6 +8,7 @@ using MySql.Data.MySqlClient;
 using System.Net;
 using ADBusinessLogic.Searchers;
 using System.DirectoryServices.Protocols;
+using SearchOption = System.DirectoryServices.Protocols.SearchOption;
 using ADBusinessLogic.Library;
 using RPCServer.Library;
 using GarriLor.Library;

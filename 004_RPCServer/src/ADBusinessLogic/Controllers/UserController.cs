@@ -18,6 +18,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using SearchScope = System.DirectoryServices.SearchScope;
+using Crypto = ADBusinessLogic.Library.Crypto;
 
 namespace ADBusinessLogic.Controllers
 {
@@ -1101,8 +1102,8 @@ namespace ADBusinessLogic.Controllers
             }
             var outcome = PowerShellAuthCommand.ClassifyVerifyOutput(output);
             if (outcome == VerifyOutcome.Success) return HttpStatusCode.OK;
-            // NoVerdict means a verdict string we did not recognise. Fail closed, but say so in the log.
-            if (outcome == VerifyOutcome.NoVerdict)
+            // Unrecognized means a verdict string we did not recognise. Fail closed, but say so in the log.
+            if (outcome == VerifyOutcome.Unrecognized)
             {
                 Configs.logger.Warn("Powershell verify produced no verdict, treating as failure. Output: " + output);
             }
@@ -1346,7 +1347,7 @@ namespace ADBusinessLogic.Controllers
                 {
                     ControllerLog.WriteLog($"{sender.CorrelationId}|{sender.TimeElapsed}|[V3-ChangePassword] Starting password change using method '{method}'", LogType.Debug);
 
-                    if (mustChangeFlagWrite == MustChangeFlagWrite.Step.LdapChangePassword)
+                    if (mustChangeFlagWrite == MustChangeFlagWrite.Step.LdapChange)
                     {
                         ControllerLog.WriteLog($"{sender.CorrelationId}|{sender.TimeElapsed}|[V3-ChangePassword] Using LDAP ChangePassword method", LogType.Debug);
                         using (DirectoryEntry userEntry = (DirectoryEntry)user.GetUnderlyingObject())
@@ -1762,7 +1763,7 @@ namespace ADBusinessLogic.Controllers
                     //this call will be made only from within cyvotro and encrypted data will travel through cyvotro
                     encryptedPassword = Crypto.Encrypt2(Configs.rpcConfig.tenantId.ToString() + "_" + Configs.rpcConfig.buildingId.ToString(), password);
                 }
-                sender.Send(Constants.response, Constants.StatusCode.OK, encryptedPassword);
+                sender.Send(Constants.response, HttpStatusCode.OK, encryptedPassword);
                 return;
             }
             catch (Exception ex)
@@ -1779,7 +1780,7 @@ namespace ADBusinessLogic.Controllers
                 password = Crypto.Decrypt2(Configs.rpcConfig.tenantId.ToString() + "_" + Configs.rpcConfig.buildingId.ToString(), password);
                 Dictionary<string, string> userInfo = GetUserByldap(ldap, domain);
                 AddOrUpdateUser(userInfo, password);
-                sender.Send(Constants.response, Constants.StatusCode.OK, "Successfully updated password");
+                sender.Send(Constants.response, HttpStatusCode.OK, "Successfully updated password");
             }
             catch (Exception ex)
             {
@@ -1795,7 +1796,7 @@ namespace ADBusinessLogic.Controllers
                 // a single space stands for no password
                 Dictionary<string, string> userInfo = GetUserByldap(ldap, domain);
                 AddOrUpdateUser(userInfo, " ");
-                sender.Send(Constants.response, Constants.StatusCode.OK, "Successfully Deleted password");
+                sender.Send(Constants.response, HttpStatusCode.OK, "Successfully Deleted password");
             }
             catch (Exception ex)
             {

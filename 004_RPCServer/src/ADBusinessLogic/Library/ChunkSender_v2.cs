@@ -1,8 +1,9 @@
 using System.Collections.Generic;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using GarriLor.Library;
 using RPCServer.Library;
-using RPCServer.Library.Configs;
+using static RPCServer.Library.Configs;
 
 namespace ADBusinessLogic.Library
 {

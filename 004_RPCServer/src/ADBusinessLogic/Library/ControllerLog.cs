@@ -1,5 +1,5 @@
 using RPCServer.Library;
-using RPCServer.Library.Configs;
+using static RPCServer.Library.Configs;
 using System;
 
 namespace ADBusinessLogic.Library

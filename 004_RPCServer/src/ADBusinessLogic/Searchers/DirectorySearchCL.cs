@@ -6,7 +6,7 @@ using System.Linq;
 using System.Security.Principal;
 using ADBusinessLogic.Library;
 using RPCServer.Library;
-using RPCServer.Library.Configs;
+using static RPCServer.Library.Configs;
 
 namespace ADBusinessLogic.Searchers
 {
@@ -311,17 +311,17 @@ namespace ADBusinessLogic.Searchers
         /// </summary>
         public SearchResult SearchDeForOne(
             string filter, 
-            string[] propertyList = null, 
+            string[] properties = null, 
             int timeout = 0, 
-            ReferralChasingOption ReferralChasing = ReferralChasingOption.None, 
-            SearchScope searchScope = SearchScope.Subtree, 
+            ReferralChasingOption referralChasing = ReferralChasingOption.None, 
+            SearchScope scope = SearchScope.Subtree, 
             int pageSize = 1000, 
-            ExtendedDN extendedDN = ExtendedDN.None
+            ExtendedDN extendedDn = ExtendedDN.None
             )
         {
             try
             {
-                using (SearchResultCollection results = SearchDeForAll(filter, propertyList, timeout, ReferralChasing, searchScope, pageSize, 1, extendedDN))
+                using (SearchResultCollection results = SearchDeForAll(filter, properties, timeout, referralChasing, scope, pageSize, 1, extendedDn))
                 {
                     if (results.Count == 0)
                         throw new Exception("404:Could not find the requested item.");

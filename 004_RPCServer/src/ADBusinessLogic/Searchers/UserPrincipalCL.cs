@@ -3,7 +3,7 @@ using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
 using System.Linq;
 using ADBusinessLogic.Library;
-using RPCServer.Library.Configs;
+using static RPCServer.Library.Configs;
 
 namespace ADBusinessLogic.Searchers
 {

@@ -2,12 +2,10 @@ using GarriLor.Library;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RPCServer.Library;
-using RPCServer.Library.Models;
 using RPCServer.Services;
 using System;
 using System.Collections.Generic;
 using System.DirectoryServices;
-using System.Management.Instrumentation;
 using System.Net;
 
 namespace RPCServer.Controllers

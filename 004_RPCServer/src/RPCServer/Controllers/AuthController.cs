@@ -1,8 +1,8 @@
 using ADBusinessLogic.Controllers;
 using ADBusinessLogic.Library;
-using ADBusinessLogic.Models;
 using GarriLor.Library;
 using RPCServer.Library;
+using Crypto = RPCServer.Library.Crypto;
 using RPCServer.Services;
 using Newtonsoft.Json.Linq;
 using NewRelic.Api.Agent;
@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System;
 using System.Linq;
 using ADBusinessLogic.Searchers;
-using ADBusinessLogic.Library.AD;
 using System.Diagnostics;
 
 namespace RPCServer.Controllers
@@ -465,7 +464,7 @@ namespace RPCServer.Controllers
                 try
                 {
                     UserPrincipalCL userPrincipalCL = new UserPrincipalCL(domain);
-                    UserPrincipal userPrincipal = userPrincipalCL.GetUserByldap(ldapGuid);
+                    User userPrincipal = userPrincipalCL.GetUserByldap(ldapGuid);
                     Dictionary<string, string> UserPropeties = UserController.GetUserBySAMorUPN(userPrincipal.samaccountname, domain, 0);
                     JObject result = new JObject();
                     result.Add("userInfo", JToken.FromObject(UserPropeties));

@@ -8,6 +8,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Linq;
 using RPCServer.Library;
+using Crypto = RPCServer.Library.Crypto;
 using ADBusinessLogic.Library;
 using GarriLor.Library;
 

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using global::RPCServer.Library;
+using Crypto = RPCServer.Library.Crypto;
 using global::GarriLor.Library;
 using global::Newtonsoft.Json;
 using global::Newtonsoft.Json.Linq;

@@ -6,6 +6,25 @@ namespace RPCServer.Library
 {
 	public static class Advapi32
 	{
+		public enum LOGON32_TYPES { LOGON32_LOGON_NETWORK_CLEARTEXT = 8 }
+		public enum LOGON32_PROVIDERS { LOGON32_PROVIDER_DEFAULT = 0 }
+
+		// Whether this process can create a file in path.
+		public static bool TestWritePermissions(string path)
+		{
+			try
+			{
+				var probe = System.IO.Path.Combine(path, System.IO.Path.GetRandomFileName());
+				System.IO.File.WriteAllText(probe, "");
+				System.IO.File.Delete(probe);
+				return true;
+			}
+			catch (Exception)
+			{
+				return false;
+			}
+		}
+
 		[DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
 		public static extern bool LogonUser(string lpszUsername, string lpszDomain, string lpszPassword, int dwLogonType, int dwLogonProvider, out SafeAccessTokenHandle phToken);
 

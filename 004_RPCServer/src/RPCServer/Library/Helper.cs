@@ -84,7 +84,7 @@ namespace RPCServer.Library
             return string.Empty;
         }
 
-        public static string GetValueFromDict(Dictionary<string, string> info, string property)
+        public static string GetValueFromDict(this Dictionary<string, string> info, string property)
         {
             if (info.ContainsKey(property))
             {

@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using System.Timers;
+using Timer = System.Timers.Timer;
 
 namespace RPCServer.Library
 {
@@ -272,7 +273,7 @@ namespace RPCServer.Library
         {
             logger.Fatal(message);
         }
-        public void ClearLogs(bool error)
+        public void ClearLogs(bool error = false)
         {
             // The field lock serialises truncation calls against each other.
             lock (lockObj)

@@ -14,7 +14,7 @@ namespace RPCServer.Library
     /// Memory cache of timestamped resource samples, filled by a background loop while a database
     /// flag allows it.
     /// </summary>
-    public class ResourceCache : Cache
+    public class ResourceCache : GarriLor.Library.Cache
     {
         private string currentPreFix;
 

@@ -17,11 +17,11 @@ namespace RPCServer.Library
     {
       try
       {
-        if (!string.IsNullOrEmpty(Configs.dorrivioConfig.sentryDSN))
+        if (!string.IsNullOrEmpty(Configs.dorrivioConfig.SentryDSN))
         {
           using (SentrySdk.Init(o =>
           {
-            o.Dsn = new Dsn(Configs.dorrivioConfig.sentryDSN);
+            o.Dsn = new Dsn(Configs.dorrivioConfig.SentryDSN);
             // The environment comes from the RPC URL. "dev" wins over "beta", and any other URL
             // counts as "prod".
             o.Environment = Configs.rpcConfig.url.Contains("dev") ? "dev" : Configs.rpcConfig.url.Contains("beta") ? "beta" : "prod";
@@ -35,7 +35,7 @@ namespace RPCServer.Library
                 scope.SetTag("tenantId", Configs.rpcConfig.tenantId.ToString());
                 scope.SetTag("buildingId", Configs.rpcConfig.buildingId.ToString());
                 scope.SetTag("serverId", Configs.rpcConfig.userGuid == null ? "" : Configs.rpcConfig.userGuid);
-                scope.SetTag("version", Configs.dorrivioConfig.dorrivioVersion == null ? "" : Configs.dorrivioConfig.dorrivioVersion);
+                scope.SetTag("version", Configs.dorrivioConfig.DorrivioVersion == null ? "" : Configs.dorrivioConfig.DorrivioVersion);
                 scope.SetTag("computerName", Configs.serverName);
                 scope.SetTag("ip", Configs.ip);
               });
@@ -63,11 +63,11 @@ namespace RPCServer.Library
     {
       try
       {
-        if (!string.IsNullOrEmpty(Configs.dorrivioConfig.sentryDSN))
+        if (!string.IsNullOrEmpty(Configs.dorrivioConfig.SentryDSN))
         {
           using (SentrySdk.Init(o =>
           {
-            o.Dsn = new Dsn(Configs.dorrivioConfig.sentryDSN);
+            o.Dsn = new Dsn(Configs.dorrivioConfig.SentryDSN);
             o.Environment = Configs.rpcConfig.url.Contains("dev") ? "dev" : Configs.rpcConfig.url.Contains("beta") ? "beta" : "prod";
           }))
           {
@@ -76,7 +76,7 @@ namespace RPCServer.Library
               scope.SetTag("tenantId", Configs.rpcConfig.tenantId.ToString());
               scope.SetTag("buildingId", Configs.rpcConfig.buildingId.ToString());
               scope.SetTag("serverId", Configs.rpcConfig.userGuid == null ? "" : Configs.rpcConfig.userGuid);
-              scope.SetTag("version", Configs.dorrivioConfig.dorrivioVersion == null ? "" : Configs.dorrivioConfig.dorrivioVersion);
+              scope.SetTag("version", Configs.dorrivioConfig.DorrivioVersion == null ? "" : Configs.dorrivioConfig.DorrivioVersion);
               scope.SetTag("computerName", Configs.serverName);
               scope.SetTag("ip", Configs.ip);
             });
@@ -96,11 +96,11 @@ namespace RPCServer.Library
     {
       try
       {
-        if (!string.IsNullOrEmpty(Configs.dorrivioConfig.sentryDSN))
+        if (!string.IsNullOrEmpty(Configs.dorrivioConfig.SentryDSN))
         {
           using (SentrySdk.Init(o =>
           {
-            o.Dsn = new Dsn(Configs.dorrivioConfig.sentryDSN);
+            o.Dsn = new Dsn(Configs.dorrivioConfig.SentryDSN);
             o.Environment = Configs.rpcConfig.url.Contains("dev") ? "dev" : Configs.rpcConfig.url.Contains("beta") ? "beta" : "prod";
           }))
           {
@@ -111,7 +111,7 @@ namespace RPCServer.Library
                 scope.SetTag("tenantId", Configs.rpcConfig.tenantId.ToString());
                 scope.SetTag("buildingId", Configs.rpcConfig.buildingId.ToString());
                 scope.SetTag("serverId", Configs.rpcConfig.userGuid == null ? "" : Configs.rpcConfig.userGuid);
-                scope.SetTag("version", Configs.dorrivioConfig.dorrivioVersion == null ? "" : Configs.dorrivioConfig.dorrivioVersion);
+                scope.SetTag("version", Configs.dorrivioConfig.DorrivioVersion == null ? "" : Configs.dorrivioConfig.DorrivioVersion);
                 scope.SetTag("computerName", Configs.serverName);
                 scope.SetTag("ip", Configs.ip);
               });
@@ -137,11 +137,11 @@ namespace RPCServer.Library
     {
       try
       {
-        if (!string.IsNullOrEmpty(Configs.dorrivioConfig.sentryDSN))
+        if (!string.IsNullOrEmpty(Configs.dorrivioConfig.SentryDSN))
         {
           using (SentrySdk.Init(o =>
           {
-            o.Dsn = new Dsn(Configs.dorrivioConfig.sentryDSN);
+            o.Dsn = new Dsn(Configs.dorrivioConfig.SentryDSN);
             o.Environment = Configs.rpcConfig.url.Contains("dev") ? "dev" : Configs.rpcConfig.url.Contains("beta") ? "beta" : "prod";
           }))
           {
@@ -152,7 +152,7 @@ namespace RPCServer.Library
                 scope.SetTag("tenantId", Configs.rpcConfig.tenantId.ToString());
                 scope.SetTag("buildingId", Configs.rpcConfig.buildingId.ToString());
                 scope.SetTag("serverId", Configs.rpcConfig.userGuid == null ? "" : Configs.rpcConfig.userGuid);
-                scope.SetTag("version", Configs.dorrivioConfig.dorrivioVersion == null ? "" : Configs.dorrivioConfig.dorrivioVersion);
+                scope.SetTag("version", Configs.dorrivioConfig.DorrivioVersion == null ? "" : Configs.dorrivioConfig.DorrivioVersion);
                 scope.SetTag("computerName", Configs.serverName);
                 scope.SetTag("ip", Configs.ip);
                 scope.SetTag("action", action);

@@ -102,7 +102,7 @@ namespace RPCServer.Library {
                 new RPCAction("getUserInfoByEmail", "v1", new Action<string, Sender, string>(ADBusinessLogic.Controllers.UserController.getUserInfoByEmail)),
                 // ADController
                 new RPCAction("getAllGroups", "v1", new Action<string, Sender>(_adController.GetAllGroups), group: true, new [] { "ldap", "gc" }),
-                new RPCAction("getPagedGroups", "v1", new Action<int, int, string, string, Sender>(_adController.GetPagedGroups), group: true, new [] { "ldap", "gc" }),
+                new RPCAction("getPagedGroups", "v1", new Action<string, string, Sender>(_adController.GetPagedGroups), group: true, new [] { "ldap", "gc" }),
                 new RPCAction("getAllGroupsCounts", "v1", new Action<string, string, Sender>(ADBusinessLogic.Controllers.UserGroupController.GetAllGroupsCounts),false,new [] { "ldap","protocols"}),
                 new RPCAction("getGroup", "v1", new Action<string, Sender>(_adController.GetGroup)),
                 new RPCAction("getGroup", "v2", new Action<string, string, Sender>(ADBusinessLogic.Controllers.MembersController.GetGroup)),

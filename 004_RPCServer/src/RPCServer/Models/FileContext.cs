@@ -47,7 +47,7 @@ public class FileContext() {
         if (grps.Count < 2)
         {
             string userDn = DBConnector.GetProperty(ldapGuid, "UserDN");
-            var res = Actions._authController.GetGroups?.Invoke(userDn);
+            var res = Actions._authController.GetGroups?.Invoke(userDn, null);
             JObject resP = JObject.FromObject(res.GetValue("response"));
             JArray guids = JArray.FromObject(resP.GetValue("guids"));
 
@@ -63,7 +63,7 @@ public class FileContext() {
             try
             {
                 entry = ADSearcher.GetSubdomainEntry("LDAP", domain);
-                results = ADSearcher.SearchDeForAll(entry, searchString);
+                results = ADSearcher.SearchDeForAll(entry, searchString, new string[] { });
                 foreach (SearchResult sr in results)
                 {
                     grps.Add(new SecurityIdentifier((byte[])sr.Properties["objectSid"][0], 0).ToString());

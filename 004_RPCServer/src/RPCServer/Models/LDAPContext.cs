@@ -259,7 +259,7 @@ public class LDAPContext()
                     SearchResult? result = null;
                     try
                     {
-                        result = ADSearcher.GetSrWithGuid(entry, ldapGuid);
+                        result = ADSearcher.GetSrWithGuid(entry, ldapGuid, new string[] { });
                         foreach (string name in result.Properties.PropertyNames)
                         {
                             string val = ADSearcher.GetPropertyFromSr(result, name);

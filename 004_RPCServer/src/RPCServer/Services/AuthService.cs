@@ -926,7 +926,7 @@ namespace RPCServer.Services
                     : $"(&(objectCategory=user)(samaccountname={ADBusinessLogic.Library.LdapFilter.Escape(ADBusinessLogic.Library.UsernameParser.ParseSAMAccountName(username))}))";
 
                 Configs.logger.Debug($"[V1-AuthService] Searching for user with filter: {unlockFilter}");
-                var user = ADSearcher.SearchDeForOne(de1, unlockFilter);
+                var user = ADSearcher.SearchDeForOne(de1, unlockFilter, new string[] { });
                 Configs.logger.Debug($"[V1-AuthService] User search completed");
 
                 username = dorrivioConfig.UseUpn

@@ -12,13 +12,10 @@ using ADBusinessLogic.Library;
 using GarriLor.Library;
 using Microsoft.Win32.SafeHandles;
 using RPCServer.Library;
-using RPCServer.Library.Configs;
-using RPCServer.Library.Models;
+using static RPCServer.Library.Configs;
 using RPCServer.Models;
-using static RPCServer.Library.ConnectorLogger;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using RPCServer.Library.Helpers;
 using System.Diagnostics;
 
 namespace RPCServer.Services
@@ -56,7 +53,7 @@ namespace RPCServer.Services
         {
             if (dorrivioConfig.Drives == null)
             {
-                dorrivioConfig.logger.Error("getDrives: " + NO_DRIVE_MAPPINGS_LOG);
+                logger.Error("getDrives: " + NO_DRIVE_MAPPINGS_LOG);
                 throw new Exception(NO_DRIVE_MAPPINGS_ERROR);
             }
 
@@ -92,7 +89,7 @@ namespace RPCServer.Services
                         }
 
                         folderRights = _fileContext.CheckAccess(drivePath, addToCache, sids);
-                        dorrivioConfig.logger.Debug($"Got folderRights for {drivePath}: {folderRights}");
+                        logger.Debug($"Got folderRights for {drivePath}: {folderRights}");
                         accessLevel = GetAccessLevel(folderRights);
 
                         // Drives where the user has none of the checked rights are left out.
@@ -125,7 +122,7 @@ namespace RPCServer.Services
         {
             if (dorrivioConfig.Drives == null)
             {
-                dorrivioConfig.logger.Error("getDrives: " + NO_DRIVE_MAPPINGS_LOG);
+                logger.Error("getDrives: " + NO_DRIVE_MAPPINGS_LOG);
                 throw new Exception(NO_DRIVE_MAPPINGS_ERROR);
             }
 
@@ -180,7 +177,7 @@ namespace RPCServer.Services
                         if (!string.IsNullOrEmpty(drivePath))
                         {
                             folderRights = _fileContext.CheckAccess(drivePath, addToCache, sids);
-                            dorrivioConfig.logger.Debug($"Got folderRights for {drivePath}: {folderRights}");
+                            logger.Debug($"Got folderRights for {drivePath}: {folderRights}");
 
                             accessLevel = GetAccessLevel(folderRights);
 
@@ -354,7 +351,7 @@ namespace RPCServer.Services
             }
             catch (Exception e)
             {
-                dorrivioConfig.logger.Debug("Error testing drives: " + e.Message);
+                logger.Debug("Error testing drives: " + e.Message);
                 throw e;
             }
         }
@@ -440,7 +437,7 @@ namespace RPCServer.Services
             {
                 // Every failure other than UnauthorizedAccessException becomes 404, including the
                 // explicit 404 above and any listing error.
-                dorrivioConfig.logger.Debug(e.ToString());
+                logger.Debug(e.ToString());
 
                 if (e is UnauthorizedAccessException)
                 {
@@ -507,7 +504,7 @@ namespace RPCServer.Services
             }
             catch (Exception e)
             {
-                dorrivioConfig.logger.Debug(e.ToString());
+                logger.Debug(e.ToString());
 
                 if (e is UnauthorizedAccessException)
                 {
@@ -575,7 +572,7 @@ namespace RPCServer.Services
             }
             catch (Exception e)
             {
-                dorrivioConfig.logger.Debug(e.ToString());
+                logger.Debug(e.ToString());
                 throw new Exception("404:File or directory not found");
             }
             finally
@@ -1018,7 +1015,7 @@ namespace RPCServer.Services
                                 throw new Exception("403:Unable to read file.");
                             }
 
-                            dorrivioConfig.logger.Debug(e.ToString());
+                            logger.Debug(e.ToString());
                             throw;
                         }
                         finally
@@ -1059,7 +1056,7 @@ namespace RPCServer.Services
 
         public JObject BeginWriteFile(string ldapGuid, string drive, string path, string replace)
         {
-            dorrivioConfig.logger.Debug("Begin file upload");
+            logger.Debug("Begin file upload");
 
             var fullPath = GetFullPath(ldapGuid, drive, path);
             var destFolder = new FileInfo(fullPath).Directory;
@@ -1074,7 +1071,7 @@ namespace RPCServer.Services
 
             try
             {
-                var tempDir = new DirectoryInfo(dorrivioConfig.tempDirectory);
+                var tempDir = new DirectoryInfo(tempDirectory);
 
                 // The temp directory is created before impersonating, so the service's own
                 // identity makes it. The group section is read from its parent, and a full-control
@@ -1237,7 +1234,7 @@ namespace RPCServer.Services
             PathContainment.Apply(
                 PathContainment.EvaluateSearch(drivePath, fullPath, searchString, dorrivioConfig.EnforceDrivePathContainment, out fullPathUsed),
                 fullPathUsed, drive, "FindFile",
-                dorrivioConfig.logger.Debug, dorrivioConfig.logger.Warn, dorrivioConfig.logger.Error);
+                logger.Debug, logger.Warn, logger.Error);
 
             if (!CheckPath(fullPath))
             {
@@ -1368,7 +1365,7 @@ namespace RPCServer.Services
         {
             if (dorrivioConfig.Drives == null)
             {
-                dorrivioConfig.logger.Error("getDrivePath: " + NO_DRIVE_MAPPINGS_LOG);
+                logger.Error("getDrivePath: " + NO_DRIVE_MAPPINGS_LOG);
                 throw new Exception(NO_DRIVE_MAPPINGS_ERROR);
             }
 
@@ -1391,7 +1388,7 @@ namespace RPCServer.Services
 
                 if (string.IsNullOrEmpty(drivePath))
                 {
-                    dorrivioConfig.logger.Debug(ldapGuid + " does not have a homeDirectory.");
+                    logger.Debug(ldapGuid + " does not have a homeDirectory.");
                 }
             }
 
@@ -1425,7 +1422,7 @@ namespace RPCServer.Services
             PathContainment.Apply(
                 PathContainment.Evaluate(drivePath, fullPath, dorrivioConfig.EnforceDrivePathContainment, out fullPathUsed),
                 fullPathUsed, drive, "GetFullPath",
-                dorrivioConfig.logger.Debug, dorrivioConfig.logger.Warn, dorrivioConfig.logger.Error);
+                logger.Debug, logger.Warn, logger.Error);
 
             return fullPath;
         }
@@ -1543,7 +1540,7 @@ namespace RPCServer.Services
             }
             catch (Exception e)
             {
-                dorrivioConfig.logger.Debug(e.ToString());
+                logger.Debug(e.ToString());
             }
             finally
             {
@@ -1569,7 +1566,7 @@ namespace RPCServer.Services
                 if (!dorrivioConfig.UseGroupMappings)
                 {
                     folderRights = _fileContext.CheckAccess(f.FullName, false, sids);
-                    dorrivioConfig.logger.Debug($"folderRights for {f.Name}: {folderRights}");
+                    logger.Debug($"folderRights for {f.Name}: {folderRights}");
                     accessLevel = GetAccessLevel(folderRights);
                 }
 
@@ -1624,7 +1621,7 @@ namespace RPCServer.Services
                 {
                     var accessLevel = 0;
                     var folderRights = _fileContext.CheckAccess(f.FullName, false, sids);
-                    dorrivioConfig.logger.Debug($"folderRights for {f.Name}: {folderRights}");
+                    logger.Debug($"folderRights for {f.Name}: {folderRights}");
 
                     accessLevel = GetAccessLevel(folderRights);
 
@@ -1670,7 +1667,7 @@ namespace RPCServer.Services
             }
             catch (Exception e)
             {
-                dorrivioConfig.logger.Debug(e.ToString());
+                logger.Debug(e.ToString());
             }
             finally
             {
