@@ -121,7 +121,9 @@ namespace ADBusinessLogic.Controllers
                         // LDAP walk.
                         if (methods.Any(m => m.Equals(method)))
                         {
+                            // The re-dispatch sends the reply itself.
                             GetGroupsOfUser(userName, domain, method, sender);
+                            return;
                         }
                         else
                         {
@@ -212,7 +214,7 @@ namespace ADBusinessLogic.Controllers
             {
                 string userObject = (isGuid ? "<GUID=" + userIDObject + ">" : userIDObject);
                 Dictionary<string, string> groupValues;
-                foreach (object g in new DirectorySearchCL(domain, true, userObject).SearchDeForOne("", new string[] { "memberOf" }).Properties["memberOf"])
+                foreach (object g in new DirectorySearchCL(domain, true, userObject).SearchDeForOne("", new string[] { "memberOf" }, scope: System.DirectoryServices.SearchScope.Base, extendedDn: ExtendedDN.Standard).Properties["memberOf"])
                 {
                     string[] groupValues2 = ((string)g).Split(';');
                     groupValues = new Dictionary<string, string>();

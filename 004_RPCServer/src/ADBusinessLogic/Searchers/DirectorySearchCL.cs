@@ -537,7 +537,7 @@ namespace ADBusinessLogic.Searchers
         /// </summary>
         public void Dispose()
         {
-            oDirectorySearcher?.SearchRoot.Dispose();
+            oDirectorySearcher?.SearchRoot?.Dispose();
             oDirectorySearcher?.Dispose();
         }
     }
