@@ -49,8 +49,7 @@ namespace RPCServer.Library
         /// settings.
         /// </summary>
         public static readonly string[] CredentialFields = { "LdapUser", "LdapPass" };
-        internal static ConfigRollback heartbeatRollback = new ConfigRollback(() => dorrivioConfigFile,
-            path => JObject.Parse(Crypto.Decrypt2(string.Empty, File.ReadAllText(path))),
+        internal static ConfigRollback heartbeatRollback = new ConfigRollback(() => dorrivioConfigFile, LoadView,
             (path, config) => File.WriteAllText(path, Crypto.ConfEncrypt2(string.Empty, config.ToString(Formatting.Indented))),
             new[] { "DorrivioVersion" }, CredentialFields, ConfigRollback.DefaultLockTimeout,
             m => logger?.Info(m), m => logger?.Warn(m), m => logger?.Error(m));
@@ -64,6 +63,9 @@ namespace RPCServer.Library
         static System.Timers.Timer profileCleaner;
 
         public static JObject RollbackView(DorrivioConfig config) => JObject.Parse(JsonConvert.SerializeObject(config));
+
+        // A dorrivio config file in the same shape as RollbackView, whichever fields the file holds.
+        static JObject LoadView(string path) => RollbackView(JsonConvert.DeserializeObject<DorrivioConfig>(Crypto.Decrypt2(string.Empty, File.ReadAllText(path))));
 
         static T Read<T>(string path, bool isEncrypted) where T : class
         {
@@ -175,7 +177,7 @@ namespace RPCServer.Library
             {
                 return heartbeatRollback.WriteLocked(() =>
                 {
-                    var onDisk = File.Exists(dorrivioConfigFile) ? JObject.Parse(Crypto.Decrypt2(string.Empty, File.ReadAllText(dorrivioConfigFile))) : null;
+                    var onDisk = File.Exists(dorrivioConfigFile) ? LoadView(dorrivioConfigFile) : null;
                     var keep = heartbeatRollback.DiskCredentialsToKeep(RollbackView(dorrivioConfig), lastRead, onDisk, fieldsSet);
                     if (keep != null) JsonConvert.PopulateObject(keep.ToString(), dorrivioConfig);
                     if (!WriteConfig(newDorrivioConfigFile, dorrivioConfig)) return false;
