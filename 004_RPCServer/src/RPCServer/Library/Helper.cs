@@ -101,7 +101,7 @@ namespace RPCServer.Library
             int low = (int)adsLargeInteger.GetType().InvokeMember("LowPart", BindingFlags.GetProperty, null, adsLargeInteger, null);
 
             //Combine the high and low parts to get an Int64 Value
-            return high * 0x100000000L + low;
+            return high * 0x100000000L + (uint)low;
         }
 
         public static ImpersonateService Impersonate(string ldapGuid)
