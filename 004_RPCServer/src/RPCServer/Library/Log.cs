@@ -272,6 +272,9 @@ namespace RPCServer.Library
         public void Fatal(string message)
         {
             logger.Fatal(message);
+            // Fatal messages are also reported to Sentry. That report is skipped when no DSN is
+            // configured.
+            SentryReporter.ReportMessage(message);
         }
         public void ClearLogs(bool error = false)
         {
