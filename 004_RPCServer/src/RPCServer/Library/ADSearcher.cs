@@ -308,11 +308,13 @@ namespace RPCServer.Library
         [NewRelic.Api.Agent.Transaction]
         public static SearchResult GetSrWithGuid(DirectoryEntry de, string ldapGuid, string[] props)
         {
-            // Throws FormatException when ldapGuid is not a valid GUID string.
+            // objectGUID is stored as raw bytes in ToByteArray order, where the first three groups
+            // are little-endian. So "00112233-4455-..." starts the filter with \33\22\11\00\55\44.
+            // A malformed string throws here, before any search.
             var guid = new Guid(ldapGuid);
             byte[] byteGuid = guid.ToByteArray();
             var queryGuid = new StringBuilder();
-            foreach (byte b in byteGuid) { queryGuid.Append(string.Format("\\{0}", b.ToString("X"))); }
+            foreach (byte b in byteGuid) { queryGuid.Append(string.Format("\\{0}", b.ToString("X2"))); }
             var wizzy = queryGuid.ToString();
 
             var filter = $"(objectguid={wizzy})";
