@@ -31,8 +31,8 @@ namespace RPCServer
             Configs.ip = Dns.GetHostAddresses(Dns.GetHostName()).FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork)?.ToString();
 
             // The configs first: the log level, the service name and the keys come from them.
-            Configs.logger = new Log();
             Configs.ReadConfigs();
+            Configs.logger = new Log();
             Configs.logger.Init();
             if (args.Contains("--notify"))
             {
@@ -46,7 +46,9 @@ namespace RPCServer
             if (registered)
             {
                 if (!ADBusinessLogic.Library.DBConnector.Initialize()) Configs.logger.Warn("The database tables could not be created.");
-                DCManager.Init();
+                // A directory that does not answer yet must not stop the worker: updateLdap can mend it.
+                try { DCManager.Init(); }
+                catch (Exception ex) { Configs.logger.Error("Domain controllers: " + ex.Message); }
             }
             Actions.SetFunctions();
 
