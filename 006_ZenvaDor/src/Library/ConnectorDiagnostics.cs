@@ -508,7 +508,7 @@ namespace ZenvaDor.Library
                     ConfigWriter.GetConfigInfo();
                     // The client is built from currentConfig, so GetConfigInfo must run first for
                     // each service.
-                    rpcClient = new RpcClient(ConfigWriter.currentConfig.rpcConfig.GetSecuredAMQPConfig(), ConfigWriter.currentConfig.rpcConfig.encKeys, ResponseType.RESPONSE_ONEWAY);
+                    rpcClient = new RpcClient(ConfigWriter.currentConfig.rpcConfig.GetSecuredAMQPConfig(), ConfigWriter.currentConfig.rpcConfig.encKeys, ResponseType.SingleResponse);
                     int tenant = ConfigWriter.currentConfig.rpcConfig.tenantId;
                     JObject inMessage = new JObject()
                     {

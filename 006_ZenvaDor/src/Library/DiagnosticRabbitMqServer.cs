@@ -82,10 +82,10 @@ namespace ZenvaDor.Library
 
             AMQPConfig amqpConfig = new AMQPConfig(
                 url: _config.Url,
-                defaultUser: _config.DefaultUser,
-                defaultPass: _config.DefaultPass,
-                defaultVhost: _config.DefaultVhost,
-                connectionID: _connectionName,
+                userName: _config.DefaultUser,
+                password: _config.DefaultPass,
+                virtualHost: _config.DefaultVhost,
+                connectionName: _connectionName,
                 heartbeat: 2000
                 );
                 
@@ -96,14 +96,14 @@ namespace ZenvaDor.Library
                 // AMQPConfig must be repeated here.
                 amqpConfig = new AMQPConfig(
                 url: _config.Url,
-                defaultUser: _config.DefaultUser,
-                defaultPass: _config.DefaultPass,
-                defaultVhost: _config.DefaultVhost,
-                connectionID: _connectionName,
+                userName: _config.DefaultUser,
+                password: _config.DefaultPass,
+                virtualHost: _config.DefaultVhost,
+                connectionName: _connectionName,
                 proxyHost: _proxyConfig.ProxyHost,
                 proxyPort: _proxyConfig.ProxyPort,
-                proxyUser:_proxyConfig.ProxyUser,
-                proxyPass: _proxyConfig.ProxyPass,
+                proxyUserName:_proxyConfig.ProxyUser,
+                proxyPassword: _proxyConfig.ProxyPass,
                 heartbeat: 2000
                 );
             }

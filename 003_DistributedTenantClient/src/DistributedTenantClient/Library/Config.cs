@@ -324,10 +324,10 @@ namespace DistributedTenantClient.Library
             RpcClient? rpcClient = null;
             try
             {
-                rpcClient = new RpcClient(rpcConfig!.GetSecuredAMQPConfig(false), rpcConfig.encKeys!, ResponseType.LDAP);
+                rpcClient = new RpcClient(rpcConfig!.GetSecuredAMQPConfig(false), rpcConfig.encKeys!, ResponseType.SingleResponse);
                 JObject rReq = new JObject { { "tenantId", rpcConfig!.tenantId } };
                 // .Result blocks this thread until the RPC completes.
-                var response = (JObject?)rpcClient.RpcAnyAsync(subject: "getRMQUrl", request: rReq).Result;
+                var response = (JObject?)rpcClient.RpcAnyAsync("getRMQUrl", rReq).Result;
 
                 if (response != null)
                     rpcConfig!.ShardedRmqUrl = response.GetValue("response")!.ToObject<List<string>>();
