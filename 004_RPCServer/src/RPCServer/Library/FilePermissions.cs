@@ -10,8 +10,11 @@ namespace RPCServer.Library
     public static class UploadRights
     {
         // An upload needs write rights on the destination folder.
-        public static void Demand(FileSystemRights rights)
+        public static void Demand(FileSystemRights rights, bool fileExists)
         {
+            //If the file exits then we need to make sure they have write and delete
+            if (fileExists && (rights & (FileSystemRights.Write | FileSystemRights.Delete)) != (FileSystemRights.Write | FileSystemRights.Delete))
+                throw new Exception("403:Unable to upload to path. File already exists.");
             if ((rights & FileSystemRights.Write) != FileSystemRights.Write)
                 throw new Exception("403:Unable to upload to path. User does not have permission.");
         }

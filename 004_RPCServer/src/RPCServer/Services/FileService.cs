@@ -617,10 +617,10 @@ namespace RPCServer.Services
             var fullSource = GetFullPath(ldapGuid, sourceDrive, source);
             var fullDest = GetFullPath(ldapGuid, destDrive, destination);
 
-            // The destination must contain a '.'. With none, LastIndexOf returns -1 and Substring
-            // throws ArgumentOutOfRangeException before any impersonation.
-            var destName = fullDest.Substring(0, fullDest.LastIndexOf('.'));
-            var destExt = fullDest.Substring(fullDest.LastIndexOf('.'));
+            int extIndex = fullDest.LastIndexOf('.');
+            if (extIndex <= fullDest.LastIndexOf('\\')) { extIndex = fullDest.Length; }
+            var destName = fullDest.Substring(0, extIndex);
+            var destExt = fullDest.Substring(extIndex);
             var retry = 1;
 
             var impersonate = RPCServer.Library.Helper.Impersonate(ldapGuid);
@@ -771,8 +771,10 @@ namespace RPCServer.Services
             var fullSource = GetFullPath(ldapGuid, sourceDrive, source);
             var fullDest = GetFullPath(ldapGuid, destDrive, destination);
 
-            var destName = fullDest.Substring(0, fullDest.LastIndexOf('.'));
-            var destExt = fullDest.Substring(fullDest.LastIndexOf('.'));
+            int extIndex = fullDest.LastIndexOf('.');
+            if (extIndex <= fullDest.LastIndexOf('\\')) { extIndex = fullDest.Length; }
+            var destName = fullDest.Substring(0, extIndex);
+            var destExt = fullDest.Substring(extIndex);
             var retry = 1;
 
             var impersonate = RPCServer.Library.Helper.Impersonate(ldapGuid);
@@ -1060,8 +1062,10 @@ namespace RPCServer.Services
 
             var fullPath = GetFullPath(ldapGuid, drive, path);
             var destFolder = new FileInfo(fullPath).Directory;
-            var destName = fullPath.Substring(0, fullPath.LastIndexOf('.'));
-            var destExt = fullPath.Substring(fullPath.LastIndexOf('.'));
+            int extIndex = fullPath.LastIndexOf('.');
+            if (extIndex <= fullPath.LastIndexOf('\\')) { extIndex = fullPath.Length; }
+            var destName = fullPath.Substring(0, extIndex);
+            var destExt = fullPath.Substring(extIndex);
             var retry = 1;
 
             var impersonate = RPCServer.Library.Helper.Impersonate(ldapGuid);
@@ -1120,7 +1124,7 @@ namespace RPCServer.Services
                             var sids = _fileContext.GetTokenGroups(ldapGuid);
                             var rights = _fileContext.CheckAccess(destFolder.FullName, false, sids);
 
-                            UploadRights.Demand(rights);
+                            UploadRights.Demand(rights, File.Exists(fullPath));
                         }
                     }
 
