@@ -852,6 +852,26 @@ namespace RPCServer.Controllers
             sender.Send("response", 200, new JObject{{ "message", "Successfully updated login type." }});
         }
 
+        public void UpdateSentryInfo(string dsn, Sender sender)
+        {
+            if (!Configs.Backup())
+            {
+                sender.Send("response", 422, new JObject{{ "message", "Failed to backup old configs." }});
+                return;
+            }
+
+            Configs.dorrivioConfig.SentryDSN = dsn;
+            if (!Configs.Replace())
+            {
+                sender.Send("response", 422, new JObject{{ "message", "Failed to replace old configs." }});
+                Configs.RollBack();
+                return;
+            }
+
+            ReportUpdatedConfigs("sentry");
+            sender.Send("response", 200, new JObject() { { "message", "Successfully updated sentry settings." } });
+        }
+
         /// <summary>
         /// Updates the Time to run Delete User Profile Service
         /// </summary>

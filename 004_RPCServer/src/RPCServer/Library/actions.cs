@@ -74,8 +74,10 @@ namespace RPCServer.Library {
             LoadActions(new[] {
                 // Keep authentication first, to seed other functionality
                 new RPCAction("authenticate", "v1", new Action<string, string, string, string, Sender>(_authController.Authenticate), false, new [] {"ldap", "gc"}),
+                new RPCAction("authenticate", "v2", new Action<string, string, string, string, Sender>(ADBusinessLogic.Controllers.UserController.Authenticate), false),
                 new RPCAction("authenticate", "v3", new Action<string, string, string, string, Sender>(ADBusinessLogic.Controllers.UserController.Authenticate),false,new [] {"ldap", "gc", "gc-adv", "gc-am", "gc-protocols", "gc-de", "gc-powershell", "ldap-adv", "ldap-am", "ldap-protocols", "ldap-de", "ldap-powershell" }),
                 new RPCAction("getUserGroups", "v1", new Action<string, string, Sender>(_authController.GetGroupsOfUser), true, new [] { "ldap", "am", "adv", "guid", "bulk" }),
+                new RPCAction("getUserGroups", "v2", new Action<string, string, string, Sender>(ADBusinessLogic.Controllers.UserGroupController.GetGroupsOfUser), false, new string[] { "ldap", "am", "adv", "guid", "bulk" }),
                 new RPCAction("getUserGroups", "v3", new Action<string, string, string, Sender>(ADBusinessLogic.Controllers.UserGroupController.GetGroupsOfUser), true,new [] { "ldap", "am", "adv", "guid" , "bulk" , "lgc_ldap" , "lgc_am" , "lgc_adv" , "lgc_guid" , "lgc_bulk","sql"}),
                 new RPCAction("resetPassword", "v1", new Action<string, string, string, string, bool, string, Sender>(_authController.ResetPassword)),
                 new RPCAction("resetPassword", "v3", new Action<string, string, string, string, bool, string, Sender, string>(ADBusinessLogic.Controllers.UserController.ResetPassword), false ,new [] { "am", "ldap", "amset" ,"powershell"}),
@@ -159,6 +161,7 @@ namespace RPCServer.Library {
                 new RPCAction("getErrorLog-v1", new Action<Sender>(_dorrivioController.GetErrorLog), group: true),
                 new RPCAction("clearLog-v1", new Action<Sender>(_dorrivioController.ClearLog)),
                 new RPCAction("clearErrorLog-v1", new Action<Sender>(_dorrivioController.ClearErrorLog)),
+                new RPCAction("updateSentry-v1", new Action<string, Sender>(_dorrivioController.UpdateSentryInfo), false),
                 new RPCAction("updateDrives-v1", new Action<List<Dictionary<string, object>>, Sender>(_dorrivioController.UpdateDrives)),
                 new RPCAction("updateDriveCache-v1", new Action<string, string, string, Sender>(_dorrivioController.UpdateDriveCacheUser)),
                 new RPCAction("detectDomainControllers-v1", new Action<Sender>(_dorrivioController.GetDomainControllers)),
@@ -204,6 +207,7 @@ namespace RPCServer.Library {
                 new RPCAction("getErrorLog-v1", new Action<Sender>(_dorrivioController.GetErrorLog)),
                 new RPCAction("clearLog-v1", new Action<Sender>(_dorrivioController.ClearLog)),
                 new RPCAction("clearErrorLog-v1", new Action<Sender>(_dorrivioController.ClearErrorLog)),
+                new RPCAction("updateSentry-v1", new Action<string, Sender>(_dorrivioController.UpdateSentryInfo), false),
                 new RPCAction("startLog-v1", new Action<int, Sender>(_dorrivioController.StartLog)),
                 new RPCAction("stopLog-v1", new Action<Sender>(_dorrivioController.StopLog)),
                 new RPCAction("changeLogLevel-v1", new Action<int , Sender>(_dorrivioController.ChangeLogLevel)),
