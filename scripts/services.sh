@@ -32,8 +32,12 @@ stop_one() { # TERM the process group the pid leads, KILL it after 30 s
 case "${1:-}" in
 env) echo "$S/services.env"; exit 0 ;;
 stop) for n in sshd samba mariadb rabbitmq epmd; do stop_one $n; done; exit 0 ;;
+rmq-user) # rmq-user NAME PASS: a broker user with rights on "/" and unsecured_vhost (a registered connector's userGuid)
+  export HOME=$S/rabbitmq/home RABBITMQ_NODENAME=rabbit@localhost ERL_EPMD_ADDRESS=127.0.0.1
+  /usr/lib/rabbitmq/bin/rabbitmqctl -q add_user "$2" "$3" >/dev/null 2>&1 || /usr/lib/rabbitmq/bin/rabbitmqctl -q change_password "$2" "$3"
+  for vh in / unsecured_vhost; do /usr/lib/rabbitmq/bin/rabbitmqctl -q set_permissions -p "$vh" "$2" '.*' '.*' '.*'; done; exit 0 ;;
 start) ;;
-*) die "usage: $0 start|stop|env" ;;
+*) die "usage: $0 start|stop|env|rmq-user NAME PASS" ;;
 esac
 [ "$(id -u)" = 0 ] || die "must run as root"
 unset MYSQL_HOST MYSQL_TCP_PORT MYSQL_UNIX_PORT MYSQL_PWD   # the mariadb client would obey them

@@ -7,12 +7,12 @@ namespace Security.Tests
     /// </summary>
     internal static class Services
     {
+        public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
         static readonly Dictionary<string, string> values = Load();
 
         static Dictionary<string, string> Load()
         {
-            var file = Environment.GetEnvironmentVariable("SERVICES_ENV")
-                ?? Path.Combine(AppContext.BaseDirectory, "../../../../../.services/services.env");
+            var file = Environment.GetEnvironmentVariable("SERVICES_ENV") ?? Path.Combine(Root, ".services/services.env");
             var d = new Dictionary<string, string>();
             foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(file), @"(\w+)=('[^']*'|""[^""]*""|\S+)"))
                 d[m.Groups[1].Value] = m.Groups[2].Value.Trim('\'', '"');
@@ -20,6 +20,15 @@ namespace Security.Tests
         }
 
         public static string Get(string name) => Environment.GetEnvironmentVariable(name) ?? values[name];
+
+        /// <summary>A broker user of its own (rights on "/" and unsecured_vhost), so runs in parallel do not share queues.</summary>
+        public static string NewRmqUser(string password)
+        {
+            string name = "w-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            using var p = System.Diagnostics.Process.Start("bash", new[] { Path.Combine(Root, "scripts/services.sh"), "rmq-user", name, password });
+            p.WaitForExit();
+            return name;
+        }
 
         public static AMQPConfig Amqp(string queue) =>
             new AMQPConfig(url: Get("RMQ_HOST"), userName: Get("RMQ_USER"), password: Get("RMQ_PASS"), virtualHost: Get("RMQ_VHOST"), consumerGroupName: queue);

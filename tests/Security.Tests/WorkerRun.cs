@@ -23,7 +23,7 @@ namespace Security.Tests
         {
             Directory.CreateDirectory(Connector);
             Rpc = new RpcConfig { url = Services.Get("RMQ_HOST"), defaultUser = Services.Get("RMQ_USER"), defaultPass = Services.Get("RMQ_PASS"), defaultVhost = "unsecured_vhost", encKeys = Services.Keys };
-            if (registered) { Rpc.userGuid = Services.Get("RMQ_USER"); Rpc.passGuid = Services.Get("RMQ_PASS"); Rpc.tenantId = 42; Rpc.buildingId = 7; }
+            if (registered) { Rpc.passGuid = Services.Get("RMQ_PASS"); Rpc.userGuid = Services.NewRmqUser(Rpc.passGuid); Rpc.tenantId = 42; Rpc.buildingId = 7; }
             var dorrivio = new DorrivioConfig
             {
                 DbHost = Services.Get("DB_HOST"), DbPort = int.Parse(Services.Get("DB_PORT")), DbUser = Services.Get("DB_USER"), DbPass = Services.Get("DB_PASS"), DbName = Services.Get("DB_NAME"),
