@@ -1,9 +1,0 @@
-namespace ZenvaDor.Library
-{
-    public enum SourceUpdateStatus
-    {
-        UpToDate = 0,
-        Outdated = 1,
-        Unknown = 2,
-    }
-}
