@@ -72,6 +72,8 @@ cert() { # name subject-CN SAN
 chmod 600 "$CERTS/ca.key"
 cert rmq localhost "DNS:localhost,IP:127.0.0.1"
 realm_lc=${REALM,,}; hn=$(hostname)
+# the directory's names, as the connector's configs name its domain and controllers, are this machine
+grep -q " dc1.$realm_lc" /etc/hosts || echo "127.0.0.1 $realm_lc dc1.$realm_lc" >> /etc/hosts
 cert ad "dc1.$realm_lc" "DNS:dc1.$realm_lc,DNS:$realm_lc,DNS:localhost,DNS:$hn,IP:127.0.0.1,IP:::1"
 if ! cmp -s "$CERTS/ca.pem" "/usr/local/share/ca-certificates/$CA_NAME.crt"; then
   cp "$CERTS/ca.pem" "/usr/local/share/ca-certificates/$CA_NAME.crt"
