@@ -1,9 +1,9 @@
 // Stand-in for Microsoft.Win32.TaskScheduler (the TaskScheduler package, Windows' Task Scheduler):
 // tasks are files tasks/<name>.json in the service-control state folder (ServiceState.cs), all in the
-// root folder. 002 and 006 call TaskService.Instance.AllTasks, Task.Name, Task.Stop, Task.TaskService
-// and RootFolder.DeleteTask; NewTask / Actions.Add(ExecAction) / RegisterTaskDefinition are how a
-// test or a run lays the "<name> Restarter" / "<name> Updater" tasks an install leaves. There is no
-// scheduler here: a task never runs, so Stop has no running instance to end.
+// root folder. 004 schedules with TaskService.Instance.AddTask(name, WeeklyTrigger, ExecAction); 002
+// and 006 call TaskService.Instance.AllTasks, Task.Name, Task.Stop, Task.TaskService and
+// RootFolder.DeleteTask. There is no scheduler here: a task never runs, so Stop has no running
+// instance to end.
 using System.Text.Json;
 using StandIn;
 
@@ -19,11 +19,22 @@ namespace Microsoft.Win32.TaskScheduler
         public string WorkingDirectory { get; set; }
     }
 
-    public class ActionCollection : List<ExecAction> { }
+    [Flags]
+    public enum DaysOfTheWeek : short { Sunday = 1, Monday = 2, Tuesday = 4, Wednesday = 8, Thursday = 16, Friday = 32, Saturday = 64 }
 
+    public class WeeklyTrigger
+    {
+        public WeeklyTrigger() { }
+        public WeeklyTrigger(DaysOfTheWeek daysOfWeek) { DaysOfWeek = daysOfWeek; }
+        public DaysOfTheWeek DaysOfWeek { get; set; }
+        public DateTime StartBoundary { get; set; }
+    }
+
+    /// <summary>What a task file holds.</summary>
     public class TaskDefinition
     {
-        public ActionCollection Actions { get; set; } = new ActionCollection();
+        public WeeklyTrigger Trigger { get; set; }
+        public ExecAction Action { get; set; }
     }
 
     public class Task
@@ -39,7 +50,7 @@ namespace Microsoft.Win32.TaskScheduler
         readonly TaskService _service;
         internal TaskFolder(TaskService service) { _service = service; }
 
-        public Task RegisterTaskDefinition(string path, TaskDefinition definition)
+        internal Task Register(string path, TaskDefinition definition)
         {
             if (string.IsNullOrEmpty(path) || path.IndexOfAny(new[] { '/', '\\', '\0' }) >= 0) throw new ArgumentException("Invalid task name", nameof(path));
             if (ServiceState.FindFile(ServiceState.TasksDir, path) is string old) File.Delete(old);   // registering again replaces it
@@ -66,7 +77,8 @@ namespace Microsoft.Win32.TaskScheduler
         // Read from the folder each time it is enumerated.
         public IEnumerable<Task> AllTasks => RootFolder.Tasks();
 
-        public TaskDefinition NewTask() => new TaskDefinition();
+        public Task AddTask(string path, WeeklyTrigger trigger, ExecAction action) =>
+            RootFolder.Register(path, new TaskDefinition { Trigger = trigger, Action = action });
 
         public void Dispose() { }
     }
