@@ -19,7 +19,7 @@ namespace Security.Tests
         public string Queue;
         Process process;
 
-        public WorkerRun(bool registered, Action<RpcConfig, DorrivioConfig> configure = null)
+        public WorkerRun(bool registered, Action<RpcConfig, DorrivioConfig> configure = null, IDictionary<string, string> environment = null)
         {
             Directory.CreateDirectory(Connector);
             Rpc = new RpcConfig { url = Services.Get("RMQ_HOST"), defaultUser = Services.Get("RMQ_USER"), defaultPass = Services.Get("RMQ_PASS"), defaultVhost = "unsecured_vhost", encKeys = Services.Keys };
@@ -33,7 +33,7 @@ namespace Security.Tests
             };
             configure?.Invoke(Rpc, dorrivio);
             WriteConfigs(Root, Rpc, dorrivio);
-            Start(registered ? Rpc.url : string.Empty);
+            Start(registered ? Rpc.url : string.Empty, environment);
             Queue = registered ? Rpc.userGuid : ReadRpc().pairingCode;
         }
 
@@ -58,10 +58,11 @@ namespace Security.Tests
             }
         }
 
-        void Start(string url)
+        void Start(string url, IDictionary<string, string> environment = null)
         {
             var info = new ProcessStartInfo(typeof(RPCServer.Program).Assembly.Location.Replace(".dll", ""))
             { WorkingDirectory = Connector, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var (name, value) in environment ?? new Dictionary<string, string>()) info.Environment[name] = value;
             foreach (var arg in new[] { "", "", url }) info.ArgumentList.Add(arg);
             process = Process.Start(info);
             process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (Output) Output.Add(e.Data); };

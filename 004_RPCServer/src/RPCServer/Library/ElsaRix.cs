@@ -86,6 +86,7 @@ namespace RPCServer.Library
 
                 // Strip the 'prefix'
                 newVersion = newVersion.ToLower().Replace("dorrivio-", "").Replace(".zip", "");
+                if (fileName.Length == 0) fileName = ArtifactName.Build("dorrivio-", newVersion);
                 Configs.logger.Info("Version: "+newVersion);
                 if (!newVersion.Equals(Configs.dorrivioConfig.DorrivioVersion))
                 {

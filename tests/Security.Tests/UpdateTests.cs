@@ -1,0 +1,175 @@
+using System.Diagnostics;
+using System.IO.Compression;
+using ADBusinessLogic.Configurations;
+using ADBusinessLogic.Library;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using RPCServer.Library;
+using Xunit;
+
+/// <summary>
+/// Loaded into the worker through DOTNET_STARTUP_HOOKS before its Main: ElsaRix's download sites are
+/// https URLs in public static fields that no setting overrides, so this points them at the cloud
+/// stand-in's plain HTTP for the run (the worker's own code is left as it is).
+/// </summary>
+internal static class StartupHook
+{
+    public static void Initialize()
+    {
+        ElsaRix.url = Environment.GetEnvironmentVariable("UPDATE_TESTS_PREVIEW_URL");
+        ElsaRix.stableUrl = Environment.GetEnvironmentVariable("UPDATE_TESTS_STABLE_URL");
+        Environment.SetEnvironmentVariable("DOTNET_STARTUP_HOOKS", null); // not for the updater it starts
+    }
+}
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// Version updates sent to the running worker: now (from the cloud's download site), scheduled,
+    /// and from an upload; each ends in the updater (stubs/Updater) started beside the connector.
+    /// </summary>
+    public class UpdateTests
+    {
+        // The test's output folder relative to its project, e.g. bin/Debug/net10.0.
+        static readonly string Output = Path.GetRelativePath(Path.Combine(Services.Root, "tests/Security.Tests"), AppContext.BaseDirectory);
+        static readonly string UpdaterBuild = Path.Combine(Services.Root, "stubs/Updater", Output);
+
+        [Fact]
+        public void UpdateDorrivioFetchesTheLatestOfItsChannelAndStartsTheUpdater()
+        {
+            var downloads = Directory.CreateTempSubdirectory("downloads").FullName;
+            Directory.CreateDirectory(Path.Combine(downloads, "preview"));
+            File.WriteAllText(Path.Combine(downloads, "preview/latest.txt"), "1.2.3\n");
+            BuildZip(Path.Combine(downloads, "preview/dorrivio-1-2-3.zip"));
+            using var cloud = new CloudRun(downloads);
+            using var worker = new WorkerRun(true, environment: new Dictionary<string, string>
+            {
+                { "DOTNET_STARTUP_HOOKS", typeof(UpdateTests).Assembly.Location },
+                { "UPDATE_TESTS_PREVIEW_URL", cloud.Url + "/preview" }, { "UPDATE_TESTS_STABLE_URL", cloud.Url + "/stable" },
+            });
+            InstallUpdater(worker);
+            File.WriteAllText(Path.Combine(worker.Connector, "CyvoTro ADConnector/channel.conf"), "Preview");
+
+            var reply = (JObject)worker.Send("updateDorrivio", new { dorrivioVersion = "" });
+            Assert.Equal(200, (int)reply["status"]);
+            Assert.Equal("Update started", (string)reply["response"]);
+            Assert.Equal(new[] { "1.2.3" }, Started(worker));
+            Assert.True(File.Exists(Path.Combine(worker.Root, "old/ElsaRix.exe")));
+            Assert.False(File.Exists(Path.Combine(worker.Root, "build.zip")));
+            Assert.Equal(new[] { "/preview/latest.txt", "/preview/dorrivio-1-2-3.zip" }, cloud.Requested());
+
+            // A version the site does not have: the reply says so and the worker goes on.
+            reply = (JObject)worker.Send("updateDorrivio", new { dorrivioVersion = "9.9.9" });
+            Assert.Equal(500, (int)reply["status"]);
+            Assert.Equal("/preview/dorrivio-9-9-9.zip", cloud.Requested().Last());
+            Assert.Equal(new[] { "1.2.3" }, Started(worker));
+            Assert.Equal(200, (int)((JObject)worker.Send("getStatus"))["status"]);
+        }
+
+        [Fact]
+        public void UpdateDorrivioFromUploadStartsTheUpdaterWithTheUploadedBuild()
+        {
+            using var worker = new WorkerRun(true);
+            InstallUpdater(worker);
+            var zip = File.ReadAllBytes(BuildZip(Path.Combine(worker.Root, "upload.zip")));
+
+            var begin = (JObject)worker.Send("beginLocalTempWriteFile");
+            Assert.Equal(200, (int)begin["status"]);
+            string uploadId = (string)begin["response"]["uploadId"];
+            for (int chunk = 1, half = zip.Length / 2; chunk <= 2; chunk++)
+            {
+                var data = chunk == 1 ? zip[..half] : zip[half..];
+                var written = (JObject)worker.Send("writeChunkToFile", new { uploadId, chunk, data = new { data = Convert.ToBase64String(data) } });
+                Assert.Equal(200, (int)written["status"]);
+            }
+            var reply = (JObject)worker.Send("updateDorrivioFromUpload", new { uploadId, version = "2.0.0" });
+            Assert.Equal(200, (int)reply["status"]);
+            Assert.Equal(new[] { "2.0.0rc" }, Started(worker));
+        }
+
+        [Fact]
+        public void ArtifactNameDashesTheVersion()
+        {
+            Assert.Equal("dorrivio-1-2-3.zip", ArtifactName.Build("dorrivio-", "1.2.3"));
+        }
+
+        [Fact]
+        public void ChannelFileChoosesTheDownloadSite()
+        {
+            var file = Path.Combine(Directory.CreateTempSubdirectory("channel").FullName, "channel.conf");
+            File.WriteAllText(file, " preview\n");
+            Assert.Equal("preview-site", GatewayChannel.ResolveUrl(GatewayChannel.Read(file), "stable-site", "preview-site"));
+            File.WriteAllText(file, "nightly");
+            Assert.Equal("stable-site", GatewayChannel.ResolveUrl(GatewayChannel.Read(file), "stable-site", "preview-site"));
+            Assert.Equal(GatewayChannel.Stable, File.ReadAllText(file));
+        }
+
+        /// <summary>A build zip as the download site holds it: the updater folder with the stand-in.</summary>
+        static string BuildZip(string zip)
+        {
+            var build = Directory.CreateTempSubdirectory("build").FullName;
+            CopyUpdater(Path.Combine(build, "updater"));
+            ZipFile.CreateFromDirectory(build, zip);
+            return zip;
+        }
+
+        /// <summary>The installed updater beside the connector folder, and the install folder the update checks it may write.</summary>
+        static void InstallUpdater(WorkerRun worker)
+        {
+            CopyUpdater(Path.Combine(worker.Root, "updater"));
+            Directory.CreateDirectory(Path.Combine(worker.Connector, "\\CyvoTro ADConnector"));
+            Directory.CreateDirectory(Path.Combine(worker.Connector, "CyvoTro ADConnector"));
+        }
+
+        static void CopyUpdater(string folder)
+        {
+            Directory.CreateDirectory(folder);
+            foreach (var file in Directory.GetFiles(UpdaterBuild)) File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            File.Copy(Path.Combine(UpdaterBuild, "Updater"), Path.Combine(folder, "ElsaRix.exe"));
+        }
+
+        /// <summary>The argument lines the updater beside the connector was started with.</summary>
+        static string[] Started(WorkerRun worker)
+        {
+            var file = Path.Combine(worker.Root, "updater/started.txt");
+            worker.WaitFor(() => File.Exists(file), "the updater to start");
+            return File.ReadAllLines(file);
+        }
+
+        /// <summary>The cloud stand-in serving a downloads folder over plain HTTP on 127.0.0.1.</summary>
+        sealed class CloudRun : IDisposable
+        {
+            readonly string state = Path.Combine(Directory.CreateTempSubdirectory("cloud").FullName, "state.json");
+            readonly Process process;
+            public readonly string Url;
+
+            public CloudRun(string downloads)
+            {
+                var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                listener.Start();
+                int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                Url = $"http://127.0.0.1:{port}";
+                var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+                foreach (var arg in new[] { Path.Combine(Services.Root, "stubs/Cloud", Output, "Cloud.dll"), "serve", "--state", state, "--http-port", port.ToString(),
+                    "--keys", JsonConvert.SerializeObject(Services.Keys), "--downloads", downloads,
+                    "--rmq-host", Services.Get("RMQ_HOST"), "--rmq-user", Services.Get("RMQ_USER"), "--rmq-pass", Services.Get("RMQ_PASS") })
+                    info.ArgumentList.Add(arg);
+                process = Process.Start(info);
+                process.ErrorDataReceived += (s, e) => { };
+                process.BeginErrorReadLine();
+                var line = process.StandardOutput.ReadLine();
+                Assert.True(line != null && line.StartsWith("serving"), "the cloud stand-in did not start: " + line);
+            }
+
+            /// <summary>The paths the stand-in was asked for over HTTP, in order.</summary>
+            public string[] Requested() =>
+                JObject.Parse(File.ReadAllText(state))["log"].Where(e => (string)e["via"] == "http").Select(e => (string)e["name"]).ToArray();
+
+            public void Dispose()
+            {
+                if (!process.HasExited) { process.Kill(true); process.WaitForExit(); }
+            }
+        }
+    }
+}
