@@ -39,6 +39,16 @@ namespace ZenvaDor
             mainControl.GoToProxyPage();
         }
 
+        public void GoToStartPage()
+        {
+            mainControl.viewFrame.Navigate(mainControl.startPage);
+        }
+
+        public void GoToCachePage(Pages.CachePage cachePage)
+        {
+            mainControl.viewFrame.Navigate(cachePage);
+        }
+
         /// <summary>
         /// Shows the configurator control for adding a brand new service.
         /// </summary>
@@ -99,6 +109,19 @@ namespace ZenvaDor
             // and reloads the service info to reflect changes.
             this.Content = mainControl;
             mainControl.servicePage.LoadServiceInfo();
+        }
+    }
+
+    /// <summary>
+    /// The page ConfigureService(registered, startAt) opens at when a service's check failed:
+    /// ConfigControl.SkipToPage takes 0 to the MySQL page and 1 to the LDAP page.
+    /// </summary>
+    public static class ConfigureService
+    {
+        public static class ErrorPageOptions
+        {
+            public const int mySQLErrorMessage = 0;
+            public const int ldapErrorMessage = 1;
         }
     }
 }

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using ZenvaDor.Pages;
 
 namespace ZenvaDor.Controls {
     /// <summary>

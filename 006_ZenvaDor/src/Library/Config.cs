@@ -10,9 +10,9 @@ namespace ZenvaDor.Library
     {
         public string rpcConfigFile            = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + "\\CyvoTro ADConnector\\services\\" + ServiceControl.serviceName + "\\rpc.conf";
         public string dorrivioConfigFile            = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + "\\CyvoTro ADConnector\\services\\" + ServiceControl.serviceName + "\\dorrivio.conf";
-        public AdminConfig adminConfig         = new AdminConfig();
-        public RpcConfig rpcConfig             = new RpcConfig();
-        public DorrivioConfig dorrivioConfig             = new DorrivioConfig();
+        public ADBusinessLogic.Configurations.AdminConfig adminConfig         = new ADBusinessLogic.Configurations.AdminConfig();
+        public ADBusinessLogic.Configurations.RpcConfig rpcConfig             = new ADBusinessLogic.Configurations.RpcConfig();
+        public ADBusinessLogic.Configurations.DorrivioConfig dorrivioConfig             = new ADBusinessLogic.Configurations.DorrivioConfig();
         public string sshKey                   = string.Empty;
         public bool certificateNamingMismatch = false;
         public string oauthClientId            = "<OAUTH_CLIENT_ID>";
@@ -28,7 +28,7 @@ namespace ZenvaDor.Library
                     using (StreamReader reader = new StreamReader(rpcConfigFile))
                     {
                         content = reader.ReadToEnd();
-                        rpcConfig = JsonConvert.DeserializeObject<RpcConfig>(RPCServer.Library.Crypto.Decrypt2(string.Empty, content));
+                        rpcConfig = JsonConvert.DeserializeObject<ADBusinessLogic.Configurations.RpcConfig>(RPCServer.Library.Crypto.Decrypt2(string.Empty, content));
                         RPCServer.Library.Crypto.SetKeys(rpcConfig.encKeys);
                     }
                 }
@@ -46,7 +46,7 @@ namespace ZenvaDor.Library
                         using (StreamReader reader = new StreamReader(dorrivioConfigFile))
                         {
                             content = reader.ReadToEnd();
-                            dorrivioConfig = JsonConvert.DeserializeObject<DorrivioConfig>(RPCServer.Library.Crypto.Decrypt2(string.Empty, content));
+                            dorrivioConfig = JsonConvert.DeserializeObject<ADBusinessLogic.Configurations.DorrivioConfig>(RPCServer.Library.Crypto.Decrypt2(string.Empty, content));
                         }
                     }
                     catch (Exception ex)

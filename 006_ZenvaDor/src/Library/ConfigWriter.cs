@@ -36,7 +36,7 @@ namespace ZenvaDor.Library
         public static Config currentConfig = new Config();
         public static Config testConfig = new Config();
         static string buildingProxyConfigFile = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\CyvoTro ADConnector\\setup\\proxy.conf";
-        public static BuildingProxyConfig buildingProxyConfig = null;
+        public static ADBusinessLogic.Configurations.BuildingProxyConfig buildingProxyConfig = null;
         enum SymbolicLink
         {
             File = 0,
@@ -89,7 +89,7 @@ namespace ZenvaDor.Library
                     using (StreamReader sr = new StreamReader(buildingProxyConfigFile))
                     {
                         configString = sr.ReadToEnd();
-                        buildingProxyConfig = JsonConvert.DeserializeObject<BuildingProxyConfig>(Crypto.Decrypt2(string.Empty, configString));
+                        buildingProxyConfig = JsonConvert.DeserializeObject<ADBusinessLogic.Configurations.BuildingProxyConfig>(Crypto.Decrypt2(string.Empty, configString));
                     }
                 }
                 catch (Exception e)
@@ -119,7 +119,7 @@ namespace ZenvaDor.Library
         public static void CreateInitialConfigsForTesting(bool useOverride)
         {
             testConfig = new Config();
-            testConfig.dorrivioConfig.dorrivioVersion = ElsaRix.version.dorrivio;
+            testConfig.dorrivioConfig.DorrivioVersion = ElsaRix.version.dorrivio;
 
             //Using building proxy if there's one.
             if (buildingProxyConfig != null)
@@ -138,7 +138,7 @@ namespace ZenvaDor.Library
             if (useOverride)
                 UseOverride();
 
-            currentConfig.dorrivioConfig.dorrivioVersion = ElsaRix.version.dorrivio;
+            currentConfig.dorrivioConfig.DorrivioVersion = ElsaRix.version.dorrivio;
 
             GetSslConfigs();
             currentConfig.WriteConfig();
@@ -260,14 +260,14 @@ namespace ZenvaDor.Library
             try
             {
                 var activated = !string.IsNullOrEmpty(currentConfig.rpcConfig.userGuid);
-                var dbConfigs = currentConfig.dorrivioConfig.dorrivioVersion;
+                var dbConfigs = currentConfig.dorrivioConfig.DorrivioVersion;
                 if (activated)
                 {
                     Crypto.SetKeys(currentConfig.rpcConfig.encKeys);
-                    if (!string.IsNullOrEmpty(currentConfig.dorrivioConfig.dbHost))
+                    if (!string.IsNullOrEmpty(currentConfig.dorrivioConfig.DbHost))
                     {
                         currentConfig.sshKey = string.Empty;
-                        if (currentConfig.dorrivioConfig.requiresSshKey)
+                        if (currentConfig.dorrivioConfig.RequiresSshKey)
                             currentConfig.sshKey = File.ReadAllText(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + "\\CyvoTro ADConnector\\services\\" + ServiceControl.serviceName + "\\key.txt");
                     }
                 }
@@ -283,10 +283,10 @@ namespace ZenvaDor.Library
         {
             try
             {
-                string host = currentConfig.dorrivioConfig.dbHost,
-                    user = currentConfig.dorrivioConfig.dbUser,
-                    pass = currentConfig.dorrivioConfig.dbPass,
-                    name = currentConfig.dorrivioConfig.dbName;
+                string host = currentConfig.dorrivioConfig.DbHost,
+                    user = currentConfig.dorrivioConfig.DbUser,
+                    pass = currentConfig.dorrivioConfig.DbPass,
+                    name = currentConfig.dorrivioConfig.DbName;
                 if (new string[] { host, user, pass, name }.All(item => !string.IsNullOrEmpty(item)))
                     return true;
             }
@@ -330,23 +330,23 @@ namespace ZenvaDor.Library
                 encPass = "";
             }
             JObject configJson = new JObject();
-            configJson.Add("dbHost", currentConfig.dorrivioConfig.dbHost);
-            configJson.Add("dbUser", currentConfig.dorrivioConfig.dbUser);
-            configJson.Add("dbPass", currentConfig.dorrivioConfig.dbPass);
-            configJson.Add("dbPort", currentConfig.dorrivioConfig.dbPort);
-            configJson.Add("dbName", currentConfig.dorrivioConfig.dbName);
-            configJson.Add("sshHost", currentConfig.dorrivioConfig.sshHost);
-            configJson.Add("sshUser", currentConfig.dorrivioConfig.sshUser);
-            configJson.Add("sshPass", currentConfig.dorrivioConfig.sshPass);
-            configJson.Add("requiresSshKey", currentConfig.dorrivioConfig.requiresSshKey);
-            configJson.Add("ldapDomain", currentConfig.dorrivioConfig.ldapDomain);
-            configJson.Add("ldapPort", currentConfig.dorrivioConfig.ldapPort);
-            configJson.Add("ldapPath", currentConfig.dorrivioConfig.ldapPath);
-            configJson.Add("ldapUser", currentConfig.dorrivioConfig.ldapUser);
-            configJson.Add("ldapPass", Crypto.Encrypt2(currentConfig.dorrivioConfig.ldapDomain, currentConfig.dorrivioConfig.ldapPass));
-            configJson.Add("useUpn", currentConfig.dorrivioConfig.useUpn);
-            configJson.Add("ldapSsl", currentConfig.dorrivioConfig.ldapSsl);
-            configJson.Add("domains", JObject.FromObject(currentConfig.dorrivioConfig.domains));
+            configJson.Add("dbHost", currentConfig.dorrivioConfig.DbHost);
+            configJson.Add("dbUser", currentConfig.dorrivioConfig.DbUser);
+            configJson.Add("dbPass", currentConfig.dorrivioConfig.DbPass);
+            configJson.Add("dbPort", currentConfig.dorrivioConfig.DbPort);
+            configJson.Add("dbName", currentConfig.dorrivioConfig.DbName);
+            configJson.Add("sshHost", currentConfig.dorrivioConfig.SshHost);
+            configJson.Add("sshUser", currentConfig.dorrivioConfig.SshUser);
+            configJson.Add("sshPass", currentConfig.dorrivioConfig.SshPass);
+            configJson.Add("requiresSshKey", currentConfig.dorrivioConfig.RequiresSshKey);
+            configJson.Add("ldapDomain", currentConfig.dorrivioConfig.LdapDomain);
+            configJson.Add("ldapPort", currentConfig.dorrivioConfig.LdapPort);
+            configJson.Add("ldapPath", currentConfig.dorrivioConfig.LdapPath);
+            configJson.Add("ldapUser", currentConfig.dorrivioConfig.LdapUser);
+            configJson.Add("ldapPass", Crypto.Encrypt2(currentConfig.dorrivioConfig.LdapDomain, currentConfig.dorrivioConfig.LdapPass));
+            configJson.Add("useUpn", currentConfig.dorrivioConfig.UseUpn);
+            configJson.Add("ldapSsl", currentConfig.dorrivioConfig.LdapSsl);
+            configJson.Add("domains", JObject.FromObject(currentConfig.dorrivioConfig.Domains));
 
             string encConfig = Crypto.Encrypt2(id, configJson.ToString());
             returnJson.Add("username", encUser);

@@ -10,7 +10,6 @@ using System.Security.AccessControl;
 using System.ServiceProcess;
 using System.Text;
 using System.Security.Cryptography.X509Certificates;
-using ADBusinessLogic.Library.DTO;
 using NewRelic.Api.Agent;
 using System.Linq;
 using System.Security.Principal;

@@ -57,6 +57,24 @@ namespace ZenvaDor.Library
             return false;
         }
 
+        /// <summary>
+        /// The source folder's build (the version file) against the latest one, by build day. A check
+        /// that fails is logged and gives Unknown.
+        /// </summary>
+        public static SourceUpdateStatus CheckSourceStatus(Func<string> fetchLatest = null)
+        {
+            try
+            {
+                string current = File.Exists(_current_version) ? JObject.Parse(File.ReadAllText(_current_version)).ToObject<Version>().dorrivio : null;
+                return SourceUpdateCheck.Classify(current, fetchLatest ?? (() => GetLatestVersion(dorrivioUrl, dorrivioPrefix)));
+            }
+            catch (Exception ex)
+            {
+                Log.Write(ex.ToString());
+                return SourceUpdateStatus.Unknown;
+            }
+        }
+
         public static bool CheckForConfigUpdate()
         {
             try
@@ -148,7 +166,7 @@ namespace ZenvaDor.Library
             if (config != null)
             {
                 Log.Write("Setting version.");
-                config["dorrivioVersion"] = (string)requestedVersion;
+                config["DorrivioVersion"] = (string)requestedVersion;
                 string confText = RPCServer.Library.Crypto.ConfEncrypt2(string.Empty, JsonConvert.SerializeObject(config, Formatting.Indented));
                 //Encrypt and write
                 File.WriteAllText(confPath, confText);
@@ -383,7 +401,7 @@ namespace ZenvaDor.Library
                 {
                     serviceVersion = File.ReadAllText(confPath);
                     config = JObject.Parse(RPCServer.Library.Crypto.Decrypt2(string.Empty, serviceVersion));
-                    serviceVersion = config.GetValue("dorrivioVersion").ToString();
+                    serviceVersion = config.GetValue("DorrivioVersion").ToString();
                 }
 
                 if (!ElsaRix.version.dorrivio.Equals(serviceVersion))
@@ -409,7 +427,7 @@ namespace ZenvaDor.Library
                         if (config != null)
                         {
                             Log.Write("Setting version.");
-                            config["dorrivioVersion"] = ElsaRix.version.dorrivio;
+                            config["DorrivioVersion"] = ElsaRix.version.dorrivio;
                             string confText = RPCServer.Library.Crypto.ConfEncrypt2(string.Empty, JsonConvert.SerializeObject(config, Formatting.Indented));
                             //Encrypt and write
                             File.WriteAllText(confPath, confText);

@@ -4,6 +4,7 @@ using System.DirectoryServices;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Media;
+using ZenvaDor.Pages;
 
 namespace ZenvaDor.Library
 {
@@ -16,12 +17,12 @@ namespace ZenvaDor.Library
             {
                 AuthenticationTypes type = AuthenticationTypes.Secure;
 
-                if (ConfigWriter.currentConfig.dorrivioConfig.ldapSsl)
+                if (ConfigWriter.currentConfig.dorrivioConfig.LdapSsl)
                 {
                     type = type | AuthenticationTypes.SecureSocketsLayer;
                 }
 
-                entry = new DirectoryEntry(string.Format("LDAP://{0}:{1}/{2}", ConfigWriter.currentConfig.dorrivioConfig.ldapDomain, ConfigWriter.currentConfig.dorrivioConfig.ldapPort, ConfigWriter.currentConfig.dorrivioConfig.ldapPath), ConfigWriter.currentConfig.dorrivioConfig.ldapUser, ConfigWriter.currentConfig.dorrivioConfig.ldapPass, type);
+                entry = new DirectoryEntry(string.Format("LDAP://{0}:{1}/{2}", ConfigWriter.currentConfig.dorrivioConfig.LdapDomain, ConfigWriter.currentConfig.dorrivioConfig.LdapPort, ConfigWriter.currentConfig.dorrivioConfig.LdapPath), ConfigWriter.currentConfig.dorrivioConfig.LdapUser, ConfigWriter.currentConfig.dorrivioConfig.LdapPass, type);
                 //This triggers the request
                 object nativeObject = entry.NativeObject;
                 return "Connection successful";
@@ -54,13 +55,13 @@ namespace ZenvaDor.Library
             {
                 AuthenticationTypes type = AuthenticationTypes.Secure;
 
-                if (ConfigWriter.currentConfig.dorrivioConfig.ldapSsl)
+                if (ConfigWriter.currentConfig.dorrivioConfig.LdapSsl)
                 {
                     type = type | AuthenticationTypes.SecureSocketsLayer;
                 }
-                rootDse = new DirectoryEntry(string.Format("LDAP://{0}:{1}/RootDSE", ConfigWriter.currentConfig.dorrivioConfig.ldapDomain, ConfigWriter.currentConfig.dorrivioConfig.ldapPort), ConfigWriter.currentConfig.dorrivioConfig.ldapUser, ConfigWriter.currentConfig.dorrivioConfig.ldapPass, type);
+                rootDse = new DirectoryEntry(string.Format("LDAP://{0}:{1}/RootDSE", ConfigWriter.currentConfig.dorrivioConfig.LdapDomain, ConfigWriter.currentConfig.dorrivioConfig.LdapPort), ConfigWriter.currentConfig.dorrivioConfig.LdapUser, ConfigWriter.currentConfig.dorrivioConfig.LdapPass, type);
                 string myConfigString = rootDse.Properties["configurationNamingContext"][0].ToString();
-                rootDse = new DirectoryEntry(string.Format("LDAP://{0}:{1}/{2}", ConfigWriter.currentConfig.dorrivioConfig.ldapDomain, ConfigWriter.currentConfig.dorrivioConfig.ldapPort, myConfigString), ConfigWriter.currentConfig.dorrivioConfig.ldapUser, ConfigWriter.currentConfig.dorrivioConfig.ldapPass, type);
+                rootDse = new DirectoryEntry(string.Format("LDAP://{0}:{1}/{2}", ConfigWriter.currentConfig.dorrivioConfig.LdapDomain, ConfigWriter.currentConfig.dorrivioConfig.LdapPort, myConfigString), ConfigWriter.currentConfig.dorrivioConfig.LdapUser, ConfigWriter.currentConfig.dorrivioConfig.LdapPass, type);
 
                 string ldapFilter = "(&(objectClass=crossRef)(nETBIOSName=*))";
                 string[] propertiesToLoad = { "dnsRoot" };
@@ -110,11 +111,11 @@ namespace ZenvaDor.Library
             {
                 AuthenticationTypes type = AuthenticationTypes.Secure;
 
-                if (ConfigWriter.currentConfig.dorrivioConfig.ldapSsl)
+                if (ConfigWriter.currentConfig.dorrivioConfig.LdapSsl)
                 {
                     type = type | AuthenticationTypes.SecureSocketsLayer;
                 }
-                entry = new DirectoryEntry(string.Format("LDAP://{0}:{1}", domain, ConfigWriter.currentConfig.dorrivioConfig.ldapPort), ConfigWriter.currentConfig.dorrivioConfig.ldapUser, ConfigWriter.currentConfig.dorrivioConfig.ldapPass, type);
+                entry = new DirectoryEntry(string.Format("LDAP://{0}:{1}", domain, ConfigWriter.currentConfig.dorrivioConfig.LdapPort), ConfigWriter.currentConfig.dorrivioConfig.LdapUser, ConfigWriter.currentConfig.dorrivioConfig.LdapPass, type);
 
                 using (DirectorySearcher searcher = new DirectorySearcher(entry))
                 {
@@ -167,7 +168,7 @@ namespace ZenvaDor.Library
             {
                 AuthenticationTypes type = AuthenticationTypes.Secure;
 
-                if (ConfigWriter.currentConfig.dorrivioConfig.ldapSsl)
+                if (ConfigWriter.currentConfig.dorrivioConfig.LdapSsl)
                 {
                     type = type | AuthenticationTypes.SecureSocketsLayer | AuthenticationTypes.Signing;
                 }
@@ -177,7 +178,7 @@ namespace ZenvaDor.Library
                 }
 
                 System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
-                entry = new DirectoryEntry(string.Format("LDAP://{0}.{1}:{2}", dcDomain.Name, dcDomain.Parent, ConfigWriter.currentConfig.dorrivioConfig.ldapPort), ConfigWriter.currentConfig.dorrivioConfig.ldapUser, ConfigWriter.currentConfig.dorrivioConfig.ldapPass, type);
+                entry = new DirectoryEntry(string.Format("LDAP://{0}.{1}:{2}", dcDomain.Name, dcDomain.Parent, ConfigWriter.currentConfig.dorrivioConfig.LdapPort), ConfigWriter.currentConfig.dorrivioConfig.LdapUser, ConfigWriter.currentConfig.dorrivioConfig.LdapPass, type);
                 using (DirectorySearcher searcher = new DirectorySearcher(entry))
                 {
                     searcher.SizeLimit = 500;

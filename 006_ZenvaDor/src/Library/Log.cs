@@ -5,7 +5,7 @@ namespace ZenvaDor.Library
 {
     public static class Log
     {
-        private static string _logFile = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\CyvoTro ADConnector\\logs\\install_log.txt";
+        internal static string _logFile = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\CyvoTro ADConnector\\logs\\install_log.txt";
 
         public static void New()
         {

@@ -51,7 +51,7 @@ namespace ZenvaDor.Library
                 }
 
                 // create database
-                string query = "CREATE DATABASE IF NOT EXISTS `" + (ConfigWriter.currentConfig.dorrivioConfig.dbName ?? string.Empty).Replace("`", "``") + "`";
+                string query = "CREATE DATABASE IF NOT EXISTS `" + (ConfigWriter.currentConfig.dorrivioConfig.DbName ?? string.Empty).Replace("`", "``") + "`";
                 // One command object is reused for every statement; only CommandText changes
                 // between runs.
                 using (MySqlCommand command = connection.CreateCommand())
@@ -60,7 +60,7 @@ namespace ZenvaDor.Library
                     command.ExecuteNonQuery();
 
                     // create tables
-                    query = @"USE `" + (ConfigWriter.currentConfig.dorrivioConfig.dbName ?? string.Empty).Replace("`", "``") + @"`;CREATE TABLE IF NOT EXISTS `user` (
+                    query = @"USE `" + (ConfigWriter.currentConfig.dorrivioConfig.DbName ?? string.Empty).Replace("`", "``") + @"`;CREATE TABLE IF NOT EXISTS `user` (
                             `UserId` int(10) unsigned NOT NULL AUTO_INCREMENT,
                             `Domain` varchar(255) COLLATE utf8_unicode_ci DEFAULT '',
                             `UserDN` varchar(255) COLLATE utf8_unicode_ci DEFAULT NULL,
@@ -150,7 +150,7 @@ namespace ZenvaDor.Library
         {
             MySqlConnectionStringBuilder builder = new MySqlConnectionStringBuilder();
 
-            if (!string.IsNullOrEmpty(currentConfig.dorrivioConfig.sshHost))
+            if (!string.IsNullOrEmpty(currentConfig.dorrivioConfig.SshHost))
             {
                 if (_ssh != null)
                 {
@@ -161,13 +161,13 @@ namespace ZenvaDor.Library
 
                 // establish SSH Connection
                 builder.Server = "127.0.0.1";
-                builder.UserID = currentConfig.dorrivioConfig.dbUser;
-                builder.Password = currentConfig.dorrivioConfig.dbPass;
+                builder.UserID = currentConfig.dorrivioConfig.DbUser;
+                builder.Password = currentConfig.dorrivioConfig.DbPass;
 
                 // Leaving Database unset lets Initialize connect before the database exists.
                 if (!init)
                 {
-                    builder.Database = currentConfig.dorrivioConfig.dbName;
+                    builder.Database = currentConfig.dorrivioConfig.DbName;
                 }
 
                 string key = currentConfig.sshKey;
@@ -184,21 +184,21 @@ namespace ZenvaDor.Library
 
                     key = regex.Replace(key, string.Empty);
 
-                    PrivateKeyFile keyfile = new PrivateKeyFile(new MemoryStream(Encoding.UTF8.GetBytes(key)), currentConfig.dorrivioConfig.sshPass);
-                    PrivateKeyAuthenticationMethod keyAuth = new PrivateKeyAuthenticationMethod(currentConfig.dorrivioConfig.sshUser, new PrivateKeyFile[] { keyfile });
-                    _ssh = new SshClient(new ConnectionInfo(currentConfig.dorrivioConfig.sshHost, currentConfig.dorrivioConfig.sshUser, keyAuth));
+                    PrivateKeyFile keyfile = new PrivateKeyFile(new MemoryStream(Encoding.UTF8.GetBytes(key)), currentConfig.dorrivioConfig.SshPass);
+                    PrivateKeyAuthenticationMethod keyAuth = new PrivateKeyAuthenticationMethod(currentConfig.dorrivioConfig.SshUser, new PrivateKeyFile[] { keyfile });
+                    _ssh = new SshClient(new ConnectionInfo(currentConfig.dorrivioConfig.SshHost, currentConfig.dorrivioConfig.SshUser, keyAuth));
                 }
                 else
                 {
-                    _ssh = new SshClient(new PasswordConnectionInfo(currentConfig.dorrivioConfig.sshHost, currentConfig.dorrivioConfig.sshUser, currentConfig.dorrivioConfig.sshPass));
+                    _ssh = new SshClient(new PasswordConnectionInfo(currentConfig.dorrivioConfig.SshHost, currentConfig.dorrivioConfig.SshUser, currentConfig.dorrivioConfig.SshPass));
                 }
                 // Bound port 0 lets the OS pick a free local port, so parallel runs do not
                 // collide.
                 F = new ForwardedPortLocal(
                     "127.0.0.1",
                     (uint)0,
-                    currentConfig.dorrivioConfig.dbHost,
-                    (uint)currentConfig.dorrivioConfig.dbPort
+                    currentConfig.dorrivioConfig.DbHost,
+                    (uint)currentConfig.dorrivioConfig.DbPort
                 );
 
                 try
@@ -235,14 +235,14 @@ namespace ZenvaDor.Library
             }
             else
             {
-                builder.Server = currentConfig.dorrivioConfig.dbHost;
-                builder.UserID = currentConfig.dorrivioConfig.dbUser;
-                builder.Password = currentConfig.dorrivioConfig.dbPass;
-                builder.Port = (uint)currentConfig.dorrivioConfig.dbPort;
+                builder.Server = currentConfig.dorrivioConfig.DbHost;
+                builder.UserID = currentConfig.dorrivioConfig.DbUser;
+                builder.Password = currentConfig.dorrivioConfig.DbPass;
+                builder.Port = (uint)currentConfig.dorrivioConfig.DbPort;
 
                 if (!init)
                 {
-                    builder.Database = currentConfig.dorrivioConfig.dbName;
+                    builder.Database = currentConfig.dorrivioConfig.DbName;
                 }
             }
 
@@ -276,7 +276,7 @@ namespace ZenvaDor.Library
         {
             MySqlConnectionStringBuilder builder = new MySqlConnectionStringBuilder();
 
-            if (!string.IsNullOrEmpty(currentConfig.dorrivioConfig.sshHost))
+            if (!string.IsNullOrEmpty(currentConfig.dorrivioConfig.SshHost))
             {
                 if (_ssh != null)
                 {
@@ -304,19 +304,19 @@ namespace ZenvaDor.Library
 
                     key = regex.Replace(key, string.Empty);
 
-                    PrivateKeyFile keyfile = new PrivateKeyFile(new MemoryStream(Encoding.UTF8.GetBytes(key)), currentConfig.dorrivioConfig.sshPass);
-                    PrivateKeyAuthenticationMethod keyAuth = new PrivateKeyAuthenticationMethod(currentConfig.dorrivioConfig.sshUser, new PrivateKeyFile[] { keyfile });
-                    _ssh = new SshClient(new ConnectionInfo(currentConfig.dorrivioConfig.sshHost, currentConfig.dorrivioConfig.sshUser, keyAuth));
+                    PrivateKeyFile keyfile = new PrivateKeyFile(new MemoryStream(Encoding.UTF8.GetBytes(key)), currentConfig.dorrivioConfig.SshPass);
+                    PrivateKeyAuthenticationMethod keyAuth = new PrivateKeyAuthenticationMethod(currentConfig.dorrivioConfig.SshUser, new PrivateKeyFile[] { keyfile });
+                    _ssh = new SshClient(new ConnectionInfo(currentConfig.dorrivioConfig.SshHost, currentConfig.dorrivioConfig.SshUser, keyAuth));
                 }
                 else
                 {
-                    _ssh = new SshClient(new PasswordConnectionInfo(currentConfig.dorrivioConfig.sshHost, currentConfig.dorrivioConfig.sshUser, currentConfig.dorrivioConfig.sshPass));
+                    _ssh = new SshClient(new PasswordConnectionInfo(currentConfig.dorrivioConfig.SshHost, currentConfig.dorrivioConfig.SshUser, currentConfig.dorrivioConfig.SshPass));
                 }
                 F = new ForwardedPortLocal(
                     "127.0.0.1",
                     (uint)22,
-                    currentConfig.dorrivioConfig.dbHost,
-                    (uint)currentConfig.dorrivioConfig.dbPort
+                    currentConfig.dorrivioConfig.DbHost,
+                    (uint)currentConfig.dorrivioConfig.DbPort
                 );
 
                 try
@@ -353,15 +353,15 @@ namespace ZenvaDor.Library
                 }
                 else
                 {
-                    builder.Server = currentConfig.dorrivioConfig.dbHost;
+                    builder.Server = currentConfig.dorrivioConfig.DbHost;
                 }
                 builder.UserID = currentConfig.adminConfig.adminUser;
                 builder.Password = currentConfig.adminConfig.adminPass;
-                builder.Port = (uint)currentConfig.dorrivioConfig.dbPort;
+                builder.Port = (uint)currentConfig.dorrivioConfig.DbPort;
 
                 if (!init)
                 {
-                    builder.Database = currentConfig.dorrivioConfig.dbName;
+                    builder.Database = currentConfig.dorrivioConfig.DbName;
                 }
             }
 
@@ -473,7 +473,7 @@ namespace ZenvaDor.Library
             {
                 // Both values go through MySqlHelper.EscapeString because they are placed inside
                 // quoted literals.
-                string query = @"CREATE USER IF NOT EXISTS '" + MySqlHelper.EscapeString(currentConfig.dorrivioConfig.dbUser ?? string.Empty) + @"'@'%' IDENTIFIED BY '" + MySqlHelper.EscapeString(currentConfig.dorrivioConfig.dbPass ?? string.Empty) + @"'";
+                string query = @"CREATE USER IF NOT EXISTS '" + MySqlHelper.EscapeString(currentConfig.dorrivioConfig.DbUser ?? string.Empty) + @"'@'%' IDENTIFIED BY '" + MySqlHelper.EscapeString(currentConfig.dorrivioConfig.DbPass ?? string.Empty) + @"'";
                 using (MySqlCommand command = connection.CreateCommand())
                 {
                     command.CommandText = query;
@@ -518,7 +518,7 @@ namespace ZenvaDor.Library
             {
                 // The rights cover only this database and all its tables. The user must already
                 // exist, so CreateUser runs first.
-                string query = @"GRANT ALL PRIVILEGES ON `" + (currentConfig.dorrivioConfig.dbName ?? string.Empty).Replace("`", "``") + @"`.* TO '" + MySqlHelper.EscapeString(currentConfig.dorrivioConfig.dbUser ?? string.Empty) + @"'@'%'";
+                string query = @"GRANT ALL PRIVILEGES ON `" + (currentConfig.dorrivioConfig.DbName ?? string.Empty).Replace("`", "``") + @"`.* TO '" + MySqlHelper.EscapeString(currentConfig.dorrivioConfig.DbUser ?? string.Empty) + @"'@'%'";
                 using (MySqlCommand command = connection.CreateCommand())
                 {
                     command.CommandText = query;

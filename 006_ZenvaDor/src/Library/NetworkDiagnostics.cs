@@ -103,7 +103,7 @@ namespace ZenvaDor.Library
                         Password = ConfigWriter.currentConfig.rpcConfig.defaultPass,
                         Port = port,
                         VirtualHost = "unsecured_vhost",
-                        RequestedConnectionTimeout = TimeSpan.FromMinutes(1),
+                        RequestedConnectionTimeout = (int)TimeSpan.FromMinutes(1).TotalMilliseconds,
                         Ssl = new SslOption
                         {
                             CertificateValidationCallback = RmqCertificatePolicy.Validator(

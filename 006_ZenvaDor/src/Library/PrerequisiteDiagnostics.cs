@@ -1,5 +1,4 @@
 using ADBusinessLogic.Library;
-using ZenvaDor.Library.Utilities;
 using ZenvaDor.Pages;
 using RabbitMQ.Client.Exceptions;
 using System;
@@ -11,7 +10,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Text.RegularExpressions;
-using ZenvaDor.Pages.Subs;
 using System.Net.Http;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -97,8 +95,8 @@ namespace ZenvaDor.Library
                             // Only the part before the first hyphen is kept, e.g.
                             // "11.4.5-MariaDB-log" gives "11.4.5", which Version can parse.
                             string actualVersion = targetVersion.Split("-")[0];
-                            Version oldVersion = new Version(target);
-                            Version newVersion = new Version(actualVersion);
+                            System.Version oldVersion = new System.Version(target);
+                            System.Version newVersion = new System.Version(actualVersion);
                             // A positive result means the installed version is older than target,
                             // e.g. target "11.4.5" against "10.6.12". Missing components count as
                             // lower, so "11.4" compares below "11.4.0".

@@ -187,7 +187,7 @@ namespace ZenvaDor.Library
             }
         }
 
-        public static async System.Threading.Tasks.Task RestartService()
+        public static async System.Threading.Tasks.Task<bool> RestartService()
         {
             ServiceController controller = null;
             try
@@ -201,10 +201,12 @@ namespace ZenvaDor.Library
                 // logged as "Service not installed".
                 controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(3));
                 controller.Start();
+                return true;
             }
             catch
             {
                 Log.Write("Service not installed");
+                return false;
             }
             finally
             {

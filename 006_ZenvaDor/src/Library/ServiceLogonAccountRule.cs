@@ -31,7 +31,7 @@ namespace ZenvaDor.Library
         /// cfg must not be null; it is dereferenced directly.
         /// </summary>
         public static (ServiceLogonVerdict Verdict, string Type, string Message) Check(
-            DorrivioConfig cfg, string serviceName, string startName, string helpCenterUrl)
+            ADBusinessLogic.Configurations.DorrivioConfig cfg, string serviceName, string startName, string helpCenterUrl)
         {
             string expectedAccount = ExpectedAccount(cfg.LdapDomain, cfg.LdapUser);
             ServiceLogonVerdict verdict = Evaluate(startName, expectedAccount, cfg.NTLM);

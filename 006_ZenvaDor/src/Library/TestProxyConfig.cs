@@ -1,4 +1,3 @@
-using ADBusinessLogic.Dialogs;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Windows;

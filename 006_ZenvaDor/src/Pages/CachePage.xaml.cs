@@ -12,8 +12,6 @@ using ADBusinessLogic.Controllers;
 using ZenvaDor.Controls;
 using ZenvaDor.Library;
 using MySql.Data.MySqlClient;
-using ZenvaDor.Entities.Modals;
-using ZenvaDor.Entities;
 using System.Windows.Threading;
 
 namespace ZenvaDor.Pages;
@@ -66,7 +64,7 @@ public partial class CachePage : CustomPage
     }
     void LoadGroupInfo(Dictionary<string, string>? groupFilter = null)
     {
-        MySqlConnection conn = MySQLConnector.Connect(isAnalytics: false);
+        MySqlConnection conn = MySQLConnector.Connect(false);
         groupFilter ??= new Dictionary<string, string>();
         try
         {
@@ -115,7 +113,7 @@ public partial class CachePage : CustomPage
 
     void LoadUserInfo(Dictionary<string, string>? userFilter = null)
     {
-        MySqlConnection conn = MySQLConnector.Connect(isAnalytics: false);
+        MySqlConnection conn = MySQLConnector.Connect(false);
         userFilter = userFilter == null ? new() : userFilter;
         try
         {
@@ -134,7 +132,7 @@ public partial class CachePage : CustomPage
                 // ends the load through the catch below.
                 var memberCount = int.Parse(data.GetString(5));
                 var lastSynced = data.GetString(6);
-                UserInfo userInfo = new (name, ldapId, email, lastSynced, memberCount);
+                UserInfo userInfo = new (name, email, ldapId, lastSynced, memberCount);
 
                 // When the query returns the same user more than once, only the first row by Guid
                 // is kept.

@@ -1,4 +1,6 @@
 using ADBusinessLogic.Configurations;
+using AdminConfig = ADBusinessLogic.Configurations.AdminConfig;
+using DorrivioConfig = ADBusinessLogic.Configurations.DorrivioConfig;
 using ZenvaDor.Library;
 using Renci.SshNet.Common;
 using System;

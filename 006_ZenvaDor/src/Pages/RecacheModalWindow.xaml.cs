@@ -1,6 +1,7 @@
 using ADBusinessLogic.Controllers;
 using ZenvaDor.Library;
 using RPCServer.Library;
+using Log = ZenvaDor.Library.Log;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -89,7 +89,7 @@ namespace ZenvaDor.Pages
 
             while (attempt < 10)
             {
-                code = ConfigWriter.GetPairingCode();
+                code = await ConfigWriter.GetPairingCode();
 
                 if (!code.Equals("Failed"))
                 {
@@ -206,7 +206,7 @@ namespace ZenvaDor.Pages
                 File.Delete(Path.GetFullPath(Path.Combine(ConfigWriter.currentConfig.rpcConfigFile, "../buildings.json")));
 
                 // Uses whatever building id the window holds once it is closed.
-                ConfigWriter.Register(ConfigWriter.currentConfig.rpcConfig.pairingCode, building.SelectedBuildingId);
+                ConfigWriter.Register(accessToken, ConfigWriter.currentConfig.rpcConfig.pairingCode, building.SelectedBuildingId);
             }
             catch (Exception ex)
             {

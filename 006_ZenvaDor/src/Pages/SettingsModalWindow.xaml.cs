@@ -5,6 +5,7 @@ using System.Linq;
 using ZenvaDor.Library;
 using System.Windows;
 using RPCServer.Library;
+using Log = ZenvaDor.Library.Log;
 using ADBusinessLogic.Controllers;
 using System.Threading.Tasks;
 using ADBusinessLogic.Library;

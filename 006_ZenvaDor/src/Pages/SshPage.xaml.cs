@@ -1,4 +1,5 @@
 using ADBusinessLogic.Configurations;
+using DorrivioConfig = ADBusinessLogic.Configurations.DorrivioConfig;
 using ZenvaDor.Library;
 using System;
 using System.Collections.Generic;

@@ -201,7 +201,7 @@ public partial class StartPage : CustomPage
 			// install, and anything else is passed to StartConfigUpdater.
 			string result = await Task.Run(async () =>
 			{
-				return await ElsaRix.UpdateConfigurator();
+				return ElsaRix.UpdateConfigurator(null);
 			});
 
 			if (String.IsNullOrEmpty(result))
@@ -251,7 +251,7 @@ public partial class StartPage : CustomPage
 		try
 		{
 			List<string> Versions = new List<string>() { };
-			var getLatestVersions = ElsaRix.GetLatestVersion(ElsaRix.dorrivioConfigPrefix);
+			var getLatestVersions = ElsaRix.GetLatestVersion(ElsaRix.dorrivioConfigUrl, ElsaRix.dorrivioConfigPrefix);
 
 			var versionWindow = new UpdateWindow(Versions, getLatestVersions);
 			versionWindow.ShowDialog();
@@ -265,7 +265,7 @@ public partial class StartPage : CustomPage
 				string? requested = versionWindow.RequestedVersion.Contains("latest") ? null : versionWindow.RequestedVersion;
 				result = await Task.Run(async () =>
 				{
-					return await ElsaRix.UpdateConfigurator(requested: requested);
+					return ElsaRix.UpdateConfigurator(requested);
 				});
 				
 				if (String.IsNullOrEmpty(result))

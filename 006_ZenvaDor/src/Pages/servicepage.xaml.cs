@@ -198,7 +198,7 @@ namespace ZenvaDor.Pages
             string dorrivioPrefix = "dorrivio-";
             try
             {
-                var manifest = SourceUpdateCheck.Fetch(() => ElsaRix.GetLatestVersion(dorrivioPrefix, GatewayChannel.Read()));
+                var manifest = SourceUpdateCheck.Fetch(() => ElsaRix.GetLatestVersion(ElsaRix.dorrivioUrl, dorrivioPrefix));
                 // A TLS failure shows the banner but does not stop here. The catch below also
                 // shows it when the exception text names the TLS channel failure.
                 if (manifest.IsTlsFailure)
@@ -346,7 +346,7 @@ namespace ZenvaDor.Pages
 
                 // Versions here may carry the "*" outdated mark added in checkUpdateAvailableTxt.
                 var serviceVersions = serviceInfoList.Select(serviceInfo => serviceInfo.Version).Distinct().ToList();
-                var latestVersion = ElsaRix.GetLatestVersion(ElsaRix.dorrivioPrefix, GatewayChannel.Read());
+                var latestVersion = ElsaRix.GetLatestVersion(ElsaRix.dorrivioUrl, ElsaRix.dorrivioPrefix);
                 var updateWindow = new UpdateWindow(serviceVersions, latestVersion);
                 updateWindow.ShowDialog();
                 // An empty RequestedVersion means the dialog was closed without a choice.
@@ -465,7 +465,7 @@ namespace ZenvaDor.Pages
             var sourceStatus = await Task.Run(() => ElsaRix.CheckSourceStatus());
             // On every true result the busy overlay stays on, and the caller's later
             // LoadServiceInfo clears it. On false it is cleared here before returning.
-            if (sourceStatus == SourceUpdateStatus.Current)
+            if (sourceStatus == SourceUpdateStatus.UpToDate)
                 return true;
 
             if (sourceStatus == SourceUpdateStatus.Unknown)
@@ -608,7 +608,7 @@ namespace ZenvaDor.Pages
                 }
                 else
                 {
-                    if (await ElsaRix.UpdateService(info.Name, version) == false)
+                    if (ElsaRix.UpdateService(info.Name, version) == false)
                     {
                         Application.Current.Dispatcher.Invoke(() =>
                         {
@@ -659,7 +659,7 @@ namespace ZenvaDor.Pages
 
                             // Deactivate before removing anything; a failed deactivation
                             // keeps the install intact.
-                            if (!await ConfigWriter.Deactivate())
+                            if (!ConfigWriter.Deactivate())
                                 return;
 
                             // Reached only after a successful Deactivate. The service registration
@@ -772,7 +772,7 @@ namespace ZenvaDor.Pages
                         Password = ConfigWriter.currentConfig.rpcConfig.defaultPass,
                         Port = port,
                         VirtualHost = "unsecured_vhost",
-                        RequestedConnectionTimeout = TimeSpan.FromMinutes(1),
+                        RequestedConnectionTimeout = (int)TimeSpan.FromMinutes(1).TotalMilliseconds,
                         Ssl = new SslOption
                         {
                             CertificateValidationCallback = RmqCertificatePolicy.Validator(
