@@ -57,7 +57,8 @@ namespace DistributedTenantClient
             // the executable's folder, so "...\Foo\bin" gives "Foo".
             ProcessManager.serviceName = new DirectoryInfo(Path.GetFullPath(Path.Combine(System.Environment.CurrentDirectory, "../"))).Name;
 
-            //Logs
+            //Logs: reading the configs may already write (a default open.conf, a converted config.json)
+            Logs.Init(ProcessManager.serviceName);
             Config.ReadConfig();
             Logs.Init(ProcessManager.serviceName, Config.dorrivioConfig.MaxBackupLogs);
 
@@ -724,7 +725,7 @@ namespace DistributedTenantClient
                     mainStreamWriter.Flush();
                     // Waits until the client has read the reply, because Disconnect throws away
                     // anything still unread.
-                    mainNamedPipeServerStream.WaitForPipeDrain();
+                    if (OperatingSystem.IsWindows()) mainNamedPipeServerStream.WaitForPipeDrain();
                     if (mainNamedPipeServerStream.IsConnected)
                     {
                         mainNamedPipeServerStream.Disconnect();
@@ -748,7 +749,7 @@ namespace DistributedTenantClient
                 {
                     streamWriters[entry.Key].WriteLine("GetData");
                     streamWriters[entry.Key].Flush();
-                    namedPipeServerStreams[entry.Key].WaitForPipeDrain();
+                    if (OperatingSystem.IsWindows()) namedPipeServerStreams[entry.Key].WaitForPipeDrain();
                     Dictionary<string, long> record = JsonConvert.DeserializeObject<Dictionary<string, long>>(streamReaders[entry.Key].ReadLine());
 
                     foreach(KeyValuePair<string, long> data in record)
@@ -782,7 +783,7 @@ namespace DistributedTenantClient
                 {
                     streamWriters[process.Key].WriteLine("GetData");
                     streamWriters[process.Key].Flush();
-                    namedPipeServerStreams[process.Key].WaitForPipeDrain();
+                    if (OperatingSystem.IsWindows()) namedPipeServerStreams[process.Key].WaitForPipeDrain();
                     tasks.Add(streamReaders[process.Key].ReadLineAsync());
                 }
 

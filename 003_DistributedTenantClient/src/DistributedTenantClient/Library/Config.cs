@@ -7,9 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using static ADBusinessLogic.Library.Utility.Common;
 using NewRelic.Api.Agent;
-using ADBusinessLogic.Library.Utility;
 
 namespace DistributedTenantClient.Library
 {
@@ -315,8 +313,8 @@ namespace DistributedTenantClient.Library
         }
 
         /// <summary>
-        /// On any failure, the sharded list is cut down to the single base url, or left alone if it
-        /// is null. A null response keeps the previous list but still rewrites rpc.conf.
+        /// On any failure, the sharded list becomes the single base url. A null response keeps the
+        /// previous list but still rewrites rpc.conf.
         /// </summary>
         [Trace]
         public static void GetRMQUrl()
@@ -337,8 +335,7 @@ namespace DistributedTenantClient.Library
             catch (Exception ex)
             {
                 Logs.Warn("Failed to set Shard Urls : " + ex);
-                rpcConfig?.ShardedRmqUrl?.Clear();
-                rpcConfig?.ShardedRmqUrl?.Add(rpcConfig.url!);
+                if (rpcConfig != null) rpcConfig.ShardedRmqUrl = new List<string> { rpcConfig.url! };
             }
             finally
             {

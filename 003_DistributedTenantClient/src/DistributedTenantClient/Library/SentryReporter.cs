@@ -15,16 +15,16 @@ namespace DistributedTenantClient.Library
             try
             {
                 // With no DSN configured, reporting is skipped entirely.
-                if (!String.IsNullOrEmpty(Configs.dorrivioConfig.sentryDSN))
+                if (!String.IsNullOrEmpty(Config.dorrivioConfig.SentryDSN))
                 {
                     // The SDK is started and disposed per report, and disposing flushes the
                     // captured event.
                     using (var sentry = SentrySdk.Init(o =>
                     {
-                        o.Dsn = new Dsn(Configs.dorrivioConfig.sentryDSN);
+                        o.Dsn = new Dsn(Config.dorrivioConfig.SentryDSN);
                         o.Debug = true;
                         // Order matters: a URL containing both "dev" and "beta" is tagged dev.
-                        o.Environment = Configs.rpcConfig.url.Contains("dev") ? "dev" : (Configs.rpcConfig.url.Contains("beta") ? "beta" : "prod");
+                        o.Environment = Config.rpcConfig.url.Contains("dev") ? "dev" : (Config.rpcConfig.url.Contains("beta") ? "beta" : "prod");
                     }))
                     {
                         // Tag failures are only logged so the exception is still captured without
@@ -33,23 +33,23 @@ namespace DistributedTenantClient.Library
                         {
                             SentrySdk.ConfigureScope(scope =>
                             {
-                                scope.SetTag("tenantId", Configs.rpcConfig.tenantId.ToString());
-                                scope.SetTag("buildingId", Configs.rpcConfig.buildingId.ToString());
-                                scope.SetTag("serverId", Configs.rpcConfig.userGuid == null ? "" : Configs.rpcConfig.userGuid);
-                                scope.SetTag("version", Configs.dorrivioConfig.dorrivioVersion == null ? "" : Configs.dorrivioConfig.dorrivioVersion);
-                                scope.SetTag("computerName", Configs.serverName);
-                                scope.SetTag("ip", Configs.ip);
+                                scope.SetTag("tenantId", Config.rpcConfig.tenantId.ToString());
+                                scope.SetTag("buildingId", Config.rpcConfig.buildingId.ToString());
+                                scope.SetTag("serverId", Config.rpcConfig.userGuid == null ? "" : Config.rpcConfig.userGuid);
+                                scope.SetTag("version", Config.dorrivioConfig.DorrivioVersion == null ? "" : Config.dorrivioConfig.DorrivioVersion);
+                                scope.SetTag("computerName", Config.serverName);
+                                scope.SetTag("ip", Config.ip);
                             });
                         } catch(Exception e)
                         {
-                            Log.Info("Could not set tags: " + e.Message);
+                            Logs.Info("Could not set tags: " + e.Message);
                         }
                         
                         SentrySdk.CaptureException(ex);
                     }
                     
                 }
-            } catch (Exception e) { Log.Trace("ReportException Error: " + e?.ToString()); }
+            } catch (Exception e) { Logs.Trace("ReportException Error: " + e?.ToString()); }
             
         }
     }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Timers;
+using Timer = System.Timers.Timer;
 
 namespace DistributedTenantClient.Library
 {
