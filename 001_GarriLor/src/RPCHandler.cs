@@ -28,6 +28,11 @@ namespace GarriLor
         /// When set, each action's status and time are recorded in it when its job is done.
         /// </summary>
         public PerformanceTrackCache PerformanceCache { get; set; }
+        private TrafficPlaybackWriter _playbackWriter;
+        /// <summary>
+        /// From then on each request is recorded (TrafficPlaybackWriter) in the service's traffic playback folder.
+        /// </summary>
+        public void RecordTraffic(string serviceName) { var writer = new TrafficPlaybackWriter(_logger); writer.Init(serviceName); _playbackWriter = writer; }
         private object _channelLock = new object();
         private readonly ushort _maxPrefetchCount;
 
@@ -222,6 +227,7 @@ namespace GarriLor
                 MessageReader.GetActionAndParams(parsedMessage, out action, out JObject actionParams,
                     out string method, out string version);
                 _logger?.LogDebug($"{action} command received.");
+                _playbackWriter?.WritePlaybackData(action, actionParams, method, version, basicProperties);
                 CallFunction(action, actionParams, method, version, basicProperties, isEncrypted);
                 _logger?.LogDebug($"CallFunction {action}: executed successfully.");
             }

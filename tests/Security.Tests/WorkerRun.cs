@@ -72,6 +72,14 @@ namespace Security.Tests
             WaitFor(() => Printed("consumes queue"), "the worker to consume its queue");
         }
 
+        /// <summary>Stops the worker and starts it again in the same folder, as DistributedTenantClient restarts it.</summary>
+        public void Restart()
+        {
+            Dispose();
+            lock (Output) Output.Clear();
+            Start(Rpc.userGuid == null ? string.Empty : Rpc.url);
+        }
+
         public bool Printed(string text) { lock (Output) return Output.Any(l => l.Contains(text)); }
 
         public void WaitFor(Func<bool> done, string what, int seconds = 30)

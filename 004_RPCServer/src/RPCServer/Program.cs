@@ -80,6 +80,8 @@ namespace RPCServer
             var handler = new RPCHandler(new Dictionary<string, List<string>> { { string.Empty, new List<string> { queue } } },
                 Actions.actionMap, Configs.rpcConfig.encKeys, amqpConfig, Configs.logger, maxPrefetchCount: Configs.openConfig.PrefetchCount);
             handler.PerformanceCache = new PerformanceTrackCache("actionPerformance", 10, 60, 5, Configs.logger);
+            // Traffic playback (open.conf) records the requests this worker gets for a later replay.
+            if (registered && Configs.openConfig.RunTrafficPlayback) handler.RecordTraffic(Configs.serviceName);
             handler.Connect();
             Configs.logger.Info($"Worker {Environment.ProcessId} consumes queue {queue} ({(registered ? "registered" : "registration")}).");
             if (!string.IsNullOrEmpty(pipeName)) Task.Run(() => AnswerStatistics(Environment.ProcessId + pipeName, handler.PerformanceCache));

@@ -406,6 +406,9 @@ namespace ADBusinessLogic.Library
                              ) ENGINE=InnoDB DEFAULT CHARSET=utf8 COLLATE=utf8_unicode_ci";
                         cmd.CommandText = strCmdText;
                         cmd.ExecuteNonQuery();
+                        //Create the configdtc table (ResourceCache reads and inserts its CollectResourceData flag)
+                        cmd.CommandText = "CREATE TABLE IF NOT EXISTS `configdtc` (`PropName` VARCHAR(100) NOT NULL, `PropValue` VARCHAR(255) NULL DEFAULT NULL, PRIMARY KEY (`PropName`)) ENGINE=InnoDB DEFAULT CHARSET=utf8 COLLATE=utf8_unicode_ci";
+                        cmd.ExecuteNonQuery();
 
                         // Remove lock function if it exists from previous version
                         try

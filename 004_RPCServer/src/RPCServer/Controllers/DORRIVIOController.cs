@@ -1107,7 +1107,7 @@ namespace RPCServer.Controllers
             // replaces the logger's path. The reply type is "done", not "response".
             if (IncludeInstallLog)
             {
-                path = Environment.GetFolderPath (Environment.SpecialFolder.CommonApplicationData) + @"\Contoso ADConnector\logs\";
+                path = Environment.GetFolderPath (Environment.SpecialFolder.CommonApplicationData) + @"\CyvoTro ADConnector\logs\";
             }
             else
             {

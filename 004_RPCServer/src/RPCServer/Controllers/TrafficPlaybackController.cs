@@ -12,7 +12,7 @@ namespace RPCServer.Controllers
 {
     internal class TrafficPlaybackController
     {
-        static string PlaybackLogPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Fabrikam ADConnector\\Resource Performance Data\\" + Configs.serviceName + "\\";
+        static string PlaybackLogPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\CyvoTro ADConnector\\Resource Performance Data\\" + Configs.serviceName + "\\";
         static string runPlaybackLog = PlaybackLogPath + "runPlaybackLog.txt";
         static string ResponseLogFile = PlaybackLogPath + "ResponseLogFile.txt";
 

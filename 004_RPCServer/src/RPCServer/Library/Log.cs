@@ -231,7 +231,7 @@ namespace RPCServer.Library
 
             response.Add("status", 200);
             response.Add("action", "done");
-            response.Add("response", JArray.FromObject(Done));
+            response.Add("response", JObject.FromObject(Done));
 
             return response;
         }

@@ -271,12 +271,13 @@ namespace RPCServer.Library {
             // The indexer throws KeyNotFoundException for a name not in the current set, so
             // callers must pass a key taken from actionMap, as GetAllActions does.
             var result = actionMap[action].Json();
+            string name = actionMap[action].Name;
 
             var defaultMethod = string.Empty;
-            // Methods is looked up with the same key as actionMap, and the null check covers
-            // Methods being null.
-            if (Configs.dorrivioConfig.Methods != null && Configs.dorrivioConfig.Methods.ContainsKey(action)) {
-                defaultMethod = Configs.dorrivioConfig.Methods[action];
+            // Methods is keyed by the bare action name (as updateMethods stores it and the
+            // controllers read it), so every version of a name shows the same default.
+            if (Configs.dorrivioConfig.Methods != null && Configs.dorrivioConfig.Methods.ContainsKey(name)) {
+                defaultMethod = Configs.dorrivioConfig.Methods[name];
             }
             // JObject.Add throws if the property already exists, so Json() must not emit its own
             // "default" field. When there is no configured method, or Methods is null, "default"
