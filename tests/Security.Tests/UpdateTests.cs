@@ -60,10 +60,34 @@ namespace Security.Tests
 
             // A version the site does not have: the reply says so and the worker goes on.
             reply = (JObject)worker.Send("updateDorrivio", new { dorrivioVersion = "9.9.9" });
-            Assert.Equal(500, (int)reply["status"]);
+            Assert.Equal((500, "Failed to start update."), ((int)reply["status"], (string)reply["response"]));
             Assert.Equal("/preview/dorrivio-9-9-9.zip", cloud.Requested().Last());
-            Assert.Equal(new[] { "1.2.3" }, Started(worker));
             Assert.Equal(200, (int)((JObject)worker.Send("getStatus"))["status"]);
+
+            // updateShard hands the updater "restart" (ElsaRix.Restart) after its reply.
+            Assert.Equal(200, (int)((JObject)worker.Send("updateShard"))["status"]);
+            Assert.Equal(new[] { "1.2.3", "restart" }, Started(worker, 2));
+        }
+
+        [Fact]
+        public void AutoUpdateDorrivioSchedulesTheUpdaterTask()
+        {
+            var state = Directory.CreateTempSubdirectory("svcstate").FullName;
+            using var worker = new WorkerRun(true, environment: new Dictionary<string, string> { { "SERVICE_STATE_DIR", state } });
+
+            var reply = (JObject)worker.Send("autoUpdateDorrivio", new { dayOfTheWeek = 3, hour = 14 });
+            Assert.Equal(200, (int)reply["status"]);
+            lock (typeof(Configs))
+            {
+                Configs.configDirectory = worker.Root;
+                Configs.ReadConfigs();
+                Assert.Equal("3:14", Configs.dorrivioConfig.AutoUpdateTime);
+            }
+            // The Task Scheduler stand-in's record of "<service> Updater": weekly, Wednesday 14:00, the updater without a version.
+            var task = JObject.Parse(File.ReadAllText(Path.Combine(state, "tasks", Path.GetFileName(worker.Root) + " Updater.json")));
+            Assert.Equal((int)Microsoft.Win32.TaskScheduler.DaysOfTheWeek.Wednesday, (int)task["Trigger"]["DaysOfWeek"]);
+            Assert.Equal(14, ((DateTime)task["Trigger"]["StartBoundary"]).Hour);
+            Assert.Equal(Path.Combine(worker.Root, "updater/ElsaRix.exe"), (string)task["Action"]["Path"]);
         }
 
         [Fact]
@@ -129,10 +153,10 @@ namespace Security.Tests
         }
 
         /// <summary>The argument lines the updater beside the connector was started with.</summary>
-        static string[] Started(WorkerRun worker)
+        static string[] Started(WorkerRun worker, int times = 1)
         {
             var file = Path.Combine(worker.Root, "updater/started.txt");
-            worker.WaitFor(() => File.Exists(file), "the updater to start");
+            worker.WaitFor(() => File.Exists(file) && File.ReadAllLines(file).Length >= times, "the updater to start");
             return File.ReadAllLines(file);
         }
 
