@@ -1,5 +1,8 @@
 using GarriLor.Configs;
 
+// The runs share the services, the cloud stand-in's queues and the service-control state: one test at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Security.Tests
 {
     /// <summary>
