@@ -18,6 +18,8 @@ namespace DORRIVIOUninstaller
     {
         static void Main(string[] args)
         {
+            // Every step writes its exception to the uninstall log in this folder.
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\CyvoTro ADConnector\logs");
             // Each name is a subfolder of the Program Files (x86) services folder; an empty or
             // absent folder gives an empty list and the loop does nothing.
             List<string> query = GetAllServiceNames();
@@ -34,13 +36,14 @@ namespace DORRIVIOUninstaller
                 }
                 // The result is ignored, so a failed deactivation does not stop the uninstall of
                 // this instance.
-                Deactivate(query[i]);
+                try { Deactivate(query[i]); }
+                catch (Exception ex) { File.WriteAllText(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\CyvoTro ADConnector\logs\uninstall_log.txt", ex.ToString()); }
                 UninstallService(query[i]);
             }
             // Runs after every instance is handled, because each step reads files under this
             // folder.
-            if (Directory.Exists(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\ClassLink ADConnector\services")) {
-                Directory.Delete(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\ClassLink ADConnector\services", true);
+            if (Directory.Exists(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\CyvoTro ADConnector\services")) {
+                Directory.Delete(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\CyvoTro ADConnector\services", true);
             }
         }
 
@@ -51,7 +54,7 @@ namespace DORRIVIOUninstaller
         private static List<string> GetAllServiceNames()
         {
             var result = new List<string>();
-            DirectoryInfo di = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\ClassLink ADConnector\services");
+            DirectoryInfo di = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\CyvoTro ADConnector\services");
             if (!di.Exists) return result;
             foreach (var subdi in di.GetDirectories())
             {
@@ -67,7 +70,7 @@ namespace DORRIVIOUninstaller
         /// </summary>
         private static void DeleteScheduledTasks(String serviceName)
         {
-            Task task = null;
+            Microsoft.Win32.TaskScheduler.Task task = null;
             try
             {
                 /* delete restarter task */
@@ -80,9 +83,8 @@ namespace DORRIVIOUninstaller
             }
             catch (Exception ex)
             {
-                // WriteAllText replaces the log, so only the latest exception is kept; it throws
-                // if the logs folder is missing.
-                File.WriteAllText(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\ClassLink ADConnector\logs\uninstall_log.txt", ex.ToString());
+                // WriteAllText replaces the log, so only the latest exception is kept.
+                File.WriteAllText(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\CyvoTro ADConnector\logs\uninstall_log.txt", ex.ToString());
             }
 
             try
@@ -97,7 +99,7 @@ namespace DORRIVIOUninstaller
             }
             catch (Exception ex)
             {
-                File.WriteAllText(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\ClassLink ADConnector\logs\uninstall_log.txt", ex.ToString());
+                File.WriteAllText(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\CyvoTro ADConnector\logs\uninstall_log.txt", ex.ToString());
             }
         }
 
@@ -125,7 +127,7 @@ namespace DORRIVIOUninstaller
             }
             catch(Exception ex)
             {
-                File.WriteAllText(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\ClassLink ADConnector\logs\uninstall_log.txt", ex.ToString());
+                File.WriteAllText(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\CyvoTro ADConnector\logs\uninstall_log.txt", ex.ToString());
                 return false;
             }
             return true;
@@ -160,7 +162,7 @@ namespace DORRIVIOUninstaller
             }
             catch (Exception ex)
             {
-                File.WriteAllText(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\ClassLink ADConnector\logs\uninstall_log.txt", ex.ToString());
+                File.WriteAllText(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\CyvoTro ADConnector\logs\uninstall_log.txt", ex.ToString());
             }
 
         }
@@ -192,15 +194,13 @@ namespace DORRIVIOUninstaller
             //Decrypt only if encrypted
             if (username.Contains(':'))
             {
-                // The decrypted value is discarded, so username and password are encrypted below
-                // in their stored form.
-                Crypto.Decrypt2(String.Empty, username);
+                username = Crypto.Decrypt2(String.Empty, username);
             }
 
             //Decrypt only if encrypted
             if (password.Contains(':'))
             {
-                Crypto.Decrypt2(String.Empty, password);
+                password = Crypto.Decrypt2(String.Empty, password);
             }
 
             //Encrypt Username
@@ -289,8 +289,8 @@ namespace DORRIVIOUninstaller
         /// </summary>
         public static JObject GetConfigs(String serviceName)
         {
-            string configPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\ClassLink ADConnector\services\" + serviceName + "\\config.json";
-            string rpcPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\ClassLink ADConnector\services\" + serviceName + "\\rpc.conf";
+            string configPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\CyvoTro ADConnector\services\" + serviceName + "\\config.json";
+            string rpcPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\CyvoTro ADConnector\services\" + serviceName + "\\rpc.conf";
             JObject item = null;
             if (File.Exists(rpcPath))
             {
@@ -307,7 +307,7 @@ namespace DORRIVIOUninstaller
                 }
                 catch (Exception ex)
                 {
-                    File.WriteAllText(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\ClassLink ADConnector\logs\uninstall_log.txt", ex.ToString());
+                    File.WriteAllText(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\CyvoTro ADConnector\logs\uninstall_log.txt", ex.ToString());
                 }
             }
             else if (File.Exists(configPath))
@@ -323,7 +323,7 @@ namespace DORRIVIOUninstaller
                 }
                 catch (Exception ex)
                 {
-                    File.WriteAllText(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\ClassLink ADConnector\logs\uninstall_log.txt", ex.ToString());
+                    File.WriteAllText(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\CyvoTro ADConnector\logs\uninstall_log.txt", ex.ToString());
                 }
             }
             return item;
@@ -336,7 +336,7 @@ namespace DORRIVIOUninstaller
                 // Create new process start info
                 var processInfo = new ProcessStartInfo()
                 {
-                    FileName = $@"{Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)}\ClassLink ADConnector\services\{serviceName}\connector\DistributedTenantClient.exe",
+                    FileName = $@"{Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)}\CyvoTro ADConnector\services\{serviceName}\connector\DistributedTenantClient.exe",
                     Arguments = $@"uninstall -servicename ""{serviceName}""",
                     WindowStyle = ProcessWindowStyle.Hidden,
 
@@ -353,7 +353,7 @@ namespace DORRIVIOUninstaller
             }
             catch (Exception ex)
             {
-                File.WriteAllText(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\ClassLink ADConnector\logs\uninstall_log.txt", ex.ToString());
+                File.WriteAllText(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\CyvoTro ADConnector\logs\uninstall_log.txt", ex.ToString());
             }
         }
 
