@@ -75,6 +75,9 @@ realm_lc=${REALM,,}; hn=$(hostname)
 # the directory's names, as the connector's configs name its domain and controllers, are this machine
 grep -q " dc1.$realm_lc" /etc/hosts || echo "127.0.0.1 $realm_lc dc1.$realm_lc" >> /etc/hosts
 cert ad "dc1.$realm_lc" "DNS:dc1.$realm_lc,DNS:$realm_lc,DNS:localhost,DNS:$hn,IP:127.0.0.1,IP:::1"
+# the download sites ElsaRix names in fixed https URLs (no setting) are the cloud stand-in on this machine
+grep -q " downloads.example" /etc/hosts || echo "127.0.0.1 downloads.example stable-downloads.example" >> /etc/hosts
+cert cloud downloads.example "DNS:downloads.example,DNS:stable-downloads.example"
 if ! cmp -s "$CERTS/ca.pem" "/usr/local/share/ca-certificates/$CA_NAME.crt"; then
   cp "$CERTS/ca.pem" "/usr/local/share/ca-certificates/$CA_NAME.crt"
   update-ca-certificates >/dev/null 2>&1 || die "update-ca-certificates failed"
@@ -211,6 +214,7 @@ export RMQ_CA_PEM='$CERTS/ca.pem' RMQ_SERVER_CERT_SHA1=$(openssl x509 -in "$CERT
 export DB_HOST=127.0.0.1 DB_PORT=3306 DB_NAME='$DB_NAME' DB_USER='$DB_USER' DB_PASS='$DB_PASS'
 export AD_HOST=127.0.0.1 AD_LDAP_PORT=389 AD_LDAPS_PORT=636 AD_GC_PORT=3268 AD_REALM=$REALM AD_DOMAIN=$DOMAIN
 export AD_BASE_DN='$BASE_DN' AD_ADMIN_UPN='administrator@$REALM' AD_ADMIN_PW='$AD_ADMIN_PW' AD_CA_CERT='$CERTS/ca.pem'
+export CLOUD_TLS_CERT='$CERTS/cloud.pem' CLOUD_TLS_KEY='$CERTS/cloud.key'
 export SSH_HOST=127.0.0.1 SSH_PORT=2222 SSH_USER=tunnel SSH_PASS='$SSH_PASS' SSH_KEY='$SSHD/tunnel_ed25519'
 EOF
 echo "SERVICES READY (env: $S/services.env)"
