@@ -1,8 +1,12 @@
 // Stand-in for the cloud's HTTP side: the tenant management service paths the connector's code
 // posts to at rpc.conf tmsUrl:tmsPort (002 uninstaller and 006 ConfigWriter), and the download
-// site that ElsaRix and the update code fetch latest.txt and the version zips from, served out of
-// a folder. Plain HTTP on 127.0.0.1.
+// sites that ElsaRix and the update code fetch latest.txt and the version zips from, served out of
+// a folder with one subfolder per site's host name. Plain HTTP on 127.0.0.1, and the same over TLS
+// (StartTls) for the https sites whose names services.sh maps to this machine.
 using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -15,12 +19,18 @@ namespace Cloud
         private readonly HttpListener _listener = new HttpListener();
         private readonly StateFile _state;
         private readonly string _downloads;
+        private readonly int _port;
+        private TcpListener _tls;
 
         internal HttpEndpoints(StateFile state, string downloads, int port)
         {
             _state = state;
             _downloads = downloads == null ? null : Path.GetFullPath(downloads);
+            _port = port;
             _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            // Requests come with the site's name as Host: the listener answers each site of the downloads folder.
+            foreach (var site in _downloads == null ? [] : Directory.GetDirectories(_downloads).Select(Path.GetFileName).Where(h => h != "127.0.0.1"))
+                _listener.Prefixes.Add($"http://{site}:{port}/");
         }
 
         internal void Start()
@@ -38,7 +48,44 @@ namespace Cloud
             });
         }
 
-        internal void Stop() => _listener.Stop();
+        /// <summary>
+        /// The same endpoints over TLS (HttpListener has none on Linux): each connection to
+        /// 127.0.0.1:httpsPort is decrypted with the certificate and piped both ways to the plain listener.
+        /// </summary>
+        internal void StartTls(int httpsPort, string certFile, string keyFile)
+        {
+            var certificate = X509Certificate2.CreateFromPemFile(certFile, keyFile);
+            _tls = new TcpListener(IPAddress.Loopback, httpsPort);
+            _tls.Start();
+            Task.Run(async () =>
+            {
+                while (true)
+                {
+                    TcpClient client;
+                    try { client = await _tls.AcceptTcpClientAsync(); }
+                    catch { return; }
+                    _ = Task.Run(async () =>
+                    {
+                        using var tls = new SslStream(client.GetStream());
+                        using var plain = new TcpClient();
+                        try
+                        {
+                            await tls.AuthenticateAsServerAsync(certificate);
+                            await plain.ConnectAsync(IPAddress.Loopback, _port);
+                            await Task.WhenAny(tls.CopyToAsync(plain.GetStream()), plain.GetStream().CopyToAsync(tls));
+                        }
+                        catch { }
+                        client.Dispose();
+                    });
+                }
+            });
+        }
+
+        internal void Stop()
+        {
+            _tls?.Stop();
+            _listener.Stop();
+        }
 
         private void Handle(HttpListenerContext context)
         {
@@ -76,9 +123,11 @@ namespace Cloud
                 }
                 else
                 {
-                    string file = _downloads == null ? null : Path.GetFullPath(Path.Combine(_downloads, Uri.UnescapeDataString(path).TrimStart('/')));
+                    // A GET is the file <downloads>/<host>/<path>: the sites differ by host name only.
+                    string site = context.Request.Url.Host + path;
+                    string file = _downloads == null ? null : Path.GetFullPath(Path.Combine(_downloads, Uri.UnescapeDataString(site)));
                     bool found = file != null && file.StartsWith(_downloads + Path.DirectorySeparatorChar) && File.Exists(file);
-                    _state.Update(s => s.Record("http", path, null)["status"] = found ? 200 : 404);
+                    _state.Update(s => s.Record("http", site, null)["status"] = found ? 200 : 404);
                     if (found)
                         Write(context, 200, file.EndsWith(".zip") ? "application/zip" : "text/plain", File.ReadAllBytes(file));
                     else

@@ -19,7 +19,7 @@ namespace Cloud
             if (args.Length == 0 || (args[0] != "send" && args[0] != "serve"))
             {
                 Console.Error.WriteLine("usage: Cloud send --queue Q --action A [--version v] [--method m] [--params JSON] --keys JSON [--vhost V] [--response-type SingleResponse|JObjectChunk|FileChunk] [--rmq-host H --rmq-user U --rmq-pass P] [--timeout S]");
-                Console.Error.WriteLine("       Cloud serve --state F --http-port P --keys JSON [--downloads DIR] [--rmq-host H --rmq-user U --rmq-pass P] [--vhost-default V]");
+                Console.Error.WriteLine("       Cloud serve --state F --http-port P --keys JSON [--downloads DIR] [--https-port P [--tls-cert F --tls-key F]] [--rmq-host H --rmq-user U --rmq-pass P] [--vhost-default V]");
                 return 64;
             }
             var options = new Dictionary<string, string>();
@@ -108,6 +108,8 @@ namespace Cloud
             int port = int.Parse(Opt(options, "http-port"));
             var http = new HttpEndpoints(state, Opt(options, "downloads"), port);
             http.Start();
+            if (Opt(options, "https-port") != null)
+                http.StartTls(int.Parse(Opt(options, "https-port")), Opt(options, "tls-cert", "CLOUD_TLS_CERT"), Opt(options, "tls-key", "CLOUD_TLS_KEY"));
 
             // GetSecuredAMQPConfig sends to "auth-receiver" on "/", GetDefaultAMQPConfig to
             // "open-auth-receiver" on the default vhost: one handler and connection each.
@@ -121,7 +123,7 @@ namespace Cloud
                 handler.Connect();
                 handlers.Add(handler);
             }
-            Console.WriteLine($"serving: auth-receiver on \"/\", open-auth-receiver on \"{defaultVhost}\", http://127.0.0.1:{port}/");
+            Console.WriteLine($"serving: auth-receiver on \"/\", open-auth-receiver on \"{defaultVhost}\", http://127.0.0.1:{port}/" + (Opt(options, "https-port") == null ? "" : $", https on 127.0.0.1:{Opt(options, "https-port")}"));
 
             var stop = new ManualResetEventSlim();
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
