@@ -83,8 +83,9 @@ namespace RPCServer.Library
                         try
                         {
                             // A drive entry without drivePath throws. The per-drive catch logs it
-                            // and moves on to the next drive.
-                            string path = drive["drivePath"].ToString();
+                            // and moves on to the next drive. Lowercase, as FileService.GetDrivePath
+                            // hands the path to CheckAccess, so the cache keys match its lookups.
+                            string path = drive["drivePath"].ToString().ToLower();
                             if (string.IsNullOrEmpty(path))
                             {
                                 continue;

@@ -44,7 +44,7 @@ namespace RPCServer.Library
             response.Add("data", data);
 
             sender.Send("chunk", 200, response);
-            currentBytes += size;
+            currentBytes += data.Length;
         }
     }
 }

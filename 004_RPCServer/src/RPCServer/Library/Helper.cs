@@ -126,7 +126,6 @@ namespace RPCServer.Library
         public static void ImpersonateDispose(ImpersonateService impersonate)
         {
             impersonate?.SafeTokenHandle.Dispose();
-            impersonate?.Close();
         }
 
         public static void SendException(Exception ex, Sender sender)

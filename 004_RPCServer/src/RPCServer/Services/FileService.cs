@@ -153,7 +153,7 @@ namespace RPCServer.Services
                     {
                         lock (result)
                         {
-                            cs.ThresholdReached(result);
+                            cs.ThresholdReached(result, result.Count);
                             result.Clear();
                         }
                     };
@@ -199,7 +199,7 @@ namespace RPCServer.Services
                     {
                         lock (result)
                         {
-                            cs.ThresholdReached(result);
+                            cs.ThresholdReached(result, result.Count);
                             result.Clear();
                         }
                     }
@@ -1303,6 +1303,8 @@ namespace RPCServer.Services
                 {
                     throw new Exception("404:File Not Found");
                 }
+
+                throw;
             }
             finally
             {
