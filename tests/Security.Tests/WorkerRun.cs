@@ -28,7 +28,7 @@ namespace Security.Tests
             {
                 DbHost = Services.Get("DB_HOST"), DbPort = int.Parse(Services.Get("DB_PORT")), DbUser = Services.Get("DB_USER"), DbPass = Services.Get("DB_PASS"), DbName = Services.Get("DB_NAME"),
                 LdapDomain = Services.Get("AD_REALM").ToLower(), LdapPath = Services.Get("AD_HOST"), LdapPort = int.Parse(Services.Get("AD_LDAP_PORT")), LdapUser = Services.Get("AD_ADMIN_UPN"), LdapPass = Services.Get("AD_ADMIN_PW"),
-                Domains = new Dictionary<string, List<string>> { { Services.Get("AD_REALM").ToLower(), new List<string> { Services.Get("AD_HOST") } } },
+                Domains = new Dictionary<string, List<string>> { { Services.Get("AD_REALM").ToLower(), new List<string> { "dc1" } } }, // DC names as the code joins them: "<dc>.<domain>" (services.sh provisions dc1)
                 CheckldapHeartBeat = false, UseGroupMappings = true,
             };
             configure?.Invoke(Rpc, dorrivio);

@@ -110,7 +110,8 @@ namespace GarriLor.Library
                         if (responseType == ResponseType.JObjectChunk)
                         {
 
-                            JArray arr = (JArray)obj["response"];
+                            // A chunk that is one object (a map such as getFQNs' or getMembers') is kept as one item.
+                            JArray arr = obj["response"] as JArray ?? new JArray(obj["response"]);
                             // JArray.Merge appends the items by default, keeping arrival order.
                             ResultArray.Merge(arr);
                         }
@@ -142,6 +143,8 @@ namespace GarriLor.Library
                             else
                                 tcs.TrySetResult(((JObject)obj["response"]).ToString());
                         }
+                        else
+                            tcs.TrySetResult(obj); // a single response: the "done" reply itself
 
                         ChunkCount = 0;
                         break;

@@ -974,7 +974,8 @@ namespace ADBusinessLogic.Controllers
                 Configs.logger.LogDebug("Checking password using Protocols method...");
                 using (LdapConnection connection = new LdapConnection(domain))
                 {
-                    System.Net.NetworkCredential credential = new System.Net.NetworkCredential(user, password);
+                    // Off Windows the bind is a simple bind (RPCServer.csproj), which needs the name with its domain.
+                    System.Net.NetworkCredential credential = new System.Net.NetworkCredential(OperatingSystem.IsWindows() || user.Contains('@') ? user : user + "@" + domain, password);
                     connection.Credential = credential;
                     connection.Bind();
                 }

@@ -237,7 +237,10 @@ namespace RPCServer.Models
 
                 foreach (SearchResult sr in src)
                 {
-                    userPropertiesList.Add(ADSearcher.GetAllPropertiesFromSr(sr));
+                    // Tagged with the domain its DN names, as the other lookups tag theirs; AuthenticateGC reads it.
+                    var props = ADSearcher.GetAllPropertiesFromSr(sr);
+                    props.Add("domain", Helper.GetDomain(props["distinguishedname"]));
+                    userPropertiesList.Add(props);
                 }
             }
             catch (Exception ex)
