@@ -87,7 +87,7 @@ namespace Security.Tests
             for (var until = DateTime.Now.AddSeconds(seconds); !done(); Thread.Sleep(200))
             {
                 Assert.False(process.HasExited, $"the worker exited waiting for {what}:\n" + string.Join("\n", Output));
-                if (DateTime.Now > until) throw new TimeoutException($"waiting for {what}:\n" + string.Join("\n", Output));
+                if (DateTime.Now > until) { Dispose(); throw new TimeoutException($"waiting for {what}:\n" + string.Join("\n", Output)); }
             }
         }
 
