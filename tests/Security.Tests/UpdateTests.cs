@@ -7,21 +7,6 @@ using Newtonsoft.Json.Linq;
 using RPCServer.Library;
 using Xunit;
 
-/// <summary>
-/// Loaded into the worker through DOTNET_STARTUP_HOOKS before its Main: ElsaRix's download sites are
-/// https URLs in public static fields that no setting overrides, so this points them at the cloud
-/// stand-in's plain HTTP for the run (the worker's own code is left as it is).
-/// </summary>
-internal static class StartupHook
-{
-    public static void Initialize()
-    {
-        ElsaRix.url = Environment.GetEnvironmentVariable("UPDATE_TESTS_PREVIEW_URL");
-        ElsaRix.stableUrl = Environment.GetEnvironmentVariable("UPDATE_TESTS_STABLE_URL");
-        Environment.SetEnvironmentVariable("DOTNET_STARTUP_HOOKS", null); // not for the updater it starts
-    }
-}
-
 namespace Security.Tests
 {
     /// <summary>
@@ -38,15 +23,12 @@ namespace Security.Tests
         public void UpdateDorrivioFetchesTheLatestOfItsChannelAndStartsTheUpdater()
         {
             var downloads = Directory.CreateTempSubdirectory("downloads").FullName;
-            Directory.CreateDirectory(Path.Combine(downloads, "preview"));
-            File.WriteAllText(Path.Combine(downloads, "preview/latest.txt"), "1.2.3\n");
-            BuildZip(Path.Combine(downloads, "preview/dorrivio-1-2-3.zip"));
+            // ElsaRix's two sites (services.sh maps their names here): Preview at downloads.example, Stable at stable-downloads.example.
+            Directory.CreateDirectory(Path.Combine(downloads, "downloads.example/dorrivio"));
+            File.WriteAllText(Path.Combine(downloads, "downloads.example/dorrivio/latest.txt"), "1.2.3\n");
+            BuildZip(Path.Combine(downloads, "downloads.example/dorrivio/dorrivio-1-2-3.zip"));
             using var cloud = new CloudRun(downloads);
-            using var worker = new WorkerRun(true, environment: new Dictionary<string, string>
-            {
-                { "DOTNET_STARTUP_HOOKS", typeof(UpdateTests).Assembly.Location },
-                { "UPDATE_TESTS_PREVIEW_URL", cloud.Url + "/preview" }, { "UPDATE_TESTS_STABLE_URL", cloud.Url + "/stable" },
-            });
+            using var worker = new WorkerRun(true);
             InstallUpdater(worker);
             File.WriteAllText(Path.Combine(worker.Connector, "CyvoTro ADConnector/channel.conf"), "Preview");
 
@@ -56,12 +38,12 @@ namespace Security.Tests
             Assert.Equal(new[] { "1.2.3" }, Started(worker));
             Assert.True(File.Exists(Path.Combine(worker.Root, "old/ElsaRix.exe")));
             Assert.False(File.Exists(Path.Combine(worker.Root, "build.zip")));
-            Assert.Equal(new[] { "/preview/latest.txt", "/preview/dorrivio-1-2-3.zip" }, cloud.Requested());
+            Assert.Equal(new[] { "downloads.example/dorrivio/latest.txt", "downloads.example/dorrivio/dorrivio-1-2-3.zip" }, cloud.Requested());
 
             // A version the site does not have: the reply says so and the worker goes on.
             reply = (JObject)worker.Send("updateDorrivio", new { dorrivioVersion = "9.9.9" });
             Assert.Equal((500, "Failed to start update."), ((int)reply["status"], (string)reply["response"]));
-            Assert.Equal("/preview/dorrivio-9-9-9.zip", cloud.Requested().Last());
+            Assert.Equal("downloads.example/dorrivio/dorrivio-9-9-9.zip", cloud.Requested().Last());
             Assert.Equal(200, (int)((JObject)worker.Send("getStatus"))["status"]);
 
             // updateShard hands the updater "restart" (ElsaRix.Restart) after its reply.
@@ -160,12 +142,11 @@ namespace Security.Tests
             return File.ReadAllLines(file);
         }
 
-        /// <summary>The cloud stand-in serving a downloads folder over plain HTTP on 127.0.0.1.</summary>
+        /// <summary>The cloud stand-in serving a downloads folder (one subfolder per site) over https on 127.0.0.1:443.</summary>
         sealed class CloudRun : IDisposable
         {
             readonly string state = Path.Combine(Directory.CreateTempSubdirectory("cloud").FullName, "state.json");
             readonly Process process;
-            public readonly string Url;
 
             public CloudRun(string downloads)
             {
@@ -173,10 +154,9 @@ namespace Security.Tests
                 listener.Start();
                 int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
                 listener.Stop();
-                Url = $"http://127.0.0.1:{port}";
                 var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
                 foreach (var arg in new[] { Path.Combine(Services.Root, "stubs/Cloud", Output, "Cloud.dll"), "serve", "--state", state, "--http-port", port.ToString(),
-                    "--keys", JsonConvert.SerializeObject(Services.Keys), "--downloads", downloads,
+                    "--https-port", "443", "--tls-cert", Services.Get("CLOUD_TLS_CERT"), "--tls-key", Services.Get("CLOUD_TLS_KEY"), "--keys", JsonConvert.SerializeObject(Services.Keys), "--downloads", downloads,
                     "--rmq-host", Services.Get("RMQ_HOST"), "--rmq-user", Services.Get("RMQ_USER"), "--rmq-pass", Services.Get("RMQ_PASS") })
                     info.ArgumentList.Add(arg);
                 process = Process.Start(info);
@@ -186,7 +166,7 @@ namespace Security.Tests
                 Assert.True(line != null && line.StartsWith("serving"), "the cloud stand-in did not start: " + line);
             }
 
-            /// <summary>The paths the stand-in was asked for over HTTP, in order.</summary>
+            /// <summary>The host and path of each GET the stand-in was asked for, in order.</summary>
             public string[] Requested() =>
                 JObject.Parse(File.ReadAllText(state))["log"].Where(e => (string)e["via"] == "http").Select(e => (string)e["name"]).ToArray();
 
