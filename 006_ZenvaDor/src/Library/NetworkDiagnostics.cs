@@ -228,6 +228,8 @@ namespace ZenvaDor.Library
                             IBasicProperties properties = channel.CreateBasicProperties();
                             // An unread message expires after 30000 ms, which is 30 seconds.
                             properties.Expiration = "30000";
+                            // GarriLor's RPCHandler takes no request without a correlation id.
+                            properties.CorrelationId = queueGuid;
 
                             JObject req = new JObject();
                             req.Add("action", "testConnection");
