@@ -175,7 +175,7 @@ namespace ADBusinessLogic.Library
         [Transaction]
         public static bool TestMySql(string mySqlHost, string mySqlUser, string mySqlPass, int mySqlPort, string mySqlDb, string sshHost, string sshUser, string sshPass, bool requiresSshKey)
         {
-            SshClient ssh;
+            SshClient ssh = null;
 
             // setup mysql conn builder
             MySqlConnectionStringBuilder connBuilder = new MySqlConnectionStringBuilder();
@@ -261,8 +261,9 @@ namespace ADBusinessLogic.Library
             finally
             {
                 // Runs after both the success and the failure path, so the test leaves no open
-                // connection.
+                // connection, and its tunnel frees local port 22 for the next test.
                 conn.Close();
+                ssh?.Dispose();
             }
 
             //If we successfully connected and disconnected, return true

@@ -1,0 +1,103 @@
+using System.Net;
+using System.Net.Sockets;
+using ADBusinessLogic.Configurations;
+using Newtonsoft.Json.Linq;
+using RPCServer.Library;
+using Xunit;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// Configuration, registration and deactivation jobs sent to the running worker; each reads back
+    /// the config files the worker writes.
+    /// </summary>
+    public class ConfigAndRegistrationTests : IDisposable
+    {
+        WorkerRun worker;
+        string Service => Path.GetFileName(worker.Root);
+
+        public void Dispose() => worker?.Dispose();
+
+        JObject Send(string action, object args = null) => (JObject)worker.Send(action, args);
+        static string Encrypt(string rowKey, string text) { RPCServer.Library.Crypto.SetKeys(Services.Keys); return RPCServer.Library.Crypto.Encrypt2(rowKey, text); }
+
+        /// <summary>dorrivio.conf as the worker wrote it.</summary>
+        DorrivioConfig Written()
+        {
+            lock (typeof(Configs))
+            {
+                Configs.configDirectory = worker.Root;
+                Configs.ReadConfigs();
+                return Configs.dorrivioConfig;
+            }
+        }
+
+        [Fact]
+        public void MysqlIsTestedAndUpdatedDirectlyAndThroughTheSshTunnel()
+        {
+            using var relay = new SshRelay();
+            worker = new WorkerRun(true);
+            string host = Services.Get("DB_HOST"), user = Services.Get("DB_USER"), db = Services.Get("DB_NAME"), sshUser = Services.Get("SSH_USER");
+            int port = int.Parse(Services.Get("DB_PORT"));
+            string pass = Encrypt(host, Services.Get("DB_PASS")), sshPass = Encrypt(SshRelay.Host, Services.Get("SSH_PASS"));
+            object Args(string dbPass, string sshHost = "", string sshPassword = "", bool key = false) =>
+                new { mySqlHost = host, mySqlUser = user, mySqlPass = dbPass, mySqlPort = port, mySqlDb = db, sshHost, sshUser, sshPass = sshPassword, requiresSshKey = key };
+
+            Assert.Equal(200, (int)Send("testMysql", Args(pass))["status"]);
+            // A wrong password is answered, not thrown.
+            var wrong = Send("testMysql", Args(Encrypt(host, "wrong")));
+            Assert.Equal((400, "Failed to connect to MySQL."), ((int)wrong["status"], (string)wrong["response"]["message"]));
+            Assert.Equal(200, (int)Send("testMysql", Args(pass, SshRelay.Host, sshPass))["status"]);
+            Assert.Equal(400, (int)Send("testMysql", Args(pass, SshRelay.Host, Encrypt(SshRelay.Host, "wrong")))["status"]);
+            // The key file where the code reads it: the x86 Program Files folder is empty here, so the
+            // Windows path is one file name in the connector folder.
+            File.Copy(Services.Get("SSH_KEY"), Path.Combine(worker.Connector, @"\CyvoTro ADConnector\services\" + Service + @"\key.txt"));
+            Assert.Equal(200, (int)Send("testMysql", Args(pass, SshRelay.Host, "", true))["status"]);
+            Assert.Equal(3, relay.Connections);
+
+            // updateMysql: settings the database refuses are answered 422 and rolled back.
+            var refused = Send("updateMysql", Args(Encrypt(host, "wrong")));
+            Assert.Equal((422, "Failed to initialize database using new configs."), ((int)refused["status"], (string)refused["response"]["message"]));
+            // The reply goes out before the rollback rewrites dorrivio.conf.
+            worker.WaitFor(() => Written().DbPass == Services.Get("DB_PASS"), "the rollback");
+            // Through the tunnel with the key: stored decrypted, and the worker's database now goes through it.
+            Assert.Equal(200, (int)Send("updateMysql", Args(pass, SshRelay.Host, "", true))["status"]);
+            var written = Written();
+            Assert.Equal((SshRelay.Host, sshUser, true, Services.Get("DB_PASS")), (written.SshHost, written.SshUser, written.RequiresSshKey, written.DbPass));
+            Assert.True(worker.Printed("Configs updated: database"));
+            Assert.True(4 == relay.Connections, string.Join("\n", worker.Output));
+            Assert.False(string.IsNullOrEmpty((string)Send("getInfo")["response"]["info"]["dbVersion"]));
+        }
+
+        /// <summary>
+        /// The code reaches SSH on port 22 (no port setting); the services' sshd listens on SSH_PORT,
+        /// so 127.0.0.2:22 relays to it (127.0.0.1:22 is where testMysql binds its tunnel's local end).
+        /// </summary>
+        sealed class SshRelay : IDisposable
+        {
+            public const string Host = "127.0.0.2";
+            readonly TcpListener listener = new TcpListener(IPAddress.Parse(Host), 22);
+            int connections;
+            public int Connections => connections;
+
+            public SshRelay()
+            {
+                listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                listener.Start();
+                Task.Run(async () =>
+                {
+                    while (true)
+                    {
+                        var client = await listener.AcceptTcpClientAsync();
+                        Interlocked.Increment(ref connections);
+                        var server = new TcpClient(Services.Get("SSH_HOST"), int.Parse(Services.Get("SSH_PORT")));
+                        _ = Task.WhenAny(client.GetStream().CopyToAsync(server.GetStream()), server.GetStream().CopyToAsync(client.GetStream()))
+                            .ContinueWith(t => { client.Dispose(); server.Dispose(); });
+                    }
+                });
+            }
+
+            public void Dispose() => listener.Stop();
+        }
+    }
+}
