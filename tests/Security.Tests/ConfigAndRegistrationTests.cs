@@ -69,6 +69,27 @@ namespace Security.Tests
             Assert.False(string.IsNullOrEmpty((string)Send("getInfo")["response"]["info"]["dbVersion"]));
         }
 
+        [Fact]
+        public void LdapIsTestedAndUpdated()
+        {
+            worker = new WorkerRun(true);
+            string domain = Services.Get("AD_REALM").ToLower(), user = Services.Get("AD_ADMIN_UPN");
+            object Args(string password, bool ssl = false, bool useUPN = false) =>
+                new { ldapDomain = domain, ldapPort = int.Parse(Services.Get(ssl ? "AD_LDAPS_PORT" : "AD_LDAP_PORT")), ldapPath = Services.Get("AD_BASE_DN"), ldapUser = user, ldapPass = Encrypt(domain, password), ldapSsl = ssl, useUPN };
+
+            Assert.Equal(200, (int)Send("testLdap", Args(Services.Get("AD_ADMIN_PW")))["status"]);
+            Assert.Equal(200, (int)Send("testLdap", Args(Services.Get("AD_ADMIN_PW"), true))["status"]);
+            var failed = Send("testLdap", Args("wrong"));
+            Assert.Equal((400, "Failed connection", Service), ((int)failed["status"], (string)failed["response"]["message"], (string)failed["response"]["serviceName"]));
+
+            // updateLdap: LDAPS and UPN logons, the password stored decrypted; the worker's lookups go on with them.
+            Assert.Equal(200, (int)Send("updateLdap", Args(Services.Get("AD_ADMIN_PW"), true, true))["status"]);
+            var written = Written();
+            Assert.Equal((true, true, 636, Services.Get("AD_ADMIN_PW")), (written.LdapSsl, written.UseUpn, written.LdapPort, written.LdapPass));
+            Assert.True(worker.Printed("Configs updated: ldap"));
+            Assert.Equal(200, (int)((JObject)worker.Send("getUserDn", new { username = "alice", domain }, "v2"))["status"]);
+        }
+
         /// <summary>
         /// The code reaches SSH on port 22 (no port setting); the services' sshd listens on SSH_PORT,
         /// so 127.0.0.2:22 relays to it (127.0.0.1:22 is where testMysql binds its tunnel's local end).
