@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Management;
+using System.ServiceProcess;
 using System.Net.Sockets;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
@@ -22,7 +24,7 @@ namespace Security.Tests
     public class ZenvaDorLibraryTests
     {
         /// <summary>A config as the pages fill it, its files in a folder of their own.</summary>
-        static Config NewConfig(string folder = null)
+        internal static Config NewConfig(string folder = null)
         {
             folder ??= Directory.CreateTempSubdirectory("wizard").FullName;
             var config = ConfigWriter.currentConfig = new Config { rpcConfigFile = Path.Combine(folder, "rpc.conf"), dorrivioConfigFile = Path.Combine(folder, "dorrivio.conf") };
@@ -284,6 +286,103 @@ namespace Security.Tests
             {
                 if (!process.HasExited) { process.Kill(true); process.WaitForExit(); }
             }
+        }
+    }
+
+    [CollectionDefinition("ZenvaDor program files", DisableParallelization = true)]
+    public class ZenvaDorProgramFilesCollection { }
+
+    /// <summary>
+    /// The wizard's jobs on the Program Files folders. Their Windows paths ("\CyvoTro ADConnector\...",
+    /// Program Files being empty here) are names in the working directory, so each runs in a folder
+    /// of its own as the working directory, apart from every other test.
+    /// </summary>
+    [Collection("ZenvaDor program files")]
+    public class ZenvaDorProgramFilesTests
+    {
+        const string ServicesFolder = @"\CyvoTro ADConnector\services\";
+
+        static void InProgramFiles(Action<string> job)
+        {
+            string cwd = Environment.CurrentDirectory, run = Directory.CreateTempSubdirectory("programfiles").FullName;
+            Environment.CurrentDirectory = run;
+            try { job(run); }
+            finally { Environment.CurrentDirectory = cwd; Directory.Delete(run, true); }
+        }
+
+        [Fact]
+        public void UpdateServiceCopiesTheSourceAndRecordsItsVersionForTheWorker()
+        {
+            InProgramFiles(_ =>
+            {
+                File.WriteAllText(@"\CyvoTro ADConnector\setup\version", "{\"dorrivio\": \"2024.06.01\"}");
+                Directory.CreateDirectory(@"\CyvoTro ADConnector\source\connector");
+                File.WriteAllText(Path.Combine(@"\CyvoTro ADConnector\source\connector", "RPCServer.exe"), "new build");
+                Directory.CreateDirectory(@"\CyvoTro ADConnector\source\updater");
+                Directory.CreateDirectory(ServicesFolder + @"svc\connector");
+                Directory.CreateDirectory(ServicesFolder + @"svc\updater");
+                // The service's config as the worker writes it.
+                Assert.True(Configs.WriteConfig(ServicesFolder + @"svc\dorrivio.conf", new DorrivioConfig { DorrivioVersion = "2024.01.01" }));
+
+                // As ServicePage.UpdateServiceProcess calls it.
+                ServiceControl.serviceName = "svc";
+                Assert.True(ElsaRix.UpdateService("svc"));
+                Assert.Equal("new build", File.ReadAllText(Path.Combine(ServicesFolder + @"svc\connector", "RPCServer.exe")));
+                Assert.True(Directory.Exists(Path.Combine(ServicesFolder + @"svc\old", "connector")));
+                var config = JsonConvert.DeserializeObject<DorrivioConfig>(Crypto.Decrypt2(string.Empty, File.ReadAllText(ServicesFolder + @"svc\dorrivio.conf")));
+                Assert.Equal("2024.06.01", config.DorrivioVersion);
+            });
+        }
+
+        [Fact]
+        public void ServiceControlInstallsStartsStopsAndUninstallsTheService()
+        {
+            string name = "zd-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string stateDir = Directory.CreateTempSubdirectory("svcstate").FullName;
+            Environment.SetEnvironmentVariable("SERVICE_STATE_DIR", stateDir);
+            InProgramFiles(run =>
+            {
+                // The service folder with the DistributedTenantClient build as its connector, and the
+                // wizard's configs; InstallService's Windows path to the executable links to it.
+                string folder = Path.Combine(run, "services", name);
+                string build = Path.Combine(Services.Root, "003_DistributedTenantClient", Path.GetRelativePath(Path.Combine(Services.Root, "tests/Security.Tests"), AppContext.BaseDirectory));
+                foreach (var file in Directory.GetFiles(build, "*", SearchOption.AllDirectories))
+                {
+                    var target = Path.Combine(folder, "connector", Path.GetRelativePath(build, file));
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    File.Copy(file, target);
+                }
+                File.CreateSymbolicLink(ServicesFolder + name + @"\connector\DistributedTenantClient.exe", Path.Combine(folder, "connector/DistributedTenantClient"));
+                ZenvaDorLibraryTests.NewConfig(folder).WriteConfig();
+                ServiceControl.serviceName = name;
+                try
+                {
+                    // RegisterPage.Start: install, start, wait for it, then the pairing code its worker made.
+                    Assert.False(ServiceControl.CheckIfServiceInstalled());
+                    ServiceControl.InstallService();
+                    Assert.True(ServiceControl.CheckIfServiceInstalled());
+                    ServiceControl.StartService(name);
+                    Assert.True(ServiceControl.CheckIfServiceStarted().Wait(TimeSpan.FromSeconds(30)));
+                    Assert.Equal(ServiceControllerStatus.Running, ServiceControl.GetStatus());
+                    string code = "Failed";
+                    for (int i = 0; i < 6 && code == "Failed"; i++) code = ConfigWriter.GetPairingCode().Result;
+                    Assert.NotEqual("Failed", code);
+
+                    // ServicePage: stop with the process id WMI gives, then remove.
+                    int pid = Convert.ToInt32(new ManagementObject($"Win32_Service.Name='{name}'")["ProcessId"]);
+                    ServiceControl.StopService(name, pid);
+                    Assert.Equal(ServiceControllerStatus.Stopped, ServiceControl.GetStatus());
+                    ServiceControl.UninstallService();
+                    Assert.False(ServiceControl.CheckIfServiceInstalled());
+                }
+                finally
+                {
+                    foreach (var p in Process.GetProcesses().Where(p => { try { return p.MainModule?.FileName?.StartsWith(folder) == true; } catch { return false; } }))
+                        p.Kill(true);
+                    Environment.SetEnvironmentVariable("SERVICE_STATE_DIR", null);
+                    Directory.Delete(stateDir, true);
+                }
+            });
         }
     }
 }

@@ -255,9 +255,9 @@ namespace ZenvaDor.Library
                 {
                     controller.Stop();
                 }
-                controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(3));
-                // The service is still up after 3 seconds, so the given process is killed as a
-                // fallback.
+                // A service still up after 3 seconds throws the timeout here; its process is then
+                // killed as a fallback.
+                try { controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(3)); } catch (System.ServiceProcess.TimeoutException) { }
                 if (controller.Status != ServiceControllerStatus.Stopped)
                 {
                     try
@@ -285,14 +285,14 @@ namespace ZenvaDor.Library
         }
         public static void CreateServiceFolder()
         {
-            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\ClassLink ADConnector\services\" + serviceName);
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\CyvoTro ADConnector\services\" + serviceName);
         }
         public static void DeleteServiceFiles()
         {
             try
             {
-                Directory.Delete(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\ClassLink ADConnector\services\" + serviceName, true);
-                string logFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\ClassLink ADConnector\logs\" + serviceName;
+                Directory.Delete(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\CyvoTro ADConnector\services\" + serviceName, true);
+                string logFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\CyvoTro ADConnector\logs\" + serviceName;
                 if (Directory.Exists(logFolder))
                 {
                     Directory.Delete(logFolder, true);
@@ -305,10 +305,10 @@ namespace ZenvaDor.Library
         }
         public static void CopyIntoServiceFolder()
         {
-            DirectoryInfo dSource = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\ClassLink ADConnector\source\connector");
-            DirectoryInfo dTarget = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\ClassLink ADConnector\services\" + serviceName + @"\connector");
-            DirectoryInfo uSource = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\ClassLink ADConnector\source\updater");
-            DirectoryInfo uTarget = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\ClassLink ADConnector\services\" + serviceName + @"\updater");
+            DirectoryInfo dSource = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\CyvoTro ADConnector\source\connector");
+            DirectoryInfo dTarget = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\CyvoTro ADConnector\services\" + serviceName + @"\connector");
+            DirectoryInfo uSource = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\CyvoTro ADConnector\source\updater");
+            DirectoryInfo uTarget = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\CyvoTro ADConnector\services\" + serviceName + @"\updater");
 
             CopyFolder(dSource, dTarget, true);
             CopyFolder(uSource, uTarget, true);

@@ -31,7 +31,9 @@ namespace ZenvaDor.Pages
                 // is fetched only after it has started.
                 if (!ServiceControl.CheckIfServiceInstalled())
                 {
+                    // Installing registers the service; it runs once started.
                     ServiceControl.InstallService();
+                    ServiceControl.StartService(ServiceControl.serviceName);
                 }
                 else
                 {
