@@ -19,6 +19,7 @@ namespace Security.Tests
         public void Dispose() => worker?.Dispose();
 
         JObject Send(string action, object args = null) => (JObject)worker.Send(action, args);
+        void Logged(string text) => worker.WaitFor(() => worker.Printed(text), text);
         static string Encrypt(string rowKey, string text) { RPCServer.Library.Crypto.SetKeys(Services.Keys); return RPCServer.Library.Crypto.Encrypt2(rowKey, text); }
 
         /// <summary>dorrivio.conf as the worker wrote it.</summary>
@@ -64,7 +65,7 @@ namespace Security.Tests
             Assert.Equal(200, (int)Send("updateMysql", Args(pass, SshRelay.Host, "", true))["status"]);
             var written = Written();
             Assert.Equal((SshRelay.Host, sshUser, true, Services.Get("DB_PASS")), (written.SshHost, written.SshUser, written.RequiresSshKey, written.DbPass));
-            Assert.True(worker.Printed("Configs updated: database"));
+            Logged("Configs updated: database");
             Assert.True(4 == relay.Connections, string.Join("\n", worker.Output));
             Assert.False(string.IsNullOrEmpty((string)Send("getInfo")["response"]["info"]["dbVersion"]));
         }
@@ -86,8 +87,94 @@ namespace Security.Tests
             Assert.Equal(200, (int)Send("updateLdap", Args(Services.Get("AD_ADMIN_PW"), true, true))["status"]);
             var written = Written();
             Assert.Equal((true, true, 636, Services.Get("AD_ADMIN_PW")), (written.LdapSsl, written.UseUpn, written.LdapPort, written.LdapPass));
-            Assert.True(worker.Printed("Configs updated: ldap"));
+            Logged("Configs updated: ldap");
             Assert.Equal(200, (int)((JObject)worker.Send("getUserDn", new { username = "alice", domain }, "v2"))["status"]);
+        }
+
+        [Fact]
+        public void DirectoryDatabaseAndOpenSettingsAreWrittenAndActedOn()
+        {
+            worker = new WorkerRun(true);
+            string domain = Services.Get("AD_REALM").ToLower();
+            // Domain names are stored lowercased; the worker's DC list follows.
+            var domains = new[] { new { domain = Services.Get("AD_REALM"), domainController = "dc1" } };
+            Assert.Equal(200, (int)Send("updateDomainControllers", new { domains })["status"]);
+            Assert.Equal(new[] { "dc1" }, Written().Domains[domain]);
+            Logged("Configs updated: domain controllers");
+            Assert.True((bool)((JObject)worker.Send("getDomainDCs", null, "v1"))["response"][domain]["dc1"]["IsSelected"]);
+
+            Assert.Equal(200, (int)Send("updateFullConfigs", new {
+                mySqlHost = Services.Get("DB_HOST"), mySqlUser = Services.Get("DB_USER"), mySqlPass = Encrypt(Services.Get("DB_HOST"), Services.Get("DB_PASS")), mySqlPort = int.Parse(Services.Get("DB_PORT")),
+                mySqlDb = Services.Get("DB_NAME"), sshHost = "", sshUser = "", sshPass = "", requiresSshKey = false, ldapDomain = domain, ldapPort = int.Parse(Services.Get("AD_LDAPS_PORT")),
+                ldapPath = Services.Get("AD_BASE_DN"), ldapUser = Services.Get("AD_ADMIN_UPN"), ldapPass = Encrypt(domain, Services.Get("AD_ADMIN_PW")), ldapSsl = true, useUPN = true, domains, useMappings = false })["status"]);
+            var written = Written();
+            Assert.Equal((Services.Get("DB_PASS"), Services.Get("AD_ADMIN_PW"), true, true, false), (written.DbPass, written.LdapPass, written.LdapSsl, written.UseUpn, written.UseGroupMappings));
+            Logged("Configs updated: all configs");
+            // Group mappings off: the drive cache starts; the lookups go on over LDAPS.
+            Logged("DriveCache:");
+            Assert.Equal(200, (int)((JObject)worker.Send("getUserDn", new { username = "alice", domain }, "v2"))["status"]);
+
+            // updateConfigs takes any named field and answers the config without its passwords.
+            var reply = (JObject)Send("updateConfigs", new { configParams = new { MaxResults = 50, DriveCachePass = "secret" } })["response"];
+            Assert.Equal(50, (int)reply["MaxResults"]);
+            Assert.Empty(reply.Properties().Where(p => p.Name.EndsWith("Pass")));
+            Assert.Equal((50, "secret"), (Written().MaxResults, Written().DriveCachePass));
+            Logged("Configs updated: dorrivioConfig");
+
+            Assert.Equal(1500, (int)Send("updateOpenConfigs", new { configParams = new { HeartbeatTimeoutMs = 1500 } })["response"]["HeartbeatTimeoutMs"]);
+            Assert.Equal(1500, (int)JObject.Parse(File.ReadAllText(Path.Combine(worker.Root, "open.conf")))["HeartbeatTimeoutMs"]);
+            Logged("Configs updated: openConfig");
+        }
+
+        [Fact]
+        public void MethodsThreadsMappingsShardSentryAndProfileCleanupSettings()
+        {
+            worker = new WorkerRun(true);
+            InstallUpdater();
+
+            Assert.Equal(200, (int)Send("updateMethods", new { newMethods = new Dictionary<string, string> { { "getMembers", "adv" } } })["status"]);
+            Assert.Equal("adv", Written().Methods["getMembers"]);
+            Assert.Equal("adv", (string)((JArray)Send("getActions")["response"]).First(a => (string)a["name"] == "getMembers")["default"]);
+
+            // Threads and the shard take effect through the updater's restart.
+            Assert.Equal(200, (int)Send("updateThreads", new { maxThreads = 7 })["status"]);
+            Assert.Equal(7, Written().WorkerThreads);
+            Assert.Equal(new[] { "restart" }, Started());
+            Assert.Equal("Request received on server " + worker.Rpc.userGuid + " to update shard.", (string)Send("updateShard")["response"]["message"]);
+            Assert.Equal(new[] { "restart", "restart" }, Started(2));
+
+            Assert.Equal(200, (int)Send("updateUseGroupMappings", new { useMappings = false })["status"]);
+            Assert.False(Written().UseGroupMappings);
+            Logged("DriveCache:");
+
+            Assert.Equal(200, (int)Send("updateSentry", new { dsn = "http://key@127.0.0.1:9/1" })["status"]);
+            Assert.Equal("http://key@127.0.0.1:9/1", Written().SentryDSN);
+            Logged("Configs updated: sentry");
+
+            // The profile cleaner runs Wednesdays at 9:05, sparing the listed folders.
+            Assert.Equal(200, (int)Send("updateDelUserProfDirTime", new { dayOfTheWeek = 3, hour = 9, min = 5 })["status"]);
+            Assert.Equal("9:5", Written().TimesToRun_DeleteUserprofileService[DayOfWeek.Wednesday]);
+            Assert.Equal(404, (int)Send("readDeleteUserProfileFoldersIgnoreList")["status"]);
+            Assert.Equal(200, (int)Send("updateDeleteUserProfileFoldersIgnoreList", new { folderNames = new[] { "admin", "svc" } })["status"]);
+            Assert.Equal(new[] { "admin", "svc" }, Written().NamesToIgnoreFrom_DeleteUserprofileService);
+            Assert.Equal(new[] { "admin", "svc" }, Send("readDeleteUserProfileFoldersIgnoreList")["response"].Select(n => (string)n));
+        }
+
+        /// <summary>The updater stand-in where ElsaRix.Restart starts it (../updater/ElsaRix.exe); it records its arguments.</summary>
+        void InstallUpdater()
+        {
+            var build = Path.Combine(Services.Root, "stubs/Updater", Path.GetRelativePath(Path.Combine(Services.Root, "tests/Security.Tests"), AppContext.BaseDirectory));
+            var folder = Directory.CreateDirectory(Path.Combine(worker.Root, "updater")).FullName;
+            foreach (var file in Directory.GetFiles(build)) File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            File.Copy(Path.Combine(build, "Updater"), Path.Combine(folder, "ElsaRix.exe"));
+        }
+
+        /// <summary>The argument lines the updater was started with.</summary>
+        string[] Started(int times = 1)
+        {
+            var file = Path.Combine(worker.Root, "updater/started.txt");
+            worker.WaitFor(() => File.Exists(file) && File.ReadAllLines(file).Length >= times, "the updater to start");
+            return File.ReadAllLines(file);
         }
 
         /// <summary>
