@@ -658,14 +658,13 @@ namespace RPCServer.Models
             Configs.logger.Debug($"[V1-UserHasResetPermission] START - DN: {userDN}, Domain: {domain}");
             bool valid = false;
             UserPrincipal up = null;
+            PrincipalContext ctx = null;
             try
             {
                 Configs.logger.Debug($"[V1-UserHasResetPermission] Creating context and finding user");
                 var auth = new UserPrincipalCL(domain, false);
-                using (var ctx = auth.oUserPrincipal.Context)
-                {
-                    up = UserPrincipal.FindByIdentity(ctx, IdentityType.DistinguishedName, userDN);
-                }
+                ctx = auth.oUserPrincipal.Context;
+                up = UserPrincipal.FindByIdentity(ctx, IdentityType.DistinguishedName, userDN);
             }
             catch (Exception ex)
             {
@@ -680,7 +679,8 @@ namespace RPCServer.Models
                 throw new Exception("404:User not found.");
             }
 
-            valid = (!up.UserCannotChangePassword && up.Enabled.Value);
+            // The context stays open until the permission is read: UserCannotChangePassword asks the directory.
+            using (ctx) valid = (!up.UserCannotChangePassword && up.Enabled.Value);
             up.Dispose();
         
             Configs.logger.Debug($"[V1-UserHasResetPermission] User has reset permission: {valid}");
