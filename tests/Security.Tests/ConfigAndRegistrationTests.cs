@@ -160,6 +160,24 @@ namespace Security.Tests
             Assert.Equal(new[] { "admin", "svc" }, Send("readDeleteUserProfileFoldersIgnoreList")["response"].Select(n => (string)n));
         }
 
+        [Fact]
+        public void CredentialsThatBreakTheLdapHeartbeatAreRolledBack()
+        {
+            worker = new WorkerRun(true, (rpc, dorrivio) => { dorrivio.CheckldapHeartBeat = true; dorrivio.LdapHeartBeat = 1000; });
+            InstallUpdater();
+            var good = Path.Combine(worker.Root, "dorrivio.conf.good");
+            worker.WaitFor(() => File.Exists(good), "a heartbeat to pass");
+
+            Assert.Equal(200, (int)Send("updateConfigs", new { configParams = new { LdapPass = "wrong" } })["status"]);
+            Logged(ConfigRollback.RollbackLogPrefix);
+            // dorrivio.conf has the credentials that passed again, the refused ones are kept aside, and the updater restarts the service.
+            Assert.Equal(Services.Get("AD_ADMIN_PW"), Written().LdapPass);
+            Assert.Contains("\"wrong\"", RPCServer.Library.Crypto.Decrypt2("", File.ReadAllText(Path.Combine(worker.Root, "dorrivio.conf.failed"))));
+            Assert.Equal(new[] { "restart" }, Started());
+            worker.Restart();
+            Assert.Equal(200, (int)((JObject)worker.Send("getUserDn", new { username = "alice", domain = Services.Get("AD_REALM").ToLower() }, "v2"))["status"]);
+        }
+
         /// <summary>The updater stand-in where ElsaRix.Restart starts it (../updater/ElsaRix.exe); it records its arguments.</summary>
         void InstallUpdater()
         {
