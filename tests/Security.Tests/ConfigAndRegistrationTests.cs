@@ -178,6 +178,28 @@ namespace Security.Tests
             Assert.Equal(200, (int)((JObject)worker.Send("getUserDn", new { username = "alice", domain = Services.Get("AD_REALM").ToLower() }, "v2"))["status"]);
         }
 
+        [Fact]
+        public void DeactivateSwitchesToTheLimitedSetAndReactivateBack()
+        {
+            worker = new WorkerRun(true);
+            InstallUpdater();
+            string[] Actions() => Send("getActions")["response"].Select(a => (string)a["action"]).ToArray();
+
+            // The flag is written, the answer is all the cloud hears, and the updater restarts the service.
+            Assert.Equal("Starting shutdown...", (string)Send("deactivate")["response"]);
+            Assert.True(worker.ReadRpc().deactivated);
+            Assert.Equal(new[] { "restart" }, Started());
+            worker.Restart();
+            Assert.Contains("reactivate-v1", Actions());
+            Assert.Equal(404, (int)((JObject)worker.Send("getUserDn", new { username = "alice", domain = Services.Get("AD_REALM").ToLower() }, "v2"))["status"]);
+
+            Assert.Equal("Reactivating connector...", (string)Send("reactivate")["response"]);
+            Assert.False(worker.ReadRpc().deactivated);
+            Assert.Equal(new[] { "restart", "restart" }, Started(2));
+            worker.Restart();
+            Assert.Contains("deactivate-v1", Actions());
+        }
+
         /// <summary>The updater stand-in where ElsaRix.Restart starts it (../updater/ElsaRix.exe); it records its arguments.</summary>
         void InstallUpdater()
         {
