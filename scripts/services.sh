@@ -196,6 +196,8 @@ CREATE USER IF NOT EXISTS '$DB_USER'@'%' IDENTIFIED BY '$DB_PASS';
 CREATE USER IF NOT EXISTS '$DB_USER'@'localhost' IDENTIFIED BY '$DB_PASS';
 GRANT ALL PRIVILEGES ON \`$DB_NAME\`.* TO '$DB_USER'@'%';
 GRANT ALL PRIVILEGES ON \`$DB_NAME\`.* TO '$DB_USER'@'localhost';
+GRANT ALL PRIVILEGES ON \`${DB_NAME}\\_%\`.* TO '$DB_USER'@'%';   -- a fresh database per service test (DBMigrator)
+GRANT ALL PRIVILEGES ON \`${DB_NAME}\\_%\`.* TO '$DB_USER'@'localhost';
 EOF
 wait_for rabbitmq 120 sh -c "[ -s '$RMQ/rabbit.pid' ] && $RMQCTL -q await_startup --timeout 10"
 $RMQCTL -q list_users | awk '{print $1}' | grep -qx "$RMQ_USER" && $RMQCTL -q change_password "$RMQ_USER" "$RMQ_PASS" \

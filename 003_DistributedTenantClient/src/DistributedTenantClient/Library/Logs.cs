@@ -41,18 +41,9 @@ namespace DistributedTenantClient.Library
                 ArchiveAboveSize = _maxLogSize,
                 MaxArchiveFiles = maxBackupLogs,
                 ArchiveFileName = logFileBasePath + "old." + logFile,
-                Layout = "${message}",
-                ConcurrentWrites = false,
-            };
-            // Writes to the same log.txt as fileTarget. Trace lines get the "Main|date|Main|"
-            // prefix, while Info and above are written as the bare message.
-            var mainLogTarget = new FileTarget("mainFile")
-            {
-                FileName = logFileBasePath + logFile,
-                ArchiveAboveSize = _maxLogSize,
-                MaxArchiveFiles = maxBackupLogs,
-                ArchiveFileName = logFileBasePath + "old." + logFile,
-                Layout = "Main|${longdate}|Main|${message}",
+                // One target (one file handle) for log.txt: Trace lines get the "Main|date|Main|"
+                // prefix, while Info and above are written as the bare message.
+                Layout = "${when:when=level==LogLevel.Trace:inner=Main|${longdate}|Main|}${message}",
                 ConcurrentWrites = false,
             };
             var errorFile = new FileTarget("errorLogFile")
@@ -67,13 +58,12 @@ namespace DistributedTenantClient.Library
             // Each queue holds 5000 entries. Beyond that, messages are dropped rather than
             // blocking the caller.
             var asyncFileTarget = new AsyncTargetWrapper(fileTarget, 5000, AsyncTargetWrapperOverflowAction.Discard);
-            var asyncMainFileTarget = new AsyncTargetWrapper(mainLogTarget, 5000, AsyncTargetWrapperOverflowAction.Discard);
             var asyncErrorFileTarget = new AsyncTargetWrapper(errorFile, 5000, AsyncTargetWrapperOverflowAction.Discard);
 
             // Debug matches no rule, so Logs.Debug output goes nowhere. Error and Fatal go to both
             // log.txt and error.txt.
             config.AddRule(LogLevel.Info, LogLevel.Fatal, asyncFileTarget);
-            config.AddRule(LogLevel.Trace, LogLevel.Trace, asyncMainFileTarget);
+            config.AddRule(LogLevel.Trace, LogLevel.Trace, asyncFileTarget);
             config.AddRule(LogLevel.Error, LogLevel.Fatal, asyncErrorFileTarget);
 
             // Apply config           
