@@ -593,6 +593,7 @@ namespace ADBusinessLogic.Controllers
             string ouPath = RPCServer.Library.Helper.GetOUPath(SearchGrpuDN);
 
             LdapConnection ldap = new LdapConnection(domain);
+            ldap.SessionOptions.ProtocolVersion = 3; // the controls below need LDAPv3 (libldap on Linux starts at v2)
             NetworkCredential ldapUser = new NetworkCredential(RPCServer.Library.Configs.dorrivioConfig.LdapUser, RPCServer.Library.Configs.dorrivioConfig.LdapPass, RPCServer.Library.Configs.dorrivioConfig.LdapDomain);
 
             ldap.Credential = ldapUser;
@@ -659,9 +660,9 @@ namespace ADBusinessLogic.Controllers
                             ControllerLog.WriteLog("CacheGroupController.protocols: Failed to change date time", LogType.Debug);
                         }
 
-                        // objectGUID comes back as raw bytes here, so it is converted with the
-                        // Guid(byte[]) constructor.
-                        InsertGroupMember(GroupInfo.SamAccountName, GroupInfo.Guid.ToString(), domain, new Guid((byte[])af[0]).ToString(), dt, userEnable.ToString());
+                        // objectGUID is read as bytes (the indexer gives a string when they happen to be UTF-8)
+                        // and converted with the Guid(byte[]) constructor.
+                        InsertGroupMember(GroupInfo.SamAccountName, GroupInfo.Guid.ToString(), domain, new Guid((byte[])af.GetValues(typeof(byte[]))[0]).ToString(), dt, userEnable.ToString());
                     }
 
                     // read the paging control of this response

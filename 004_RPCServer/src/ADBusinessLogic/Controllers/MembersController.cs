@@ -367,6 +367,7 @@ namespace ADBusinessLogic.Controllers
 
             ouPath = Helper.GetOUPath(groupDN);
             LdapConnection ldap = new LdapConnection(domain);
+            ldap.SessionOptions.ProtocolVersion = 3; // the controls below need LDAPv3 (libldap on Linux starts at v2)
             NetworkCredential credential = new NetworkCredential(Configs.dorrivioConfig.LdapUser, Configs.dorrivioConfig.LdapPass, Configs.dorrivioConfig.LdapDomain);
 
             ldap.Credential = credential;
@@ -424,9 +425,9 @@ namespace ADBusinessLogic.Controllers
                             Configs.logger.Debug("Failed to change date time");
                         }
 
-                        // objectguid arrives as raw bytes. The Guid constructor needs exactly 16
-                        // of them and gives the same string form used by the other strategies.
-                        cs.AddRecord(new KeyValuePair<string, string>((new Guid((byte[])guid[0])).ToString(), whenChanged));
+                        // objectguid is read as bytes (the indexer gives a string when they happen to be UTF-8). The Guid
+                        // constructor needs exactly 16 of them and gives the same string form used by the other strategies.
+                        cs.AddRecord(new KeyValuePair<string, string>((new Guid((byte[])guid.GetValues(typeof(byte[]))[0])).ToString(), whenChanged));
 
                     }
 
@@ -667,6 +668,7 @@ namespace ADBusinessLogic.Controllers
 
             ouPath = Helper.GetOUPath(groupDN);
             LdapConnection ldap = new LdapConnection(domain);
+            ldap.SessionOptions.ProtocolVersion = 3; // the controls below need LDAPv3 (libldap on Linux starts at v2)
             NetworkCredential credential = new NetworkCredential(Configs.dorrivioConfig.LdapUser, Configs.dorrivioConfig.LdapPass, Configs.dorrivioConfig.LdapDomain);
 
             ldap.Credential = credential;
@@ -725,7 +727,7 @@ namespace ADBusinessLogic.Controllers
                         memberJson.Add("whenChanged", whenChanged);
                         memberJson.Add("accountEnabled", accountEnabled.ToString());
 
-                        cs.AddRecord(new KeyValuePair<string, object>((new Guid((byte[])guid[0])).ToString(), memberJson));
+                        cs.AddRecord(new KeyValuePair<string, object>((new Guid((byte[])guid.GetValues(typeof(byte[]))[0])).ToString(), memberJson));
 
                     }
 

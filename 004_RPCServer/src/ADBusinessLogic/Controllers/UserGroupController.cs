@@ -174,7 +174,8 @@ namespace ADBusinessLogic.Controllers
                             gSender.visited.Add(userObject);
                             try
                             {
-                                gSender.groupsOfCurrent = GetGroupsOfUserByID(userObject, domain, isGuid);
+                                // The first level holds DNs; with isGuid its groups are looked up by their GUID too.
+                                gSender.groupsOfCurrent = GetGroupsOfUserByID(isGuid ? gSender.current["objectguid"] : userObject, domain, isGuid);
                                 foreach (Dictionary<string, string> g in gSender.groupsOfCurrent)
                                 {
                                     if (!gSender.visited.Contains(g["distinguishedname"]))
@@ -530,6 +531,7 @@ namespace ADBusinessLogic.Controllers
                 RPCServer.Library.Configs.logger.Debug("Checking domain " + domain);
 
                 LdapConnection lConnection = new LdapConnection(domain);
+                lConnection.SessionOptions.ProtocolVersion = 3; // the control below needs LDAPv3 (libldap on Linux starts at v2)
 
                 // Binds with the configured LDAP account. Neither the bind nor the search is
                 // caught here, so a single failing domain ends the count and is reported by the

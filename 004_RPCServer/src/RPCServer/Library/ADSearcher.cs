@@ -572,8 +572,7 @@ namespace RPCServer.Library
                         propValue = new Guid((byte[])sr.Properties[propName][0]).ToString();
                         break;
                     case "objectsid":
-                        var securityIdentifier = new SecurityIdentifier((byte[])sr.Properties[propName][0], 0);
-                        propValue = securityIdentifier.ToString();
+                        propValue = SidString((byte[])sr.Properties[propName][0]);
                         break;
                     case "whenchanged":
                         try
@@ -597,6 +596,10 @@ namespace RPCServer.Library
             return propValue;
         }
 
+
+        /// <summary>A binary SID in its "S-1-5-21-..." form, as SecurityIdentifier writes it (which throws off Windows).</summary>
+        internal static string SidString(byte[] sid) => $"S-{sid[0]}-{sid.Skip(2).Take(6).Aggregate(0L, (a, b) => a << 8 | b)}"
+            + string.Concat(Enumerable.Range(0, sid[1]).Select(i => "-" + BitConverter.ToUInt32(sid, 8 + 4 * i)));
 
         [NewRelic.Api.Agent.Transaction]
         public static Dictionary<string, string> GetAllPropertiesFromSr(SearchResult? sr)

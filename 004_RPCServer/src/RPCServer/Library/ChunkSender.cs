@@ -41,7 +41,8 @@ namespace RPCServer.Library
             if (chunkSize > 0 && counter == chunkSize) OnThresholdReached?.Invoke();
         }
 
-        public void ThresholdReached(object obj) => ThresholdReached(obj, counter);
+        // A collection counts its items: GroupSender and the user lists fill theirs without the counter.
+        public void ThresholdReached(object obj) => ThresholdReached(obj, obj is System.Collections.ICollection items ? items.Count : counter);
 
         public void ThresholdReached(object obj, int count)
         {

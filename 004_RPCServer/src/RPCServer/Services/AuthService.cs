@@ -460,7 +460,7 @@ namespace RPCServer.Services
             try
             {
                 Dictionary<string, string> currentGroupInfo;
-                var gbuSearchResult = _authContext.GetGroupsOfDNSearch(userDN, "user", "LDAP");
+                var gbuSearchResult = _authContext.GetGroupsOfDNSearch(userDN, "group", "LDAP"); // the groups whose member is the user
                 foreach (var groupInfo in gbuSearchResult)
                 {
                     gs.groupsToCheck.Enqueue(groupInfo);

@@ -25,8 +25,9 @@ namespace RPCServer.Services
         public class GroupSync
         {
             public string id;
-            public int totalRecords;
-            public int chunks;
+            // The chunk sender counts what it sent; the done messages report its totals.
+            public int totalRecords => cs.totalRecords;
+            public int chunks => cs.chunks;
             public int start;
             public int end;
             public ChunkSender cs;
@@ -435,6 +436,7 @@ namespace RPCServer.Services
             
             Configs.logger.Debug($"{groupDomain}, {Configs.dorrivioConfig.LdapUser}, {Configs.dorrivioConfig.LdapDomain}");
             connection = new LdapConnection(groupDomain);
+            connection.SessionOptions.ProtocolVersion = 3; // the controls below need LDAPv3 (libldap on Linux starts at v2)
             // windows server edition domain name might be short not include com net etc.
             cred = new NetworkCredential(Configs.dorrivioConfig.LdapUser, Configs.dorrivioConfig.LdapPass, Configs.dorrivioConfig.LdapDomain);
             connection.Credential = cred;
@@ -495,10 +497,10 @@ namespace RPCServer.Services
 
                         lock (thisLock)
                         {
-                            // objectGUID arrives as a raw byte array. new Guid(byte[]) reads it in
+                            // objectGUID is read as bytes (the indexer gives a string when they are UTF-8). new Guid(byte[]) reads it in
                             // the same byte order that ToString uses for the guids compared
                             // elsewhere.
-                            gss.AddUser(new Guid((byte[])DA[0]).ToString(), userChanged);
+                            gss.AddUser(new Guid((byte[])DA.GetValues(typeof(byte[]))[0]).ToString(), userChanged);
                         }
                     }
                     var pageResponse =
@@ -542,7 +544,7 @@ namespace RPCServer.Services
                     {
                         var properties = sre.Attributes;
                         DA = properties["objectguid"];
-                        groupGuid = new Guid((byte[])DA[0]).ToString();
+                        groupGuid = new Guid((byte[])DA.GetValues(typeof(byte[]))[0]).ToString();
                         // groupGuids is shared by the whole recursion, so each nested group is
                         // enumerated once per top-level call. The recursive call resolves its own
                         // domain and opens its own connection.
