@@ -127,8 +127,9 @@ namespace Security.Tests
             string[] Info(string group) => Sql("SELECT lastSynced, CacheEnd, CachedByDC FROM groupcacheinfo WHERE groupGuid = @0", group).Single();
             string Cache(object args, string method) => (string)Call("cacheGroup", args, "v1", method)["response"];
 
-            foreach (var method in new[] { "am", "mr", "adv" })
+            foreach (var method in new[] { "am", "protocols", "mr", "adv" })
             {
+                Sql("DELETE FROM groupcache");
                 Assert.Equal("Groups successfully cached", Cache(new { groupGUIDs = new[] { staff } }, method));
                 Assert.Equal(new HashSet<string> { alice, bob }, Cached(staff));
             }
