@@ -36,9 +36,8 @@ namespace Security.Tests
 
             // Statistics: the worker asks DistributedTenantClient's main pipe, which merges every worker's numbers.
             for (int i = 0; i < 8; i++) Assert.Equal(200, (int)dtc.Send("getStatus")["status"]);
-            Assert.True(dtc.Lines().Where(l => l.Contains("|Debug|getStatus command received.")).Select(l => l.Split('|')[0]).Distinct().Count() > 1);
-            var performance = dtc.Send("getActionPerformanceData");
-            Assert.Equal(8, performance.SelectTokens("$..getStatus..count").Sum(t => (long)t));
+            dtc.WaitFor(() => dtc.Lines().Where(l => l.Contains("|Debug|getStatus command received.")).Select(l => l.Split('|')[0]).Distinct().Count() > 1, "getStatus on two workers or more");
+            Assert.Equal(8, dtc.Send("getActionPerformanceData").SelectTokens("$..getStatus..count").Sum(t => (long)t));
             // The main pipe serves the next client too (it waited for a drain that throws here).
             Assert.Equal(8, dtc.Send("getActionPerformanceData").SelectTokens("$..getStatus..count").Sum(t => (long)t));
 
@@ -82,26 +81,32 @@ namespace Security.Tests
         [Fact]
         public void LegacyConfigIsConvertedMigrationsApplyOnceAndUnregisteredStartsOneWorker()
         {
+            int tenant = Random.Shared.Next(100000, 999999);
+            using var cloud = new CloudRun(tenant, "localhost");
             using var dtc = new DtcRun(false, 0);
             // The worker creates the tables (as a first registered start does); the migrations change them.
             new WorkerRun(true, (rpc, dorrivio) => dorrivio.DbName = dtc.Db).Dispose();
-            dtc.WriteLegacyConfig();
+            string user = dtc.WriteLegacyConfig(tenant);
             dtc.Start();
 
-            dtc.WaitForWorkers(1);
-            Assert.Equal("", dtc.Workers().Values.Single());
-            Assert.True(dtc.Logged("|Main|Not registered") && dtc.Logged("(registration)."));
+            // config.json (its credentials encrypted inside) becomes rpc.conf and dorrivio.conf, which the worker runs on.
+            var worker = dtc.WaitForWorkers(1);
+            Assert.True(dtc.Logged($"Worker {worker.Keys.Single()} consumes queue {user} (registered)."));
             Assert.False(File.Exists(Path.Combine(dtc.Root, "config.json")));
             var (rpc, dorrivio) = dtc.ReadConfigs();
-            Assert.Equal((Services.Get("RMQ_HOST"), dtc.Db, 3), (rpc.url, dorrivio.DbName, dorrivio.Processes));
+            Assert.Equal((user, Services.Get("RMQ_PASS"), tenant, Services.Get("DB_PASS"), Services.Get("AD_ADMIN_PW"), dtc.Db, 1),
+                (rpc.userGuid, rpc.passGuid, rpc.tenantId, dorrivio.DbPass, dorrivio.LdapPass, dorrivio.DbName, dorrivio.Processes));
+            // All four migrations, before the worker started.
             Assert.Equal(new long[] { 1, 2, 3, 4 }, dtc.Query("SELECT `Version` FROM `VersionInfo` ORDER BY `Id`"));
             Assert.Equal(new long[] { 255, 1000, 150 }, dtc.Query("SELECT CHARACTER_MAXIMUM_LENGTH FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = @db AND " +
                 "((TABLE_NAME, COLUMN_NAME) IN (('user', 'Password'), ('upload', 'UploadPath'), ('groupcacheinfo', 'CachedByDC'))) ORDER BY TABLE_NAME = 'groupcacheinfo', TABLE_NAME DESC"));
             dtc.Stop();
 
-            // A second start finds nothing to apply.
+            // Not registered (no userGuid): one worker without a URL. The second start applies no migration.
+            dtc.WriteConfigs();
             dtc.Start();
-            dtc.WaitForWorkers(1);
+            Assert.Equal("", dtc.WaitForWorkers(1).Values.Single());
+            Assert.True(dtc.Logged("|Main|Not registered") && dtc.Logged("(registration)."));
             Assert.Equal(new long[] { 1, 2, 3, 4 }, dtc.Query("SELECT `Version` FROM `VersionInfo` ORDER BY `Id`"));
             Assert.False(dtc.Logged("Migrator.Migrate"));
             dtc.Stop();
@@ -175,7 +180,7 @@ namespace Security.Tests
                     CheckldapHeartBeat = false, UseGroupMappings = true,
                 };
                 configure?.Invoke(rpc, dorrivio);
-                WorkerRun.WriteConfigs(Root, rpc, dorrivio);
+                WriteConfigs();
                 File.WriteAllText(Path.Combine(Root, "logLevel.txt"), logLevel.ToString());
             }
 
@@ -186,19 +191,28 @@ namespace Security.Tests
                 foreach (var dir in Directory.GetDirectories(from)) CopyTree(dir, Path.Combine(to, Path.GetFileName(dir)));
             }
 
-            /// <summary>The pre-split config.json in place of rpc.conf and dorrivio.conf, encrypted as Config.ReadConfig reads it.</summary>
-            public void WriteLegacyConfig()
+            public void WriteConfigs() => WorkerRun.WriteConfigs(Root, rpc, dorrivio);
+
+            /// <summary>
+            /// A registered connector's pre-split config.json in place of rpc.conf and dorrivio.conf, encrypted as
+            /// Config.ReadConfig reads it: the whole file, and inside it the credentials (an encrypted userGuid has a ':').
+            /// </summary>
+            public string WriteLegacyConfig(int tenant)
             {
+                ADBusinessLogic.Library.Crypto.SetKeys(rpc.encKeys);
+                string pass = Services.Get("RMQ_PASS"), user = Services.NewRmqUser(pass);
                 var legacy = new LegacyConfig
                 {
-                    url = rpc.url, defaultUser = rpc.defaultUser, defaultPass = rpc.defaultPass, defaultVhost = rpc.defaultVhost, encKeys = rpc.encKeys,
-                    dbHost = dorrivio.DbHost, dbPort = dorrivio.DbPort, dbUser = dorrivio.DbUser, dbPass = dorrivio.DbPass, dbName = dorrivio.DbName,
-                    ldapDomain = dorrivio.LdapDomain, ldapPath = dorrivio.LdapPath, ldapPort = dorrivio.LdapPort, ldapUser = dorrivio.LdapUser, ldapPass = dorrivio.LdapPass,
-                    domains = dorrivio.Domains, processes = 3,
+                    url = rpc.url, defaultUser = rpc.defaultUser, defaultPass = rpc.defaultPass, defaultVhost = rpc.defaultVhost, encKeys = rpc.encKeys, tenantId = tenant, buildingId = 7,
+                    userGuid = ADBusinessLogic.Library.Crypto.Encrypt2("", user), passGuid = ADBusinessLogic.Library.Crypto.Encrypt2("", pass),
+                    dbHost = dorrivio.DbHost, dbPort = dorrivio.DbPort, dbUser = dorrivio.DbUser, dbPass = ADBusinessLogic.Library.Crypto.Encrypt2(dorrivio.DbHost, dorrivio.DbPass), dbName = dorrivio.DbName,
+                    ldapDomain = dorrivio.LdapDomain, ldapPath = dorrivio.LdapPath, ldapPort = dorrivio.LdapPort, ldapUser = dorrivio.LdapUser,
+                    ldapPass = ADBusinessLogic.Library.Crypto.Encrypt2(dorrivio.LdapDomain, dorrivio.LdapPass), domains = dorrivio.Domains, processes = 1,
                 };
                 File.Delete(Path.Combine(Root, "rpc.conf"));
                 File.Delete(Path.Combine(Root, "dorrivio.conf"));
                 File.WriteAllText(Path.Combine(Root, "config.json"), ADBusinessLogic.Library.Crypto.ConfEncrypt2(string.Empty, JsonConvert.SerializeObject(legacy)));
+                return user;
             }
 
             public (RpcConfig, DorrivioConfig) ReadConfigs()
@@ -325,10 +339,16 @@ namespace Security.Tests
                 return (JObject)task.Result;
             }
 
+            static MySqlConnection Connect(string db)
+            {
+                var connection = new MySqlConnection($"Server={Services.Get("DB_HOST")};Port={Services.Get("DB_PORT")};User ID={Services.Get("DB_USER")};Password={Services.Get("DB_PASS")}" + (db == null ? "" : ";Database=" + db));
+                connection.Open();
+                return connection;
+            }
+
             public long[] Query(string sql)
             {
-                using var connection = new MySqlConnection($"Server={Services.Get("DB_HOST")};Port={Services.Get("DB_PORT")};User ID={Services.Get("DB_USER")};Password={Services.Get("DB_PASS")};Database={Db}");
-                connection.Open();
+                using var connection = Connect(Db);
                 using var command = new MySqlCommand(sql, connection);
                 command.Parameters.AddWithValue("@db", Db);
                 using var reader = command.ExecuteReader();
@@ -345,11 +365,7 @@ namespace Security.Tests
                 if (process != null) { kill(-process.Id, 9); process.WaitForExit(); }
                 foreach (var entry in Directory.GetFileSystemEntries(Path.GetDirectoryName(AppData), "*" + Service + "*"))
                     if (Directory.Exists(entry)) Directory.Delete(entry, true); else if (File.Exists(entry)) File.Delete(entry);
-                using (var connection = new MySqlConnection($"Server={Services.Get("DB_HOST")};Port={Services.Get("DB_PORT")};User ID={Services.Get("DB_USER")};Password={Services.Get("DB_PASS")}"))
-                {
-                    connection.Open();
-                    new MySqlCommand($"DROP DATABASE IF EXISTS `{Db}`", connection).ExecuteNonQuery();
-                }
+                using (var connection = Connect(null)) new MySqlCommand($"DROP DATABASE IF EXISTS `{Db}`", connection).ExecuteNonQuery();
                 Directory.Delete(Root, true);
                 Directory.Delete(StateDir, true);
             }
