@@ -214,8 +214,7 @@ namespace Security.Tests
 
             Assert.Equal(200, (int)dtc.Send(dtc.Rpc.userGuid, "updateProcesses", new { processes = 3 })["status"]);
             Assert.Equal(3, dtc.ReadConfigs().Item2.Processes);
-            dtc.WaitFor(() => File.Exists(Path.Combine(dtc.Root, "updater/started.txt")), "the updater to start");
-            Assert.Equal(new[] { "restart" }, File.ReadAllLines(Path.Combine(dtc.Root, "updater/started.txt")));
+            Assert.Equal(new[] { "restart" }, Started(dtc: dtc));
             // The updater restarts the service: it starts that many workers.
             dtc.Stop();
             dtc.Start();
@@ -283,10 +282,11 @@ namespace Security.Tests
         }
 
         /// <summary>The argument lines the updater was started with.</summary>
-        string[] Started(int times = 1)
+        string[] Started(int times = 1, DtcRun dtc = null)
         {
-            var file = Path.Combine(worker.Root, "updater/started.txt");
-            worker.WaitFor(() => File.Exists(file) && File.ReadAllLines(file).Length >= times, "the updater to start");
+            var file = Path.Combine(dtc?.Root ?? worker.Root, "updater/started.txt");
+            Func<bool> done = () => File.Exists(file) && File.ReadAllLines(file).Length >= times;
+            if (dtc == null) worker.WaitFor(done, "the updater to start"); else dtc.WaitFor(done, "the updater to start");
             return File.ReadAllLines(file);
         }
 
@@ -414,6 +414,7 @@ namespace Security.Tests
                 using var connection = new MySqlConnection($"Server={Services.Get("DB_HOST")};Port={Services.Get("DB_PORT")};User ID={Services.Get("DB_USER")};Password={Services.Get("DB_PASS")}");
                 connection.Open();
                 new MySqlCommand($"DROP DATABASE IF EXISTS `{Db}`", connection).ExecuteNonQuery();
+                Directory.Delete(Root, true);
             }
         }
 
