@@ -63,7 +63,8 @@ namespace Security.Tests
             var afterNotify = dtc.WaitForWorkers(2, replacing: respawned.Keys.Where(p => p != reporter));
             Assert.Contains(reporter, afterNotify.Keys);
 
-            // "Configs updated:" on a worker's stdout restarts the others the same way.
+            // "Configs updated:" on a worker's stdout (its fallback when the notify pipe fails) restarts the others;
+            // here the worker's debug lines that name the action carry it.
             dtc.Send("Configs updated: by stdout", wait: false);
             int printer = dtc.WaitForLine("Configs updated: by stdout");
             var afterStdout = dtc.WaitForWorkers(2, replacing: afterNotify.Keys.Where(p => p != printer));
