@@ -181,40 +181,6 @@ namespace Security.Tests
             return rows;
         }
 
-        /// <summary>The cloud stand-in answering the connector's requests ("auth-receiver" on the broker) from its state file.</summary>
-        sealed class CloudRun : IDisposable
-        {
-            readonly string state = Path.Combine(Directory.CreateTempSubdirectory("cloud").FullName, "state.json");
-            readonly Process process;
-
-            public CloudRun(JObject initial)
-            {
-                File.WriteAllText(state, initial.ToString());
-                var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-                listener.Start();
-                int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
-                string output = Path.GetRelativePath(Path.Combine(Services.Root, "tests/Security.Tests"), AppContext.BaseDirectory);
-                var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-                foreach (var arg in new[] { Path.Combine(Services.Root, "stubs/Cloud", output, "Cloud.dll"), "serve", "--state", state, "--http-port", port.ToString(),
-                    "--keys", JsonConvert.SerializeObject(Services.Keys), "--rmq-host", Services.Get("RMQ_HOST"), "--rmq-user", Services.Get("RMQ_USER"), "--rmq-pass", Services.Get("RMQ_PASS") })
-                    info.ArgumentList.Add(arg);
-                process = Process.Start(info);
-                process.ErrorDataReceived += (s, e) => { };
-                process.BeginErrorReadLine();
-                var line = process.StandardOutput.ReadLine();
-                Assert.True(line != null && line.StartsWith("serving"), "the cloud stand-in did not start: " + line);
-            }
-
-            public JObject[] Requests(string name) =>
-                JObject.Parse(File.ReadAllText(state))["log"].Where(e => (string)e["name"] == name).Select(e => (JObject)e["request"]).ToArray();
-
-            public void Dispose()
-            {
-                if (!process.HasExited) { process.Kill(true); process.WaitForExit(); }
-                Directory.Delete(Path.GetDirectoryName(state), true);
-            }
-        }
     }
 
     /// <summary>The rules the group jobs rest on.</summary>

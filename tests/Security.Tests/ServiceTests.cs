@@ -22,7 +22,7 @@ namespace Security.Tests
         public void RegisteredServiceStartsWorkersPerShardAndRestartsAndReplacesThem()
         {
             int tenant = Random.Shared.Next(100000, 999999);
-            using var cloud = new CloudRun(tenant, "localhost", "127.0.0.1");
+            using var cloud = new CloudRun(Shards(tenant, "localhost", "127.0.0.1"));
             // Log level 2: a worker prints "<action> command received." (GarriLor's debug line), so an action
             // named after a line DistributedTenantClient watches makes a worker print that line.
             using var dtc = new DtcRun(true, tenant, (rpc, dorrivio) => dorrivio.Processes = 2, logLevel: 2);
@@ -42,7 +42,7 @@ namespace Security.Tests
             Assert.Equal(8, dtc.Send("getActionPerformanceData").SelectTokens("$..getStatus..count").Sum(t => (long)t));
 
             // New RMQ URLs: all workers replaced by Processes workers per URL the cloud now gives.
-            cloud.SetShards("127.0.0.1");
+            cloud.Edit(state => state["tenants"] = Shards(tenant, "127.0.0.1")["tenants"]);
             dtc.Send("Restart all processes with new RMQ URLs", wait: false);
             workers = dtc.WaitForWorkers(2, replacing: workers.Keys);
             Assert.Equal(new[] { "127.0.0.1", "127.0.0.1" }, workers.Values);
@@ -83,7 +83,7 @@ namespace Security.Tests
         public void LegacyConfigIsConvertedMigrationsApplyOnceAndUnregisteredStartsOneWorker()
         {
             int tenant = Random.Shared.Next(100000, 999999);
-            using var cloud = new CloudRun(tenant, "localhost");
+            using var cloud = new CloudRun(Shards(tenant, "localhost"));
             using var dtc = new DtcRun(false, 0);
             // The worker creates the tables (as a first registered start does); the migrations change them.
             new WorkerRun(true, (rpc, dorrivio) => dorrivio.DbName = dtc.Db).Dispose();
@@ -151,6 +151,10 @@ namespace Security.Tests
             Assert.False(watchdogs.IsCurrent(7, replacement));
             Assert.False(replacement.Enabled);
         }
+
+        /// <summary>A cloud state whose tenant has these shard URLs.</summary>
+        static JObject Shards(int tenant, params string[] urls) =>
+            new JObject { { "tenants", new JObject { { tenant.ToString(), new JObject { { "shardUrls", new JArray(urls) } } } } } };
 
         /// <summary>A service folder with DistributedTenantClient's build in connector/ and its configs; the process in a group of its own.</summary>
         sealed class DtcRun : IDisposable
@@ -372,49 +376,5 @@ namespace Security.Tests
             }
         }
 
-        /// <summary>The cloud stand-in answering getRMQUrl for one tenant from its state file.</summary>
-        sealed class CloudRun : IDisposable
-        {
-            readonly string state = Path.Combine(Directory.CreateTempSubdirectory("cloud").FullName, "state.json");
-            readonly int tenant;
-            readonly Process process;
-
-            public CloudRun(int tenant, params string[] shards)
-            {
-                this.tenant = tenant;
-                SetShards(shards);
-                var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-                listener.Start();
-                int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
-                string output = Path.GetRelativePath(Path.Combine(Services.Root, "tests/Security.Tests"), AppContext.BaseDirectory);
-                var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-                foreach (var arg in new[] { Path.Combine(Services.Root, "stubs/Cloud", output, "Cloud.dll"), "serve", "--state", state, "--http-port", port.ToString(),
-                    "--keys", JsonConvert.SerializeObject(Services.Keys), "--rmq-host", Services.Get("RMQ_HOST"), "--rmq-user", Services.Get("RMQ_USER"), "--rmq-pass", Services.Get("RMQ_PASS") })
-                    info.ArgumentList.Add(arg);
-                process = Process.Start(info);
-                process.ErrorDataReceived += (s, e) => { };
-                process.BeginErrorReadLine();
-                var line = process.StandardOutput.ReadLine();
-                Assert.True(line != null && line.StartsWith("serving"), "the cloud stand-in did not start: " + line);
-            }
-
-            /// <summary>The tenant's shard URLs in the state file (the stand-in reads it on each request).</summary>
-            public void SetShards(params string[] shards)
-            {
-                var current = File.Exists(state) ? JObject.Parse(File.ReadAllText(state)) : new JObject();
-                current["tenants"] = new JObject { { tenant.ToString(), new JObject { { "shardUrls", new JArray(shards) } } } };
-                File.WriteAllText(state, current.ToString());
-            }
-
-            public JObject[] Requests(string name) =>
-                JObject.Parse(File.ReadAllText(state))["log"].Where(e => (string)e["name"] == name).Select(e => (JObject)e["request"]).ToArray();
-
-            public void Dispose()
-            {
-                if (!process.HasExited) { process.Kill(true); process.WaitForExit(); }
-                Directory.Delete(Path.GetDirectoryName(state), true);
-            }
-        }
     }
 }

@@ -20,7 +20,6 @@ namespace Security.Tests
     [Collection("Uninstaller")]
     public class UninstallerTests
     {
-        static readonly string Output = Path.GetRelativePath(Path.Combine(Services.Root, "tests/Security.Tests"), AppContext.BaseDirectory);
 
         [Fact]
         public void MainRemovesEveryInstanceAndDeactivatesItWithTheDecryptedCredentials()
@@ -52,7 +51,7 @@ namespace Security.Tests
                 };
                 WorkerRun.WriteConfigs(Install(run, a), rpc, dorrivio);
                 // c: stopped, its cloud unreachable, so its Deactivate throws.
-                (rpc.userGuid, rpc.tmsPort) = ("c-guid", FreePort());
+                (rpc.userGuid, rpc.tmsPort) = ("c-guid", CloudRun.FreePort());
                 WorkerRun.WriteConfigs(Install(run, c), rpc, dorrivio);
                 // b: stopped, its config still the legacy config.json, credentials encrypted with its encKeys.
                 lock (typeof(Configs))
@@ -82,7 +81,7 @@ namespace Security.Tests
                 Assert.True(RunningFrom(Path.Combine(services, a)).Length >= 2, "a's service and worker run");
                 Assert.Equal(6, Directory.GetFiles(Path.Combine(state, "tasks")).Length);
 
-                var info = new ProcessStartInfo(Path.Combine(Services.Root, "002_DORRIVIOUninstaller", Output, "DORRIVIOUninstaller"))
+                var info = new ProcessStartInfo(Path.Combine(Services.Root, "002_DORRIVIOUninstaller", CloudRun.Output, "DORRIVIOUninstaller"))
                 { WorkingDirectory = run, RedirectStandardOutput = true, RedirectStandardError = true };
                 info.Environment["SERVICE_STATE_DIR"] = state;
                 using var uninstaller = Process.Start(info);
@@ -119,7 +118,7 @@ namespace Security.Tests
         static string Install(string run, string name)
         {
             var folder = Path.Combine(run, @"\CyvoTro ADConnector\services", name);
-            var build = Path.Combine(Services.Root, "003_DistributedTenantClient", Output);
+            var build = Path.Combine(Services.Root, "003_DistributedTenantClient", CloudRun.Output);
             foreach (var file in Directory.GetFiles(build, "*", SearchOption.AllDirectories))
             {
                 var copy = Path.Combine(folder, "connector", Path.GetRelativePath(build, file));
@@ -132,14 +131,6 @@ namespace Security.Tests
             return folder;
         }
 
-        static int FreePort()
-        {
-            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
 
         /// <summary>Processes whose executable lies under the folder.</summary>
         static int[] RunningFrom(string folder) =>
@@ -153,35 +144,5 @@ namespace Security.Tests
         static string ServiceLog(string state, string name) =>
             File.Exists(Path.Combine(state, "services", name + ".log")) ? File.ReadAllText(Path.Combine(state, "services", name + ".log")) : "";
 
-        /// <summary>The cloud stand-in serving its HTTP side from a state file the test writes first.</summary>
-        sealed class CloudRun : IDisposable
-        {
-            readonly string state = Path.Combine(Directory.CreateTempSubdirectory("cloud").FullName, "state.json");
-            readonly Process process;
-            public readonly int Port;
-
-            public CloudRun(JObject initial)
-            {
-                File.WriteAllText(state, initial.ToString());
-                Port = FreePort();
-                var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-                foreach (var arg in new[] { Path.Combine(Services.Root, "stubs/Cloud", Output, "Cloud.dll"), "serve", "--state", state, "--http-port", Port.ToString(),
-                    "--keys", JsonConvert.SerializeObject(Services.Keys), "--rmq-host", Services.Get("RMQ_HOST"), "--rmq-user", Services.Get("RMQ_USER"), "--rmq-pass", Services.Get("RMQ_PASS") })
-                    info.ArgumentList.Add(arg);
-                process = Process.Start(info);
-                process.ErrorDataReceived += (s, e) => { };
-                process.BeginErrorReadLine();
-                var line = process.StandardOutput.ReadLine();
-                Assert.True(line != null && line.StartsWith("serving"), "the cloud stand-in did not start: " + line);
-            }
-
-            public JObject State() => JObject.Parse(File.ReadAllText(state));
-
-            public void Dispose()
-            {
-                if (!process.HasExited) { process.Kill(true); process.WaitForExit(); }
-                Directory.Delete(Path.GetDirectoryName(state), true);
-            }
-        }
     }
 }

@@ -16,8 +16,7 @@ namespace Security.Tests
     public class UpdateTests
     {
         // The test's output folder relative to its project, e.g. bin/Debug/net10.0.
-        static readonly string Output = Path.GetRelativePath(Path.Combine(Services.Root, "tests/Security.Tests"), AppContext.BaseDirectory);
-        static readonly string UpdaterBuild = Path.Combine(Services.Root, "stubs/Updater", Output);
+        static readonly string UpdaterBuild = Path.Combine(Services.Root, "stubs/Updater", CloudRun.Output);
 
         [Fact]
         public void UpdateDorrivioFetchesTheLatestOfItsChannelAndStartsTheUpdater()
@@ -27,7 +26,7 @@ namespace Security.Tests
             Directory.CreateDirectory(Path.Combine(downloads, "downloads.example/dorrivio"));
             File.WriteAllText(Path.Combine(downloads, "downloads.example/dorrivio/latest.txt"), "1.2.3\n");
             BuildZip(Path.Combine(downloads, "downloads.example/dorrivio/dorrivio-1-2-3.zip"));
-            using var cloud = new CloudRun(downloads);
+            using var cloud = new CloudRun(new JObject(), downloads);
             using var worker = new WorkerRun(true);
             InstallUpdater(worker);
             File.WriteAllText(Path.Combine(worker.Connector, "CyvoTro ADConnector/channel.conf"), "Preview");
@@ -38,12 +37,12 @@ namespace Security.Tests
             Assert.Equal(new[] { "1.2.3" }, Started(worker));
             Assert.True(File.Exists(Path.Combine(worker.Root, "old/ElsaRix.exe")));
             Assert.False(File.Exists(Path.Combine(worker.Root, "build.zip")));
-            Assert.Equal(new[] { "downloads.example/dorrivio/latest.txt", "downloads.example/dorrivio/dorrivio-1-2-3.zip" }, cloud.Requested());
+            Assert.Equal(new[] { "downloads.example/dorrivio/latest.txt", "downloads.example/dorrivio/dorrivio-1-2-3.zip" }, Requested(cloud));
 
             // A version the site does not have: the reply says so and the worker goes on.
             reply = (JObject)worker.Send("updateDorrivio", new { dorrivioVersion = "9.9.9" });
             Assert.Equal((500, "Failed to start update."), ((int)reply["status"], (string)reply["response"]));
-            Assert.Equal("downloads.example/dorrivio/dorrivio-9-9-9.zip", cloud.Requested().Last());
+            Assert.Equal("downloads.example/dorrivio/dorrivio-9-9-9.zip", Requested(cloud).Last());
             Assert.Equal(200, (int)((JObject)worker.Send("getStatus"))["status"]);
 
             // updateShard hands the updater "restart" (ElsaRix.Restart) after its reply.
@@ -134,6 +133,10 @@ namespace Security.Tests
             File.Copy(Path.Combine(UpdaterBuild, "Updater"), Path.Combine(folder, "ElsaRix.exe"));
         }
 
+        /// <summary>The host and path of each GET the cloud stand-in was asked for, in order.</summary>
+        static string[] Requested(CloudRun cloud) =>
+            cloud.State()["log"].Where(e => (string)e["via"] == "http").Select(e => (string)e["name"]).ToArray();
+
         /// <summary>The argument lines the updater beside the connector was started with.</summary>
         static string[] Started(WorkerRun worker, int times = 1)
         {
@@ -142,38 +145,5 @@ namespace Security.Tests
             return File.ReadAllLines(file);
         }
 
-        /// <summary>The cloud stand-in serving a downloads folder (one subfolder per site) over https on 127.0.0.1:443.</summary>
-        sealed class CloudRun : IDisposable
-        {
-            readonly string state = Path.Combine(Directory.CreateTempSubdirectory("cloud").FullName, "state.json");
-            readonly Process process;
-
-            public CloudRun(string downloads)
-            {
-                var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-                listener.Start();
-                int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
-                var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-                foreach (var arg in new[] { Path.Combine(Services.Root, "stubs/Cloud", Output, "Cloud.dll"), "serve", "--state", state, "--http-port", port.ToString(),
-                    "--https-port", "443", "--tls-cert", Services.Get("CLOUD_TLS_CERT"), "--tls-key", Services.Get("CLOUD_TLS_KEY"), "--keys", JsonConvert.SerializeObject(Services.Keys), "--downloads", downloads,
-                    "--rmq-host", Services.Get("RMQ_HOST"), "--rmq-user", Services.Get("RMQ_USER"), "--rmq-pass", Services.Get("RMQ_PASS") })
-                    info.ArgumentList.Add(arg);
-                process = Process.Start(info);
-                process.ErrorDataReceived += (s, e) => { };
-                process.BeginErrorReadLine();
-                var line = process.StandardOutput.ReadLine();
-                Assert.True(line != null && line.StartsWith("serving"), "the cloud stand-in did not start: " + line);
-            }
-
-            /// <summary>The host and path of each GET the stand-in was asked for, in order.</summary>
-            public string[] Requested() =>
-                JObject.Parse(File.ReadAllText(state))["log"].Where(e => (string)e["via"] == "http").Select(e => (string)e["name"]).ToArray();
-
-            public void Dispose()
-            {
-                if (!process.HasExited) { process.Kill(true); process.WaitForExit(); }
-            }
-        }
     }
 }

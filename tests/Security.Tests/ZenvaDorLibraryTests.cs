@@ -251,42 +251,6 @@ namespace Security.Tests
             Assert.Equal(new[] { "start a", "end a", "start b" }, log);
         }
 
-        /// <summary>
-        /// The cloud stand-in (stubs/Cloud, built beside this project) serving its HTTP side from a
-        /// state file the test writes first.
-        /// </summary>
-        sealed class CloudRun : IDisposable
-        {
-            readonly string state = Path.Combine(Directory.CreateTempSubdirectory("cloud").FullName, "state.json");
-            readonly Process process;
-            public readonly int Port;
-
-            public CloudRun(JObject initial)
-            {
-                File.WriteAllText(state, initial.ToString());
-                var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
-                listener.Start();
-                Port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
-                string output = Path.GetRelativePath(Path.Combine(Services.Root, "tests/Security.Tests"), AppContext.BaseDirectory);
-                var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-                foreach (var arg in new[] { Path.Combine(Services.Root, "stubs/Cloud", output, "Cloud.dll"), "serve", "--state", state, "--http-port", Port.ToString(),
-                    "--keys", JsonConvert.SerializeObject(Services.Keys), "--rmq-host", Services.Get("RMQ_HOST"), "--rmq-user", Services.Get("RMQ_USER"), "--rmq-pass", Services.Get("RMQ_PASS") })
-                    info.ArgumentList.Add(arg);
-                process = Process.Start(info);
-                process.ErrorDataReceived += (s, e) => { };
-                process.BeginErrorReadLine();
-                var line = process.StandardOutput.ReadLine();
-                Assert.True(line != null && line.StartsWith("serving"), "the cloud stand-in did not start: " + line);
-            }
-
-            public JObject State() => JObject.Parse(File.ReadAllText(state));
-
-            public void Dispose()
-            {
-                if (!process.HasExited) { process.Kill(true); process.WaitForExit(); }
-            }
-        }
     }
 
     [CollectionDefinition("ZenvaDor program files", DisableParallelization = true)]
