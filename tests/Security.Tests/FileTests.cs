@@ -152,7 +152,8 @@ namespace Security.Tests
                 // A search term may not carry a path of its own.
                 var search = worker.Send("findFile", new { ldapGuid, drive = "S", searchString = "../*", path = "docs" });
                 Assert.Equal((400, "Invalid path"), (Status(search), Message(search)));
-                Assert.True(worker.Printed("FindFile: rejected, search term contains a path separator (drive=S)"));
+                // The log is written asynchronously: the line may follow the reply.
+                worker.WaitFor(() => worker.Printed("FindFile: rejected, search term contains a path separator (drive=S)"), "the rejection in the log", 10);
             }
             finally { SignOut(worker, ldapGuid); }
         }

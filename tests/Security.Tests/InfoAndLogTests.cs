@@ -130,7 +130,7 @@ namespace Security.Tests
         {
             worker = new WorkerRun(true);
             Assert.Equal(200, (int)Send("updateOpenConfigs", new { configParams = new { RunTrafficPlayback = true } })["status"]);
-            Assert.True(worker.Printed("Configs updated: openConfig"));
+            worker.WaitFor(() => worker.Printed("Configs updated: openConfig"), "the signal in the log", 10);
             worker.Restart(); // as DistributedTenantClient does on "Configs updated:"
             Assert.Equal(200, (int)Send("getStatus")["status"]);
 
