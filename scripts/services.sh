@@ -68,7 +68,7 @@ cert() { # name subject-CN SAN
     -out "$CERTS/$1.pem" -extfile "$CERTS/$1.ext" 2>/dev/null
   chmod 600 "$CERTS/$1.key"; }
 [ -s "$CERTS/ca.pem" ] || openssl req -x509 -newkey rsa:2048 -nodes -sha256 -days 3650 -keyout "$CERTS/ca.key" -out "$CERTS/ca.pem" \
-  -subj "/CN=DORRIVIO Test CA" -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" 2>/dev/null
+  -subj "/CN=DORRIVIO Test CA $CA_NAME" -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" 2>/dev/null
 chmod 600 "$CERTS/ca.key"
 cert rmq localhost "DNS:localhost,IP:127.0.0.1"
 realm_lc=${REALM,,}; hn=$(hostname)

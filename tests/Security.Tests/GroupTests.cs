@@ -122,6 +122,13 @@ namespace Security.Tests
         [Fact]
         public void GroupCacheInSql()
         {
+            // DistributedTenantClient migrates the database before it starts workers (CachedByDC comes from a migration).
+            using (var connection = new MySqlConnection(ConnectionString))
+            {
+                var migrator = new SimpleMigrations.SimpleMigrator(typeof(DistributedTenantClient.Program).Assembly, new SimpleMigrations.DatabaseProvider.MysqlDatabaseProvider(connection));
+                migrator.Load();
+                migrator.MigrateToLatest();
+            }
             Sql("DELETE FROM groupcache; DELETE FROM tempgroupcache; DELETE FROM groupcacheinfo");
             HashSet<string> Cached(string group) => Sql("SELECT userGUID FROM groupcache WHERE groupGUID = @0", group).Select(r => r[0]).ToHashSet();
             string[] Info(string group) => Sql("SELECT lastSynced, CacheEnd, CachedByDC FROM groupcacheinfo WHERE groupGuid = @0", group).Single();
@@ -169,9 +176,11 @@ namespace Security.Tests
             Assert.Equal(new HashSet<string> { staff, engineering }, Guids(Call("getUserGroups", new { userName = "alice", domain = Domain }, "v3", "sql")));
         }
 
+        static readonly string ConnectionString = $"server={Services.Get("DB_HOST")};port={Services.Get("DB_PORT")};user={Services.Get("DB_USER")};password={Services.Get("DB_PASS")};database={Services.Get("DB_NAME")}";
+
         static List<string[]> Sql(string sql, params object[] args)
         {
-            using var connection = new MySqlConnection($"server={Services.Get("DB_HOST")};port={Services.Get("DB_PORT")};user={Services.Get("DB_USER")};password={Services.Get("DB_PASS")};database={Services.Get("DB_NAME")}");
+            using var connection = new MySqlConnection(ConnectionString);
             connection.Open();
             using var command = new MySqlCommand(sql, connection);
             for (int i = 0; i < args.Length; i++) command.Parameters.AddWithValue("@" + i, args[i]);
