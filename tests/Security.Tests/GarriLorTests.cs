@@ -43,8 +43,8 @@ namespace Security.Tests
                 Assert.Equal(200, (int)reply["status"]);
                 Assert.Equal("ababab", (string)reply["response"]);
                 Assert.Equal("m1", seenMethod);
-                // The dispatch records the finished job for the performance data.
-                Assert.Equal(1, handler.PerformanceCache.GetActionCache().Single(kv => kv.Key.Contains("|echo|200|v2|") && kv.Key.EndsWith("count")).Value);
+                // The dispatch records the finished job for the performance data (just after the reply goes out).
+                Assert.True(SpinWait.SpinUntil(() => handler.PerformanceCache.GetActionCache().Any(kv => kv.Key.Contains("|echo|200|v2|") && kv.Key.EndsWith("count") && kv.Value == 1), 5000));
 
                 // An unknown action gets the 404 reply.
                 reply = (JObject)Call(queue, ResponseType.SingleResponse, "nothing", null);

@@ -10,6 +10,11 @@ namespace Security.Tests
     /// </summary>
     internal static class Services
     {
+        // Tests block pool threads waiting on replies and processes while in-process servers (GarriLor's
+        // handlers) need pool threads to answer: start the pool large enough for both.
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void GrowThreadPool() => ThreadPool.SetMinThreads(64, 64);
+
         public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
         static readonly Dictionary<string, string> values = Load();
 
