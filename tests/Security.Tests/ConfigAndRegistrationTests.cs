@@ -207,12 +207,12 @@ namespace Security.Tests
         [Fact]
         public void UpdateProcessesSetsHowManyWorkersTheServiceStarts()
         {
-            using var dtc = new DtcRun(true);
+            using var dtc = new DtcRun(true, 42, logLevel: 2);
             InstallUpdater(dtc.Root);
             dtc.Start();
             dtc.WaitForWorkers(2);
 
-            Assert.Equal(200, (int)dtc.Send(dtc.Rpc.userGuid, "updateProcesses", new { processes = 3 })["status"]);
+            Assert.Equal(200, (int)dtc.Send("updateProcesses", new { processes = 3 })["status"]);
             Assert.Equal(3, dtc.ReadConfigs().Item2.Processes);
             Assert.Equal(new[] { "restart" }, Started(dtc: dtc));
             // The updater restarts the service: it starts that many workers.
@@ -225,20 +225,20 @@ namespace Security.Tests
         public void RegistrationStoresTheCredentialsAndTheRestartedServiceRunsRegistered()
         {
             // Not registered, and no settings yet: they come with the registration.
-            using var dtc = new DtcRun(false, new DorrivioConfig());
+            using var dtc = new DtcRun(false, 42, logLevel: 2, settings: new DorrivioConfig());
             dtc.Start();
             dtc.WaitForWorkers(1);
             string code = null;
             dtc.WaitFor(() => !string.IsNullOrEmpty(code = dtc.ReadConfigs().Item1.pairingCode), "the pairing code");
 
-            var buildings = dtc.Send(code, "sendBuildings", new { token = "sign-in-token", buildings = new[] { new { BuildingId = 7, Name = "Main" } } });
+            var buildings = dtc.Send("sendBuildings", new { token = "sign-in-token", buildings = new[] { new { BuildingId = 7, Name = "Main" } } }, queue: code);
             Assert.Equal(200, (int)buildings["status"]);
             Assert.Equal("{\"token\":\"sign-in-token\",\"buildings\":{\"7\":\"Main\"}}", JObject.Parse(File.ReadAllText(Path.Combine(dtc.Root, "buildings.json"))).ToString(Newtonsoft.Json.Formatting.None));
 
             // storeCredentials answers with a "received" reply, which RpcClient does not take for an answer: it is
             // sent without waiting, and its end read from the worker's log.
             string user = Services.NewRmqUser(Services.Get("RMQ_PASS")), domain = Services.Get("AD_REALM").ToLower(), db = dtc.Db;
-            dtc.Send(code, "storeCredentials", new
+            dtc.Send("storeCredentials", new
             {
                 username = user, password = Services.Get("RMQ_PASS"), tenantId = 42, buildingId = 7,
                 dbConfig = new { dbHost = Services.Get("DB_HOST"), dbUser = Services.Get("DB_USER"), dbPass = Encrypt(Services.Get("DB_HOST"), Services.Get("DB_PASS")), dbPort = int.Parse(Services.Get("DB_PORT")), dbName = db,
@@ -246,12 +246,12 @@ namespace Security.Tests
                     ldapUser = Services.Get("AD_ADMIN_UPN"), ldapPass = Encrypt(domain, Services.Get("AD_ADMIN_PW")), ldapSsl = false, useUPN = false },
                 drives = new[] { new Dictionary<string, object> { { "id", 1 }, { "path", "/srv/share" }, { "buildingId", 7 }, { "tenantId", 42 } } },
                 domains = new[] { new { domain, domainController = "dc1" } },
-            }, wait: false);
+            }, wait: false, queue: code);
             dtc.WaitForLine("CallFunction storeCredentials: executed successfully.");
             Assert.Null(dtc.ReadConfigs().Item1.userGuid); // held in memory until confirmed
 
             // registrationSuccessful and registrationError take no Sender: no reply, only their effect.
-            dtc.Send(code, "registrationSuccessful", wait: false);
+            dtc.Send("registrationSuccessful", wait: false, queue: code);
             dtc.WaitForLine("CallFunction registrationSuccessful: executed successfully.");
             var (rpc, dorrivio) = dtc.ReadConfigs();
             Assert.Equal((user, Services.Get("RMQ_PASS"), 42, 7, ""), (rpc.userGuid, rpc.passGuid, rpc.tenantId, rpc.buildingId, rpc.pairingCode));
@@ -259,7 +259,7 @@ namespace Security.Tests
             Assert.Equal(new[] { "id", "path" }, dorrivio.Drives.Single().Keys.OrderBy(k => k));
             Assert.Equal(new[] { "dc1" }, dorrivio.Domains[domain]);
             foreach (var file in new[] { "rpc.conf", "dorrivio.conf" }) Assert.DoesNotContain(user, File.ReadAllText(Path.Combine(dtc.Root, file)));
-            dtc.Send(code, "registrationError", wait: false);
+            dtc.Send("registrationError", wait: false, queue: code);
             dtc.WaitForLine("Registration Error.");
 
             // The service's restart (the wizard restarts it) starts the workers registered, on the full set.
@@ -267,7 +267,7 @@ namespace Security.Tests
             dtc.Start();
             dtc.WaitForWorkers(2);
             dtc.WaitForLine($"consumes queue {user} (registered)");
-            Assert.Equal(200, (int)dtc.Send(user, "getUserDn", new { username = "alice", domain }, version: "v2")["status"]);
+            Assert.Equal(200, (int)dtc.Send("getUserDn", new { username = "alice", domain }, queue: user, version: "v2")["status"]);
         }
 
         /// <summary>The updater stand-in where ElsaRix.Restart starts it (../updater/ElsaRix.exe); it records its arguments.</summary>
@@ -275,7 +275,7 @@ namespace Security.Tests
 
         static void InstallUpdater(string root)
         {
-            var build = Path.Combine(Services.Root, "stubs/Updater", DtcRun.Output);
+            var build = Path.Combine(Services.Root, "stubs/Updater", CloudRun.Output);
             var folder = Directory.CreateDirectory(Path.Combine(root, "updater")).FullName;
             foreach (var file in Directory.GetFiles(build)) File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
             File.Copy(Path.Combine(build, "Updater"), Path.Combine(folder, "ElsaRix.exe"));
@@ -288,134 +288,6 @@ namespace Security.Tests
             Func<bool> done = () => File.Exists(file) && File.ReadAllLines(file).Length >= times;
             if (dtc == null) worker.WaitFor(done, "the updater to start"); else dtc.WaitFor(done, "the updater to start");
             return File.ReadAllLines(file);
-        }
-
-        /// <summary>
-        /// A service folder with DistributedTenantClient's build in connector/, its configs one folder up and a
-        /// database of its own; the service started from its Main in a process group of its own.
-        /// </summary>
-        sealed class DtcRun : IDisposable
-        {
-            public static readonly string Output = Path.GetRelativePath(Path.Combine(Services.Root, "tests/Security.Tests"), AppContext.BaseDirectory);
-            static readonly string AppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            public readonly string Root = Directory.CreateTempSubdirectory("svc").FullName;
-            public readonly RpcConfig Rpc;
-            public string Db => Services.Get("DB_NAME") + "_" + Path.GetFileName(Root).ToLowerInvariant();
-            string Connector => Path.Combine(Root, "connector");
-            Process process;
-
-            public DtcRun(bool registered, DorrivioConfig dorrivio = null)
-            {
-                Copy(Path.Combine(Services.Root, "003_DistributedTenantClient", Output), Connector);
-                Rpc = new RpcConfig { url = Services.Get("RMQ_HOST"), defaultUser = Services.Get("RMQ_USER"), defaultPass = Services.Get("RMQ_PASS"), defaultVhost = "unsecured_vhost", encKeys = Services.Keys };
-                if (registered) { Rpc.passGuid = Services.Get("RMQ_PASS"); Rpc.userGuid = Services.NewRmqUser(Rpc.passGuid); Rpc.tenantId = 42; Rpc.buildingId = 7; }
-                WorkerRun.WriteConfigs(Root, Rpc, dorrivio ?? new DorrivioConfig
-                {
-                    DbHost = Services.Get("DB_HOST"), DbPort = int.Parse(Services.Get("DB_PORT")), DbUser = Services.Get("DB_USER"), DbPass = Services.Get("DB_PASS"), DbName = Db,
-                    LdapDomain = Services.Get("AD_REALM").ToLower(), LdapPort = int.Parse(Services.Get("AD_LDAP_PORT")), LdapUser = Services.Get("AD_ADMIN_UPN"), LdapPass = Services.Get("AD_ADMIN_PW"),
-                    Domains = new Dictionary<string, List<string>> { { Services.Get("AD_REALM").ToLower(), new List<string> { "dc1" } } }, CheckldapHeartBeat = false, UseGroupMappings = true,
-                });
-                File.WriteAllText(Path.Combine(Root, "logLevel.txt"), "2");
-            }
-
-            static void Copy(string from, string to)
-            {
-                Directory.CreateDirectory(to);
-                foreach (var file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-                foreach (var dir in Directory.GetDirectories(from)) Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
-            }
-
-            public (RpcConfig, DorrivioConfig) ReadConfigs()
-            {
-                lock (typeof(Configs))
-                {
-                    Configs.configDirectory = Root;
-                    Configs.ReadConfigs();
-                    return (Configs.rpcConfig, Configs.dorrivioConfig);
-                }
-            }
-
-            public void Start()
-            {
-                var info = new ProcessStartInfo("setsid") { WorkingDirectory = Connector, RedirectStandardOutput = true, RedirectStandardError = true };
-                info.ArgumentList.Add(Path.Combine(Connector, "DistributedTenantClient"));
-                process = Process.Start(info);
-                process.OutputDataReceived += (s, e) => { };
-                process.ErrorDataReceived += (s, e) => { };
-                process.BeginOutputReadLine();
-                process.BeginErrorReadLine();
-            }
-
-            /// <summary>SIGTERM, as the service stops: DistributedTenantClient ends its workers.</summary>
-            public void Stop()
-            {
-                kill(process.Id, 15);
-                Assert.True(process.WaitForExit(30000), "the service did not stop");
-                WaitFor(() => Workers().Length == 0, "the workers to end");
-            }
-
-            /// <summary>The service's log (the odd name CommonApplicationData + "\CyvoTro ADConnector\logs\…" on Linux), the workers' lines included.</summary>
-            string[] Lines()
-            {
-                var log = AppData + @"\CyvoTro ADConnector\logs\" + Path.GetFileName(Root) + @"\log.txt";
-                if (!File.Exists(log)) return new string[0];
-                using var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
-                return reader.ReadToEnd().Split('\n');
-            }
-
-            public void WaitFor(Func<bool> done, string what)
-            {
-                for (var until = DateTime.Now.AddSeconds(60); !done(); Thread.Sleep(250))
-                    if (DateTime.Now > until) throw new TimeoutException($"waiting for {what}:\n" + string.Join("\n", Lines().TakeLast(60)));
-            }
-
-            public void WaitForLine(string text) => WaitFor(() => Lines().Any(l => l.Contains(text)), text);
-
-            /// <summary>The service's RPCServer.exe children (from /proc).</summary>
-            int[] Workers() => Directory.GetDirectories("/proc").Select(d => int.TryParse(Path.GetFileName(d), out int pid) ? pid : 0).Where(pid =>
-            {
-                try
-                {
-                    var stat = File.ReadAllText($"/proc/{pid}/stat");
-                    var fields = stat[(stat.LastIndexOf(')') + 2)..].Split(' ');
-                    return fields[0] != "Z" && int.Parse(fields[1]) == process.Id && Path.GetFileName(File.ReadAllText($"/proc/{pid}/cmdline").Split('\0')[0]) == "RPCServer.exe";
-                }
-                catch (IOException) { return false; }
-            }).ToArray();
-
-            /// <summary>Waits until count workers run, each consuming its queue.</summary>
-            public void WaitForWorkers(int count) => WaitFor(() =>
-            {
-                var workers = Workers();
-                var lines = Lines();
-                return workers.Length == count && workers.All(pid => lines.Any(l => l.Contains($"Worker {pid} consumes queue")));
-            }, count + " workers");
-
-            /// <summary>Sends one action to a queue (the pairing code's before registration, the userGuid's after) through GarriLor's RpcClient.</summary>
-            public JObject Send(string queue, string action, object args = null, bool wait = true, string version = "")
-            {
-                var amqp = new GarriLor.Configs.AMQPConfig(url: Rpc.url, userName: Services.Get("RMQ_USER"), password: Services.Get("RMQ_PASS"),
-                    virtualHost: queue == ReadConfigs().Item1.userGuid ? "/" : "unsecured_vhost", consumerGroupName: queue);
-                using var client = new RpcClient(amqp, Rpc.encKeys);
-                var task = client.RpcAnyAsync(action, args, "", version);
-                if (!wait) return null;
-                Assert.True(task.Wait(TimeSpan.FromSeconds(30)), $"no reply to {action}:\n" + string.Join("\n", Lines().TakeLast(60)));
-                return (JObject)task.Result;
-            }
-
-            [DllImport("libc")]
-            static extern int kill(int pid, int signal);
-
-            public void Dispose()
-            {
-                if (process != null) { kill(-process.Id, 9); process.WaitForExit(); }
-                foreach (var entry in Directory.GetFileSystemEntries(Path.GetDirectoryName(AppData), "*" + Path.GetFileName(Root) + "*"))
-                    if (Directory.Exists(entry)) Directory.Delete(entry, true); else File.Delete(entry);
-                using var connection = new MySqlConnection($"Server={Services.Get("DB_HOST")};Port={Services.Get("DB_PORT")};User ID={Services.Get("DB_USER")};Password={Services.Get("DB_PASS")}");
-                connection.Open();
-                new MySqlCommand($"DROP DATABASE IF EXISTS `{Db}`", connection).ExecuteNonQuery();
-                Directory.Delete(Root, true);
-            }
         }
 
         /// <summary>
