@@ -1,10 +1,6 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using ADBusinessLogic.Configurations;
-using GarriLor.Library;
-using MySql.Data.MySqlClient;
 using Newtonsoft.Json.Linq;
 using RPCServer.Library;
 using Xunit;

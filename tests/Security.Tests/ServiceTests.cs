@@ -1,11 +1,5 @@
 using System.Diagnostics;
-using System.Runtime.InteropServices;
-using ADBusinessLogic.Configurations;
-using GarriLor.Library;
-using MySql.Data.MySqlClient;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using RPCServer.Library;
 using Xunit;
 
 namespace Security.Tests
