@@ -1764,7 +1764,7 @@ namespace ADBusinessLogic.Controllers
                     //this call will be made only from within cyvotro and encrypted data will travel through cyvotro
                     encryptedPassword = Crypto.Encrypt2(Configs.rpcConfig.tenantId.ToString() + "_" + Configs.rpcConfig.buildingId.ToString(), password);
                 }
-                sender.Send(Constants.response, HttpStatusCode.OK, encryptedPassword);
+                sender.Send(Constants.response, Constants.StatusCode.OK, encryptedPassword);
                 return;
             }
             catch (Exception ex)
@@ -1781,7 +1781,7 @@ namespace ADBusinessLogic.Controllers
                 password = Crypto.Decrypt2(Configs.rpcConfig.tenantId.ToString() + "_" + Configs.rpcConfig.buildingId.ToString(), password);
                 Dictionary<string, string> userInfo = GetUserByldap(ldap, domain);
                 AddOrUpdateUser(userInfo, password);
-                sender.Send(Constants.response, HttpStatusCode.OK, "Successfully updated password");
+                sender.Send(Constants.response, Constants.StatusCode.OK, "Successfully updated password");
             }
             catch (Exception ex)
             {
@@ -1797,7 +1797,7 @@ namespace ADBusinessLogic.Controllers
                 // a single space stands for no password
                 Dictionary<string, string> userInfo = GetUserByldap(ldap, domain);
                 AddOrUpdateUser(userInfo, " ");
-                sender.Send(Constants.response, HttpStatusCode.OK, "Successfully Deleted password");
+                sender.Send(Constants.response, Constants.StatusCode.OK, "Successfully Deleted password");
             }
             catch (Exception ex)
             {

@@ -5,6 +5,11 @@ namespace ADBusinessLogic
     {
         public const string response = "response";
         public const string distinguishedname = "distinguishedname";
+
+        public static class StatusCode
+        {
+            public const int OK = 200;
+        }
     }
 
     // The HTTP statuses as the ints Sender.Send and the "status:message" exceptions take.

@@ -495,6 +495,12 @@ namespace RPCServer.Controllers
 
         }
 
+        public void getUserInfoFromUsername(string username, string domain, Sender sender)
+        {
+            JObject jObject = _authService.GetUserInfoForReset(username, domain);
+            sender.Send(jObject["action"].ToString(), jObject["status"].ToObject<int>(), jObject["response"]);
+        }
+
         /// <summary>
         /// Should not be used. Use GetUserInfo instead.
         /// </summary>

@@ -22,6 +22,7 @@ namespace RPCServer.Library
             ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer | AuthenticationTypes.ServerBind
             : AuthenticationTypes.Secure | AuthenticationTypes.ServerBind;
 
+        public static Dictionary<string, DirectoryEntry> deDict = new Dictionary<string, DirectoryEntry>();
         public static System.Timers.Timer heartbeat;
         private static DCStatus dCStatus = null;
         static bool _reported = false;
@@ -173,6 +174,17 @@ namespace RPCServer.Library
         public static DirectoryEntry GetMainEntryWithPath(string protocol, string path)
         {
             return GetSubdomainEntryWithPath(protocol, Configs.dorrivioConfig.LdapDomain, path);
+        }
+
+        public static DirectoryEntry GetMainEntryWithDefaultPath(string protocol)
+        {
+            string dc = DCManager.GetDC(Configs.dorrivioConfig.LdapDomain);
+
+            DirectoryEntry de = new DirectoryEntry(string.Format("{0}://{1}.{2}:{3}/{4}", new object[] { protocol, dc, Configs.dorrivioConfig.LdapDomain, Configs.dorrivioConfig.LdapPort, Configs.dorrivioConfig.LdapPath }), Configs.dorrivioConfig.LdapUser, Configs.dorrivioConfig.LdapPass, authType);
+
+            IsValidDe(de);
+
+            return de;
         }
 
         [NewRelic.Api.Agent.Transaction]
