@@ -198,7 +198,7 @@ namespace ZenvaDor.Pages
             string dorrivioPrefix = "dorrivio-";
             try
             {
-                var manifest = SourceUpdateCheck.Fetch(() => ElsaRix.GetLatestVersion(ElsaRix.dorrivioUrl, dorrivioPrefix));
+                var manifest = SourceUpdateCheck.Fetch(() => RPCServer.Library.ElsaRix.GetLatestVersion(dorrivioPrefix, GatewayChannel.Read()));
                 // A TLS failure shows the banner but does not stop here. The catch below also
                 // shows it when the exception text names the TLS channel failure.
                 if (manifest.IsTlsFailure)
@@ -346,7 +346,7 @@ namespace ZenvaDor.Pages
 
                 // Versions here may carry the "*" outdated mark added in checkUpdateAvailableTxt.
                 var serviceVersions = serviceInfoList.Select(serviceInfo => serviceInfo.Version).Distinct().ToList();
-                var latestVersion = ElsaRix.GetLatestVersion(ElsaRix.dorrivioUrl, ElsaRix.dorrivioPrefix);
+                var latestVersion = RPCServer.Library.ElsaRix.GetLatestVersion(ElsaRix.dorrivioPrefix, GatewayChannel.Read());
                 var updateWindow = new UpdateWindow(serviceVersions, latestVersion);
                 updateWindow.ShowDialog();
                 // An empty RequestedVersion means the dialog was closed without a choice.

@@ -1,0 +1,9 @@
+namespace ZenvaDor.Library
+{
+    public enum SourceUpdateStatus
+    {
+        UpToDate = 0,
+        Outdated = 1,
+        Unknown = 2,
+    }
+}
