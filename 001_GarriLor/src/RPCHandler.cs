@@ -32,7 +32,12 @@ namespace GarriLor
         /// <summary>
         /// From then on each request is recorded (TrafficPlaybackWriter) in the service's traffic playback folder.
         /// </summary>
-        public void RecordTraffic(string serviceName) { var writer = new TrafficPlaybackWriter(_logger); writer.Init(serviceName); _playbackWriter = writer; }
+        public void RecordTraffic(string serviceName)
+        {
+            var writer = new TrafficPlaybackWriter(_logger);
+            writer.Init(serviceName);
+            _playbackWriter = writer;
+        }
         private object _channelLock = new object();
         private readonly ushort _maxPrefetchCount;
 
@@ -211,11 +216,6 @@ namespace GarriLor
             // Message reception
             bool isEncrypted = true;
             string action = null;
-            if (basicProperties.CorrelationId == null)
-            {
-                _logger?.LogError("Request without CorrelationId dropped: its reply could not be matched.");
-                return;
-            }
 
             // in progress methods
             AcknowledgementHandler.NewHandle(basicProperties.CorrelationId);
