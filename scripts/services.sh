@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # services.sh start|stop|env - the real services the tests and runs use, on loopback, as root, without systemd
-# (written from /work/shared/recipes): RabbitMQ (TLS 5671, plain 5672), MariaDB 3306, Samba AD DC, OpenSSH 2222.
+# RabbitMQ (TLS 5671, plain 5672), MariaDB 3306, Samba AD DC, OpenSSH 2222.
 # All state lives under $SERVICES_DIR (default <repo>/.services); `start` writes $SERVICES_DIR/services.env.
 set -euo pipefail
 S=${SERVICES_DIR:-$(cd "$(dirname "$0")/.." && pwd)/.services}

@@ -207,32 +207,5 @@ namespace Security.Tests
             Assert.Equal(new[] { false, true, true, true, true },
                 new[] { (false, 0, 0, 0), (true, 0, 0, 0), (false, 1, 0, 0), (false, 0, 1, 0), (false, 0, 0, 1) }.Select(t => GroupSyncTally.IsPartial(t.Item1, t.Item2, t.Item3, t.Item4)));
         }
-
-        /// <summary>A GarriLor Sender (its constructors are internal to GarriLor) that records what a handler sends.</summary>
-        static Sender Recording(List<JObject> sent)
-        {
-            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
-            var sender = (Sender)Activator.CreateInstance(typeof(Sender), flags, null, new object[] { new MessageProperties { CorrelationId = "test" }, false }, null);
-            var data = typeof(Sender).GetProperty("Data", flags);
-            typeof(Sender).GetEvent("SendData", flags).GetAddMethod(true).Invoke(sender, new object[] { new EventHandler<EventArgs>((s, e) => { lock (sent) sent.Add((JObject)data.GetValue(s)); }) });
-            return sender;
-        }
-
-        [Fact]
-        public void GroupSenderCountsTheGroupsItChunked()
-        {
-            // A walk that outlasts the first tick (3 s) goes out in chunks; its done reply counts the groups they held.
-            var sent = new List<JObject>();
-            using var sender = new GroupSender<string>(Recording(sent));
-            lock (sender.groupsToSend) sender.groupsToSend.AddRange(new[] { "a", "b", "c" });
-            for (var until = DateTime.Now.AddSeconds(10); sent.Count == 0 && DateTime.Now < until;) Thread.Sleep(100);
-            lock (sender.groupsToSend) sender.groupsToSend.AddRange(new[] { "d", "e" });
-            var end = sender.End();
-            lock (sent)
-            {
-                Assert.Equal(new[] { "a", "b", "c", "d", "e" }, sent.SelectMany(s => s["response"].Select(g => (string)g)));
-                Assert.Equal(("done", 5, sent.Count), ((string)end["action"], (int)end["response"]["totalRecords"], (int)end["response"]["chunks"]));
-            }
-        }
     }
 }

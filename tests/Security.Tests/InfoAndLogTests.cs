@@ -117,12 +117,21 @@ namespace Security.Tests
             string file = $"{DateTime.Now:yyyy-MM-dd}.txt";
             string folder = AppData + @"\CyvoTro ADConnector\Resource Performance Data\" + Service;
             worker.WaitFor(() => File.Exists(Path.Combine(folder, file)), "the resource data file");
-            Assert.Equal(file, Entries(Fetch("getResourcePerformanceData")));
+            // A sample as Windows writes it: the zip that comes back holds the dated file with its lines.
+            File.AppendAllText(Path.Combine(folder, file), "12/15/2026 10:00:00|CPU usage: 3%\n");
+            using (var zip = ZipFile.OpenRead(Fetch("getResourcePerformanceData")))
+            {
+                var entry = Assert.Single(zip.Entries);
+                Assert.Equal(file, entry.Name);
+                using var text = new StreamReader(entry.Open());
+                Assert.Equal("12/15/2026 10:00:00|CPU usage: 3%\n", text.ReadToEnd());
+            }
 
-            // ResourceCache reads (and fills) its CollectResourceData flag in configdtc: the start creates it.
+            // ResourceCache reads (and fills) its CollectResourceData flag in configdtc: the start creates the table.
             using var db = new MySqlConnection($"Server={Services.Get("DB_HOST")};Port={Services.Get("DB_PORT")};User ID={Services.Get("DB_USER")};Password={Services.Get("DB_PASS")};Database={Services.Get("DB_NAME")}");
             db.Open();
-            new MySqlCommand("SELECT COUNT(*) FROM `configdtc`", db).ExecuteScalar();
+            Assert.Equal("PropName,PropValue", (string)new MySqlCommand("SELECT GROUP_CONCAT(COLUMN_NAME ORDER BY ORDINAL_POSITION) FROM information_schema.COLUMNS " +
+                "WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = 'configdtc'", db).ExecuteScalar());
         }
 
         [Fact]

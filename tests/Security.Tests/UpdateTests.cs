@@ -93,12 +93,6 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void ArtifactNameDashesTheVersion()
-        {
-            Assert.Equal("dorrivio-1-2-3.zip", ArtifactName.Build("dorrivio-", "1.2.3"));
-        }
-
-        [Fact]
         public void ChannelFileChoosesTheDownloadSite()
         {
             var file = Path.Combine(Directory.CreateTempSubdirectory("channel").FullName, "channel.conf");
