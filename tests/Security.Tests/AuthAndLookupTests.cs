@@ -129,5 +129,29 @@ namespace Security.Tests
             var bad = Call("getUserInfo", new { ldapGuid = "not-a-guid" }, "v2");
             Assert.Equal((404, "Could not find AD object."), ((int)bad["status"], (string)bad["response"]["message"]));
         }
+
+        [Fact]
+        public void AnUnknownUserIsRefusedByTheGlobalCatalogMethods()
+        {
+            string password = Encrypt("Any#Pass1");
+            Assert.Equal(401, (int)Call("authenticate", new { username = "nobody", password, domain = Domain }, "v1", "gc")["status"]);
+            var v3 = Call("authenticate", new { username = "nobody", password, domain = Domain }, "v3", "gc");
+            Assert.Equal((401, "Invalid username or password"), ((int)v3["status"], (string)v3["response"]["authenticateResult"]));
+            var tested = Call("testAuth", new { username = "nobody", password, domain = Domain });
+            Assert.Equal(new[] { 401, 401 }, tested["response"]["authenticate"].Select(m => (int)m["status"]));
+        }
+
+        [Fact]
+        public void UserLookupsWaitTheirTimeoutInSeconds()
+        {
+            // GetUserTimeout (9 by default) is seconds: a directory whose answers come 1.5 s late is still waited for (taken
+            // as 9 ms the search gave up; Protocols on Linux notices a client timeout only in whole seconds).
+            using var slow = new Relay("127.0.0.1", 0, Services.Get("AD_HOST"), int.Parse(Services.Get("AD_LDAP_PORT")), 1500);
+            using var slowWorker = new WorkerRun(true, (rpc, d) => d.LdapPort = slow.Port,
+                new Dictionary<string, string> { { "LDAP_DEFAULT_USER", Services.Get("AD_ADMIN_UPN") }, { "LDAP_DEFAULT_PASSWORD", Services.Get("AD_ADMIN_PW") } });
+            var reply = (JObject)slowWorker.Send("getUserInfoByEmail", new { email = "alice.anders@" + Domain }, "v1");
+            Assert.True(200 == (int)reply["status"], reply.ToString());
+            Assert.Equal(AliceDn, (string)reply["response"][0]["distinguishedname"]);
+        }
     }
 }

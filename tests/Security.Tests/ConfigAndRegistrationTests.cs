@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using ADBusinessLogic.Configurations;
 using Newtonsoft.Json.Linq;
 using RPCServer.Library;
@@ -13,6 +11,11 @@ namespace Security.Tests
     /// </summary>
     public class ConfigAndRegistrationTests : IDisposable
     {
+        /// <summary>
+        /// The code reaches SSH on port 22 (no port setting); the services' sshd listens on SSH_PORT,
+        /// so 127.0.0.2:22 relays to it (127.0.0.1:22 is where testMysql binds its tunnel's local end).
+        /// </summary>
+        const string SshHost = "127.0.0.2";
         WorkerRun worker;
         string Service => Path.GetFileName(worker.Root);
 
@@ -36,11 +39,11 @@ namespace Security.Tests
         [Fact]
         public void MysqlIsTestedAndUpdatedDirectlyAndThroughTheSshTunnel()
         {
-            using var relay = new SshRelay();
+            using var relay = new Relay(SshHost, 22, Services.Get("SSH_HOST"), int.Parse(Services.Get("SSH_PORT")));
             worker = new WorkerRun(true);
             string host = Services.Get("DB_HOST"), user = Services.Get("DB_USER"), db = Services.Get("DB_NAME"), sshUser = Services.Get("SSH_USER");
             int port = int.Parse(Services.Get("DB_PORT"));
-            string pass = Encrypt(host, Services.Get("DB_PASS")), sshPass = Encrypt(SshRelay.Host, Services.Get("SSH_PASS"));
+            string pass = Encrypt(host, Services.Get("DB_PASS")), sshPass = Encrypt(SshHost, Services.Get("SSH_PASS"));
             object Args(string dbPass, string sshHost = "", string sshPassword = "", bool key = false) =>
                 new { mySqlHost = host, mySqlUser = user, mySqlPass = dbPass, mySqlPort = port, mySqlDb = db, sshHost, sshUser, sshPass = sshPassword, requiresSshKey = key };
 
@@ -48,12 +51,12 @@ namespace Security.Tests
             // A wrong password is answered, not thrown.
             var wrong = Send("testMysql", Args(Encrypt(host, "wrong")));
             Assert.Equal((400, "Failed to connect to MySQL."), ((int)wrong["status"], (string)wrong["response"]["message"]));
-            Assert.Equal(200, (int)Send("testMysql", Args(pass, SshRelay.Host, sshPass))["status"]);
-            Assert.Equal(400, (int)Send("testMysql", Args(pass, SshRelay.Host, Encrypt(SshRelay.Host, "wrong")))["status"]);
+            Assert.Equal(200, (int)Send("testMysql", Args(pass, SshHost, sshPass))["status"]);
+            Assert.Equal(400, (int)Send("testMysql", Args(pass, SshHost, Encrypt(SshHost, "wrong")))["status"]);
             // The key file where the code reads it: the x86 Program Files folder is empty here, so the
             // Windows path is one file name in the connector folder.
             File.Copy(Services.Get("SSH_KEY"), Path.Combine(worker.Connector, @"\CyvoTro ADConnector\services\" + Service + @"\key.txt"));
-            Assert.Equal(200, (int)Send("testMysql", Args(pass, SshRelay.Host, "", true))["status"]);
+            Assert.Equal(200, (int)Send("testMysql", Args(pass, SshHost, "", true))["status"]);
             Assert.Equal(3, relay.Connections);
 
             // updateMysql: settings the database refuses are answered 422 and rolled back.
@@ -62,9 +65,9 @@ namespace Security.Tests
             // The reply goes out before the rollback rewrites dorrivio.conf.
             worker.WaitFor(() => Written().DbPass == Services.Get("DB_PASS"), "the rollback");
             // Through the tunnel with the key: stored decrypted, and the worker's database now goes through it.
-            Assert.Equal(200, (int)Send("updateMysql", Args(pass, SshRelay.Host, "", true))["status"]);
+            Assert.Equal(200, (int)Send("updateMysql", Args(pass, SshHost, "", true))["status"]);
             var written = Written();
-            Assert.Equal((SshRelay.Host, sshUser, true, Services.Get("DB_PASS")), (written.SshHost, written.SshUser, written.RequiresSshKey, written.DbPass));
+            Assert.Equal((SshHost, sshUser, true, Services.Get("DB_PASS")), (written.SshHost, written.SshUser, written.RequiresSshKey, written.DbPass));
             Logged("Configs updated: database");
             Assert.True(4 == relay.Connections, string.Join("\n", worker.Output));
             Assert.False(string.IsNullOrEmpty((string)Send("getInfo")["response"]["info"]["dbVersion"]));
@@ -218,6 +221,38 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void UpdatedThreadsBoundTheActionsRunningAtOnce()
+        {
+            worker = new WorkerRun(true);
+            InstallUpdater();
+            int threads = Environment.ProcessorCount;   // the fewest the pool takes
+            Assert.Equal(200, (int)Send("updateThreads", new { maxThreads = threads })["status"]);
+            worker.Restart();   // as the updater restarts the service
+            // One sleep more than the threads: the last waits for a thread, so they all end after two sleeps.
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            Task.WaitAll(Enumerable.Range(0, threads + 1).Select(_ => Task.Run(() => Send("sleepMS", new { ms = 2000 }))).ToArray());
+            Assert.True(watch.ElapsedMilliseconds >= 4000, watch.ElapsedMilliseconds + " ms");
+        }
+
+        [Fact]
+        public void StoredCredentialsHoldTheSshPasswordDecrypted()
+        {
+            worker = new WorkerRun(false);
+            string host = Services.Get("DB_HOST"), domain = Services.Get("AD_REALM").ToLower();
+            worker.Send("storeCredentials", new
+            {
+                username = "registered-guid", password = "registered-pass", tenantId = 42, buildingId = 7,
+                dbConfig = new { dbHost = host, dbUser = Services.Get("DB_USER"), dbPass = Encrypt(host, Services.Get("DB_PASS")), dbPort = int.Parse(Services.Get("DB_PORT")), dbName = Services.Get("DB_NAME"),
+                    sshHost = SshHost, sshUser = Services.Get("SSH_USER"), sshPass = Encrypt(SshHost, Services.Get("SSH_PASS")), requiresSshKey = false, ldapDomain = domain,
+                    ldapPort = int.Parse(Services.Get("AD_LDAP_PORT")), ldapPath = Services.Get("AD_BASE_DN"), ldapUser = Services.Get("AD_ADMIN_UPN"), ldapPass = Encrypt(domain, Services.Get("AD_ADMIN_PW")), ldapSsl = false, useUPN = false },
+                drives = new object[0], domains = new object[0],
+            }, wait: false);
+            worker.Send("registrationSuccessful", wait: false);
+            worker.WaitFor(() => Written().SshHost == SshHost, "the stored credentials");
+            Assert.Equal((Services.Get("SSH_PASS"), Services.Get("DB_PASS")), (Written().SshPass, Written().DbPass));
+        }
+
+        [Fact]
         public void RegistrationStoresTheCredentialsAndTheRestartedServiceRunsRegistered()
         {
             // Not registered, and no settings yet: they come with the registration.
@@ -284,37 +319,6 @@ namespace Security.Tests
             Func<bool> done = () => File.Exists(file) && File.ReadAllLines(file).Length >= times;
             if (dtc == null) worker.WaitFor(done, "the updater to start"); else dtc.WaitFor(done, "the updater to start");
             return File.ReadAllLines(file);
-        }
-
-        /// <summary>
-        /// The code reaches SSH on port 22 (no port setting); the services' sshd listens on SSH_PORT,
-        /// so 127.0.0.2:22 relays to it (127.0.0.1:22 is where testMysql binds its tunnel's local end).
-        /// </summary>
-        sealed class SshRelay : IDisposable
-        {
-            public const string Host = "127.0.0.2";
-            readonly TcpListener listener = new TcpListener(IPAddress.Parse(Host), 22);
-            int connections;
-            public int Connections => connections;
-
-            public SshRelay()
-            {
-                listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                listener.Start();
-                Task.Run(async () =>
-                {
-                    while (true)
-                    {
-                        var client = await listener.AcceptTcpClientAsync();
-                        Interlocked.Increment(ref connections);
-                        var server = new TcpClient(Services.Get("SSH_HOST"), int.Parse(Services.Get("SSH_PORT")));
-                        _ = Task.WhenAny(client.GetStream().CopyToAsync(server.GetStream()), server.GetStream().CopyToAsync(client.GetStream()))
-                            .ContinueWith(t => { client.Dispose(); server.Dispose(); });
-                    }
-                });
-            }
-
-            public void Dispose() => listener.Stop();
         }
     }
 }

@@ -57,6 +57,29 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void AGroupReachedDirectlyAndThroughNestingIsListedOnce()
+        {
+            // Made for this test: a user in groups A and B, each inside the other.
+            string id = Guid.NewGuid().ToString("N").Substring(0, 8), user = "gu" + id, a = "ga" + id, b = "gb" + id;
+            PasswordWorker.SambaTool("user", "create", user, "Group#Pass1");
+            try
+            {
+                PasswordWorker.SambaTool("group", "add", a);
+                PasswordWorker.SambaTool("group", "add", b);
+                PasswordWorker.SambaTool("group", "addmembers", a, user + "," + b);
+                PasswordWorker.SambaTool("group", "addmembers", b, user + "," + a);
+                string GuidOf(string group) => (string)Call("getGroup", new { groupName = group, domain = Domain }, "v2")["response"]["groupGuid"];
+                var guids = Call("getUserGroups", new { userName = user, domain = Domain }, "v3", "guid")["response"]["guids"].Select(g => (string)g);
+                Assert.Equal(new[] { GuidOf(a), GuidOf(b) }.Order(), guids.Order());
+            }
+            finally
+            {
+                foreach (var (kind, name) in new[] { ("user", user), ("group", a), ("group", b) })
+                    try { PasswordWorker.SambaTool(kind, "delete", name); } catch (Exception) { }
+            }
+        }
+
+        [Fact]
         public void GroupListsCountsAndLookups()
         {
             foreach (var method in new[] { "ldap", "gc" })

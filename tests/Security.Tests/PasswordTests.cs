@@ -17,7 +17,7 @@ namespace Security.Tests
         static readonly string Ad = Path.Combine(Environment.GetEnvironmentVariable("SERVICES_DIR") ?? Path.Combine(Services.Root, ".services"), "ad");
         readonly List<string> users = new List<string>();
 
-        static void SambaTool(params string[] args)
+        internal static void SambaTool(params string[] args)
         {
             var info = new System.Diagnostics.ProcessStartInfo("samba-tool") { RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (var arg in args.Concat(new[] { "-s", Path.Combine(Ad, "etc/smb.conf") })) info.ArgumentList.Add(arg);

@@ -91,13 +91,14 @@ namespace Security.Tests
             }
         }
 
-        /// <summary>Sends one action to the worker and returns the reply the client gets.</summary>
-        public object Send(string action, object args = null, string version = "", string method = "", ResponseType type = ResponseType.SingleResponse)
+        /// <summary>Sends one action to the worker and returns the reply the client gets (none for wait false: an action that answers nothing).</summary>
+        public object Send(string action, object args = null, string version = "", string method = "", ResponseType type = ResponseType.SingleResponse, bool wait = true)
         {
             var amqp = new GarriLor.Configs.AMQPConfig(url: Rpc.url, userName: Services.Get("RMQ_USER"), password: Services.Get("RMQ_PASS"),
                 virtualHost: Rpc.userGuid == null ? "unsecured_vhost" : "/", consumerGroupName: Queue);
             using var client = new RpcClient(amqp, Rpc.encKeys, type);
             var task = client.RpcAnyAsync(action, args, method, version);
+            if (!wait) { task.Wait(TimeSpan.FromSeconds(5)); return null; }
             Assert.True(task.Wait(TimeSpan.FromSeconds(30)), $"no reply to {action}:\n" + string.Join("\n", Output));
             return task.Result;
         }

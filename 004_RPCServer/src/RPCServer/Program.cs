@@ -51,6 +51,12 @@ namespace RPCServer
                 catch (Exception ex) { Configs.logger.Error("Domain controllers: " + ex.Message); }
             }
             Actions.SetFunctions();
+            // updateThreads' maxThreads: the most pool threads that run actions at once (completion ports as they are).
+            if (Configs.dorrivioConfig.WorkerThreads > 0)
+            {
+                ThreadPool.GetMaxThreads(out _, out int completionPortThreads);
+                ThreadPool.SetMaxThreads(Configs.dorrivioConfig.WorkerThreads, completionPortThreads);
+            }
 
             // The action set and the queue: a registered worker answers on its userGuid, one that is
             // not answers the registration actions on its pairing code.

@@ -717,7 +717,7 @@ namespace ADBusinessLogic.Controllers
 
                 if (!string.IsNullOrEmpty(domain))
                 {
-                    userInfo = method.ToUpper() == "GC" ? GetUsersUsingGC(username, domain).First() : GetUserBySAMorUPN(username, domain, Configs.dorrivioConfig.GetUserTimeout);
+                    userInfo = method.ToUpper() == "GC" ? GetUsersUsingGC(username, domain).FirstOrDefault() : GetUserBySAMorUPN(username, domain, Configs.dorrivioConfig.GetUserTimeout);
                     if (userInfo != null && UsernameParser.TryGetCanonicalUsername(userInfo, Configs.dorrivioConfig.UseUpn, out string canonicalWithDomain))
                     {
                         username = canonicalWithDomain;

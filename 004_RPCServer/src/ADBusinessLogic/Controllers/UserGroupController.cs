@@ -163,7 +163,8 @@ namespace ADBusinessLogic.Controllers
                     while (gSender.groupsToCheck.Count > 0)
                     {
                         gSender.current = gSender.groupsToCheck.Dequeue();
-                        string userObject = gSender.current["distinguishedname"];
+                        // One key for visited throughout: with isGuid every level is keyed (and looked up) by GUID.
+                        string userObject = gSender.current[isGuid ? "objectguid" : "distinguishedname"];
 
                         // Groups are checked against visited both here and when they are queued.
                         // The check when queuing does not catch a group queued twice in the same
@@ -174,8 +175,7 @@ namespace ADBusinessLogic.Controllers
                             gSender.visited.Add(userObject);
                             try
                             {
-                                // The first level holds DNs; with isGuid its groups are looked up by their GUID too.
-                                gSender.groupsOfCurrent = GetGroupsOfUserByID(isGuid ? gSender.current["objectguid"] : userObject, domain, isGuid);
+                                gSender.groupsOfCurrent = GetGroupsOfUserByID(userObject, domain, isGuid);
                                 foreach (Dictionary<string, string> g in gSender.groupsOfCurrent)
                                 {
                                     if (!gSender.visited.Contains(g["distinguishedname"]))

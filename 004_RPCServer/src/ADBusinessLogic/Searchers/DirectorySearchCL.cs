@@ -254,7 +254,7 @@ namespace ADBusinessLogic.Searchers
         /// Settings are written onto the shared searcher and persist into the next call on this
         /// instance. An empty filter keeps the previous filter. A timeout of 0 or a ServerTimeLimit
         /// of 0 or less keeps the previous limit. A null or empty propertyList keeps the previous
-        /// PropertiesToLoad. timeout is in milliseconds, ServerTimeLimit in seconds. Timing is
+        /// PropertiesToLoad. timeout and ServerTimeLimit are in seconds. Timing is
         /// recorded even when FindAll throws.
         /// </summary>
         public SearchResultCollection SearchDeForAll(
@@ -285,7 +285,7 @@ namespace ADBusinessLogic.Searchers
 
                 if (timeout != 0)
                 {
-                    oDirectorySearcher.ClientTimeout = TimeSpan.FromMilliseconds(timeout);
+                    oDirectorySearcher.ClientTimeout = TimeSpan.FromSeconds(timeout);
                 }
                 if (propertyList != null && propertyList.Length > 0)
                 {

@@ -45,13 +45,14 @@ namespace RPCServer.Controllers
                         Configs.dorrivioConfig.DbHost = dbConfig.GetValue("dbHost").ToString();
                         Configs.dorrivioConfig.DbUser = dbConfig.GetValue("dbUser").ToString();
                         // The host is passed as the first argument, so DbHost must be assigned
-                        // before this line. The same order holds for LdapDomain before LdapPass.
+                        // before this line. The same order holds for SshHost before SshPass and
+                        // LdapDomain before LdapPass.
                         Configs.dorrivioConfig.DbPass = Crypto.Decrypt2(Configs.dorrivioConfig.DbHost, dbConfig.GetValue("dbPass").ToString());
                         Configs.dorrivioConfig.DbPort = dbConfig.GetValue("dbPort").ToObject<int>();
                         Configs.dorrivioConfig.DbName = dbConfig.GetValue("dbName").ToString();
                         Configs.dorrivioConfig.SshHost = dbConfig.GetValue("sshHost").ToString();
                         Configs.dorrivioConfig.SshUser = dbConfig.GetValue("sshUser").ToString();
-                        Configs.dorrivioConfig.SshPass = dbConfig.GetValue("sshPass").ToString();
+                        Configs.dorrivioConfig.SshPass = Crypto.Decrypt2(Configs.dorrivioConfig.SshHost, dbConfig.GetValue("sshPass").ToString());
                         Configs.dorrivioConfig.RequiresSshKey = dbConfig.GetValue("requiresSshKey").ToObject<bool>();
                         Configs.dorrivioConfig.LdapDomain = dbConfig.GetValue("ldapDomain").ToString();
                         Configs.dorrivioConfig.LdapPort = dbConfig.GetValue("ldapPort").ToObject<int>();

@@ -286,7 +286,7 @@ namespace RPCServer.Services
             {
                 domain = ConvertAliasToDomain(domain);
                 userInfo = GetUser("GC", username, domain);
-                additionalInfo = _authContext.GetAdditionalInfo(userInfo);
+                additionalInfo = userInfo == null ? new Dictionary<string, string>() : _authContext.GetAdditionalInfo(userInfo);
                 if (additionalInfo.ContainsKey("homedirectory") &&
                     !userInfo.ContainsKey("homedirectory"))
                 {
