@@ -176,6 +176,28 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void SslConfigsKeepTheCertificatesTheServersShowed()
+        {
+            using var cloud = new CloudRun(new JObject(), Directory.CreateTempSubdirectory("downloads").FullName);
+            var config = NewConfig();
+            config.rpcConfig.url = "localhost";   // a name the certificate does not hold: SslCertPage asks to accept it
+            (config.rpcConfig.tmsUrl, config.rpcConfig.tmsPort) = ("https://downloads.example", 443);
+            ConfigWriter.mqCert = ConfigWriter.tmsCert = null;
+            ConfigWriter.GetSslConfigs();
+            string hash = System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadCertificateFromFile(Services.Get("CLOUD_TLS_CERT")).GetCertHashString();
+            Assert.Equal((hash, hash), (ConfigWriter.mqCert?.GetCertHashString(), ConfigWriter.tmsCert?.GetCertHashString()));
+            Assert.True(config.certificateNamingMismatch);
+        }
+
+        [Fact]
+        public void TheWizardIsBuiltAsThe32BitProgramItsPathsAssume()
+        {
+            // ServiceControl and ElsaRix name ProgramFiles, ConfigWriter and Config ProgramFilesX86: one folder only in a 32-bit process.
+            using var pe = new System.Reflection.PortableExecutable.PEReader(File.OpenRead(Path.Combine(Services.Root, "006_ZenvaDor", Path.TrimEndingDirectorySeparator(CloudRun.Output) + "-windows", "ZenvaDor.dll")));
+            Assert.True(pe.PEHeaders.CorHeader.Flags.HasFlag(System.Reflection.PortableExecutable.CorFlags.Requires32Bit));
+        }
+
+        [Fact]
         public void DcListSaveKeepsTheSavedListUnlessTheServerAccepts()
         {
             var saved = new Dictionary<string, List<string>> { { "d", new List<string> { "dc1" } } };

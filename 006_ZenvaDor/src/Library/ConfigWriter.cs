@@ -397,6 +397,8 @@ namespace ZenvaDor.Library
                 // Get Certificate
                 request.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
                 {
+                    // Kept here: ServicePoint.Certificate stays null on .NET (Core).
+                    mqCert = new X509Certificate(certificate);
                     if (errors == SslPolicyErrors.None)
                         return true;
                     if (errors == SslPolicyErrors.RemoteCertificateNameMismatch)
@@ -416,14 +418,14 @@ namespace ZenvaDor.Library
                 }
 
                 response.Close();
-                mqCert = request.ServicePoint.Certificate;
+                mqCert = request.ServicePoint.Certificate ?? mqCert;
             }
             catch (Exception e)
             {
                 Log.Write(e.ToString());
                 try
                 {
-                    mqCert = request.ServicePoint.Certificate;
+                    mqCert = request.ServicePoint.Certificate ?? mqCert;
                 }
                 catch(Exception e2)
                 {
@@ -450,6 +452,8 @@ namespace ZenvaDor.Library
                 // Get Certificate
                 request.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
                 {
+                    // Kept here: ServicePoint.Certificate stays null on .NET (Core).
+                    tmsCert = new X509Certificate(certificate);
                     if (errors == SslPolicyErrors.None)
                         return true;
                     if (errors == SslPolicyErrors.RemoteCertificateNameMismatch)
@@ -469,14 +473,14 @@ namespace ZenvaDor.Library
                 }
 
                 response.Close();
-                tmsCert = request.ServicePoint.Certificate;
+                tmsCert = request.ServicePoint.Certificate ?? tmsCert;
             }
             catch (Exception e)
             {
                 Log.Write(e.ToString());
                 try
                 {
-                    tmsCert = request.ServicePoint.Certificate;
+                    tmsCert = request.ServicePoint.Certificate ?? tmsCert;
                 }
                 catch (Exception e2)
                 {
