@@ -18,7 +18,7 @@ namespace Cloud
         {
             if (args.Length == 0 || (args[0] != "send" && args[0] != "serve"))
             {
-                Console.Error.WriteLine("usage: Cloud send --queue Q --action A [--version v] [--method m] [--params JSON] --keys JSON [--vhost V] [--response-type SingleResponse|JObjectChunk|FileChunk] [--rmq-host H --rmq-user U --rmq-pass P] [--timeout S]");
+                Console.Error.WriteLine("usage: Cloud send --queue Q --action A [--version v] [--method m] [--params JSON] [--encrypt name=salt[,name=salt...]] --keys JSON [--vhost V] [--response-type SingleResponse|JObjectChunk|FileChunk] [--rmq-host H --rmq-user U --rmq-pass P] [--timeout S]");
                 Console.Error.WriteLine("       Cloud serve --state F --http-port P --keys JSON [--downloads DIR] [--https-port P [--tls-cert F --tls-key F]] [--rmq-host H --rmq-user U --rmq-pass P] [--vhost-default V]");
                 return 64;
             }
@@ -63,6 +63,20 @@ namespace Cloud
             var responseType = Enum.Parse<ResponseType>(Opt(options, "response-type", null, nameof(ResponseType.SingleResponse)));
             var actionParams = JObject.Parse(Opt(options, "params", null, "{}"));
             var timeout = TimeSpan.FromSeconds(double.Parse(Opt(options, "timeout", null, "60"), CultureInfo.InvariantCulture));
+            // The secrets the cloud sends encrypted (Crypto.Encrypt2 with the salt the action decrypts them with);
+            // a dotted name such as dbConfig.dbPass is a nested parameter.
+            RPCServer.Library.Crypto.SetKeys(keys);
+            foreach (string pair in Opt(options, "encrypt", null, "").Split(',', StringSplitOptions.RemoveEmptyEntries))
+            {
+                int at = pair.IndexOf('=');
+                var value = at > 0 ? actionParams.SelectToken(pair.Substring(0, at)) : null;
+                if (value == null)
+                {
+                    Console.Error.WriteLine("--encrypt takes name=salt for parameters that --params holds: " + pair);
+                    return 64;
+                }
+                value.Replace(RPCServer.Library.Crypto.Encrypt2(pair.Substring(at + 1), (string)value));
+            }
 
             // RpcClient prints what it receives to the console itself; that goes to stderr, so
             // stdout carries only the reply as one JSON line.
