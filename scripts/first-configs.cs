@@ -5,7 +5,7 @@
 // broker and the cloud stand-in, and dorrivio.conf with the database, the LDAP account, domains and DCs.
 // After `source .services/services.env`:
 //     dotnet run scripts/first-configs.cs -- <service folder> [<cloud stand-in http port, default 8089>]
-// It prints rpc.conf's encKeys (new ones), the cloud stand-in's --keys.
+// Its last line is rpc.conf's encKeys (new ones), the cloud stand-in's --keys.
 using ADBusinessLogic.Configurations;
 using Newtonsoft.Json;
 using RPCServer.Library;
