@@ -142,10 +142,11 @@ namespace GarriLor
                         if (!_consumers.ContainsKey(queueName))
                         {
                             EventingBasicConsumer consumer = new EventingBasicConsumer(_channel);
-                            string tag = _channel.BasicConsume(queueName, true, consumer);
-                            _logger?.LogDebug($"Added consumer with tag: {tag}.");
+                            // Handlers first: a request already waiting in the queue is delivered as soon as the consume starts.
                             consumer.Received += Consumer_Received;
                             consumer.Shutdown += Consumer_Shutdown;
+                            string tag = _channel.BasicConsume(queueName, true, consumer);
+                            _logger?.LogDebug($"Added consumer with tag: {tag}.");
                             _consumers.Add(queueName, consumer);
                             _consumerTags.Add(tag, queueName);
                         }

@@ -1,6 +1,7 @@
 using GarriLor;
 using GarriLor.Library;
 using Newtonsoft.Json.Linq;
+using RabbitMQ.Client;
 using Xunit;
 
 namespace Security.Tests
@@ -68,6 +69,39 @@ namespace Security.Tests
                 var all = (JArray)Call(queue, ResponseType.JObjectChunk, "count", new JObject { { "upTo", 95 } });
                 Assert.Equal(Enumerable.Range(0, 95), all.Select(t => (int)t));
             }
+            finally { handler.Stop(); }
+        }
+
+        [Fact]
+        public void ARequestWaitingInTheQueueIsTakenWhenTheHandlerStarts()
+        {
+            // The queue as the handler declares it, holding a request before anyone consumes it (a worker that
+            // restarts; the wizard's diagnostic server): plain JSON with its correlation id, as TestRmq sends it.
+            string queue = "test-" + Guid.NewGuid(), host = Services.Get("RMQ_HOST");
+            var factory = new ConnectionFactory { HostName = host, Port = 5671, UserName = Services.Get("RMQ_USER"), Password = Services.Get("RMQ_PASS"),
+                VirtualHost = Services.Get("RMQ_VHOST"), Ssl = new SslOption { Enabled = true, ServerName = host, Version = System.Security.Authentication.SslProtocols.Tls12 } };
+            using var connection = factory.CreateConnection();
+            using var channel = connection.CreateModel();
+            channel.QueueDeclare(queue, false, false, true, null);
+            for (int i = 0; i < 50; i++)
+            {
+                var properties = channel.CreateBasicProperties();
+                properties.CorrelationId = Guid.NewGuid().ToString();
+                channel.BasicPublish("", queue, properties, System.Text.Encoding.UTF8.GetBytes("{\"action\":\"ping\",\"version\":\"v1\",\"actionParams\":{}}"));
+            }
+            Assert.True(SpinWait.SpinUntil(() => channel.MessageCount(queue) == 50, 5000));
+
+            int ran = 0;
+            // On a busy machine the consume's first deliveries can overtake the lines that follow it.
+            using var busy = new CancellationTokenSource();
+            RPCHandler handler;
+            try
+            {
+                for (int i = 0; i < 8 * Environment.ProcessorCount; i++) new Thread(() => { while (!busy.IsCancellationRequested) { } }).Start();
+                handler = Serve(queue, new RPCAction("ping-v1", new Action<Sender>(sender => Interlocked.Increment(ref ran))));
+            }
+            finally { busy.Cancel(); }
+            try { Assert.True(SpinWait.SpinUntil(() => ran == 50, 20000), $"{50 - ran} of the 50 waiting requests were lost"); }
             finally { handler.Stop(); }
         }
     }
