@@ -170,17 +170,17 @@ namespace GarriLor
 
 
         private void ChannelModelShutdownWithoutCleanup(object sender, ShutdownEventArgs e) {
-            _logger.LogDebug("shutting down without cleanup");
+            _logger?.LogDebug("shutting down without cleanup");
             ChannelModelShutdownGeneric(sender, e, false);
         }
 
         private void ChannelModelShutdown(object sender, ShutdownEventArgs e) {
-            _logger.LogDebug("shutting down with cleanup");
+            _logger?.LogDebug("shutting down with cleanup");
             ChannelModelShutdownGeneric(sender, e, true);
         }
 
         private void ExchangeCleanup(string exchangeName) {
-            _logger.LogInformation($"Received request to cleanup exchange [{exchangeName}]");
+            _logger?.LogInformation($"Received request to cleanup exchange [{exchangeName}]");
             string hostName = _factory.HostName;
             string userName = _factory.UserName;
             string password = _factory.Password;
@@ -189,21 +189,21 @@ namespace GarriLor
             AMQPConfig recoveryConfig = new AMQPConfig(hostName, userName, password,
                                                 vHost, _factory.RequestedFrameMax, heartbeat,
                                                 connectionName: $"{_connectionName}_recovery");
-            _logger.LogDebug("creating a new amqpconnection...");
+            _logger?.LogDebug("creating a new amqpconnection...");
             var recoveryConnection = new AMQPConnection(recoveryConfig, _logger);
-            _logger.LogDebug("starting the new connection...");
+            _logger?.LogDebug("starting the new connection...");
             recoveryConnection.Start(false);
             IModel recoveryModel = recoveryConnection.Channel;
-            _logger.LogDebug("deleting the exchange...");
+            _logger?.LogDebug("deleting the exchange...");
             recoveryModel.ExchangeDelete(exchangeName);
-            _logger.LogDebug("done deleting the exchange.");
+            _logger?.LogDebug("done deleting the exchange.");
             recoveryConnection.CloseConnection();
         }
 
         private string GetExchangeNameFromErrorMessage(string errorMessage) {
             string pattern = @"^PRECONDITION_FAILED.*auto_delete.*exchange\s*'([^\s]+)'.*received 'true' but current is 'false'";
             Match match = Regex.Match(errorMessage, pattern, RegexOptions.IgnoreCase);
-            if (match.Groups.Count == 2) {
+            if (match.Success) {
                 return match.Groups[1].Value;
             }
             else {
