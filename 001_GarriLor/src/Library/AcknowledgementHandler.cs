@@ -38,8 +38,8 @@ namespace GarriLor.Library
         }
 
         /// <summary>
-        /// Returns at once when no handle exists for the id. WaitOne has no timeout here, so a
-        /// missing Release blocks the caller indefinitely.
+        /// Returns at once when no handle exists for the id. WaitOne is bounded by TIMEOUT, so a
+        /// missing Release throws once the timeout elapses.
         /// </summary>
         public static void WaitUntilAcknowledgement(string correlationId)
         {
@@ -48,7 +48,7 @@ namespace GarriLor.Library
             {
                 if (handle == null) return;
                 AutoResetEvent ar = ((AutoResetEvent)handle);
-                if (!ar.WaitOne()) throw new System.Exception("Acknowledgement for CorrelationId " + correlationId + " not received");
+                if (!ar.WaitOne(TIMEOUT)) throw new System.Exception("Acknowledgement for CorrelationId " + correlationId + " not received");
             }
         }
     }
