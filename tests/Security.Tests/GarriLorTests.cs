@@ -68,6 +68,16 @@ namespace Security.Tests
             {
                 var all = (JArray)Call(queue, ResponseType.JObjectChunk, "count", new JObject { { "upTo", 95 } });
                 Assert.Equal(Enumerable.Range(0, 95), all.Select(t => (int)t));
+                // Calls one after another on one client: each result holds its own items, and stays as it was.
+                using var client = new RpcClient(Services.Amqp(queue), Services.Keys, ResponseType.JObjectChunk);
+                JArray Count(int upTo)
+                {
+                    var task = client.RpcAnyAsync("count", new JObject { { "upTo", upTo } }, "m1", "v2");
+                    Assert.True(task.Wait(TimeSpan.FromSeconds(20)), "no reply");
+                    return (JArray)task.Result;
+                }
+                var (first, second) = (Count(5), Count(3));
+                Assert.Equal((5, 3), (first.Count, second.Count));
             }
             finally { handler.Stop(); }
         }

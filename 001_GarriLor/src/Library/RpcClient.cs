@@ -119,7 +119,7 @@ namespace GarriLor.Library
                         {
                             // Each chunk is appended in delivery order and the file is reopened
                             // per chunk.
-                            using (var stream = new FileStream(TempFilePath, FileMode.Append))
+                            using (var stream = new FileStream(TempFilePath, ChunkCount == 0 ? FileMode.Create : FileMode.Append))
                             {
                                 // Newtonsoft reads a base64 string as a byte array.
                                 var bytes = obj.SelectToken("response.data").ToObject<byte[]>();
@@ -147,6 +147,7 @@ namespace GarriLor.Library
                             tcs.TrySetResult(obj); // a single response: the "done" reply itself
 
                         ChunkCount = 0;
+                        ResultArray = new JArray();
                         break;
                 }
 
