@@ -139,6 +139,8 @@ namespace ADBusinessLogic.Controllers
             try {
                 // The user's direct groups are read by DN even in GUID mode.
                 foreach (var group in GetGroupsOfUserByID(userName, domain, false)) {
+                    if (isGuid)
+                        group["distinguishedname"] = group["objectguid"];
                     groupSender.groupsToCheck.Enqueue(group);
                 }
 
@@ -241,7 +243,7 @@ namespace ADBusinessLogic.Controllers
                         // size.
                         StringBuilder ldapFilter = new StringBuilder("(&(objectCategory=group)(|");
                         foreach (Dictionary<string, string> group in currentGroups)
-                            ldapFilter.Append($"(member={group["distinguishedname"]})");
+                            ldapFilter.Append($"(member={LdapFilter.Escape(group["distinguishedname"])})");
                         ldapFilter.Append("))");
                         groupSender.groupsOfCurrent = groupSearcher.GetObjectList(ldapFilter.ToString(), new string[] { "objectguid", "distinguishedname" });
                         // The filtering runs on a copy so groups can be removed while the original
@@ -259,6 +261,7 @@ namespace ADBusinessLogic.Controllers
                         //do not stop the processing if group object DN is unavailable. It might occure if domain not found
                         if (!ex.Message.Contains("404:Domain not found."))
                             throw;
+                        break;
                     }
                 }
 

@@ -294,6 +294,7 @@ namespace ADBusinessLogic.Controllers
                         {
                             if (!ex.Message.Contains("404:Domain not found."))
                                 throw;
+                            break;
                         }
                        
                     }
