@@ -117,7 +117,7 @@ namespace DBMigrator.Library
         /// </summary>
         public static bool TestMySql(string mySqlHost, string mySqlUser, string mySqlPass, int mySqlPort, string mySqlDb, string sshHost, string sshUser, string sshPass, bool requiresSshKey)
         {
-            SshClient ssh;
+            SshClient ssh = null;
             MySqlConnectionStringBuilder strbld = new MySqlConnectionStringBuilder();
             // Both passwords arrive encrypted, and each is decrypted with its host as the first
             // argument.
@@ -129,38 +129,42 @@ namespace DBMigrator.Library
                 strbld.Port = 22;
 
                 string _key = null;
-                if (requiresSshKey)
-                {
-                    _key = File.ReadAllText(_keyFilePath);
-                }
-
-                if (!string.IsNullOrEmpty(_key))
-                {
-                    Regex r = new Regex("Subject:.*[\r\n]+", RegexOptions.IgnoreCase);
-                    _key = r.Replace(_key, string.Empty);
-                    var memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(_key));
-                    var keyFile = new PrivateKeyFile(
-                        memoryStream,
-                        sshPass);
-                    var keyAuth = new PrivateKeyAuthenticationMethod(sshUser, new PrivateKeyFile[] { keyFile });
-                    ssh = new SshClient(new ConnectionInfo(sshHost, sshUser, keyAuth));
-                }
-                else
-                {
-                    //Create using password
-                    ssh = new SshClient(new Renci.SshNet.PasswordConnectionInfo(sshHost, sshUser, sshPass));
-                }
-
-                var portFwld = new ForwardedPortLocal("127.0.0.1", 22, mySqlHost, (uint)mySqlPort);
                 try
                 {
+                    if (requiresSshKey)
+                    {
+                        _key = File.ReadAllText(_keyFilePath);
+                    }
+
+                    if (!string.IsNullOrEmpty(_key))
+                    {
+                        Regex r = new Regex("Subject:.*[\r\n]+", RegexOptions.IgnoreCase);
+                        _key = r.Replace(_key, string.Empty);
+                        var memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(_key));
+                        var keyFile = new PrivateKeyFile(
+                            memoryStream,
+                            sshPass);
+                        var keyAuth = new PrivateKeyAuthenticationMethod(sshUser, new PrivateKeyFile[] { keyFile });
+                        ssh = new SshClient(new ConnectionInfo(sshHost, sshUser, keyAuth));
+                    }
+                    else
+                    {
+                        //Create using password
+                        ssh = new SshClient(new Renci.SshNet.PasswordConnectionInfo(sshHost, sshUser, sshPass));
+                    }
+
+                    var portFwld = new ForwardedPortLocal("127.0.0.1", 0, mySqlHost, (uint)mySqlPort);
                     ssh.Connect();
                     ssh.AddForwardedPort(portFwld);
                     portFwld.Start();
+                    FieldInfo fieldInfo = typeof(ForwardedPortLocal).GetField("_listener", BindingFlags.NonPublic | BindingFlags.Instance);
+                    Socket listener = (Socket)fieldInfo.GetValue(portFwld);
+                    strbld.Port = (uint)((IPEndPoint)listener.LocalEndPoint).Port;
                 }
                 catch
                 {
                     // Any SSH failure ends the test with false and is not logged.
+                    ssh?.Dispose();
                     return false;
                 }
             }
@@ -187,6 +191,7 @@ namespace DBMigrator.Library
             {
                 // Runs on both outcomes, so the test connection is always closed.
                 mConnection.Close();
+                ssh?.Dispose();
             }
 
             return true;
