@@ -122,7 +122,13 @@ namespace DistributedTenantClient.Library
                     // A missing open.conf gets a default written as plain JSON, matching how it is
                     // read back without decryption.
                     openConfig = new();
-                    Config.WriteConfig(Config.openConfigFile, openConfig, false);
+                    try
+                    {
+                        Config.WriteConfig(Config.openConfigFile, openConfig, false);
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
             }
         }
@@ -131,7 +137,7 @@ namespace DistributedTenantClient.Library
         /// Before dorrivio.conf is overwritten, it is copied to a file whose name carries the local time
         /// to the second. Two writes within the same second collide on that name, and the copy
         /// fails. That failure is only logged and the write still goes ahead. Write errors are
-        /// logged and never thrown, so callers cannot tell a write failed.
+        /// logged and rethrown, so callers can tell a write failed.
         /// </summary>
         [Trace]
         public static void WriteConfig(string configPath, Object config, bool isEncrypted = true)
@@ -161,6 +167,7 @@ namespace DistributedTenantClient.Library
             catch (Exception ex)
             {
                 Logs.Error("Failed to write new configs: " + ex.Message);
+                throw;
             }
         }
 
@@ -244,7 +251,7 @@ namespace DistributedTenantClient.Library
 
         /// <summary>
         /// Writes dorrivio.conf.old from the in-memory config, then copies dorrivio.conf to a timestamped
-        /// file. It always returns true; a failed copy is only logged.
+        /// file. It returns true unless the write throws; a failed copy is only logged.
         /// </summary>
         [Transaction]
         public static bool Backup()
@@ -266,7 +273,7 @@ namespace DistributedTenantClient.Library
         /// <summary>
         /// The config is written to dorrivio.conf.new and then moved over dorrivio.conf. That path does not
         /// match dorrivioConfigFile, so this write makes no timestamped backup. It returns false only if
-        /// the delete or the move throws.
+        /// the write, the delete or the move throws.
         /// </summary>
         [Transaction]
         public static bool Replace()
@@ -352,12 +359,12 @@ namespace DistributedTenantClient.Library
         {
             Logs.Trace("GetWebResponseStr : " + url);
             HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(url);
-            HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
+            using HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
 
             if (webResponse.StatusCode == HttpStatusCode.NoContent)
                 return string.Empty;
 
-            StreamReader sr = new StreamReader(webResponse.GetResponseStream());
+            using StreamReader sr = new StreamReader(webResponse.GetResponseStream());
             return sr.ReadToEnd();
         }
 
@@ -385,9 +392,9 @@ namespace DistributedTenantClient.Library
                 string encryptedText = respObject.GetValue("data")!.ToObject<string>()!;
 
                 string configStr = Crypto.Decrypt2(rpcConfig.buildingId.ToString(), encryptedText);
-                // Drops the first and last character and every backslash. For example, "{\"a\":1}"
+                // Unescapes the quoted JSON string. For example, "{\"a\":1}"
                 // becomes {"a":1}.
-                configStr = configStr[1..(configStr.Length - 1)].Replace("\\", "");
+                configStr = JsonConvert.DeserializeObject<string>(configStr)!;
 
                 respObject = JObject.Parse(configStr);
                 UpdateConfigs(respObject);
