@@ -56,7 +56,7 @@ public class RpcConfig
             if (File.Exists(OverrideFile))
             {
                 using StreamReader reader = new StreamReader(OverrideFile);
-                rpcConfig = JsonConvert.DeserializeObject<RpcConfig>(reader.ReadToEnd());
+                rpcConfig = JsonConvert.DeserializeObject<RpcConfig>(reader.ReadToEnd()) ?? rpcConfig;
             }
         }
         catch (Exception)
