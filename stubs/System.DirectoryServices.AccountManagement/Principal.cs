@@ -1,5 +1,5 @@
-// Stands in for System.DirectoryServices.AccountManagement.Principal, UserPrincipal, GroupPrincipal,
-// PrincipalSearcher, PrincipalSearchResult<T> and IdentityType: principals read from the context's server.
+// Stands in for System.DirectoryServices.AccountManagement.Principal, AuthenticablePrincipal, UserPrincipal,
+// ComputerPrincipal, GroupPrincipal, PrincipalSearcher, PrincipalSearchResult<T> and IdentityType: principals read from the context's server.
 //   FindByIdentity          one subtree search under the context's container (MultipleMatchesException on more)
 //   GetAuthorizationGroups  the user's tokenGroups (base-scope read), each SID looked up as a group
 //   GetMembers(true)        the LDAP_MATCHING_RULE_IN_CHAIN rule (1.2.840.113556.1.4.1941) on memberOf, groups left out
@@ -126,11 +126,12 @@ namespace System.DirectoryServices.AccountManagement
         internal const string UserClass = "(objectClass=user)(!(objectClass=computer))";
         internal const string GroupClass = "(objectClass=group)";
 
-        /// <summary>A principal of the right kind for a directory object (users and computers as UserPrincipal).</summary>
+        /// <summary>A principal of the right kind for a directory object (groups, computers, the rest as users).</summary>
         internal static Principal Make(PrincipalContext ctx, SearchResultEntry e)
         {
             var classes = e.Attributes["objectClass"]?.GetValues(typeof(string)).Cast<string>() ?? Enumerable.Empty<string>();
-            Principal p = classes.Any(c => c.Equals("group", StringComparison.OrdinalIgnoreCase)) ? new GroupPrincipal() : new UserPrincipal();
+            bool Is(string name) => classes.Any(c => c.Equals(name, StringComparison.OrdinalIgnoreCase));
+            Principal p = Is("group") ? new GroupPrincipal() : Is("computer") ? new ComputerPrincipal() : new UserPrincipal();
             p.Load(ctx, e);
             return p;
         }
@@ -151,7 +152,19 @@ namespace System.DirectoryServices.AccountManagement
         }
     }
 
-    public class UserPrincipal : Principal
+    /// <summary>A principal that can log on: users and computers.</summary>
+    public abstract class AuthenticablePrincipal : Principal
+    {
+        /// <summary>userAccountControl without ACCOUNTDISABLE (0x2); null for an unsaved principal.</summary>
+        public bool? Enabled => One("userAccountControl") is int uac ? (uac & 0x2) == 0 : null;
+    }
+
+    public class ComputerPrincipal : AuthenticablePrincipal
+    {
+        internal ComputerPrincipal() { }
+    }
+
+    public class UserPrincipal : AuthenticablePrincipal
     {
         internal UserPrincipal() { }
 
@@ -171,9 +184,6 @@ namespace System.DirectoryServices.AccountManagement
         // Read by the callers through reflection, as DisplayName.
         public string GivenName => One("givenName") as string;
         public string HomeDirectory => One("homeDirectory") as string;
-
-        /// <summary>userAccountControl without ACCOUNTDISABLE (0x2); null for an unsaved principal.</summary>
-        public bool? Enabled => One("userAccountControl") is int uac ? (uac & 0x2) == 0 : null;
 
         /// <summary>accountExpires as a time; null when it never expires (0 or 0x7FFFFFFFFFFFFFFF).</summary>
         public DateTime? AccountExpirationDate

@@ -197,6 +197,27 @@ namespace Security.Tests
             Assert.Equal(new HashSet<string> { alice }, Cached(engineering));
             Assert.Empty(Sql("SELECT groupGuid FROM groupcacheinfo WHERE groupGuid = @0 UNION SELECT groupGUID FROM groupcache WHERE groupGUID = @0", dropped));
             Assert.Equal(new HashSet<string> { staff, engineering }, Guids(Call("getUserGroups", new { userName = "alice", domain = Domain }, "v3", "sql")));
+
+            // A computer among the members (the am method gets it as a ComputerPrincipal) is taken like a user.
+            string id = Guid.NewGuid().ToString("N").Substring(0, 8), group = "gc" + id, computer = "pc" + id;
+            PasswordWorker.SambaTool("computer", "create", computer);
+            try
+            {
+                PasswordWorker.SambaTool("group", "add", group);
+                PasswordWorker.SambaTool("group", "addmembers", group, computer + "$,alice");
+                string guid = (string)Call("getGroup", new { groupName = group, domain = Domain }, "v2")["response"]["groupGuid"];
+                Assert.Equal("Groups successfully cached", Cache(new { groupGUIDs = new[] { guid } }, "am"));
+                var cached = Cached(guid);
+                Assert.Equal(2, cached.Count);
+                Assert.Contains(alice, cached);
+                var done = Call("getMembers", new { groupName = group, domain = Domain }, "v3", "am")["response"];
+                Assert.Equal((2, false), ((int)done["totalRecords"], (bool)done["isPartial"]));
+            }
+            finally
+            {
+                foreach (var (kind, name) in new[] { ("group", group), ("computer", computer) })
+                    try { PasswordWorker.SambaTool(kind, "delete", name); } catch (Exception) { }
+            }
         }
 
         static readonly string ConnectionString = $"server={Services.Get("DB_HOST")};port={Services.Get("DB_PORT")};user={Services.Get("DB_USER")};password={Services.Get("DB_PASS")};database={Services.Get("DB_NAME")}";

@@ -274,9 +274,10 @@ namespace ADBusinessLogic.Controllers
                         : "am";
                 }
 
+                string[] groupsToCache = GroupsList.ToArray();
                 ThreadPool.QueueUserWorkItem(c =>
                 {
-                    foreach (var group in GroupsList)
+                    foreach (var group in groupsToCache)
                     {
                         try
                         {
@@ -475,7 +476,7 @@ namespace ADBusinessLogic.Controllers
                 using (DirectoryEntry obDirEntry = member.GetUnderlyingObject() as DirectoryEntry)
                 {
                     string whenChanged = DirectorySearchCL.GetProperty(obDirEntry, "whenChanged");
-                    string accountEnabled = ((UserPrincipal)member).Enabled.ToString();
+                    string accountEnabled = ((AuthenticablePrincipal)member).Enabled.ToString();
                     InsertGroupMember(GroupInfo.SamAccountName, GroupInfo.Guid.ToString(), domain, member.Guid.ToString(), whenChanged, accountEnabled);
                 }
             }
@@ -570,8 +571,8 @@ namespace ADBusinessLogic.Controllers
 
         /// <summary>
         /// This is the same flattened walk over System.DirectoryServices.Protocols, with pages of
-        /// 100 entries. Errors are logged and not rethrown, so the caller still goes on to
-        /// ClearGroupCache with whatever was staged.
+        /// 100 entries. Errors are logged and rethrown, so the caller does not go on to
+        /// ClearGroupCache with a partial walk.
         /// </summary>
         private static void CacheGroupProtocols(string domain, GroupPrincipal GroupInfo, HashSet<string> groupGuids = null, string SearchGrpuDN = "")
         {
@@ -693,6 +694,7 @@ namespace ADBusinessLogic.Controllers
             catch (Exception err)
             {
                 ControllerLog.WriteLog(err.ToString(), LogType.Debug);
+                throw;
             }
             finally
             {
@@ -922,6 +924,7 @@ namespace ADBusinessLogic.Controllers
                 if (err.Message.ToLower().Contains("duplicate"))
                     return;
                 ControllerLog.WriteLog(err.ToString(), LogType.Warn);
+                throw;
             }
             finally
             {

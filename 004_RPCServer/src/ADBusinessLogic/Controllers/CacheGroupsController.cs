@@ -253,8 +253,9 @@ namespace ADBusinessLogic.Controllers
                         method = "am";
                 }
 
+                string[] groupsToCache = GroupsList.ToArray();
                 ThreadPool.QueueUserWorkItem(o => {
-                    foreach (var GUID in GroupsList)
+                    foreach (var GUID in groupsToCache)
                     {
                         try
                         {
@@ -460,7 +461,7 @@ namespace ADBusinessLogic.Controllers
                 using (DirectoryEntry de = p.GetUnderlyingObject() as DirectoryEntry)
                 {
                     String whenchanged = DirectorySearchCL.GetProperty(de, "whenChanged");
-                    String accountEnabled = ((UserPrincipal)p).Enabled.ToString();
+                    String accountEnabled = ((AuthenticablePrincipal)p).Enabled.ToString();
 
                     InsertGroupMember(GroupInfo.SamAccountName, GroupInfo.Guid.ToString(), domain, p.Guid.ToString(), whenchanged, accountEnabled);
                 }
@@ -574,9 +575,8 @@ namespace ADBusinessLogic.Controllers
 
         /// <summary>
         /// Paged LDAP walk of users, then nested groups, using the configured LDAP credentials.
-        /// Each recursion level opens its own connection. All exceptions are logged and swallowed
-        /// here, so a failed walk still returns normally. ClearGroupCache then works with whatever
-        /// rows were inserted, subject to the removal threshold.
+        /// Each recursion level opens its own connection. All exceptions are logged and rethrown
+        /// here, so a failed walk does not return normally and ClearGroupCache is not reached.
         /// </summary>
         static private void CacheGroupProtocols(string domain, GroupPrincipal GroupInfo, HashSet<String> groupGuids = null, String SearchGrpuDN = "") {
 
@@ -728,6 +728,7 @@ namespace ADBusinessLogic.Controllers
             catch (Exception e)
             {
                 ControllerLog.WriteLog(e.ToString(), LogType.Debug);
+                throw;
             }
             finally
             {
@@ -960,6 +961,7 @@ namespace ADBusinessLogic.Controllers
                 if (e.Message.ToLower().Contains("duplicate")) return;
 
                 ControllerLog.WriteLog(e.ToString(), LogType.Warn);
+                throw;
             }
             finally
             {
