@@ -558,7 +558,7 @@ namespace ADBusinessLogic.Controllers
                         JObject memberJson = new JObject();
 
                         memberJson.Add("whenChanged", DirectorySearchCL.GetProperty(user, "whenChanged"));
-                        memberJson.Add("accountEnabled", ((UserPrincipal)p).Enabled.ToString());
+                        memberJson.Add("accountEnabled", (p as AuthenticablePrincipal)?.Enabled.ToString());
 
                         cs.AddRecord(new KeyValuePair<string, object>(p.Guid.ToString(), memberJson));
                     }
