@@ -116,6 +116,9 @@ namespace Security.Tests
             // Group mappings off: the drive cache starts; the lookups go on over LDAPS.
             Logged("DriveCache:");
             Assert.Equal(200, (int)((JObject)worker.Send("getUserDn", new { username = "alice", domain }, "v2"))["status"]);
+            // A password checked by a directory-entry bind goes to the LDAPS port too.
+            var password = Encrypt($"{worker.Rpc.tenantId}_{worker.Rpc.buildingId}", "Alice#Pass1");
+            Assert.Equal(200, (int)((JObject)worker.Send("authenticate", new { username = "alice", password, domain }, "v3", "ldap-de"))["status"]);
 
             // updateConfigs takes any named field and answers the config without its passwords.
             var reply = (JObject)Send("updateConfigs", new { configParams = new { MaxResults = 50, DriveCachePass = "secret" } })["response"];

@@ -1053,7 +1053,7 @@ namespace ADBusinessLogic.Controllers
                 AuthenticationTypes authSettings = Configs.dorrivioConfig.LdapSsl
                     ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer | AuthenticationTypes.ServerBind
                     : AuthenticationTypes.Secure | AuthenticationTypes.ServerBind;
-                using (DirectoryEntry entry = new DirectoryEntry("LDAP://" + domain + ":389", user, password, authSettings)
+                using (DirectoryEntry entry = new DirectoryEntry("LDAP://" + domain + (Configs.dorrivioConfig.LdapSsl ? "" : ":389"), user, password, authSettings)
                 {
                     AuthenticationType = authSettings,
                     Username = user,
