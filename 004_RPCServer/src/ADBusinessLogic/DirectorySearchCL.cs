@@ -184,11 +184,14 @@ namespace ADBusinessLogic
 
 			try
 			{
-				foreach (SearchResult res1 in 
+				using (SearchResultCollection results =
 					SearchDeForAll(filter, propertyList, timeout, ReferralChasing,
 					searchScope, pageSize, sizeLimit, extendedDN, Asynchronous))
 				{
-					retObj.Add(GetSelectedProperties(res1, propertyList));
+					foreach (SearchResult res1 in results)
+					{
+						retObj.Add(GetSelectedProperties(res1, propertyList));
+					}
 				}
 
 				return retObj;
@@ -219,7 +222,7 @@ namespace ADBusinessLogic
 
 			try
 			{
-				foreach (string p in propertyList)
+				foreach (string p in propertyList ?? de.Properties.PropertyNames.Cast<string>())
 				{
 					string pLower = p.ToLower();
 					try
@@ -230,9 +233,9 @@ namespace ADBusinessLogic
 							string resultDomain = string.Empty;
 							bool first = true;
 							// Collects the DC= parts in order, for example
-							// "CN=G,DC=corp,DC=example" gives "corp.example". Any part containing
-							// "DC", including one like "OU=DCs", is counted too.
-							foreach (string str in properties[pLower].Split(',').Where(o => o.ToUpper().Contains("DC")))
+							// "CN=G,DC=corp,DC=example" gives "corp.example". Only parts starting
+							// with "DC=" are counted.
+							foreach (string str in properties[pLower].Split(',').Where(o => o.Trim().ToUpper().StartsWith("DC=")))
 							{
 								if (first)
                                 {
