@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 
 using ByteSizeLib; // used to print stream sizes in MB or GB
 
@@ -10,8 +11,8 @@ namespace ADBusinessLogic.Library
   public static class RunProcessHelper
   {
     /// <summary>
-    /// Runs an executable with redirected output and waits for it. It reads standard output line by
-    /// line to the end, then standard error, then waits for exit. Any exception is logged and
+    /// Runs an executable with redirected output and waits for it. It reads standard error in the
+    /// background while reading standard output line by line to the end, then waits for exit. Any exception is logged and
     /// turned into a message line in the returned text, so callers never see it thrown.
     /// </summary>
     public static string RunProcess(string exePath, string args, TextWriter tw, bool returnOutput, bool logOutput, bool returnErrorOutput = false)
@@ -38,6 +39,7 @@ namespace ADBusinessLogic.Library
 
           // read the output of the process
           string errorOutput;
+          var errorRead = processRun.StandardError.ReadToEndAsync();
           string procLog;
 
           while (!processRun.StandardOutput.EndOfStream)
@@ -119,7 +121,7 @@ namespace ADBusinessLogic.Library
             }
           }
           // Log the StandardError stream in case the process failed during execution
-          errorOutput = processRun.StandardError.ReadToEnd();
+          errorOutput = errorRead.GetAwaiter().GetResult();
           // Whitespace-only error output is ignored. When returnErrorOutput is set, error text is
           // appended after all of standard output.
           if (errorOutput != null && errorOutput.Trim().Length > 0)
@@ -195,6 +197,7 @@ namespace ADBusinessLogic.Library
           processRun.StartInfo.RedirectStandardError = true;
           processRun.StartInfo.CreateNoWindow = true;
           processRun.Start();
+          var inputTask = Task.Run(() => {
           using (var sReader = new StreamReader(inFile, Encoding.UTF8))
           {
             while (sReader.EndOfStream == false)
@@ -209,17 +212,19 @@ namespace ADBusinessLogic.Library
               }
             }
             // Closing input tells the tool no more data is coming, so it can finish. Output is
-            // read only after that.
+            // read meanwhile on the calling thread.
             processRun.StandardInput.Close();
           }
+          });
           while (!processRun.StandardOutput.EndOfStream)
           {
             string procLog = processRun.StandardOutput.ReadLine();
             if (returnOutput)
-              sb.Append(procLog);
+              sb.AppendLine(procLog);
             if (logOutput)
               ControllerLog.WriteLog(procLog, LogType.Info);
           }
+          inputTask.GetAwaiter().GetResult();
           // Log the StandardError stream in case the process failed during execution
           string errorOutput = processRun.StandardError.ReadToEnd();
           if (errorOutput != null && errorOutput.Trim().Length > 0)
@@ -247,6 +252,7 @@ namespace ADBusinessLogic.Library
 
       StringBuilder output = new StringBuilder();
       StringBuilder error = new StringBuilder();
+      string outputText, errorText;
 
       using (Process processRun = new Process())
       {
@@ -258,8 +264,8 @@ namespace ADBusinessLogic.Library
         processRun.StartInfo.RedirectStandardError = true;
         processRun.StartInfo.CreateNoWindow = true;
         // Set the output and error handlers
-        processRun.OutputDataReceived += (sender, e) => {output.AppendLine(e.Data);};
-        processRun.ErrorDataReceived += (sender, e) => {error.AppendLine(e.Data);};
+        processRun.OutputDataReceived += (sender, e) => {lock (output) output.AppendLine(e.Data);};
+        processRun.ErrorDataReceived += (sender, e) => {lock (error) error.AppendLine(e.Data);};
         // Start process
         processRun.Start();
         // Start async read operation on output stream
@@ -268,24 +274,29 @@ namespace ADBusinessLogic.Library
         processRun.BeginErrorReadLine();
         // Wait for process to exit for n seconds
         bool soonEnough = processRun.WaitForExit(timeout*1000);
+        // After a normal exit, wait again so the async readers finish delivering lines.
+        if (soonEnough)
+          processRun.WaitForExit();
+        lock (output) outputText = output.ToString();
+        lock (error) errorText = error.ToString();
         // Print out both cached streams.
         if (tw != null)
         {
           tw.WriteLine("----- begin process standard output -----");
-          tw.WriteLine(output.ToString());
+          tw.WriteLine(outputText);
           tw.WriteLine("----- end process standard output -----");
           tw.WriteLine("----- begin process error output -----");
-          tw.WriteLine(error.ToString());
+          tw.WriteLine(errorText);
           tw.WriteLine("----- end process error output -----");
         }
         // When tw is set as well, the marker lines go to tw a second time around the log calls.
         if (logOutput == true)
         {
           tw?.WriteLine("----- begin process standard output -----");
-          ControllerLog.WriteLog(output.ToString(), LogType.Info);
+          ControllerLog.WriteLog(outputText, LogType.Info);
           tw?.WriteLine("----- end process standard output -----");
           tw?.WriteLine("----- begin process error output -----");
-          ControllerLog.WriteLog(error.ToString(), LogType.Info);
+          ControllerLog.WriteLog(errorText, LogType.Info);
           tw?.WriteLine("----- end process error output -----");
         }
 
@@ -298,7 +309,7 @@ namespace ADBusinessLogic.Library
         }
       }
 
-      return output.ToString();
+      return outputText;
     }
   }
 
