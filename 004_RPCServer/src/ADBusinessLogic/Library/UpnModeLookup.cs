@@ -53,7 +53,7 @@ namespace ADBusinessLogic.Library
           return samHit;
         }
       }
-      catch (Exception)
+      catch (Exception) when (capturedException != null)
       {
         // Intentionally swallow the fallback exception so it can't mask the original error.
       }
