@@ -146,7 +146,7 @@ namespace ADBusinessLogic.Library
       string escaped = LdapFilter.Escape(username);
       primaryFilter = username.Contains("@")
         ? "(&(objectCategory=user)(userprincipalname=" + escaped + "))"
-        : "(&(objectCategory=user)(userprincipalname=" + escaped + "@" + domain + "))";
+        : "(&(objectCategory=user)(userprincipalname=" + escaped + "@" + LdapFilter.Escape(domain) + "))";
       samFallbackFilter = samFilter;
     }
   }

@@ -457,7 +457,7 @@ namespace RPCServer.Models
                 string filter = (Configs.dorrivioConfig.UseUpn)
                     ? username.Contains("@")
                     ? "(&(objectCategory=user)(userprincipalname=" + LdapFilter.Escape(username) + "))"
-                    : $"(&(objectCategory=user)(userprincipalname={LdapFilter.Escape(username)}@{domain}))"
+                    : $"(&(objectCategory=user)(userprincipalname={LdapFilter.Escape(username)}@{LdapFilter.Escape(domain)}))"
                     : "(&(objectCategory=user)(samaccountname=" + LdapFilter.Escape(UsernameParser.ParseSAMAccountName(username)) + "))";
 
 
