@@ -205,7 +205,7 @@ namespace ADBusinessLogic
 
             DirectorySearchCL drCL = new DirectorySearchCL(domain, true);
             // Get Users
-            string filter = "(&(objectCategory=user)(memberOf=" + groupDN + "))";
+            string filter = "(&(objectCategory=user)(memberOf=" + EscapeFilterValue(groupDN) + "))";
 
             foreach (SearchResult user in drCL.SearchDeForAll(filter, userProperties))
             {
@@ -215,7 +215,7 @@ namespace ADBusinessLogic
             }
 
             // Get nested groups
-            filter = "(&(objectCategory=group)(memberOf=" + groupDN + ")(groupType:1.2.840.113556.1.4.803:=2147483648))";
+            filter = "(&(objectCategory=group)(memberOf=" + EscapeFilterValue(groupDN) + ")(groupType:1.2.840.113556.1.4.803:=2147483648))";
 
             foreach (SearchResult group in drCL.SearchDeForAll(filter, groupProperties))
             {
@@ -245,7 +245,7 @@ namespace ADBusinessLogic
         {
             // The transitive matching rule lets the server expand nested membership, so a single
             // query replaces the recursion.
-            string filter = "(&(objectCategory=user)(memberOf:1.2.840.113556.1.4.1941:=" + groupDN + "))";
+            string filter = "(&(objectCategory=user)(memberOf:1.2.840.113556.1.4.1941:=" + EscapeFilterValue(groupDN) + "))";
             string[] properties = new[] { "objectguid", "whenchanged" };
 
             DirectorySearchCL dsCL = new DirectorySearchCL(domain, true);
@@ -332,7 +332,7 @@ namespace ADBusinessLogic
             try
             {
                 // Get users in this group
-                string filter = "(&(objectCategory=user)(memberOf=" + groupDN + "))";
+                string filter = "(&(objectCategory=user)(memberOf=" + EscapeFilterValue(groupDN) + "))";
 
                 // Asks for pages of 100 entries; the server returns a cookie until the last page.
                 PageResultRequestControl pageControl = new PageResultRequestControl(100);
@@ -400,7 +400,7 @@ namespace ADBusinessLogic
                 groupGuids.Add(groupDN);
                 // This group filter has no groupType restriction, unlike the manual recursion
                 // filter.
-                filter = "(&(objectCategory=group)(memberOf=" + groupDN + "))";
+                filter = "(&(objectCategory=group)(memberOf=" + EscapeFilterValue(groupDN) + "))";
 
                 pageControl = new PageResultRequestControl(100);
                 search = new SearchOptionsControl(SearchOption.DomainScope);
@@ -447,9 +447,13 @@ namespace ADBusinessLogic
             }
             catch (Exception e)
             {
-                // Errors are only logged, so the caller still sends "done" with whatever users
-                // were collected.
+                // Errors other than the group sync timeout are only logged, so the caller still
+                // sends "done" with whatever users were collected.
                 Configs.logger.Debug(e.ToString());
+                if (e.Message.Equals("Group sync timed out"))
+                {
+                    throw;
+                }
             }
             finally
             {
