@@ -209,7 +209,10 @@ namespace ADBusinessLogic
 
 		public static Dictionary<string, string> GetSelectedProperties(SearchResult searchResult, string[] propertyList)
 		{
-			return GetSelectedProperties(searchResult.GetDirectoryEntry(), propertyList);
+			using (DirectoryEntry de = searchResult.GetDirectoryEntry())
+			{
+				return GetSelectedProperties(de, propertyList);
+			}
 		}
 
 		/// <summary>

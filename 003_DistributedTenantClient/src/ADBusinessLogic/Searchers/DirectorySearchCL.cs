@@ -358,9 +358,12 @@ namespace ADBusinessLogic.Searchers
             var Objects = new List<Dictionary<string, string>>();
             try
             {
-                foreach (SearchResult searchResult in SearchDeForAll(filter, propertyList, timeout, ReferralChasing, searchScope, pageSize, sizeLimit, extendedDN, Asynchronous))
+                using (SearchResultCollection results = SearchDeForAll(filter, propertyList, timeout, ReferralChasing, searchScope, pageSize, sizeLimit, extendedDN, Asynchronous))
                 {
-                    Objects.Add(GetSelectedProperties(searchResult, propertyList));
+                    foreach (SearchResult searchResult in results)
+                    {
+                        Objects.Add(GetSelectedProperties(searchResult, propertyList));
+                    }
                 }
                 return Objects;
             }
@@ -389,11 +392,14 @@ namespace ADBusinessLogic.Searchers
         {
             // Values are re-read from a fresh entry for the result, not taken from the properties
             // loaded by the search.
-            return GetSelectedProperties(searchResult.GetDirectoryEntry(), propertyList);
+            using (DirectoryEntry de = searchResult.GetDirectoryEntry())
+            {
+                return GetSelectedProperties(de, propertyList);
+            }
         }
 
         /// <summary>
-        /// propertyList must not be null. Each name maps under its lower-cased form. A property
+        /// A null propertyList reads every property. Each name maps under its lower-cased form. A property
         /// that cannot be read maps to an empty string instead of failing the whole object.
         /// </summary>
         private static Dictionary<string, string> GetSelectedProperties(DirectoryEntry de, string[] propertyList)
@@ -401,7 +407,7 @@ namespace ADBusinessLogic.Searchers
             var AttributesByProperty = new Dictionary<string, string>();
             try
             {
-                foreach (var propName in propertyList)
+                foreach (var propName in propertyList ?? de.Properties.PropertyNames.Cast<string>())
                 {
                     var newPropName = propName.ToLower();
                     try

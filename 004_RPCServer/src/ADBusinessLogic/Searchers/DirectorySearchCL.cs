@@ -79,7 +79,7 @@ namespace ADBusinessLogic.Searchers
                     sb.Append($"{dc}.");
                 }
 
-                sb.Append($"{domain}:{dorrivioConfig.LdapPort} ");
+                sb.Append($"{domain}:{dorrivioConfig.LdapPort}");
 
                 if (!string.IsNullOrEmpty(path))
                 {
@@ -374,9 +374,12 @@ namespace ADBusinessLogic.Searchers
             var data = new List<Dictionary<string, string>>();
             try
             {
-                foreach (SearchResult searchResult in SearchDeForAll(filter, propertyList, timeout, ReferralChasing, searchScope, pageSize, sizeLimit, extendedDN, Asynchronous))
+                using (SearchResultCollection results = SearchDeForAll(filter, propertyList, timeout, ReferralChasing, searchScope, pageSize, sizeLimit, extendedDN, Asynchronous))
                 {
-                    data.Add(GetSelectedProperties(searchResult, propertyList));
+                    foreach (SearchResult searchResult in results)
+                    {
+                        data.Add(GetSelectedProperties(searchResult, propertyList));
+                    }
                 }
                 return data;
             }
@@ -408,7 +411,10 @@ namespace ADBusinessLogic.Searchers
         /// </summary>
         public static Dictionary<string, string> GetSelectedProperties(SearchResult searchResult, string[] propertyList)
         {
-            return GetSelectedProperties(searchResult.GetDirectoryEntry(), propertyList);
+            using (DirectoryEntry de = searchResult.GetDirectoryEntry())
+            {
+                return GetSelectedProperties(de, propertyList);
+            }
         }
 
         /// <summary>
@@ -421,7 +427,7 @@ namespace ADBusinessLogic.Searchers
             Dictionary<string, string> row = new Dictionary<string, string>();
             try
             {
-                foreach (string prop in propertyList)
+                foreach (string prop in propertyList ?? de.Properties.PropertyNames.Cast<string>())
                 {
                     string propname = prop.ToLower();
                     try
