@@ -287,7 +287,7 @@ namespace ADBusinessLogic
             {
                 string encryptKey = Configs.rpcConfig.tenantId.ToString() + "_" + Configs.rpcConfig.buildingId.ToString();
                 string test = Crypto.Decrypt2(encryptKey, password);
-                JObject res = Authenticate(username, password, domain, method);
+                JObject res = Authenticate(username, test, domain, method);
                 sender.Send(res.GetValue("action").ToString(), res.GetValue("status").ToObject<int>(), res.GetValue("response"));
             }
             catch (Exception e)
