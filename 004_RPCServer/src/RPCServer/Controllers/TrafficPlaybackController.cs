@@ -26,7 +26,7 @@ namespace RPCServer.Controllers
                 try
                 {
                     // Checked before waiting, so a missing log never blocks on the mutex. The
-                    // finally block still runs, and File.Delete ignores a missing file.
+                    // finally block still runs, and skips the delete for a missing file.
                     if (!File.Exists(runPlaybackLog))
                         return;
                     Configs.logger.Trace("Getting Mutex");
@@ -78,7 +78,8 @@ namespace RPCServer.Controllers
                 {
                     // Deleted even after a failure, so the same log is not replayed on the next
                     // run.
-                    File.Delete(runPlaybackLog);
+                    if (File.Exists(runPlaybackLog))
+                        File.Delete(runPlaybackLog);
                     if (mutexAcquired)
                         playBackMutex.ReleaseMutex();
                 }
