@@ -13,9 +13,10 @@ namespace Security.Tests
     {
         /// <summary>
         /// The code reaches SSH on port 22 (no port setting); the services' sshd listens on SSH_PORT,
-        /// so 127.0.0.2:22 relays to it (127.0.0.1:22 is where testMysql binds its tunnel's local end).
+        /// so 127.0.0.1:22 relays to it, as on a machine with its own SSH service: the tunnels' local
+        /// ends take other ports.
         /// </summary>
-        const string SshHost = "127.0.0.2";
+        const string SshHost = "127.0.0.1";
         WorkerRun worker;
         string Service => Path.GetFileName(worker.Root);
 

@@ -188,47 +188,48 @@ namespace ADBusinessLogic.Library
                 // if ssh info is there then setup an ssh client and connect to db through the ssh tunnel
                 sshPass = Crypto.Decrypt2(sshHost, sshPass);
                 connBuilder.Server = "127.0.0.1";
-                // Fixed local port 22. If something on this machine already listens there, Start
-                // below throws and the method returns false.
-                connBuilder.Port = 22; //use port 22 because that's what is bound to locally
 
                 string privateKey = null;
-                if (requiresSshKey)
-                    privateKey = File.ReadAllText(_keyFilePath);
 
-                if (!string.IsNullOrEmpty(privateKey))
-                {
-                    // clean up private key based on RemoteAccess api
-                    Regex regex = new Regex("Subject:.*[\r\n]+", RegexOptions.IgnoreCase);
-                    privateKey = regex.Replace(privateKey, string.Empty);
-
-                    var keyFile = new PrivateKeyFile(new MemoryStream(Encoding.UTF8.GetBytes(privateKey)), sshPass);
-                    var keyFiles = new[] { keyFile };
-                    var methods = new[] { new PrivateKeyAuthenticationMethod(sshUser, keyFiles) };
-
-                    ssh = new SshClient(new ConnectionInfo(sshHost, sshUser, methods));
-                }
-                else
-                {
-                    ssh = new SshClient(new PasswordConnectionInfo(sshHost, sshUser, sshPass));
-                }
-
-                // bind to local port 22
-                ForwardedPortLocal mySqlPortBinding = new ForwardedPortLocal("127.0.0.1", 22, mySqlHost, (uint)mySqlPort);
-
-                // connect & forward port
+                // read the key, connect & forward port
                 try
                 {
+                    if (requiresSshKey)
+                        privateKey = File.ReadAllText(_keyFilePath);
+
+                    if (!string.IsNullOrEmpty(privateKey))
+                    {
+                        // clean up private key based on RemoteAccess api
+                        Regex regex = new Regex("Subject:.*[\r\n]+", RegexOptions.IgnoreCase);
+                        privateKey = regex.Replace(privateKey, string.Empty);
+
+                        var keyFile = new PrivateKeyFile(new MemoryStream(Encoding.UTF8.GetBytes(privateKey)), sshPass);
+                        var keyFiles = new[] { keyFile };
+                        var methods = new[] { new PrivateKeyAuthenticationMethod(sshUser, keyFiles) };
+
+                        ssh = new SshClient(new ConnectionInfo(sshHost, sshUser, methods));
+                    }
+                    else
+                    {
+                        ssh = new SshClient(new PasswordConnectionInfo(sshHost, sshUser, sshPass));
+                    }
+
+                    // bind to a random local port
+                    ForwardedPortLocal mySqlPortBinding = new ForwardedPortLocal("127.0.0.1", 0, mySqlHost, (uint)mySqlPort);
+
                     // This client is local to the test and never replaces the shared _ssh used by
                     // Connect.
                     ssh.Connect();
                     ssh.AddForwardedPort(mySqlPortBinding);
                     mySqlPortBinding.Start();
+                    // the OS picked the local port: read it back as ConnectSsh does
+                    connBuilder.Port = (uint)((IPEndPoint)((Socket)typeof(ForwardedPortLocal).GetField("_listener", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(mySqlPortBinding)).LocalEndPoint).Port;
                 }
                 catch
                 {
-                    // Any SSH failure, including authentication, bad key data or a taken port,
-                    // reports false without logging.
+                    // Any SSH failure, including authentication or bad key data, reports false
+                    // without logging.
+                    ssh?.Dispose();
                     return false;
                 }
             }
@@ -261,7 +262,7 @@ namespace ADBusinessLogic.Library
             finally
             {
                 // Runs after both the success and the failure path, so the test leaves no open
-                // connection, and its tunnel frees local port 22 for the next test.
+                // connection, and its tunnel frees its local port.
                 conn.Close();
                 ssh?.Dispose();
             }

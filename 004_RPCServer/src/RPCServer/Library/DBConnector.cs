@@ -140,44 +140,48 @@ namespace RPCServer.Library
         public static bool TestMySql(string mySqlHost, string mySqlUser, string mySqlPass, int mySqlPort, string mySqlDb, string sshHost, string sshUser, string sshPass, bool requiresSshKey)
         {
             MySqlConnectionStringBuilder mySqlString = new MySqlConnectionStringBuilder();
-            SshClient ssh;
+            SshClient ssh = null;
+            ForwardedPortLocal port = null;
             mySqlPass = Crypto.Decrypt2(mySqlHost, mySqlPass);
             sshPass = Crypto.Decrypt2(sshHost, sshPass);
 
             if (!string.IsNullOrEmpty(sshHost))
             {
                 mySqlString.Server = "127.0.0.1";
-                mySqlString.Port = 22;
                 string sshKey = null;
 
-                if (requiresSshKey)
-                {
-                    sshKey = File.ReadAllText(_keyFilePath);
-                }
-
-                if (!string.IsNullOrEmpty(sshKey))
-                {
-                    // remove Subject in PPK (if any)
-                    Regex rx = new Regex("Subject:.*[\r\n]+", RegexOptions.IgnoreCase);
-                    sshKey = rx.Replace(sshKey, string.Empty);
-                    PrivateKeyFile key = new PrivateKeyFile(new MemoryStream(Encoding.UTF8.GetBytes(sshKey)), sshPass);
-                    PrivateKeyAuthenticationMethod keyAuth = new PrivateKeyAuthenticationMethod(sshUser, key);
-                    ssh = new SshClient(new Renci.SshNet.ConnectionInfo(sshHost, sshUser, keyAuth));
-                }
-                else
-                {
-                    ssh = new SshClient(new PasswordConnectionInfo(sshHost, sshUser, sshPass));
-                }
-
-                ForwardedPortLocal port = new ForwardedPortLocal("127.0.0.1", 22, mySqlHost, (uint)mySqlPort);
                 try
                 {
+                    if (requiresSshKey)
+                    {
+                        sshKey = File.ReadAllText(_keyFilePath);
+                    }
+
+                    if (!string.IsNullOrEmpty(sshKey))
+                    {
+                        // remove Subject in PPK (if any)
+                        Regex rx = new Regex("Subject:.*[\r\n]+", RegexOptions.IgnoreCase);
+                        sshKey = rx.Replace(sshKey, string.Empty);
+                        PrivateKeyFile key = new PrivateKeyFile(new MemoryStream(Encoding.UTF8.GetBytes(sshKey)), sshPass);
+                        PrivateKeyAuthenticationMethod keyAuth = new PrivateKeyAuthenticationMethod(sshUser, key);
+                        ssh = new SshClient(new Renci.SshNet.ConnectionInfo(sshHost, sshUser, keyAuth));
+                    }
+                    else
+                    {
+                        ssh = new SshClient(new PasswordConnectionInfo(sshHost, sshUser, sshPass));
+                    }
+
+                    port = new ForwardedPortLocal("127.0.0.1", 0, mySqlHost, (uint)mySqlPort);
                     ssh.Connect();
                     ssh.AddForwardedPort(port);
                     port.Start();
+                    var socket = (System.Net.Sockets.Socket)typeof(ForwardedPortLocal).GetField("_listener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(port);
+                    mySqlString.Port = (uint)((System.Net.IPEndPoint)(socket.LocalEndPoint)).Port;
                 }
                 catch
                 {
+                    ssh?.Dispose();
+                    port?.Dispose();
                     return false;
                 }
             }
@@ -206,6 +210,8 @@ namespace RPCServer.Library
                 // Close runs even when Open failed; closing a connection that never opened raises
                 // no error.
                 conn.Close();
+                ssh?.Dispose();
+                port?.Dispose();
             }
 
             return true;
