@@ -106,7 +106,7 @@ namespace RPCServer.Library
         {
             var accessControl = dInfo.GetAccessControl();
 
-            accessControl.AddAccessRule(new FileSystemAccessRule(Account, Rights, ControlType));
+            accessControl.AddAccessRule(new FileSystemAccessRule(Account, Rights, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, ControlType));
             dInfo.SetAccessControl(accessControl);
             if (dInfo.GetDirectories().Length == 0)
             {
