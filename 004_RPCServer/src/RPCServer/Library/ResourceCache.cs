@@ -114,8 +114,8 @@ namespace RPCServer.Library
                     var instanceName = new PerformanceCounterCategory("Network Interface").GetInstanceNames()[0];
                     PerformanceCounter networkSentCounter = new PerformanceCounter("Network Interface", "Bytes Sent/sec", instanceName);
                     PerformanceCounter networkReceivedCounter = new PerformanceCounter("Network Interface", "Bytes Received/sec", instanceName);
-                    // Measured once: this process's private memory in MB, reused for every sample.
-                    long totalMemory = Process.GetCurrentProcess().PrivateMemorySize64 / 1024 / 1024;
+                    // Measured once: the machine's total physical memory in MB, reused for every sample.
+                    long totalMemory = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 1024 / 1024;
 
                     // Initialize counters
                     cpuCounter.NextValue();
@@ -175,9 +175,9 @@ namespace RPCServer.Library
                             // samples in the same second share a key and are concatenated by
                             // AddToCache.
                             string dateUtc = String.Format("{0:G}", DateTime.Now);
-                            // Available MB divided by this process's private MB: 4096 over 256
-                            // prints 16. A totalMemory of 0 yields Infinity, not an exception.
-                            string data = $"CPU usage: {cpuUsage}% Memory Usage: {memoryUsage / totalMemory}% Bytes Sent: {networkSent}mb Bytes Received: {networkReceived}mb";
+                            // Percentage of physical memory in use: 4096 MB available of 16384
+                            // prints 75. A totalMemory of 0 yields -Infinity, not an exception.
+                            string data = $"CPU usage: {cpuUsage}% Memory Usage: {(totalMemory - memoryUsage) * 100 / totalMemory}% Bytes Sent: {networkSent}mb Bytes Received: {networkReceived}mb";
                             AddToCache(dateUtc, data);
                             Configs.logger.Debug(data);
                         }
