@@ -500,6 +500,7 @@ public class FileContext() {
             {
                 throw new Exception("409:File or folder in directory is being used by another process.");
             }
+            throw;
         }
         catch (Exception ex)
         {
