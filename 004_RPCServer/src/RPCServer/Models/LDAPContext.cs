@@ -116,10 +116,11 @@ public class LDAPContext()
         for(int d=0; d < DCManager.domains.Count; d++)
         {
             hitPageEnd = false;
+            rc.Cookie = new byte[0];
             string domain = DCManager.domains[d];
             Configs.logger.Debug("Checking domain "+domain);
             
-            LdapConnection connect = new LdapConnection(domain);
+            using LdapConnection connect = new LdapConnection(domain);
             connect.Bind(credentials);
             Configs.logger.Debug($"{domain}, {Helper.GetBaseDN(domain)}, {searchFilter}");
             SearchRequest request = new SearchRequest(Helper.GetBaseDN(domain), searchFilter, System.DirectoryServices.Protocols.SearchScope.Subtree, null);
