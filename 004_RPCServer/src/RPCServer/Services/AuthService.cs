@@ -639,6 +639,8 @@ namespace RPCServer.Services
             {
                 foreach (var domain in DCManager.domains)
                 {
+                    allGroups?.Dispose();
+                    deSubdomain?.Dispose();
                     deSubdomain = ADSearcher.GetSubdomainEntry("LDAP", domain);
                     allGroups = ADSearcher.SearchDeForAll(deSubdomain, query, properties);
 
@@ -689,10 +691,14 @@ namespace RPCServer.Services
 
                 var authGroups = userPrincipal.GetAuthorizationGroups();
                 var enumerator = authGroups.GetEnumerator();
-                while (enumerator.MoveNext())
+                while (true)
                 {
                     try
                     {
+                        if (!enumerator.MoveNext())
+                        {
+                            break;
+                        }
                         var group = (GroupPrincipal)enumerator.Current;
 
                         if (group != null && !string.IsNullOrEmpty(group.Guid.ToString()))
