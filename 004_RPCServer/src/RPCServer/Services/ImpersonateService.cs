@@ -35,6 +35,7 @@ namespace RPCServer.Services
             catch (Exception ex)
             {
                 Configs.logger.Debug("Failed to impersonate - " + ex.Message);
+                if (ex.Message.StartsWith("417:")) throw;
                 throw new Exception("417:Re-verify user's password");
             }
 
@@ -64,13 +65,14 @@ namespace RPCServer.Services
             catch (Exception ex)
             {
                 Configs.logger.Debug("Failed to impersonate - " + ex.Message);
+                if (ex.Message.StartsWith("417:")) throw;
                 throw new Exception("417:Re-verify user's password");
             }
         }
 
         public void Close()
         {
-            Advapi32.CloseHandle(safeTokenHandle.DangerousGetHandle());
+            safeTokenHandle.Dispose();
         }
 
         public SafeAccessTokenHandle SafeTokenHandle
