@@ -22,9 +22,15 @@ namespace ZenvaDor {
         async void LoadPage(object sender, RoutedEventArgs e) {
             loadingWindow.Visibility = Visibility.Visible;
             domainTv.Items.Clear();
-            // The load is not awaited, so the handler returns at once while the overlay stays up
+            // The handler returns at the first await inside the load while the overlay stays up
             // until UpdateDCList hides it.
-            _ = FindAndTestDCs();
+            try {
+                await FindAndTestDCs();
+            } catch (Exception ex) {
+                Log.Write(ex.ToString());
+                loadingWindow.Visibility = Visibility.Hidden;
+                MessageBox.Show(ex.Message);
+            }
         }
 
         public async Task FindAndTestDCs() {
@@ -130,6 +136,7 @@ namespace ZenvaDor {
         public override async Task<bool> Submit() {
             ready = true;
             Dictionary<string, List<string>> selected = new Dictionary<string, List<string>>();
+            bool sent = false;
 
             try {
                 foreach (Domain parent in domainTv.Items) {
@@ -156,9 +163,15 @@ namespace ZenvaDor {
                     Log.Write("Error from registerConfig: " + result);
                     return false;
                 }
+                sent = true;
                 ConfigWriter.currentConfig.WriteConfig();
             } catch (Exception e) {
                 Log.Write(e.ToString());
+                // A failed local write after the server took the list still counts as saved.
+                if (!sent) {
+                    error = "Failed to save configs.";
+                    return false;
+                }
             }
 
             return true;

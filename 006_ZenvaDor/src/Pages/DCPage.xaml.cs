@@ -100,6 +100,8 @@ namespace ZenvaDor.Pages
             catch (Exception ex)
             {
                 Log.Write("Failed to DCPage.LoadPage() : " + ex.ToString());
+                loadingWindow.Visibility = Visibility.Hidden;
+                MessageBox.Show(ex.Message);
             }
         }
 
