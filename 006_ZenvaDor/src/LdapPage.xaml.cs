@@ -62,8 +62,8 @@ namespace ZenvaDor
                 return false;
             }
 
-            // The missing-field check runs first. Without it, a blank port would make
-            // Convert.ToInt32 throw inside TestLdapConnection.
+            // The missing-field check runs first. Without it, a blank port would be
+            // reported as an invalid port inside TestLdapConnection.
             if(!await TestLdapConnection())
                 return false;
 
@@ -95,7 +95,13 @@ namespace ZenvaDor
             //set all ldap props as a "test", allows user to proceed with errors.
             ConfigWriter.currentConfig.dorrivioConfig.ldapDomain = ldapDomainTB.Text.Trim();
             ConfigWriter.currentConfig.dorrivioConfig.ldapPath = ldapPathTB.Text.Trim();
-            ConfigWriter.currentConfig.dorrivioConfig.ldapPort = Convert.ToInt32(ldapPortTB.Text.Trim());
+            int ldapPort;
+            if(!int.TryParse(ldapPortTB.Text.Trim(), out ldapPort)) {
+                error = "Invalid port.";
+                ldapPortTB.Style = (Style)Application.Current.Resources["RoundTextBoxRed"];
+                return false;
+            }
+            ConfigWriter.currentConfig.dorrivioConfig.ldapPort = ldapPort;
             ConfigWriter.currentConfig.dorrivioConfig.ldapUser = ldapUserTB.Text.Trim();
             ConfigWriter.currentConfig.dorrivioConfig.ldapPass = ldapPassTB.Password;
 
