@@ -81,8 +81,8 @@ public static class Advapi32
 				var rules = directoryInfo.GetAccessRules(true, true, typeof(SecurityIdentifier));
 				var identity = WindowsIdentity.GetCurrent();
 
-				// A matching Deny only clears the flag and continues, so a later matching write
-				// Allow still returns true.
+				// A matching Deny clears the flag and stops the loop, so a later matching write
+				// Allow cannot return true.
 				foreach (FileSystemAccessRule rule in rules)
 				{
 					if (identity.Groups.Contains(rule.IdentityReference) || identity.User!.Value == rule.IdentityReference.ToString())
@@ -98,7 +98,7 @@ public static class Advapi32
 							if (rule.AccessControlType == AccessControlType.Deny)
 							{
 								allowed = false;
-								continue;
+								return;
 							}
 						}
 
