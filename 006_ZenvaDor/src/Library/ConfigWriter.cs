@@ -612,7 +612,7 @@ namespace ZenvaDor.Library
                 return string.Empty;
             } catch
             {
-                return JObject.Parse(textResponse).ToString();
+                return textResponse;
             }      
         }
 
