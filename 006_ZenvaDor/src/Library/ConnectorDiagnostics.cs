@@ -59,7 +59,7 @@ namespace ZenvaDor.Library
             {
                 if (Directory.Exists(_tempPath))
                 {
-                    Directory.Delete(_tempPath);
+                    Directory.Delete(_tempPath, true);
                 }
                 Directory.CreateDirectory(_tempPath);
 
@@ -292,7 +292,7 @@ namespace ZenvaDor.Library
             resetPasswordScript.AppendLine("Set-ADAccountPassword -Identity $Username -NewPassword $Pass -Reset");
             resetPasswordScript.AppendLine("Set-ADUser -Identity $Username -ChangePasswordAtLogon $false");
             resetPasswordScript.AppendLine("$processTimer.Stop()");
-            resetPasswordScript.AppendLine("$ts = $processTimer.Elapsed.Milliseconds");
+            resetPasswordScript.AppendLine("$ts = $processTimer.Elapsed.TotalMilliseconds");
             resetPasswordScript.AppendLine("Write-Host \"All done - Elapsed Time in Milliseconds: $ts `r`n\"");
 
             try
@@ -382,9 +382,18 @@ namespace ZenvaDor.Library
             foreach (DirectoryInfo subDirectoryInfo in directories)
             {
                 StringBuilder diagnostics = new StringBuilder();
-                // This WMI lookup sits outside the try, so a folder that is not a service ends the
-                // whole method and the run.
-                string serviceName = new ManagementObject(new ManagementPath(string.Format("Win32_Service.Name='{0}'", subDirectoryInfo.Name))).GetPropertyValue("Name").ToString();
+                // This WMI lookup sits outside the main try, so a folder that is not a service is
+                // skipped here.
+                string serviceName;
+                try
+                {
+                    serviceName = new ManagementObject(new ManagementPath(string.Format("Win32_Service.Name='{0}'", subDirectoryInfo.Name))).GetPropertyValue("Name").ToString();
+                }
+                catch (Exception e)
+                {
+                    ControllerLog.WriteLog($"Skipping folder {subDirectoryInfo.Name}, no matching service: {e.Message}", LogType.Info);
+                    continue;
+                }
 
                 ServiceControl.serviceName = serviceName; // Need to set it so the config loads
                 // The name is recorded before the checks, so the audit covers services whose
