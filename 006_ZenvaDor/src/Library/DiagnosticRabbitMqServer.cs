@@ -125,9 +125,9 @@ namespace ZenvaDor.Library
             }
             catch(Exception e)
             {
-                // On failure only the "Exception:" line is logged and false returned, so ResultLog
-                // is all the caller has to go on.
-                ResultLog.AppendLine($"{getTimestamp()} {_logPrefix}  - Exception: ");
+                // On failure the "Exception:" line with the exception details is logged and false
+                // returned, so ResultLog is all the caller has to go on.
+                ResultLog.AppendLine($"{getTimestamp()} {_logPrefix}  - Exception: {e}");
                 return false;
             }
 
