@@ -436,6 +436,7 @@ namespace ZenvaDor.Library
                     catch (Exception blegh)
                     {
                         Log.Write(blegh.ToString());
+                        return false;
                     }
                 }
                 else
