@@ -80,8 +80,8 @@ namespace ZenvaDor.Library
                     {
                         SetServiceLogonRight();
                         SetSPN();
-                        // Rights go on the folder holding each file and on its subfolders, not on
-                        // the file itself.
+                        // Rights go on the folder holding each file and on its subfolders, and are
+                        // inherited by the files in them.
                         AddFileDirectorySecurity(Log._logFile, userName, FileSystemRights.Write, AccessControlType.Allow);
                         AddFileDirectorySecurity(ConfigWriter.currentConfig.dorrivioConfigFile, userName, FileSystemRights.Write, AccessControlType.Allow);
                         // Positional arguments of Win32_Service.Change: the seventh is StartName
@@ -145,12 +145,13 @@ namespace ZenvaDor.Library
         {
             try
             {
-                // Adds an explicit rule next to the existing ones. This constructor sets no
-                // inheritance flags, so the rule covers this folder only, and the recursion below
-                // writes it on every subfolder.
+                // Adds an explicit rule next to the existing ones. The rule is inherited by the
+                // files and subfolders of this folder, and the recursion below also writes it on
+                // every subfolder.
                 DirectorySecurity security = dInfo.GetAccessControl();
                 // Add the FileSystemAccessRule to the security settings.
-                security.AddAccessRule(new FileSystemAccessRule(Account, Rights, ControlType));
+                security.AddAccessRule(new FileSystemAccessRule(Account, Rights,
+                    InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, ControlType));
                 // Set the new access settings.
                 dInfo.SetAccessControl(security);
                 if (dInfo.GetDirectories().Length == 0)
