@@ -289,10 +289,8 @@ namespace ZenvaDor.Library
                 builder.Server = "127.0.0.1";
                 builder.UserID = currentConfig.adminConfig.adminUser;
                 builder.Password = currentConfig.adminConfig.adminPass;
-                // Port 22 here also serves as the local bound port of the forward below, so MySQL
-                // traffic goes to local port 22. It fails when that port is already in use on this
-                // machine.
-                builder.Port = 22;
+                // The local bound port of the forward below is picked by the OS; builder.Port is
+                // set from it once the forward has started.
 
                 string key = currentConfig.sshKey;
 
@@ -314,7 +312,7 @@ namespace ZenvaDor.Library
                 }
                 F = new ForwardedPortLocal(
                     "127.0.0.1",
-                    (uint)22,
+                    (uint)0,
                     currentConfig.dorrivioConfig.DbHost,
                     (uint)currentConfig.dorrivioConfig.DbPort
                 );
@@ -344,6 +342,9 @@ namespace ZenvaDor.Library
 
                 F.Start();
 
+                System.Net.Sockets.Socket s = (System.Net.Sockets.Socket)F.GetType().GetField("_listener", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(F);
+
+                builder.Port = (uint)((System.Net.IPEndPoint)s.LocalEndPoint).Port;
             }
             else
             {
