@@ -74,7 +74,7 @@ namespace ZenvaDor.Library
                 try
                 {
                     var testRmqConfig = new TestRmqConfig(
-                        RMQUrl,
+                        host,
                         port.ToString(),
                         ConfigWriter.currentConfig.rpcConfig.defaultUser,
                         ConfigWriter.currentConfig.rpcConfig.defaultPass,
