@@ -137,8 +137,9 @@ namespace ZenvaDor.Library
         {
             DiagnosticResult result = new DiagnosticResult();
             // The key uses the second backslash-separated segment, e.g. "C:\Data\Logs" gives
-            // "Data". For a null or empty path the key is built from the path as it is.
-            string directory = string.IsNullOrEmpty(path) ? path : path.Split("\\")[1];
+            // "Data". For a null or empty path, or one without a backslash, the key is built
+            // from the path as it is.
+            string directory = string.IsNullOrEmpty(path) || !path.Contains("\\") ? path : path.Split("\\")[1];
             try
             {
                 if (string.IsNullOrEmpty(path))
