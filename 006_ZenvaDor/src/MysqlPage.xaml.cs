@@ -119,9 +119,15 @@ namespace ZenvaDor {
             ConfigWriter.currentConfig.dorrivioConfig.dbHost = mysqlHostTB.Text.Trim();
             ConfigWriter.currentConfig.dorrivioConfig.dbUser = mysqlUserTB.Text.Trim();
             ConfigWriter.currentConfig.dorrivioConfig.dbPass = mysqlPassTB.Password;
-            // Convert.ToInt32 throws on text that is not a whole number, such as "33o6"; the
-            // required-field check only ensures the box is not blank.
-            ConfigWriter.currentConfig.dorrivioConfig.dbPort = Convert.ToInt32(mysqlPortTB.Text.Trim());
+            // The port must be a whole number that fits in an int, such as "3306" and not "33o6";
+            // the required-field check only ensures the box is not blank.
+            int dbPort;
+            if(!int.TryParse(mysqlPortTB.Text.Trim(), out dbPort)) {
+                error = "Invalid port";
+                mysqlPortTB.Style = (Style)Application.Current.Resources["RoundTextBoxRed"];
+                return false;
+            }
+            ConfigWriter.currentConfig.dorrivioConfig.dbPort = dbPort;
             ConfigWriter.currentConfig.dorrivioConfig.dbName = mysqlDbTB.Text.Trim();
 
             if(sshCheck.IsChecked != true) {
