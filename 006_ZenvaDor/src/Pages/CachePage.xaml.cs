@@ -42,8 +42,8 @@ public partial class CachePage : CustomPage
             e.Handled = true;
         };
         
-        // Both lists are loaded once here. Switching between tabs only rebuilds the grid from
-        // these cached lists, and only searches query again.
+        // Both lists are loaded once here. Switching to the users tab only rebuilds the grid from
+        // the cached list, while returning to the groups tab reloads the full group list.
         LoadUserInfo();
         LoadGroupInfo();
         // With the SQL cache turned off, the page opens on the settings tab instead of the group
@@ -268,6 +268,10 @@ public partial class CachePage : CustomPage
             RecacheBtn.Visibility = Visibility.Hidden;
             // A new settings control is built on every visit, so unsaved edits from an earlier
             // visit are not kept.
+            if (settings != null)
+            {
+                mainGrid.Children.Remove(settings);
+            }
             settings = new CacheSettingsControl(SaveButton);
             EnableGrids(false);
         }
@@ -279,7 +283,14 @@ public partial class CachePage : CustomPage
                 EnableGrids(true);
             }
             ClearSearchBars();
-            CreateCacheGrid();
+            if (IsGroupTabOpen)
+            {
+                LoadGroupInfo();
+            }
+            else
+            {
+                CreateCacheGrid();
+            }
         }
     }
     void UnselectTab(Button button)
