@@ -70,7 +70,6 @@ public partial class RecacheModalWindow : Window
         {
 			Log.Write(ex.ToString());
 			MessageBox.Show("Unable to Recache Groups: " + ex.Message);
-			throw;
         }
     }
 
