@@ -48,16 +48,16 @@ namespace ZenvaDor.Pages
         }
 
         /// <summary>
-        /// DomainName must be in the found list and have at least one checked DC. DC takes the
-        /// first checked one.
+        /// DC takes the first checked DC of DomainName in the found list, or null when the
+        /// domain is not found or has no checked DC.
         /// </summary>
         public async Task FindDC()
         {
             DCPage dCPage = new DCPage();
             await dCPage.FindAndTestDCs();
             var dom = dCPage.list.Where(dom => dom.Name == DomainName).FirstOrDefault();
-            var dc = dom.Domains.Where(dc => dc.Checked).FirstOrDefault();
-            DC = dc.Name;
+            var dc = dom?.Domains.Where(dc => dc.Checked).FirstOrDefault();
+            DC = dc?.Name;
         }
 
         private async void OkBtn_Click(object sender, RoutedEventArgs e)
@@ -110,7 +110,9 @@ namespace ZenvaDor.Pages
                     RecacheStatus.Text = "Re-caching all groups...";
                     // The re-cache runs on the thread pool so the window stays responsive. Its
                     // outcome becomes a message, or null when there is nothing to report.
-                    string message = RecacheOutcomeMessage(await Task.Run(() => CacheGroupsController.CacheGroupsInSQL(dc, domainName, overrideThresholds)));
+                    string message = dc == null
+                        ? "Re-caching all groups did not run: no checked domain controller was found for " + domainName + "."
+                        : RecacheOutcomeMessage(await Task.Run(() => CacheGroupsController.CacheGroupsInSQL(dc, domainName, overrideThresholds)));
                     if (message != null)
                     {
                         MessageBox.Show(message);
@@ -123,10 +125,11 @@ namespace ZenvaDor.Pages
             catch (Exception ex)
             {
                 Log.Write("Unable to update Configs: " + ex.ToString());
-                // Closing is allowed again. The rethrow surfaces on the dispatcher because this
-                // handler is async void.
+                // Closing is allowed again. Nothing is rethrown: this handler is async void, so a
+                // rethrow would reach the dispatcher and end the application.
                 saving = false;
-                throw;
+                MessageBox.Show("Unable to update Configs: " + ex.Message);
+                Close();
             }
 
         }
