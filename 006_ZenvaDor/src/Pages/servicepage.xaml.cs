@@ -647,7 +647,10 @@ namespace ZenvaDor.Pages
                         {
                             if (MessageBox.Show(Application.Current.MainWindow, "Are you sure you want to Delete " + serviceInfo.Name + "??", "Delete service",
                                 MessageBoxButton.YesNo) == MessageBoxResult.No)
+                            {
+                                SetBusy(false);
                                 return;
+                            }
 
                             ServiceControl.serviceName = serviceInfo.Name;
                             ConfigWriter.currentConfig = new Config();
@@ -673,7 +676,8 @@ namespace ZenvaDor.Pages
                         catch (Exception ex)
                         {
                             ControllerLog.WriteLog("RemoveService.Invoke.Action : " + ex.ToString(), LogType.Info);
-                            throw ex;
+                            ShowMessage(ex.Message + " " + ex.StackTrace);
+                            SetBusy(false);
                         }
                     }));
             }
