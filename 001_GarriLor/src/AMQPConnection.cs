@@ -225,7 +225,7 @@ namespace GarriLor
 
         private void Reconnect(bool attemptCleanup = true)
         {
-            double minutes = 0;
+            double delaySeconds = 0;
             while (_reconnectLimit == null || _connectionAttempts < _reconnectLimit)
             {
                 _connectionAttempts += 1;
@@ -241,12 +241,12 @@ namespace GarriLor
                 catch (Exception ex)
                 {
                     /* 2 ^ _connectionAttempts( in seconds ) */
-                    if (minutes < 15)
+                    if (delaySeconds < 15)
                     {
-                        minutes = Math.Pow(2, _connectionAttempts);
+                        delaySeconds = Math.Pow(2, _connectionAttempts);
                     }
-                    _logger?.LogDebug($"Reconnect: Delaying {minutes} seconds before retrying.");
-                    System.Threading.Thread.Sleep((int)minutes * 1000);
+                    _logger?.LogDebug($"Reconnect: Delaying {delaySeconds} seconds before retrying.");
+                    System.Threading.Thread.Sleep((int)delaySeconds * 1000);
                     _logger?.LogDebug($"Reconnect: Finished Delay.");
                 }
             }

@@ -46,18 +46,18 @@ namespace GarriLor.Library
                 // key ids.
                 string selectedKeyId = GetRandomKey();
                 string secret = keys[selectedKeyId];
-                var passOut = rowKey + secret;
+                var password = rowKey + secret;
 
 
                 // The first generated IV serves as the PBKDF2 salt, and a second one becomes the
                 // real IV, keeping salt and IV independent.
-                byte[] original_IV = aesAlg.IV;
+                byte[] salt = aesAlg.IV;
                 aesAlg.GenerateIV();
                 byte[] IV = aesAlg.IV;
 
                 // The key is derived from rowKey plus the secret, so both sides must pass the same
                 // rowKey; the iteration count must match Decrypt2.
-                var rfc2898DeriveBytes = new Rfc2898DeriveBytes(passOut, original_IV, 2145, HashAlgorithmName.SHA256);
+                var rfc2898DeriveBytes = new Rfc2898DeriveBytes(password, salt, 2145, HashAlgorithmName.SHA256);
                 byte[] Key = rfc2898DeriveBytes.GetBytes(32);
                 aesAlg.Key = Key;
 
@@ -73,13 +73,13 @@ namespace GarriLor.Library
                     }
                 }
 
-                var qp = new byte[original_IV.Length + IV.Length + CipherTextByte.Length];
+                var payload = new byte[salt.Length + IV.Length + CipherTextByte.Length];
 
-                Buffer.BlockCopy(original_IV, 0, qp, 0, original_IV.Length);
-                Buffer.BlockCopy(IV, 0, qp, original_IV.Length, IV.Length);
-                Buffer.BlockCopy(CipherTextByte, 0, qp, IV.Length + original_IV.Length, CipherTextByte.Length);
+                Buffer.BlockCopy(salt, 0, payload, 0, salt.Length);
+                Buffer.BlockCopy(IV, 0, payload, salt.Length, IV.Length);
+                Buffer.BlockCopy(CipherTextByte, 0, payload, IV.Length + salt.Length, CipherTextByte.Length);
 
-                return $"{selectedKeyId}:{Convert.ToBase64String(qp)}";
+                return $"{selectedKeyId}:{Convert.ToBase64String(payload)}";
             }
         }
         /// <summary>
@@ -105,17 +105,17 @@ namespace GarriLor.Library
                 string cipherTextGenerated = parts[1];
                 string secret = keys[keyId];
 
-                var passOut = rowKey + secret;
+                var password = rowKey + secret;
 
                 byte[] FullCipher = Convert.FromBase64String(cipherTextGenerated);
 
                 // Offsets mirror Encrypt2: bytes 0-15 salt, 16-31 IV, the rest ciphertext.
-                byte[] original_IV = Slice(FullCipher, 0, 16);
+                byte[] salt = Slice(FullCipher, 0, 16);
                 byte[] IV = Slice(FullCipher, 16, 16);
                 byte[] CipherTextByte = Slice(FullCipher, 32, FullCipher.Length - 32);
 
 
-                var rfc2898DeriveBytes = new Rfc2898DeriveBytes(passOut, original_IV, 2145, HashAlgorithmName.SHA256);
+                var rfc2898DeriveBytes = new Rfc2898DeriveBytes(password, salt, 2145, HashAlgorithmName.SHA256);
                 byte[] Key = rfc2898DeriveBytes.GetBytes(32);
 
                 using (Aes aesKey = Aes.Create())
@@ -131,9 +131,7 @@ namespace GarriLor.Library
                             decryptCryptoStream.Write(CipherTextByte, 0, CipherTextByte.Length);
                             decryptCryptoStream.FlushFinalBlock();
 
-                            byte[] Buffer = decryptMemoryStream.ToArray();
-                            string sOut = Encoding.UTF8.GetString(Buffer);
-                            return sOut;
+                            return Encoding.UTF8.GetString(decryptMemoryStream.ToArray());
                         }
                     }
                 }

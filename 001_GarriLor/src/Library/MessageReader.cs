@@ -54,17 +54,15 @@ namespace GarriLor.Library
         /// Converts the named JSON value to the parameter's type; a missing key or failed
         /// conversion becomes a 417 error naming the parameter.
         /// </summary>
-        internal static object GetActionParam(JObject actionParams, ParameterInfo property)
+        internal static object GetActionParam(JObject actionParams, ParameterInfo parameter)
         {
             try
             {
-                Type type = property.ParameterType;
-                object value = ((JToken)actionParams.GetValue(property.Name)).ToObject(type);
-                return value;
+                return actionParams.GetValue(parameter.Name).ToObject(parameter.ParameterType);
             }
             catch (Exception)
             {
-                throw new Exception("417:Could not find '" + property.Name + "' parameter, or format is incorrect.");
+                throw new Exception("417:Could not find '" + parameter.Name + "' parameter, or format is incorrect.");
             }
         }
     

@@ -147,8 +147,7 @@ namespace GarriLor.Library
                 {
                     try
                     {
-                        object value = MessageReader.GetActionParam(actionParams, functionParams[i]);
-                        param[i] = value;
+                        param[i] = MessageReader.GetActionParam(actionParams, functionParams[i]);
                     }
                     catch (System.Exception e)
                     {

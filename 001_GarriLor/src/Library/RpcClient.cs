@@ -166,13 +166,13 @@ namespace GarriLor.Library
             {
                 // Fails fast when no worker consumes the request queue, or when this client's
                 // reply consumer is gone, instead of leaving a task waiting.
-                var queueDeclareDmz = _rpcHandler._channel.QueueDeclarePassive(RPCHandlerQueueName);
-                if (queueDeclareDmz != null && queueDeclareDmz.ConsumerCount < 1)
+                var queueInfo = _rpcHandler._channel.QueueDeclarePassive(RPCHandlerQueueName);
+                if (queueInfo != null && queueInfo.ConsumerCount < 1)
                 {
                     throw new Exception("No consumer found");
                 }
-                queueDeclareDmz = _rpcHandler._channel.QueueDeclarePassive(replyQueueName);
-                if (queueDeclareDmz != null && queueDeclareDmz.ConsumerCount < 1)
+                queueInfo = _rpcHandler._channel.QueueDeclarePassive(replyQueueName);
+                if (queueInfo != null && queueInfo.ConsumerCount < 1)
                 {
                     throw new Exception("No consumer found");
                 }

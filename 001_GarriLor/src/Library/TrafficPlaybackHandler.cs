@@ -63,19 +63,19 @@ public class TrafficPlaybackHandler
         private void Sender_SendData(object obj, EventArgs e)
     {
         // This handler is subscribed only to TrafficPlayBackSender events.
-        TrafficPlayBackSender RabQactionSender = obj as TrafficPlayBackSender;
-        _logger?.LogDebug($"{RabQactionSender.CorrelationId}|{RabQactionSender.TimeElapsed}|Data ready to be sent. SendData event triggered.");
+        TrafficPlayBackSender playbackSender = obj as TrafficPlayBackSender;
+        _logger?.LogDebug($"{playbackSender.CorrelationId}|{playbackSender.TimeElapsed}|Data ready to be sent. SendData event triggered.");
 
             // Write errors are logged, not rethrown, so the sender's failure path does not run for
             // them.
             try
             {
-            LogResponse(RabQactionSender.MessageProperty, RabQactionSender.Data);
-                _logger?.LogDebug($"{RabQactionSender.CorrelationId}|{RabQactionSender.TimeElapsed}|Data was sent successfully.");
+            LogResponse(playbackSender.MessageProperty, playbackSender.Data);
+                _logger?.LogDebug($"{playbackSender.CorrelationId}|{playbackSender.TimeElapsed}|Data was sent successfully.");
             }
             catch (Exception ex)
             {
-                _logger?.LogError($"{RabQactionSender.CorrelationId}|{RabQactionSender.TimeElapsed}|Error sending data: " + ex.GetBaseException().Message + ".");
+                _logger?.LogError($"{playbackSender.CorrelationId}|{playbackSender.TimeElapsed}|Error sending data: " + ex.GetBaseException().Message + ".");
             }
         }
     private void LogResponse(MessageProperties messageProperties, JObject data)
