@@ -22,23 +22,23 @@ namespace DORRIVIOUninstaller
             Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\CyvoTro ADConnector\logs");
             // Each name is a subfolder of the Program Files (x86) services folder; an empty or
             // absent folder gives an empty list and the loop does nothing.
-            List<string> query = GetAllServiceNames();
-            for (int i = 0; i < query.Count; i++)
+            List<string> serviceNames = GetAllServiceNames();
+            for (int i = 0; i < serviceNames.Count; i++)
             {
                 // Tasks go first so the restarter cannot bring the service back while it is being
                 // stopped.
-                DeleteScheduledTasks(query[i]);
-                if (!StopService(query[i]))
+                DeleteScheduledTasks(serviceNames[i]);
+                if (!StopService(serviceNames[i]))
                 {
                     // Kill the process only when a normal stop fails or does not reach Stopped
                     // within five seconds.
-                    ForceStopService(query[i]);
+                    ForceStopService(serviceNames[i]);
                 }
                 // The result is ignored, so a failed deactivation does not stop the uninstall of
                 // this instance.
-                try { Deactivate(query[i]); }
+                try { Deactivate(serviceNames[i]); }
                 catch (Exception ex) { File.WriteAllText(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\CyvoTro ADConnector\logs\uninstall_log.txt", ex.ToString()); }
-                UninstallService(query[i]);
+                UninstallService(serviceNames[i]);
             }
             // Runs after every instance is handled, because each step reads files under this
             // folder.

@@ -310,7 +310,7 @@ namespace DistributedTenantClient
             }
         }
 
-        //Note: As of 3/15/18 no exceptions are being thrown back to main thread after an uncaught exception. Process will exit with exit code. (NRL-2283)
+        //Note: As of 3/15/18 no exceptions are being thrown back to main thread after an uncaught exception. Process will exit with exit code.
         [Trace]
         public void ProcessExitHandler(Object sender, EventArgs e)
         {

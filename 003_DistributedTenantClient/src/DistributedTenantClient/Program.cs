@@ -19,7 +19,7 @@ namespace DistributedTenantClient
         {
             // Same parent-folder name as ProcessManager.serviceName. It picks the folder for the
             // exception log.
-            var workingDir = new DirectoryInfo(Path.GetFullPath(Path.Combine(Environment.CurrentDirectory, "../"))).Name;
+            var serviceName = new DirectoryInfo(Path.GetFullPath(Path.Combine(Environment.CurrentDirectory, "../"))).Name;
             HostFactory.Run(x =>
             {
                 x.Service<ProcessManager>(s =>
@@ -40,7 +40,7 @@ namespace DistributedTenantClient
                 {
                     // Appends to exception.txt under the common application data folder, in a
                     // subfolder named after the service directory.
-                    using (StreamWriter w = File.AppendText(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\" + @"CyvoTro ADConnector\logs\" + workingDir + @"\exception.txt"))
+                    using (StreamWriter w = File.AppendText(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\" + @"CyvoTro ADConnector\logs\" + serviceName + @"\exception.txt"))
                     {
                         w.Write(ex.ToString() + "\r\n");
                         if (ex.InnerException != null)

@@ -31,7 +31,7 @@ namespace DBMigrator.Library
         {
             // With initial set, no database is named, so the server can be reached before the
             // database exists. The returned connection is open and the caller must dispose it.
-            MySqlConnectionStringBuilder strbld = new MySqlConnectionStringBuilder();
+            MySqlConnectionStringBuilder builder = new MySqlConnectionStringBuilder();
             if (!string.IsNullOrEmpty(Config.dorrivioConfig.SshHost))
             {
                 // The tunnel is rebuilt only when missing or dropped; otherwise the existing local
@@ -41,25 +41,25 @@ namespace DBMigrator.Library
                     ConnectSsh();
                 }
                 // Through SSH, MySQL is reached at the local end of the forwarded port.
-                strbld.Server = "127.0.0.1";
-                strbld.Port = _sshPort;
+                builder.Server = "127.0.0.1";
+                builder.Port = _sshPort;
             }
             else
             {
-                strbld.Server = Config.dorrivioConfig.DbHost;
-                strbld.Port = (uint)Config.dorrivioConfig.DbPort;
+                builder.Server = Config.dorrivioConfig.DbHost;
+                builder.Port = (uint)Config.dorrivioConfig.DbPort;
             }
-            strbld.UserID = Config.dorrivioConfig.DbUser;
-            strbld.Password = Config.dorrivioConfig.DbPass;
+            builder.UserID = Config.dorrivioConfig.DbUser;
+            builder.Password = Config.dorrivioConfig.DbPass;
             if (!initial)
             {
-                strbld.Database = Config.dorrivioConfig.DbName;
+                builder.Database = Config.dorrivioConfig.DbName;
             }
             // Makes the driver treat BINARY(16) columns as Guid values.
-            strbld.OldGuids = true;
-            MySqlConnection mConnection = new MySqlConnection(strbld.ToString());
-            mConnection.Open();
-            return mConnection;
+            builder.OldGuids = true;
+            MySqlConnection connection = new MySqlConnection(builder.ToString());
+            connection.Open();
+            return connection;
         }
 
         public static void ConnectSsh()
@@ -68,21 +68,21 @@ namespace DBMigrator.Library
             _ssh?.Disconnect();
             _ssh?.Dispose();
 
-            string _key = null;
+            string key = null;
             if (Config.dorrivioConfig.RequiresSshKey)
             {
                 // Read relative to the working directory; a missing file throws here.
-                _key = File.ReadAllText(_keyFilePath);
+                key = File.ReadAllText(_keyFilePath);
             }
 
             // An empty key file falls back to password login, as if no key were required.
-            if (!string.IsNullOrEmpty(_key))
+            if (!string.IsNullOrEmpty(key))
             {
                 // Removes each "Subject:" header up to the end of its line before the key text is
                 // parsed.
                 Regex r = new Regex("Subject:.*[\r\n]+", RegexOptions.IgnoreCase);
-                _key = r.Replace(_key, string.Empty);
-                var memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(_key));
+                key = r.Replace(key, string.Empty);
+                var memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(key));
                 // SshPass serves as the key passphrase here, not as a login password.
                 var keyFile = new PrivateKeyFile(
                     memoryStream,
@@ -97,17 +97,17 @@ namespace DBMigrator.Library
             }
 
             // Port 0 lets the OS pick a free local port.
-            var portFwld = new ForwardedPortLocal("127.0.0.1", 0, Config.dorrivioConfig.DbHost, (uint)Config.dorrivioConfig.DbPort);
+            var forwardedPort = new ForwardedPortLocal("127.0.0.1", 0, Config.dorrivioConfig.DbHost, (uint)Config.dorrivioConfig.DbPort);
             // The forward can be added and started only after the client is connected.
             _ssh.Connect();
-            _ssh.AddForwardedPort(portFwld);
-            portFwld.Start();
+            _ssh.AddForwardedPort(forwardedPort);
+            forwardedPort.Start();
 
             Type type = typeof(ForwardedPortLocal);
             // The chosen port is read from the listener socket's private field, so this depends on
             // SSH.NET naming it _listener.
             FieldInfo fieldInfo = type.GetField("_listener", BindingFlags.NonPublic | BindingFlags.Instance);
-            Socket listener = (Socket)fieldInfo.GetValue(portFwld);
+            Socket listener = (Socket)fieldInfo.GetValue(forwardedPort);
             _sshPort = (uint)((IPEndPoint)listener.LocalEndPoint).Port;
         }
 
@@ -118,29 +118,29 @@ namespace DBMigrator.Library
         public static bool TestMySql(string mySqlHost, string mySqlUser, string mySqlPass, int mySqlPort, string mySqlDb, string sshHost, string sshUser, string sshPass, bool requiresSshKey)
         {
             SshClient ssh = null;
-            MySqlConnectionStringBuilder strbld = new MySqlConnectionStringBuilder();
+            MySqlConnectionStringBuilder builder = new MySqlConnectionStringBuilder();
             // Both passwords arrive encrypted, and each is decrypted with its host as the first
             // argument.
             mySqlPass = ADBusinessLogic.Library.Crypto.Decrypt2(mySqlHost, mySqlPass);
             sshPass = ADBusinessLogic.Library.Crypto.Decrypt2(sshHost, sshPass);
             if (!string.IsNullOrEmpty(sshHost))
             {
-                strbld.Server = "127.0.0.1";
-                strbld.Port = 22;
+                builder.Server = "127.0.0.1";
+                builder.Port = 22;
 
-                string _key = null;
+                string key = null;
                 try
                 {
                     if (requiresSshKey)
                     {
-                        _key = File.ReadAllText(_keyFilePath);
+                        key = File.ReadAllText(_keyFilePath);
                     }
 
-                    if (!string.IsNullOrEmpty(_key))
+                    if (!string.IsNullOrEmpty(key))
                     {
                         Regex r = new Regex("Subject:.*[\r\n]+", RegexOptions.IgnoreCase);
-                        _key = r.Replace(_key, string.Empty);
-                        var memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(_key));
+                        key = r.Replace(key, string.Empty);
+                        var memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(key));
                         var keyFile = new PrivateKeyFile(
                             memoryStream,
                             sshPass);
@@ -153,13 +153,13 @@ namespace DBMigrator.Library
                         ssh = new SshClient(new Renci.SshNet.PasswordConnectionInfo(sshHost, sshUser, sshPass));
                     }
 
-                    var portFwld = new ForwardedPortLocal("127.0.0.1", 0, mySqlHost, (uint)mySqlPort);
+                    var forwardedPort = new ForwardedPortLocal("127.0.0.1", 0, mySqlHost, (uint)mySqlPort);
                     ssh.Connect();
-                    ssh.AddForwardedPort(portFwld);
-                    portFwld.Start();
+                    ssh.AddForwardedPort(forwardedPort);
+                    forwardedPort.Start();
                     FieldInfo fieldInfo = typeof(ForwardedPortLocal).GetField("_listener", BindingFlags.NonPublic | BindingFlags.Instance);
-                    Socket listener = (Socket)fieldInfo.GetValue(portFwld);
-                    strbld.Port = (uint)((IPEndPoint)listener.LocalEndPoint).Port;
+                    Socket listener = (Socket)fieldInfo.GetValue(forwardedPort);
+                    builder.Port = (uint)((IPEndPoint)listener.LocalEndPoint).Port;
                 }
                 catch
                 {
@@ -170,17 +170,17 @@ namespace DBMigrator.Library
             }
             else
             {
-                strbld.Server = mySqlHost;
-                strbld.Port = (uint)mySqlPort;
+                builder.Server = mySqlHost;
+                builder.Port = (uint)mySqlPort;
             }
-            strbld.UserID = mySqlUser;
-            strbld.Password = mySqlPass;
-            strbld.OldGuids = true;
+            builder.UserID = mySqlUser;
+            builder.Password = mySqlPass;
+            builder.OldGuids = true;
 
-            MySqlConnection mConnection = new MySqlConnection(strbld.ToString());
+            MySqlConnection connection = new MySqlConnection(builder.ToString());
             try
             {
-                mConnection.Open();
+                connection.Open();
             }
             catch (Exception ex)
             {
@@ -190,7 +190,7 @@ namespace DBMigrator.Library
             finally
             {
                 // Runs on both outcomes, so the test connection is always closed.
-                mConnection.Close();
+                connection.Close();
                 ssh?.Dispose();
             }
 
