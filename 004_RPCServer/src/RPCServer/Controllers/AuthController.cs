@@ -203,7 +203,6 @@ namespace RPCServer.Controllers
         }
 
         /// <summary>
-        /// ADMANAGER-307, ADMANAGER-324
         /// DORRIVIO Controller that will try:
         ///     Auth Methods: ["gc", "ldap"]
         ///     GetGroups Methods: ["gc", "ldap", "am", "adv", "guid", "bulk"]
@@ -320,7 +319,6 @@ namespace RPCServer.Controllers
         }
 
         /// <summary>
-        /// ADMANAGER-324
         /// DORRIVIO Controller that will try:
         ///     Data Retrieval Method: ["ldap", "search", "am", "adv", "guid", "bulk"]
         /// Results are then returned.
@@ -465,9 +463,9 @@ namespace RPCServer.Controllers
                 {
                     UserPrincipalCL userPrincipalCL = new UserPrincipalCL(domain);
                     User userPrincipal = userPrincipalCL.GetUserByldap(ldapGuid);
-                    Dictionary<string, string> UserPropeties = UserController.GetUserBySAMorUPN(userPrincipal.samaccountname, domain, 0);
+                    Dictionary<string, string> userProperties = UserController.GetUserBySAMorUPN(userPrincipal.samaccountname, domain, 0);
                     JObject result = new JObject();
-                    result.Add("userInfo", JToken.FromObject(UserPropeties));
+                    result.Add("userInfo", JToken.FromObject(userProperties));
 
                     sender.Send("response", 200, result);
                     return;

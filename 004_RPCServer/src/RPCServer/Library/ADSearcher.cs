@@ -327,9 +327,8 @@ namespace RPCServer.Library
             byte[] byteGuid = guid.ToByteArray();
             var queryGuid = new StringBuilder();
             foreach (byte b in byteGuid) { queryGuid.Append(string.Format("\\{0}", b.ToString("X2"))); }
-            var wizzy = queryGuid.ToString();
 
-            var filter = $"(objectguid={wizzy})";
+            var filter = $"(objectguid={queryGuid})";
             var sr = SearchDeForOne(de, filter, props);
 
             if (sr == null)

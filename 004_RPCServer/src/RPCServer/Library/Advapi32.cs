@@ -44,7 +44,7 @@ namespace RPCServer.Library
 				// Logon type 3 is a network logon with the default provider. -1 marks success and
 				// cannot collide with the error codes checked below. The token is disposed unused,
 				// since only the result matters.
-				val = LogonUser(username, domain, password, 3, 0, out safeToken) ? -1 : Marshal.GetLastWin32Error();
+				val = LogonUser(username, domain, password, 3, (int)LOGON32_PROVIDERS.LOGON32_PROVIDER_DEFAULT, out safeToken) ? -1 : Marshal.GetLastWin32Error();
 			}
 			catch (Exception e)
 			{

@@ -16,7 +16,7 @@ namespace RPCServer.Library
 
             try
             {
-                if (!Advapi32.LogonUser(username, domain, password, 3, 0, out safeTokenHandle))
+                if (!Advapi32.LogonUser(username, domain, password, 3, (int)Advapi32.LOGON32_PROVIDERS.LOGON32_PROVIDER_DEFAULT, out safeTokenHandle))
                 {
                     // Read straight after the failed call, before any other call can overwrite the
                     // last error.

@@ -123,7 +123,7 @@ namespace RPCServer.Library
                     networkSentCounter.NextValue();
                     networkReceivedCounter.NextValue();
                     Thread.Sleep(1000);
-                    bool PerformanceData = true;
+                    bool collectResourceData = true;
                     while (true)
                     {
                         Configs.logger.Debug("a");
@@ -144,7 +144,7 @@ namespace RPCServer.Library
                                     reader.Close();
                                     command.CommandText = "INSERT INTO `configdtc` VALUES ('CollectResourceData', 'false')";
                                     command.ExecuteNonQuery();
-                                    PerformanceData = false;
+                                    collectResourceData = false;
                                 }
                                 else
                                 {
@@ -152,11 +152,11 @@ namespace RPCServer.Library
                                     // Any value other than "true" (any case) turns sampling off.
                                     if (reader.GetString("PropValue").Equals("true", StringComparison.OrdinalIgnoreCase))
                                     {
-                                        PerformanceData = true;
+                                        collectResourceData = true;
                                     }
                                     else
                                     {
-                                        PerformanceData = false;
+                                        collectResourceData = false;
                                     }
                                     reader.Close();
                                 }
@@ -164,21 +164,21 @@ namespace RPCServer.Library
                         }
                         #endregion
 
-                        if (PerformanceData)
+                        if (collectResourceData)
                         {
                             string cpuUsage = cpuCounter.NextValue().ToString();
-                            float memoryUsage = memoryCounter.NextValue();
+                            float availableMemory = memoryCounter.NextValue();
                             float networkSent = networkSentCounter.NextValue();
                             float networkReceived = networkReceivedCounter.NextValue();
 
                             // Local time in the culture's general pattern, to the second. Two
                             // samples in the same second share a key and are concatenated by
                             // AddToCache.
-                            string dateUtc = String.Format("{0:G}", DateTime.Now);
+                            string sampleTime = String.Format("{0:G}", DateTime.Now);
                             // Percentage of physical memory in use: 4096 MB available of 16384
                             // prints 75. A totalMemory of 0 yields -Infinity, not an exception.
-                            string data = $"CPU usage: {cpuUsage}% Memory Usage: {(totalMemory - memoryUsage) * 100 / totalMemory}% Bytes Sent: {networkSent}mb Bytes Received: {networkReceived}mb";
-                            AddToCache(dateUtc, data);
+                            string data = $"CPU usage: {cpuUsage}% Memory Usage: {(totalMemory - availableMemory) * 100 / totalMemory}% Bytes Sent: {networkSent}mb Bytes Received: {networkReceived}mb";
+                            AddToCache(sampleTime, data);
                             Configs.logger.Debug(data);
                         }
 

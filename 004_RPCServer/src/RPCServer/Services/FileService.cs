@@ -1141,25 +1141,25 @@ namespace RPCServer.Services
                 RPCServer.Library.Helper.ImpersonateDispose(impersonate);
             }
 
-            var stuff = new JObject();
-            stuff.Add("message", "Upload started");
-            stuff.Add("uploadId", uploadId);
-            stuff.Add("serverId", rpcConfig.userGuid);
-            return stuff;
+            var response = new JObject();
+            response.Add("message", "Upload started");
+            response.Add("uploadId", uploadId);
+            response.Add("serverId", rpcConfig.userGuid);
+            return response;
         }
 
         public JObject BeginLocalTempWriteFile()
         {
-            var stuff = new JObject();
+            var response = new JObject();
 
             // No path or impersonation is involved in starting this upload.
             var uploadIdStr = _fileUploader.StartVersionUpload();
 
-            stuff.Add("uploadId", uploadIdStr);
-            stuff.Add("serverId", rpcConfig.userGuid);
-            stuff.Add("message", "Upload started");
+            response.Add("uploadId", uploadIdStr);
+            response.Add("serverId", rpcConfig.userGuid);
+            response.Add("message", "Upload started");
 
-            return stuff;
+            return response;
         }
 
         public JObject WriteChunkToFile(string uploadId, int chunk, byte[] data)
@@ -1222,9 +1222,9 @@ namespace RPCServer.Services
                 RPCServer.Library.Helper.ImpersonateDispose(impersonate);
             }
 
-            var stuff = new JObject();
-            stuff.Add("message", "Upload ended");
-            return stuff;
+            var response = new JObject();
+            response.Add("message", "Upload ended");
+            return response;
         }
 
         public JObject FindFile(string ldapGuid, string drive, string searchString, string path)
@@ -1232,12 +1232,12 @@ namespace RPCServer.Services
             var drivePath = GetDrivePath(ldapGuid, drive);
             var fullPath = _fileContext.GetFullPath(drivePath, path);
 
-            string fullPathUsed;
+            string reason;
             // Here containment is evaluated with searchString included, before the UNC check
             // below. GetFullPath runs the two in the opposite order.
             PathContainment.Apply(
-                PathContainment.EvaluateSearch(drivePath, fullPath, searchString, dorrivioConfig.EnforceDrivePathContainment, out fullPathUsed),
-                fullPathUsed, drive, "FindFile",
+                PathContainment.EvaluateSearch(drivePath, fullPath, searchString, dorrivioConfig.EnforceDrivePathContainment, out reason),
+                reason, drive, "FindFile",
                 logger.Debug, logger.Warn, logger.Error);
 
             if (!CheckPath(fullPath))
@@ -1422,12 +1422,12 @@ namespace RPCServer.Services
                 throw new Exception("403:Invalid path");
             }
 
-            string fullPathUsed;
+            string reason;
             // Containment of fullPath within drivePath is evaluated after the UNC check, with
             // EnforceDrivePathContainment passed through.
             PathContainment.Apply(
-                PathContainment.Evaluate(drivePath, fullPath, dorrivioConfig.EnforceDrivePathContainment, out fullPathUsed),
-                fullPathUsed, drive, "GetFullPath",
+                PathContainment.Evaluate(drivePath, fullPath, dorrivioConfig.EnforceDrivePathContainment, out reason),
+                reason, drive, "GetFullPath",
                 logger.Debug, logger.Warn, logger.Error);
 
             return fullPath;
@@ -1445,7 +1445,7 @@ namespace RPCServer.Services
             {
                 // With UseGroupMappings on, no ACL check is made and every visible file gets level
                 // 7.
-                accessLevel = 7;
+                accessLevel = (int)(FilePermissions.Read | FilePermissions.Write | FilePermissions.Delete);
 
                 if (!dorrivioConfig.UseGroupMappings)
                 {
@@ -1567,7 +1567,7 @@ namespace RPCServer.Services
             foreach (var f in folderList)
             {
                 folderRights = 0;
-                accessLevel = 7;
+                accessLevel = (int)(FilePermissions.Read | FilePermissions.Write | FilePermissions.Delete);
 
                 if (!dorrivioConfig.UseGroupMappings)
                 {

@@ -230,10 +230,10 @@ namespace RPCServer.Services
                     de.Dispose();
                     de = ADSearcher.GetSubdomainEntry("LDAP", groupDomain, null);
 
-                    string propertyName = LdapFilter.MemberUsers(groupDn);
+                    string filter = LdapFilter.MemberUsers(groupDn);
                     string[] properties = new string[1] { "objectguid" };
 
-                    src = ADSearcher.SearchDeForAll(de, propertyName, properties);
+                    src = ADSearcher.SearchDeForAll(de, filter, properties);
                     foreach (SearchResult sr in src)
                     {
                         if (ct.IsCancellationRequested) break;
@@ -255,10 +255,10 @@ namespace RPCServer.Services
                         }
                     }
 
-                    propertyName = LdapFilter.MemberSecurityGroups(groupDn);
+                    filter = LdapFilter.MemberSecurityGroups(groupDn);
                     properties = new string[1] { "objectguid" };
 
-                    grps = ADSearcher.SearchDeForAll(de, propertyName, properties);
+                    grps = ADSearcher.SearchDeForAll(de, filter, properties);
                     cs.timer.Stop();
                     foreach (SearchResult sr in grps)
                     {
@@ -298,9 +298,9 @@ namespace RPCServer.Services
                         Configs.logger.Info("Checking " + subdomain + " for group sync");
                         de.Dispose();
                         de = ADSearcher.GetSubdomainEntry("LDAP", subdomain, null);
-                        string propertyName = LdapFilter.MemberUsersTransitive(groupDn);
+                        string filter = LdapFilter.MemberUsersTransitive(groupDn);
                         string[] properties = new string[1] { "objectguid" };
-                        src = ADSearcher.SearchDeForAll(de, propertyName, properties);
+                        src = ADSearcher.SearchDeForAll(de, filter, properties);
                         foreach (SearchResult sr in src)
                         {
                             if (ct.IsCancellationRequested) break;
@@ -395,9 +395,9 @@ namespace RPCServer.Services
             LdapConnection connection;
             NetworkCredential cred;
             SearchResponse results;
-            DirectoryAttribute DA, DA2;
+            DirectoryAttribute guidAttribute, whenChangedAttribute;
 
-            string propertyName;
+            string filter;
             string userChanged, groupGuid;
 
             Configs.logger.Debug($"Group guid: {ldapGuid}");
@@ -447,7 +447,7 @@ namespace RPCServer.Services
             try
             {
                 //USERS
-                propertyName = LdapFilter.MemberUsers(groupDn);
+                filter = LdapFilter.MemberUsers(groupDn);
 
                 // Each request returns at most MaxResults entries, and the cookie loop below
                 // fetches the remaining pages.
@@ -456,8 +456,8 @@ namespace RPCServer.Services
                 // domain is reached explicitly through groupDomain and recursion instead.
                 SearchOptionsControl optionsControl = new SearchOptionsControl(SearchOption.DomainScope);
 
-                Configs.logger.Debug($"{ouPath}, {propertyName}");
-                var searchRequest = new SearchRequest(ouPath, propertyName, System.DirectoryServices.Protocols.SearchScope.Subtree, null);
+                Configs.logger.Debug($"{ouPath}, {filter}");
+                var searchRequest = new SearchRequest(ouPath, filter, System.DirectoryServices.Protocols.SearchScope.Subtree, null);
                 searchRequest.Controls.Add(pageRequest);
                 searchRequest.Controls.Add(optionsControl);
 
@@ -479,15 +479,15 @@ namespace RPCServer.Services
                     foreach (SearchResultEntry sre in searchResponse.Entries)
                     {
                         var properties = sre.Attributes;
-                        DA = properties["objectguid"];
-                        DA2 = properties["whenchanged"];
+                        guidAttribute = properties["objectguid"];
+                        whenChangedAttribute = properties["whenchanged"];
                         userChanged = string.Empty;
 
                         // If parsing fails, userChanged stays empty and the user is still added,
                         // only without a change date.
                         try
                         {
-                            date = DateTime.ParseExact(DA2[0].ToString(), dateFormat, CultureInfo.CurrentCulture);
+                            date = DateTime.ParseExact(whenChangedAttribute[0].ToString(), dateFormat, CultureInfo.CurrentCulture);
                             userChanged = date.ToString("yyyy-MM-dd HH:mm:ss");
                         }
                         catch (Exception)
@@ -500,7 +500,7 @@ namespace RPCServer.Services
                             // objectGUID is read as bytes (the indexer gives a string when they are UTF-8). new Guid(byte[]) reads it in
                             // the same byte order that ToString uses for the guids compared
                             // elsewhere.
-                            gss.AddUser(new Guid((byte[])DA.GetValues(typeof(byte[]))[0]).ToString(), userChanged);
+                            gss.AddUser(new Guid((byte[])guidAttribute.GetValues(typeof(byte[]))[0]).ToString(), userChanged);
                         }
                     }
                     var pageResponse =
@@ -520,11 +520,11 @@ namespace RPCServer.Services
                 
                 //GROUPS
                 groupGuids.Add(ldapGuid);
-                propertyName = LdapFilter.MemberGroups(groupDn);
+                filter = LdapFilter.MemberGroups(groupDn);
                 pageRequest = new PageResultRequestControl(Configs.dorrivioConfig.MaxResults);
                 optionsControl = new SearchOptionsControl(SearchOption.DomainScope);
 
-                searchRequest = new SearchRequest(ouPath, propertyName, System.DirectoryServices.Protocols.SearchScope.Subtree, null);
+                searchRequest = new SearchRequest(ouPath, filter, System.DirectoryServices.Protocols.SearchScope.Subtree, null);
                 searchRequest.Controls.Add(pageRequest);
                 searchRequest.Controls.Add(optionsControl);
 
@@ -543,8 +543,8 @@ namespace RPCServer.Services
                     foreach (SearchResultEntry sre in results.Entries)
                     {
                         var properties = sre.Attributes;
-                        DA = properties["objectguid"];
-                        groupGuid = new Guid((byte[])DA.GetValues(typeof(byte[]))[0]).ToString();
+                        guidAttribute = properties["objectguid"];
+                        groupGuid = new Guid((byte[])guidAttribute.GetValues(typeof(byte[]))[0]).ToString();
                         // groupGuids is shared by the whole recursion, so each nested group is
                         // enumerated once per top-level call. The recursive call resolves its own
                         // domain and opens its own connection.
@@ -594,7 +594,7 @@ namespace RPCServer.Services
             SearchResultCollection src = null;
             SearchResultCollection grps = null;
 
-            string propertyName = string.Empty;
+            string filter = string.Empty;
             string[] properties = new string[2] { "objectguid", "whenchanged" };
             string[] properties2 = new string[1] { "objectguid" };
 
@@ -633,11 +633,11 @@ namespace RPCServer.Services
 
                 foreach (string domain in DCManager.domains)
                 {
-                    propertyName = LdapFilter.MemberUsers(groupDn);
+                    filter = LdapFilter.MemberUsers(groupDn);
                     de = ADSearcher.GetSubdomainEntry("LDAP", domain);
 
-                    Configs.logger.Debug(propertyName);
-                    src = ADSearcher.SearchDeForAll(de, propertyName, properties);
+                    Configs.logger.Debug(filter);
+                    src = ADSearcher.SearchDeForAll(de, filter, properties);
                     foreach (SearchResult sr in src)
                     {
                         guid = ADSearcher.GetPropertyFromSr(sr, "objectguid");
@@ -646,9 +646,9 @@ namespace RPCServer.Services
                         gss.AddUser(guid, update);
                     }
 
-                    propertyName = LdapFilter.MemberSecurityGroups(groupDn);
+                    filter = LdapFilter.MemberSecurityGroups(groupDn);
 
-                    grps = ADSearcher.SearchDeForAll(de, propertyName, properties2);
+                    grps = ADSearcher.SearchDeForAll(de, filter, properties2);
                     foreach (SearchResult sr in grps)
                     {
                         guid2 = ADSearcher.GetPropertyFromSr(sr, "objectguid");
@@ -679,7 +679,7 @@ namespace RPCServer.Services
             DirectoryEntry de = null;
             SearchResultCollection src = null;
 
-            string propertyName;
+            string filter;
             string[] properties;
             string guid;
             string update;
@@ -711,7 +711,7 @@ namespace RPCServer.Services
                 // The single transitive filter reaches nested members, so this method does no
                 // recursion of its own.
                 List<string> domains = DCManager.domains;
-                propertyName = LdapFilter.MemberUsersTransitive(groupDN);
+                filter = LdapFilter.MemberUsersTransitive(groupDN);
                 properties = new string[2] { "objectguid", "whenchanged" };
 
                 foreach (string domain in domains)
@@ -721,7 +721,7 @@ namespace RPCServer.Services
                     // After that it disposes the previous domain's root.
                     de.Dispose();
                     de = ADSearcher.GetSubdomainEntry("LDAP", domain);
-                    src = ADSearcher.SearchDeForAll(de, propertyName, properties);
+                    src = ADSearcher.SearchDeForAll(de, filter, properties);
                     foreach (SearchResult sr in src)
                     {
                         guid = ADSearcher.GetPropertyFromSr(sr, "objectguid");
