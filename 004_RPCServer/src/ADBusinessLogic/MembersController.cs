@@ -296,14 +296,14 @@ namespace ADBusinessLogic
         }
 
         /// <summary>
-        /// Recursion over raw LDAP with paged searches; groupGuids in fact holds DNs and prevents a
+        /// Recursion over raw LDAP with paged searches; visitedGroupDNs prevents a
         /// group from being walked twice.
         /// </summary>
-        private static void GetMembersProtocols(string groupDN, string domain, GroupSyncSender gss, HashSet<string> groupGuids = null)
+        private static void GetMembersProtocols(string groupDN, string domain, GroupSyncSender gss, HashSet<string> visitedGroupDNs = null)
         {
-            if (groupGuids == null)
+            if (visitedGroupDNs == null)
             {
-                groupGuids = new HashSet<string>();
+                visitedGroupDNs = new HashSet<string>();
             }
 
             DirectoryEntry groupEntry = null;
@@ -397,7 +397,7 @@ namespace ADBusinessLogic
                 } while (responseControl.Cookie.Length != 0);
 
                 // Get nested groups
-                groupGuids.Add(groupDN);
+                visitedGroupDNs.Add(groupDN);
                 // This group filter has no groupType restriction, unlike the manual recursion
                 // filter.
                 filter = "(&(objectCategory=group)(memberOf=" + EscapeFilterValue(groupDN) + "))";
@@ -426,11 +426,11 @@ namespace ADBusinessLogic
                         objectGuidAttr = collection["distinguishedname"];
                         string groupDistinguishedName = objectGuidAttr[0].ToString();
 
-                        if (!groupGuids.Contains(groupDistinguishedName))
+                        if (!visitedGroupDNs.Contains(groupDistinguishedName))
                         {
                             // Recursion happens while this page is still being read, and each
                             // level opens its own LdapConnection.
-                            GetMembersProtocols(groupDistinguishedName, domain, gss, groupGuids);
+                            GetMembersProtocols(groupDistinguishedName, domain, gss, visitedGroupDNs);
                         }
                     }
 

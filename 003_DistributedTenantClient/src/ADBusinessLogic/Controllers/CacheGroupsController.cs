@@ -95,13 +95,13 @@ namespace ADBusinessLogic.Controllers
                 // exception caught below.
                 GroupsList = ((JArray)comm.RpcAnyAsync("listAllDBGroups", data).Result).ToObject<List<string>>();
                 ControllerLog.WriteLog($"GetGroupsList : There are {GroupsList.Count} groups in the current building!", LogType.Debug);
-                // QC 5313: prune cache rows for groups no longer in the building's list. Runs here regardless of
+                // prune cache rows for groups no longer in the building's list. Runs here regardless of
                 // caller so cron runs, UI-triggered cache, and overrideMethod path all sync-on.
                 CleanupGroupCache();
             }
             catch (Exception err)
             {
-                // QC 5313: if the refresh fails, cleaning up against a stale list would delete the
+                // if the refresh fails, cleaning up against a stale list would delete the
                 // entire cache, so the cache is left untouched.
                 ControllerLog.WriteLog($"Failed getting groupList from URL : {url + sendData} \n {err}", LogType.Warn);
                 // On failure the list is emptied and no pruning runs. SortGroupsList reads an
@@ -196,7 +196,7 @@ namespace ADBusinessLogic.Controllers
                     }
                     catch (Exception err)
                     {
-                        // QC 5283: one group's failure must not cancel processing of the rest.
+                        // one group's failure must not cancel processing of the rest.
                         failed++;
                         // A failure before the swap in ClearGroupCache leaves the group's previous
                         // rows in groupcache.
@@ -265,8 +265,7 @@ namespace ADBusinessLogic.Controllers
                 else GroupsList.AddRange(groupGUIDs);
                 ControllerLog.WriteLog($"Caching the following groups2:{groupGUIDs.Length} : {GroupsList.Count} {String.Join(",", GroupsList)}", LogType.Debug);
 
-                WaitHandle waitHandle = new AutoResetEvent(false);
-                var autoResetEvent = (AutoResetEvent)waitHandle;
+                var autoResetEvent = new AutoResetEvent(false);
                 if (string.IsNullOrEmpty(method))
                 {
                     method = Configs.dorrivioConfig.Methods != null && Configs.dorrivioConfig.Methods.ContainsKey("getMembers")
@@ -293,10 +292,10 @@ namespace ADBusinessLogic.Controllers
                     // The event is set only after every group, so WaitOne succeeds only if the
                     // whole list finished within 5 seconds.
                     autoResetEvent.Set();
-                }, waitHandle);
+                }, autoResetEvent);
                 // Both branches answer 200. "Updating..." means the work is still running, not
                 // that it failed.
-                if (waitHandle.WaitOne(5000))
+                if (autoResetEvent.WaitOne(5000))
                     sender.Send("response", 200, "Groups successfully cached");
                 else
                 {
@@ -503,25 +502,25 @@ namespace ADBusinessLogic.Controllers
             }
 
             // This records the DC that served the search as "<dc>.<domain>" in CachedByDC.
-            LogDCNameCachinGroup(GroupInfo.Guid.ToString(), $"{directorySearch.DC}.{domain}");
+            LogDCNameCachingGroup(GroupInfo.Guid.ToString(), $"{directorySearch.DC}.{domain}");
         }
 
         /// <summary>
         /// This walks nested groups by DN. Every level stages rows under the top group's name and
-        /// GUID, so the cache holds one flattened member list. groupInfoList holds the DNs already
+        /// GUID, so the cache holds one flattened member list. visitedGroupDNs holds the DNs already
         /// searched and stops cycles between groups.
         /// </summary>
-        private static void CacheGroupsManualRecursion(string domain, GroupPrincipal GroupInfo, HashSet<string> groupInfoList = null, string SearchGrpuDN = "", string dc = "")
+        private static void CacheGroupsManualRecursion(string domain, GroupPrincipal GroupInfo, HashSet<string> visitedGroupDNs = null, string searchGroupDN = "", string dc = "")
         {
 
-            SearchGrpuDN = string.IsNullOrEmpty(SearchGrpuDN) ? GroupInfo.DistinguishedName : SearchGrpuDN;
+            searchGroupDN = string.IsNullOrEmpty(searchGroupDN) ? GroupInfo.DistinguishedName : searchGroupDN;
             //recursively searching nested distributed groups
-            if (groupInfoList != null && groupInfoList.Contains(SearchGrpuDN))
+            if (visitedGroupDNs != null && visitedGroupDNs.Contains(searchGroupDN))
                 return;
-            if (groupInfoList == null)
-                groupInfoList = new HashSet<string>();
+            if (visitedGroupDNs == null)
+                visitedGroupDNs = new HashSet<string>();
 
-            groupInfoList.Add(SearchGrpuDN);
+            visitedGroupDNs.Add(searchGroupDN);
 
             string[] GroupProperties = { "distinguishedname", "samaccountname", "objectguid" };
             if (string.IsNullOrEmpty(GroupInfo.DistinguishedName))
@@ -533,7 +532,7 @@ namespace ADBusinessLogic.Controllers
             List<String> grpLevel2 = new List<String>();
 
             DirectorySearchCL directorySearch = new DirectorySearchCL(domain, true, "", "", dc);
-            string filter = LdapFilter.MemberUsers(SearchGrpuDN);
+            string filter = LdapFilter.MemberUsers(searchGroupDN);
             SearchResultCollection results = directorySearch.SearchDeForAll(filter, UserProperties);
             foreach (SearchResult result in results)
             {
@@ -546,27 +545,27 @@ namespace ADBusinessLogic.Controllers
 
 
 
-            filter = LdapFilter.MemberSecurityGroups(SearchGrpuDN);
+            filter = LdapFilter.MemberSecurityGroups(searchGroupDN);
             foreach (SearchResult result in directorySearch.SearchDeForAll(filter, SecGrpProperties))
             {
                 Dictionary<string, string> groupProperties = DirectorySearchCL.GetSelectedProperties(result, GroupProperties);
 
                 // A DN already searched is skipped, so a group nested twice is walked once.
-                if (!groupInfoList.Contains(groupProperties["distinguishedname"]))
+                if (!visitedGroupDNs.Contains(groupProperties["distinguishedname"]))
                     grpLevel2.Add(groupProperties["distinguishedname"]);
 
             }
 
-            foreach (string newSearchGrpuDN in grpLevel2)
+            foreach (string nestedGroupDN in grpLevel2)
             {
-                CacheGroupsManualRecursion(domain, GroupInfo, groupInfoList, newSearchGrpuDN);
+                CacheGroupsManualRecursion(domain, GroupInfo, visitedGroupDNs, nestedGroupDN);
             }
 
 
 
             // The outermost call writes last, so CachedByDC ends up holding the DC used for the
             // top-level group.
-            LogDCNameCachinGroup(GroupInfo.Guid.ToString(), $"{directorySearch.DC}.{domain}");
+            LogDCNameCachingGroup(GroupInfo.Guid.ToString(), $"{directorySearch.DC}.{domain}");
         }
 
         /// <summary>
@@ -574,16 +573,16 @@ namespace ADBusinessLogic.Controllers
         /// 100 entries. Errors are logged and rethrown, so the caller does not go on to
         /// ClearGroupCache with a partial walk.
         /// </summary>
-        private static void CacheGroupProtocols(string domain, GroupPrincipal GroupInfo, HashSet<string> groupGuids = null, string SearchGrpuDN = "")
+        private static void CacheGroupProtocols(string domain, GroupPrincipal GroupInfo, HashSet<string> visitedGroupDNs = null, string searchGroupDN = "")
         {
-            if (groupGuids == null)
-                groupGuids = new HashSet<string>();
+            if (visitedGroupDNs == null)
+                visitedGroupDNs = new HashSet<string>();
 
-            SearchGrpuDN = string.IsNullOrEmpty(SearchGrpuDN) ? GroupInfo.DistinguishedName : SearchGrpuDN;
+            searchGroupDN = string.IsNullOrEmpty(searchGroupDN) ? GroupInfo.DistinguishedName : searchGroupDN;
 
             DirectoryEntry de = null;
 
-            string ouDomainPath = Helper.GetOUPath(SearchGrpuDN);
+            string ouDomainPath = Helper.GetOUPath(searchGroupDN);
 
             // The domain name is used as the LDAP server, and the credentials come from dorrivioConfig.
             LdapConnection searchProtocol = new LdapConnection(domain);
@@ -599,7 +598,7 @@ namespace ADBusinessLogic.Controllers
             {
                 string filter = "";
 
-                filter = LdapFilter.MemberUsers(SearchGrpuDN);
+                filter = LdapFilter.MemberUsers(searchGroupDN);
                 PageResultRequestControl pageResultRequestControl = new PageResultRequestControl(100);//250 <- this number can be anywhere from 1 to 1000 REQ
                 PageResultResponseControl pageResponse;
                 SearchOptionsControl searchOptionsControl = new SearchOptionsControl(SearchOption.DomainScope);
@@ -655,10 +654,10 @@ namespace ADBusinessLogic.Controllers
 
 
                 //recursively searching nested distributed groups
-                groupGuids.Add(SearchGrpuDN);
+                visitedGroupDNs.Add(searchGroupDN);
                 // The current DN was marked as searched just above, so a cycle back to it is not
                 // searched again.
-                filter = LdapFilter.MemberGroups(SearchGrpuDN);
+                filter = LdapFilter.MemberGroups(searchGroupDN);
                 pageResultRequestControl = new PageResultRequestControl(100);//250 <- this number can be anywhere from 1 to 1000 REQ
                 searchOptionsControl = new SearchOptionsControl(SearchOption.DomainScope);
                 searchRequest = new SearchRequest(ouDomainPath, filter, System.DirectoryServices.Protocols.SearchScope.Subtree, null);
@@ -677,8 +676,8 @@ namespace ADBusinessLogic.Controllers
                         SearchResultAttributeCollection attributes = entry.Attributes;
                         DirectoryAttribute userGuid = attributes["distinguishedname"];
                         string Guid = userGuid[0].ToString();
-                        if (!groupGuids.Contains(Guid))
-                            CacheGroupProtocols(domain, GroupInfo, groupGuids, Guid);
+                        if (!visitedGroupDNs.Contains(Guid))
+                            CacheGroupProtocols(domain, GroupInfo, visitedGroupDNs, Guid);
                     }
                     pageResponse = (PageResultResponseControl)searchResponse.Controls[0];
                     if (pageResponse.Cookie.Length == 0)
@@ -932,7 +931,7 @@ namespace ADBusinessLogic.Controllers
             }
         }
 
-        public static void LogDCNameCachinGroup(string groupGUID, string DomainDc)
+        public static void LogDCNameCachingGroup(string groupGUID, string DomainDc)
         {
             MySqlConnection conn = DBConnector.Connect(false);
             try
@@ -1314,7 +1313,7 @@ namespace ADBusinessLogic.Controllers
         }
 
         /// <summary>
-        /// QC 5313: prune groupcacheinfo (and the groupcache members for any dropped group) against the building's
+        /// prune groupcacheinfo (and the groupcache members for any dropped group) against the building's
         /// current GroupsList so deleted AD groups no longer linger. Skipped when GroupsList is empty, since purging
         /// against an empty list would wipe the whole cache.
         /// </summary>

@@ -412,7 +412,7 @@ namespace ADBusinessLogic.Controllers
                         GetAllGroupsCounts(searchString, sender);
                         break;
                     case "protocols":
-                        GetAllGroupsCountsPrtocol(searchString, sender);
+                        GetAllGroupsCountsProtocol(searchString, sender);
                         break;
                     // Any other method value counts through the DirectorySearchCL path.
                     default:
@@ -459,7 +459,7 @@ namespace ADBusinessLogic.Controllers
             sender.Send("response", 200, responseObj);
         }
 
-        public static void GetAllGroupsCountsPrtocol(string searchString, Sender sender)
+        public static void GetAllGroupsCountsProtocol(string searchString, Sender sender)
         {
             int totalGroups = 0;
 

@@ -40,9 +40,9 @@ namespace ADBusinessLogic.Controllers
                     }
                 }
 
-                var alldomanins = DcLabel.PreferConfigured(GetDomainsAndDcs(), Configs.dorrivioConfig.Domains);
+                var allDomains = DcLabel.PreferConfigured(GetDomainsAndDcs(), Configs.dorrivioConfig.Domains);
 
-                foreach (var domain in alldomanins)
+                foreach (var domain in allDomains)
                 {
                     foreach (var dc in domain.Value)
                     {
@@ -56,7 +56,7 @@ namespace ADBusinessLogic.Controllers
                 // AggregateException and is sent through the catch below.
                 var domains = Task.WhenAll(domainTasks).Result;
 
-                foreach (var domain in alldomanins)
+                foreach (var domain in allDomains)
                 {
                     JObject dcsOfDomain = new JObject();
 

@@ -242,8 +242,7 @@ namespace ADBusinessLogic.Controllers
 
                 // The same event is handed to each group's caching. While it is non-null,
                 // UpdateGroupCacheInfo rethrows database failures instead of only logging them.
-                WaitHandle WH = new AutoResetEvent(false);
-                AutoResetEvent autoResetEvent = (AutoResetEvent)WH;
+                var autoResetEvent = new AutoResetEvent(false);
 
                 if (string.IsNullOrEmpty(method))
                 {
@@ -269,11 +268,11 @@ namespace ADBusinessLogic.Controllers
                         }
                     }
                     autoResetEvent.Set();
-                }, WH);
+                }, autoResetEvent);
 
                 // Both branches answer 200. "Updating..." only means the worker was still running
                 // after 5 seconds; it keeps going after the response is sent.
-                if (WH.WaitOne(5000))
+                if (autoResetEvent.WaitOne(5000))
                 {
                     sender.Send("response", 200, "Groups successfully cached");
                 }
@@ -494,7 +493,7 @@ namespace ADBusinessLogic.Controllers
 
             // Records the DC and domain joined with a dot, e.g. "dc1" and "example.local" give
             // "dc1.example.local".
-            LogDCNameCachinGroup(GroupInfo.Guid.ToString(), DC.DC + "." + domain);
+            LogDCNameCachingGroup(GroupInfo.Guid.ToString(), DC.DC + "." + domain);
         }
 
         /// <summary>
@@ -503,23 +502,23 @@ namespace ADBusinessLogic.Controllers
         /// any depth is stored under the top group's name and GUID, because GroupInfo is passed
         /// down unchanged.
         /// </summary>
-        private static void CacheGroupsManualRecursion(string domain, GroupPrincipal GroupInfo, HashSet<string> groupInfoList = null, String SearchGrpuDN = "", string dc = "")
+        private static void CacheGroupsManualRecursion(string domain, GroupPrincipal GroupInfo, HashSet<string> visitedGroupDNs = null, String searchGroupDN = "", string dc = "")
         {
             // The first call has no DN of its own, so it starts from the group's DN.
-            SearchGrpuDN = String.IsNullOrEmpty(SearchGrpuDN) ? GroupInfo.DistinguishedName : SearchGrpuDN;
+            searchGroupDN = String.IsNullOrEmpty(searchGroupDN) ? GroupInfo.DistinguishedName : searchGroupDN;
 
-            if (groupInfoList != null)
+            if (visitedGroupDNs != null)
             {
-                if (groupInfoList.Contains(SearchGrpuDN)) return; // break from loop if this group has already been found
+                if (visitedGroupDNs.Contains(searchGroupDN)) return; // break from loop if this group has already been found
             }
             else
             {
-                groupInfoList = new HashSet<string>();
+                visitedGroupDNs = new HashSet<string>();
             }
 
             // The DN is marked visited before its own searches, so a nested group that lists this
             // group again stops at the check above instead of recursing forever.
-            groupInfoList.Add(SearchGrpuDN);
+            visitedGroupDNs.Add(searchGroupDN);
 
             string[] searchGroup = { "distinguishedname", "samaccountname", "objectguid"};
 
@@ -528,7 +527,7 @@ namespace ADBusinessLogic.Controllers
             if (string.IsNullOrEmpty(GroupInfo.DistinguishedName))
                 throw new Exception("404:Group not found.");
 
-            String SearchString = LdapFilter.MemberUsers(SearchGrpuDN);
+            String SearchString = LdapFilter.MemberUsers(searchGroupDN);
 
 
             string[] search = { "objectguid", "whenchanged", "userAccountControl" };
@@ -548,7 +547,7 @@ namespace ADBusinessLogic.Controllers
                 InsertGroupMember(GroupInfo.SamAccountName, GroupInfo.Guid.ToString(), domain, GUID, whenchanged, accountEnabled.ToString());
             }
 
-            SearchString = LdapFilter.MemberSecurityGroups(SearchGrpuDN); //searching for all the groups that the current group starts memberof=SearchGrpuDN
+            SearchString = LdapFilter.MemberSecurityGroups(searchGroupDN); //searching for all the groups that the current group starts memberof=searchGroupDN
 
             results = DC.SearchDeForAll(SearchString, searchUserDN);//searching for the next group
             foreach (SearchResult r in results)
@@ -557,7 +556,7 @@ namespace ADBusinessLogic.Controllers
 
                 // Skipping visited DNs here only trims the list; each recursive call still checks
                 // the set itself on entry.
-                if(!groupInfoList.Contains(selectValues["distinguishedname"]))
+                if(!visitedGroupDNs.Contains(selectValues["distinguishedname"]))
                 {
                     groupDNs.Add(selectValues["distinguishedname"]);
                 }
@@ -565,12 +564,12 @@ namespace ADBusinessLogic.Controllers
 
             foreach(string DN in groupDNs)
             {
-                CacheGroupsManualRecursion(domain, GroupInfo, groupInfoList, DN);
+                CacheGroupsManualRecursion(domain, GroupInfo, visitedGroupDNs, DN);
             }
 
             // This runs at every recursion level, and the top call finishes last, so its DC ends
             // up in CachedByDC.
-            LogDCNameCachinGroup(GroupInfo.Guid.ToString(), DC.DC + "." + domain);
+            LogDCNameCachingGroup(GroupInfo.Guid.ToString(), DC.DC + "." + domain);
         }
 
         /// <summary>
@@ -578,19 +577,19 @@ namespace ADBusinessLogic.Controllers
         /// Each recursion level opens its own connection. All exceptions are logged and rethrown
         /// here, so a failed walk does not return normally and ClearGroupCache is not reached.
         /// </summary>
-        static private void CacheGroupProtocols(string domain, GroupPrincipal GroupInfo, HashSet<String> groupGuids = null, String SearchGrpuDN = "") {
+        static private void CacheGroupProtocols(string domain, GroupPrincipal GroupInfo, HashSet<String> visitedGroupDNs = null, String searchGroupDN = "") {
 
-            if (groupGuids == null)
-                groupGuids = new HashSet<string>();
+            if (visitedGroupDNs == null)
+                visitedGroupDNs = new HashSet<string>();
 
-            SearchGrpuDN = String.IsNullOrEmpty(SearchGrpuDN) ? GroupInfo.DistinguishedName : SearchGrpuDN;
+            searchGroupDN = String.IsNullOrEmpty(searchGroupDN) ? GroupInfo.DistinguishedName : searchGroupDN;
 
             DirectoryEntry directoryEntry = null;
 
             DateTime d;
 
             // extract the base path to search from the group's distinguished name
-            string ouPath = RPCServer.Library.Helper.GetOUPath(SearchGrpuDN);
+            string ouPath = RPCServer.Library.Helper.GetOUPath(searchGroupDN);
 
             LdapConnection ldap = new LdapConnection(domain);
             ldap.SessionOptions.ProtocolVersion = 3; // the controls below need LDAPv3 (libldap on Linux starts at v2)
@@ -609,7 +608,7 @@ namespace ADBusinessLogic.Controllers
 
             try
             {
-                string userArgs = LdapFilter.MemberUsers(SearchGrpuDN);
+                string userArgs = LdapFilter.MemberUsers(searchGroupDN);
 
                 // create a page result request control with an initial page size of 100
                 PageResultRequestControl prrc = new PageResultRequestControl(100);
@@ -677,10 +676,10 @@ namespace ADBusinessLogic.Controllers
                     prrc.Cookie = presc.Cookie;
                 } while (presc.Cookie.Length != 0);
 
-                // The set holds DNs, and is shared across the recursion like the visited set in
-                // manual recursion. This DN is marked before its nested groups are searched.
-                groupGuids.Add(SearchGrpuDN);
-                userArgs = LdapFilter.MemberGroups(SearchGrpuDN);
+                // The set is shared across the recursion like the visited set in manual
+                // recursion. This DN is marked before its nested groups are searched.
+                visitedGroupDNs.Add(searchGroupDN);
+                userArgs = LdapFilter.MemberGroups(searchGroupDN);
 
                 prrc = new PageResultRequestControl(100);
 
@@ -707,11 +706,11 @@ namespace ADBusinessLogic.Controllers
                         af = res.Attributes["distinguishedname"];
                         dt = af[0].ToString();
 
-                        if (!groupGuids.Contains(dt))
+                        if (!visitedGroupDNs.Contains(dt))
                         {
                             // Nested groups pass the same GroupInfo, so their users are stored
                             // under the top group.
-                            CacheGroupProtocols(domain, GroupInfo, groupGuids, dt);
+                            CacheGroupProtocols(domain, GroupInfo, visitedGroupDNs, dt);
                         }
                     }
 
@@ -973,7 +972,7 @@ namespace ADBusinessLogic.Controllers
         /// Updates only an existing groupcacheinfo row. The Start upsert made earlier in the same
         /// cache creates it.
         /// </summary>
-        public static void LogDCNameCachinGroup(string groupGUID, string DomainDc)
+        public static void LogDCNameCachingGroup(string groupGUID, string DomainDc)
         {
             MySqlConnection conn = DBConnector.Connect(false);
             try

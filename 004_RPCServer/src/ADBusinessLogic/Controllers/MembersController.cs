@@ -357,9 +357,9 @@ namespace ADBusinessLogic.Controllers
             }
         }
 
-        private static void GetMembersProtocols(string groupDN, string domain, ChunkSender_v2_KVP<string, string> cs, HashSet<string> groupGuids = null)
+        private static void GetMembersProtocols(string groupDN, string domain, ChunkSender_v2_KVP<string, string> cs, HashSet<string> visitedGroupDNs = null)
         {
-            if (groupGuids == null) groupGuids = new HashSet<string>();
+            if (visitedGroupDNs == null) visitedGroupDNs = new HashSet<string>();
 
             DirectoryEntry domainEntry = null;
             DateTime writeTime;
@@ -440,10 +440,10 @@ namespace ADBusinessLogic.Controllers
                     pageRequest.Cookie = pageResponse.Cookie;
                 }
 
-                // The set holds distinguished names despite its name. The group is recorded only
+                // The group is recorded only
                 // after its users are sent and before nested groups are searched, so a cycle back
                 // to it stops at the Contains check.
-                groupGuids.Add(groupDN);
+                visitedGroupDNs.Add(groupDN);
                 ldapFilter = LdapFilter.MemberGroups(groupDN);
                 pageRequest = new PageResultRequestControl(100);
                 searchOptions = new SearchOptionsControl(SearchOption.DomainScope); // do not chase referrals across domains
@@ -468,13 +468,13 @@ namespace ADBusinessLogic.Controllers
                         guid = attributes["distinguishedname"];
 
                         string childDN = guid[0].ToString();
-                        if (!groupGuids.Contains(childDN))
+                        if (!visitedGroupDNs.Contains(childDN))
                         {
                             // Recursion runs between pages of this search. Each call opens its own
                             // LdapConnection, so this request's paging cookie is unaffected. A
                             // nested failure is caught inside that call and marked partial, and
                             // this loop goes on with the next child.
-                            GetMembersProtocols(childDN, domain, cs, groupGuids);
+                            GetMembersProtocols(childDN, domain, cs, visitedGroupDNs);
                         }
                     }
 
@@ -657,9 +657,9 @@ namespace ADBusinessLogic.Controllers
             }
         }
 
-        private static void GetMembersProtocols3(string groupDN, string domain, ChunkSender_v2_KVP<string, object> cs, HashSet<string> groupGuids = null)
+        private static void GetMembersProtocols3(string groupDN, string domain, ChunkSender_v2_KVP<string, object> cs, HashSet<string> visitedGroupDNs = null)
         {
-            if (groupGuids == null) groupGuids = new HashSet<string>();
+            if (visitedGroupDNs == null) visitedGroupDNs = new HashSet<string>();
 
             DirectoryEntry domainEntry = null;
             DateTime writeTime;
@@ -738,7 +738,7 @@ namespace ADBusinessLogic.Controllers
                     pageRequest.Cookie = pageResponse.Cookie;
                 }
 
-                groupGuids.Add(groupDN);
+                visitedGroupDNs.Add(groupDN);
                 ldapFilter = LdapFilter.MemberGroups(groupDN);
                 pageRequest = new PageResultRequestControl(100);
                 // ignoring referrals in order not to timeout
@@ -764,9 +764,9 @@ namespace ADBusinessLogic.Controllers
                         guid = attributes["distinguishedname"];
 
                         string childDN = guid[0].ToString();
-                        if (!groupGuids.Contains(childDN))
+                        if (!visitedGroupDNs.Contains(childDN))
                         {
-                            GetMembersProtocols3(childDN, domain, cs, groupGuids);
+                            GetMembersProtocols3(childDN, domain, cs, visitedGroupDNs);
                         }
                     }
 

@@ -1376,11 +1376,11 @@ namespace ADBusinessLogic.Controllers
                         ControllerLog.WriteLog($"{sender.CorrelationId}|{sender.TimeElapsed}|[V3-ChangePassword] Powershell reset completed - Status: {passwordResetForPasswordStatus}", LogType.Debug);
                         switch (passwordResetForPasswordStatus)
                         {
-                            case 412:
+                            case HttpStatusCode.PreconditionFailed:
                                 throw new UnauthorizedAccessException();
-                            case 417:
+                            case HttpStatusCode.ExpectationFailed:
                                 throw new Exception("Error", new Exception("Password Reset Failed"));
-                            case 406:
+                            case HttpStatusCode.NotAcceptable:
                                 throw new Exception("Error", new Exception(strErrorMessageUsedByGC));
                         }
                     }

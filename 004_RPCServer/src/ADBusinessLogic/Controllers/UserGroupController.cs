@@ -459,7 +459,7 @@ namespace ADBusinessLogic.Controllers
                         GetAllGroupsCounts(searchString, sender);
                         break;
                     case "protocols":
-                        GetAllGroupsCountsPrtocol(searchString, sender);
+                        GetAllGroupsCountsProtocol(searchString, sender);
                         break;
                     default:
                         GetAllGroupsCounts(searchString, sender);
@@ -506,7 +506,7 @@ namespace ADBusinessLogic.Controllers
 
 
         }
-        public static void GetAllGroupsCountsPrtocol(string searchString, Sender sender)
+        public static void GetAllGroupsCountsProtocol(string searchString, Sender sender)
         {
             int count = 0;
             string filter = "(&(objectCategory=group)(groupType:1.2.840.113556.1.4.803:=2147483648)(!(groupType:1.2.840.113556.1.4.803:=1))";

@@ -62,7 +62,7 @@ namespace ADBusinessLogic.Library
 
         public virtual void AddRecord(T record)
         {
-            // Lock on the collection itself (DORRIVIO-4806).
+            // Lock on the collection itself.
             lock (listToSend)
             {
                 listToSend.Add(record);

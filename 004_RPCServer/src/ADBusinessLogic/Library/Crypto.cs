@@ -86,13 +86,13 @@ namespace ADBusinessLogic.Library
 
                 byte[] cipherBytes;
 
-                using (MemoryStream encryptSteam = new MemoryStream())
-                using (CryptoStream csEncrypt = new CryptoStream(encryptSteam, aesAlg.CreateEncryptor(), CryptoStreamMode.Write))
+                using (MemoryStream encryptStream = new MemoryStream())
+                using (CryptoStream csEncrypt = new CryptoStream(encryptStream, aesAlg.CreateEncryptor(), CryptoStreamMode.Write))
                 {
                     byte[] textBytes = Encoding.UTF8.GetBytes(plainText);
                     csEncrypt.Write(textBytes, 0, textBytes.Length);
                     csEncrypt.FlushFinalBlock();
-                    cipherBytes = encryptSteam.ToArray();
+                    cipherBytes = encryptStream.ToArray();
                 }
 
                 byte[] combinedBytes = new byte[salt.Length + iv.Length + cipherBytes.Length];
@@ -141,13 +141,13 @@ namespace ADBusinessLogic.Library
 
                 byte[] cipherBytes;
 
-                using (MemoryStream encryptSteam = new MemoryStream())
-                using (CryptoStream csEncrypt = new CryptoStream(encryptSteam, aesAlg.CreateEncryptor(), CryptoStreamMode.Write))
+                using (MemoryStream encryptStream = new MemoryStream())
+                using (CryptoStream csEncrypt = new CryptoStream(encryptStream, aesAlg.CreateEncryptor(), CryptoStreamMode.Write))
                 {
                     byte[] textBytes = Encoding.UTF8.GetBytes(plainText);
                     csEncrypt.Write(textBytes, 0, textBytes.Length);
                     csEncrypt.FlushFinalBlock();
-                    cipherBytes = encryptSteam.ToArray();
+                    cipherBytes = encryptStream.ToArray();
                 }
 
                 byte[] combinedBytes = new byte[salt.Length + iv.Length + cipherBytes.Length];

@@ -416,8 +416,7 @@ namespace ADBusinessLogic.Library
                         try
                         {
                             // A failure here is logged and does not make Initialize return false.
-                            var cmdCreateFuncLock = @"DROP function IF EXISTS `GetLock`;";
-                            cmd.CommandText = cmdCreateFuncLock;
+                            cmd.CommandText = @"DROP function IF EXISTS `GetLock`;";
                             cmd.ExecuteNonQuery();
                         }
                         catch (Exception ex)
@@ -1372,7 +1371,7 @@ namespace ADBusinessLogic.Library
             var skipSpace = true;    //Whether to skip past whitespace
             var param = string.Empty;
 
-            var retArry = new List<string>();
+            var words = new List<string>();
 
             // For example, a "b c"  d splits into a, b c and d. Runs of whitespace between words
             // produce no empty entries.
@@ -1402,14 +1401,14 @@ namespace ADBusinessLogic.Library
                     // retain any other char
                     keepSpace = false;
                     skipSpace = true;
-                    retArry.Add(param);
+                    words.Add(param);
                     param = string.Empty;
                 }
                 else if (!keepSpace && char.IsWhiteSpace(c)) //we are not keeping the original string length, but deliminate at the ending " 
                 {
                     // String seprator found
                     skipSpace = true;
-                    retArry.Add(param);
+                    words.Add(param);
                     param = string.Empty;
                 }
                 else
@@ -1421,10 +1420,10 @@ namespace ADBusinessLogic.Library
 
             // Also keeps the text after an unterminated opening quote, spaces included.
             if (!string.IsNullOrWhiteSpace(param))
-                retArry.Add(param);
+                words.Add(param);
 
             // Callers get a new array each call.
-            return retArry.ToArray();
+            return words.ToArray();
         }
     }
 }

@@ -50,19 +50,19 @@ namespace ADBusinessLogic.Library
             }
 
             // Per domain: map each detected name onto its configured spelling.
-            var prefered = new Dictionary<string, List<string>>();
+            var preferred = new Dictionary<string, List<string>>();
             // Output domain keys keep their detected spelling. A domain with no configured entry
             // is only de-duplicated. Example: detected ["DC01","dc01","dc02"] with configured
             // ["Dc01"] gives ["Dc01","dc02"].
             foreach (var domain in detected)
             {
                 configuredSpellings.TryGetValue(domain.Key, out var spellings);
-                prefered[domain.Key] = domain.Value
+                preferred[domain.Key] = domain.Value
                     .Select(dc => spellings != null && spellings.TryGetValue(dc, out var configuredName) ? configuredName : dc)
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToList();
             }
-            return prefered;
+            return preferred;
         }
     }
 }

@@ -104,7 +104,7 @@ namespace ADBusinessLogic.Searchers
                     if (!ex.Message.Contains("The server is not operational."))
                         throw ex;
 
-                    // if not found in first attempt will retry : DORRIVIO-5252
+                    // if not found in first attempt will retry
                     ControllerLog.WriteLog($"Failed attempt {trial} on DC : {dc}", LogType.Warn); 
 
                     // The failing DC is flagged broken in DCManager before the next attempt picks
@@ -238,7 +238,7 @@ namespace ADBusinessLogic.Searchers
             if (timer != null)
             {
                 timer.Stop();
-                var elapsed = timer.ElapsedMilliseconds < 5 ? 5 : timer.ElapsedMilliseconds ; // store minimum 5ms [DORRIVIO-4976]
+                var elapsed = timer.ElapsedMilliseconds < 5 ? 5 : timer.ElapsedMilliseconds ; // store minimum 5ms
                 if (!string.IsNullOrEmpty(dc))
                 {
                     //store the time taken by DC in cache
