@@ -42,8 +42,8 @@ namespace RPCServer.Library
                 /// Randomly pick a key
                 string key = GetRandomKey();
                 var secret = keys[key];
-                /// salty is the combination of the rowkey and the secret
-                var salty = rowKey + secret;
+                /// password is the combination of the rowkey and the secret
+                var password = rowKey + secret;
 
                 byte[] iv1 = aes.IV;
 
@@ -51,8 +51,8 @@ namespace RPCServer.Library
                 aes.GenerateIV();
                 byte[] iv2 = aes.IV;
 
-                var rndr = new Rfc2898DeriveBytes(salty, iv1, 2145, HashAlgorithmName.SHA256);
-                byte[] aesKey = rndr.GetBytes(32);
+                var keyDerivation = new Rfc2898DeriveBytes(password, iv1, 2145, HashAlgorithmName.SHA256);
+                byte[] aesKey = keyDerivation.GetBytes(32);
 
                 aes.Key = aesKey;
 
@@ -99,8 +99,8 @@ namespace RPCServer.Library
                 /// Conf key is always 'conf'
                 string key = "conf";
                 var secret = confkey;
-                /// salty is the combination of the rowkey and the secret
-                var salty = rowKey + secret;
+                /// password is the combination of the rowkey and the secret
+                var password = rowKey + secret;
 
                 byte[] iv1 = aes.IV;
 
@@ -108,8 +108,8 @@ namespace RPCServer.Library
                 aes.GenerateIV();
                 byte[] iv2 = aes.IV;
 
-                var rndr = new Rfc2898DeriveBytes(salty, iv1, 2145, HashAlgorithmName.SHA256);
-                byte[] aesKey = rndr.GetBytes(32);
+                var keyDerivation = new Rfc2898DeriveBytes(password, iv1, 2145, HashAlgorithmName.SHA256);
+                byte[] aesKey = keyDerivation.GetBytes(32);
 
                 aes.Key = aesKey;
 
@@ -159,7 +159,7 @@ namespace RPCServer.Library
 
                 var key = encKey.Equals("conf") ? confkey : keys[encKey];
 
-                var salty = rowKey + key;
+                var password = rowKey + key;
 
                 byte[] combined = Convert.FromBase64String(cipherText);
 
@@ -168,8 +168,8 @@ namespace RPCServer.Library
                 byte[] iv2Recovered = Slice(combined, 16, 16);
                 byte[] answerRecovered = Slice(combined, 32, combined.Length - 32);
 
-                var recoverd = new Rfc2898DeriveBytes(salty, iv1Recovered, 2145, HashAlgorithmName.SHA256);
-                byte[] finalkey = recoverd.GetBytes(32);
+                var keyDerivation = new Rfc2898DeriveBytes(password, iv1Recovered, 2145, HashAlgorithmName.SHA256);
+                byte[] finalkey = keyDerivation.GetBytes(32);
 
                 using (Aes aes = Aes.Create())
                 {
