@@ -75,10 +75,10 @@ public static class Advapi32
 			// gets false.
 			WindowsIdentity.RunImpersonated(safeTokenHandle, () =>
 			{
-				var directoryInfo = new DirectorySecurity(path, AccessControlSections.Access);
+				var directorySecurity = new DirectorySecurity(path, AccessControlSections.Access);
 				// Explicit and inherited rules are returned as SIDs, which makes them comparable
 				// with Groups and User.Value.
-				var rules = directoryInfo.GetAccessRules(true, true, typeof(SecurityIdentifier));
+				var rules = directorySecurity.GetAccessRules(true, true, typeof(SecurityIdentifier));
 				var identity = WindowsIdentity.GetCurrent();
 
 				// A matching Deny clears the flag and stops the loop, so a later matching write

@@ -260,7 +260,6 @@ namespace ZenvaDor.Library
             try
             {
                 var activated = !string.IsNullOrEmpty(currentConfig.rpcConfig.userGuid);
-                var dbConfigs = currentConfig.dorrivioConfig.DorrivioVersion;
                 if (activated)
                 {
                     Crypto.SetKeys(currentConfig.rpcConfig.encKeys);
@@ -547,10 +546,10 @@ namespace ZenvaDor.Library
         {
             WebHeaderCollection headers = new WebHeaderCollection();
             headers.Add("Authorization", "gws " + token);
-            JObject emptyJson = new JObject();
-            emptyJson.Add("code", code);
-            emptyJson.Add("buildingId", buildingId);
-            POSTTMS("tmsSelfServe/v1p0/register", emptyJson, headers);
+            JObject registerBody = new JObject();
+            registerBody.Add("code", code);
+            registerBody.Add("buildingId", buildingId);
+            POSTTMS("tmsSelfServe/v1p0/register", registerBody, headers);
         }
 
         public static string POSTTMS(string path, JObject json, WebHeaderCollection headers)

@@ -405,9 +405,9 @@ namespace ZenvaDor.Library
                 {
                     Config config = ConfigWriter.GetConfigInfo();
 
-                    DiagnosticResult dnsDiagnosticResultRmq = NetworkDiagnostics.TestRmq(5671);
-                    DiagnosticResult dnsDiagnosticResultHttps = NetworkDiagnostics.TestRmq(443);
-                    DiagnosticResult dnsDiagnosticResultHttpsGoogle = NetworkDiagnostics.TestHTTPS("google.com", "https", 443);
+                    DiagnosticResult rmqDiagnosticResult = NetworkDiagnostics.TestRmq(5671);
+                    DiagnosticResult rmqHttpsPortDiagnosticResult = NetworkDiagnostics.TestRmq(443);
+                    DiagnosticResult httpsGoogleDiagnosticResult = NetworkDiagnostics.TestHTTPS("google.com", "https", 443);
 
                     DiagnosticResult madbVersionDiagnosticResult = PrerequisiteDiagnostics.GetDatabaseVersion("11.4.5");
 
@@ -421,19 +421,19 @@ namespace ZenvaDor.Library
 
                     DiagnosticResult serviceLogonDiagnostic = PrerequisiteDiagnostics.CheckServiceLogonAccount(serviceName, null);
 
-                    var finishedDCSet = dnsDiagnosticResultHttps.merge(new[] { dnsDiagnosticResultRmq, dnsDiagnosticResultHttpsGoogle, madbVersionDiagnosticResult, logsFolderWritePermissionResult, connectorFolderWritePermissionResult, ldapDiagnosticResult, findAndTestDCsDiagnosticResult, canServiceAccountChangePasswordResult, serviceLogonDiagnostic });
+                    var combinedResult = rmqHttpsPortDiagnosticResult.merge(new[] { rmqDiagnosticResult, httpsGoogleDiagnosticResult, madbVersionDiagnosticResult, logsFolderWritePermissionResult, connectorFolderWritePermissionResult, ldapDiagnosticResult, findAndTestDCsDiagnosticResult, canServiceAccountChangePasswordResult, serviceLogonDiagnostic });
 
                     // Success
                     diagnostics.AppendLine("Success:");
-                    diagnostics.Append(finishedDCSet.Stringify("success"));
+                    diagnostics.Append(combinedResult.Stringify("success"));
 
                     // Warning
                     diagnostics.AppendLine("\nWarning:");
-                    diagnostics.Append(finishedDCSet.Stringify("warning"));
+                    diagnostics.Append(combinedResult.Stringify("warning"));
 
                     // Error
                     diagnostics.AppendLine("\nErrors:");
-                    var failureString = finishedDCSet.Stringify("failure");
+                    var failureString = combinedResult.Stringify("failure");
                     // An empty failure section is replaced by "No errors found!" in both the
                     // per-service file and the combined file.
                     if (failureString.ToString() == "")
@@ -447,11 +447,11 @@ namespace ZenvaDor.Library
 
                     // Info
                     diagnostics.AppendLine("\nInformation:");
-                    diagnostics.Append(finishedDCSet.Stringify("info"));
+                    diagnostics.Append(combinedResult.Stringify("info"));
 
 
                     errorLog.AppendLine($"{serviceName} Errors: ");
-                    var serviceLog = finishedDCSet.Stringify("failure");
+                    var serviceLog = combinedResult.Stringify("failure");
                     if (serviceLog.ToString() == "")
                     {
                         serviceLog.AppendLine("No errors found!");

@@ -166,7 +166,7 @@ namespace ZenvaDor.Library
             if (config != null)
             {
                 Log.Write("Setting version.");
-                config["DorrivioVersion"] = (string)requestedVersion;
+                config["DorrivioVersion"] = requestedVersion;
                 string confText = RPCServer.Library.Crypto.ConfEncrypt2(string.Empty, JsonConvert.SerializeObject(config, Formatting.Indented));
                 //Encrypt and write
                 File.WriteAllText(confPath, confText);
@@ -433,9 +433,9 @@ namespace ZenvaDor.Library
                             File.WriteAllText(confPath, confText);
                         }
                     }
-                    catch (Exception blegh)
+                    catch (Exception ex)
                     {
-                        Log.Write(blegh.ToString());
+                        Log.Write(ex.ToString());
                         return false;
                     }
                 }

@@ -196,7 +196,7 @@ namespace ZenvaDor.Library
                 // collide.
                 F = new ForwardedPortLocal(
                     "127.0.0.1",
-                    (uint)0,
+                    0,
                     currentConfig.dorrivioConfig.DbHost,
                     (uint)currentConfig.dorrivioConfig.DbPort
                 );
@@ -312,7 +312,7 @@ namespace ZenvaDor.Library
                 }
                 F = new ForwardedPortLocal(
                     "127.0.0.1",
-                    (uint)0,
+                    0,
                     currentConfig.dorrivioConfig.DbHost,
                     (uint)currentConfig.dorrivioConfig.DbPort
                 );

@@ -202,7 +202,7 @@ namespace ZenvaDor.Library
                                 }
 
                                 int attempt = 0;
-                                const int timeoutTimer = 100;
+                                const int maxAttempts = 100;
                                 bool gotMessage = false;
                                 do
                                 {
@@ -219,7 +219,7 @@ namespace ZenvaDor.Library
                                             $"TestRMQMessageInbound_{port}_{host}",
                                             $"Port {port} (amqp) inbound connected on {host}");
                                     }
-                                } while (!gotMessage && ++attempt < timeoutTimer);
+                                } while (!gotMessage && ++attempt < maxAttempts);
 
                                 diagnosticServer.ShutDown();
                                 return diagnosticServer.ResultLog;

@@ -40,7 +40,7 @@ namespace ZenvaDor.Library
         /// These are the only protocol-port pairs treated as standard. Any other pair gets the port
         /// hint in LdapDiagnostic.
         /// </summary>
-        public static string[] PortAndProctocolPairs = new string[] { "LDAPS-636", "LDAP-389" };
+        public static string[] PortAndProtocolPairs = new string[] { "LDAPS-636", "LDAP-389" };
         /// <summary>
         /// This sets how many users are sampled for the password check. It is also the cap on OUs
         /// enumerated in CollectOneUserPerContainer, so at most the configured path plus five OUs
@@ -183,7 +183,7 @@ namespace ZenvaDor.Library
             string ldapUser = ConfigWriter.currentConfig.dorrivioConfig.LdapUser;
             string ldapProtocol = ConfigWriter.currentConfig.dorrivioConfig.LdapSsl ? "LDAPS" : "LDAP";
             int ldapPort = ConfigWriter.currentConfig.dorrivioConfig.LdapPort;
-            // Yields e.g. "LDAPS-636", which is matched against PortAndProctocolPairs.
+            // Yields e.g. "LDAPS-636", which is matched against PortAndProtocolPairs.
             string pair = $"{ldapProtocol}-{ldapPort}";
 
             DiagnosticResult result = new DiagnosticResult();
@@ -204,7 +204,7 @@ namespace ZenvaDor.Library
 
                     // A non-standard pair gets the port hint and LDAPS-636 gets the certificate
                     // hint. A failing LDAP-389 gets no extra hint.
-                    if (!PortAndProctocolPairs.Contains(pair))
+                    if (!PortAndProtocolPairs.Contains(pair))
                     {
                         result.Add("failure", "testLDAPAcc-port-help", $"Ensure the proper port is being used for LDAP vs LDAPS: LDAP -> 389 || LDAPS -> 636. Current setup has protocol: {ldapProtocol} and port: {ldapPort}");
                     }

@@ -19,7 +19,7 @@ namespace ZenvaDor.Pages
             //ensure main window is passed as owner
             WindowStyle = WindowStyle.SingleBorderWindow;
             ResizeMode = ResizeMode.NoResize;
-            Owner = (MainWindow)Application.Current.Windows.Cast<Window>().FirstOrDefault(window => window is MainWindow);
+            Owner = Application.Current.Windows.Cast<Window>().FirstOrDefault(window => window is MainWindow);
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
             //store our building list to the window

@@ -84,11 +84,11 @@ public partial class RecacheModalWindow : Window
         {
             try
             {
-                var cacheFailed = CacheGroupsController.CacheGroupInSQL(group, method, overrideThreshold, autoResetEvent, dc, domain);
+                var cacheOutcome = CacheGroupsController.CacheGroupInSQL(group, method, overrideThreshold, autoResetEvent, dc, domain);
 
                 // Any outcome other than Cached counts, e.g. 5 groups with 2 not found gives "2 of
                 // 5".
-                if (cacheFailed != ADBusinessLogic.Models.CacheGroupsOutcome.Cached) skipped++;
+                if (cacheOutcome != ADBusinessLogic.Models.CacheGroupsOutcome.Cached) skipped++;
             }
             catch (Exception ex)
             {

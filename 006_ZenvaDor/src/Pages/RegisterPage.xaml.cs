@@ -155,9 +155,9 @@ namespace ZenvaDor.Pages
 
                     innerTextBlock.Inlines.Add(hyperlink);
                     innerTextBlock.Inlines.Add(new Run("."));
-                    var textBox = new GenericInfoModalWindow("Pairing code error", innerTextBlock);
+                    var errorDialog = new GenericInfoModalWindow("Pairing code error", innerTextBlock);
 
-                    textBox.ShowDialog();
+                    errorDialog.ShowDialog();
                 });
             }
         }

@@ -44,7 +44,7 @@ public partial class StartPage : CustomPage
 
 	private string GeneratePatienceMessage()
 	{
-		var patientMessages = new List<string>(20)
+		var patienceMessages = new List<string>(20)
 		{
 			"This report is slow-cooked for maximum flavor. Thanks for your patience!",
 			"Heads up: generating the report takes a minute or two. Great time to practice patience… or sip coffee!",
@@ -70,9 +70,9 @@ public partial class StartPage : CustomPage
 
 		// Next(Count) returns 0 to Count - 1 (0 to 19 for the 20 messages), so the index is always
 		// in range.
-		var index = rnd.Next(patientMessages.Count);
+		var index = rnd.Next(patienceMessages.Count);
 
-		return patientMessages[index];
+		return patienceMessages[index];
 	}
 
 	private void StartButton_Click(object sender, RoutedEventArgs e)
@@ -175,13 +175,13 @@ public partial class StartPage : CustomPage
 		{
 			// Only the first task with this name is taken. Deletion is by name in the root folder,
 			// and false means a missing task raises no exception.
-			var tasksToDelete = TaskService.Instance.AllTasks
+			var taskToDelete = TaskService.Instance.AllTasks
 				.FirstOrDefault(p => p.Name == "LaunchPad Setup Updater");
 
-			if (tasksToDelete != null)
+			if (taskToDelete != null)
 			{
-				tasksToDelete!.Stop();
-				tasksToDelete.TaskService.RootFolder.DeleteTask("LaunchPad Setup Updater", false);
+				taskToDelete!.Stop();
+				taskToDelete.TaskService.RootFolder.DeleteTask("LaunchPad Setup Updater", false);
 			}
 		}
 		catch (Exception ex)
@@ -251,9 +251,9 @@ public partial class StartPage : CustomPage
 		try
 		{
 			List<string> Versions = new List<string>() { };
-			var getLatestVersions = ElsaRix.GetLatestVersion(ElsaRix.dorrivioConfigUrl, ElsaRix.dorrivioConfigPrefix);
+			var latestVersion = ElsaRix.GetLatestVersion(ElsaRix.dorrivioConfigUrl, ElsaRix.dorrivioConfigPrefix);
 
-			var versionWindow = new UpdateWindow(Versions, getLatestVersions);
+			var versionWindow = new UpdateWindow(Versions, latestVersion);
 			versionWindow.ShowDialog();
 
 			// An empty RequestedVersion means the picker closed without a choice.

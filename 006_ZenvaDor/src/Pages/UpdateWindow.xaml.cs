@@ -18,7 +18,7 @@ namespace ZenvaDor.Pages
             //ensure main window is passed as owner
             WindowStyle = WindowStyle.SingleBorderWindow;
             ResizeMode = ResizeMode.NoResize;
-            Owner = (MainWindow)Application.Current.Windows.Cast<Window>().FirstOrDefault(window => window is MainWindow);
+            Owner = Application.Current.Windows.Cast<Window>().FirstOrDefault(window => window is MainWindow);
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
             InitializeComponent();

@@ -173,7 +173,7 @@ namespace ZenvaDor.Pages
                 // reads the services back from Items.
                 serviceGrid.Items.Clear();
                 foreach (var serviceInfo in serviceInfoList)
-                    serviceGrid.Items.Add((object)serviceInfo);
+                    serviceGrid.Items.Add(serviceInfo);
 
                 SetBusy(false);
             }
@@ -195,10 +195,9 @@ namespace ZenvaDor.Pages
             {
                 UpdateAvail.Text = "Update available";
             }
-            string dorrivioPrefix = "dorrivio-";
             try
             {
-                var manifest = SourceUpdateCheck.Fetch(() => RPCServer.Library.ElsaRix.GetLatestVersion(dorrivioPrefix, GatewayChannel.Read()));
+                var manifest = SourceUpdateCheck.Fetch(() => RPCServer.Library.ElsaRix.GetLatestVersion(ElsaRix.dorrivioPrefix, GatewayChannel.Read()));
                 // A TLS failure shows the banner but does not stop here. The catch below also
                 // shows it when the exception text names the TLS channel failure.
                 if (manifest.IsTlsFailure)
@@ -447,12 +446,12 @@ namespace ZenvaDor.Pages
         {
             // Only the first selected cell counts. With nothing selected, every caller treats the
             // null as "nothing to do".
-            IList<DataGridCellInfo> selectedCell = serviceGrid.SelectedCells;
-            if(selectedCell.Count < 1)
+            IList<DataGridCellInfo> selectedCells = serviceGrid.SelectedCells;
+            if(selectedCells.Count < 1)
             {
                 return null;
             }
-            return (ServiceInfo)selectedCell[0].Item;
+            return (ServiceInfo)selectedCells[0].Item;
         }
 
         // Checks on each click whether the source files are current before an update.
