@@ -148,18 +148,18 @@ start_ad() {
   sed -i '/dns forwarder/d' "$conf"
   sed -i '/^\[global\]/a\\tldap server require strong auth = no\n\told password allowed period = 0' "$conf"
   [ "$(testparm -s --parameter-name='old password allowed period' "$conf" 2>/dev/null)" = 0 ] || die "smb.conf edit failed"
-  st() { samba-tool "$@" -s "$conf" >/dev/null; }
-  st domain passwordsettings set --min-pwd-age=0 --complexity=on --account-lockout-threshold=3 \
+  samba_tool() { samba-tool "$@" -s "$conf" >/dev/null; }
+  samba_tool domain passwordsettings set --min-pwd-age=0 --complexity=on --account-lockout-threshold=3 \
     --account-lockout-duration=1 --reset-account-lockout-after=1
-  st user create alice 'Alice#Pass1' --given-name=Alice --surname=Anders --mail-address="alice.anders@$realm_lc"
-  st user rename alice --upn="alice.anders@$realm_lc"
-  st user create bob 'Bob#Pass1' --given-name=Bob --surname=Baker
-  st user create carol 'Carol#Pass1' --given-name=Carol --surname=Clark
-  st user disable carol
-  st group add Engineering --description="Engineering"
-  st group add Staff --description="All staff"
-  st group addmembers Engineering alice
-  st group addmembers Staff Engineering,bob
+  samba_tool user create alice 'Alice#Pass1' --given-name=Alice --surname=Anders --mail-address="alice.anders@$realm_lc"
+  samba_tool user rename alice --upn="alice.anders@$realm_lc"
+  samba_tool user create bob 'Bob#Pass1' --given-name=Bob --surname=Baker
+  samba_tool user create carol 'Carol#Pass1' --given-name=Carol --surname=Clark
+  samba_tool user disable carol
+  samba_tool group add Engineering --description="Engineering"
+  samba_tool group add Staff --description="All staff"
+  samba_tool group addmembers Engineering alice
+  samba_tool group addmembers Staff Engineering,bob
   bg samba "$AD/log/samba.out" samba --foreground --no-process-group -s "$conf" --debug-stdout -d1
   wait_for samba 60 sh -c "ldapsearch -x -H ldaps://127.0.0.1 -D 'administrator@$REALM' -w '$AD_ADMIN_PW' -s base -b '$BASE_DN' dn &&
     ldapsearch -x -H ldap://127.0.0.1 -s base -b '' defaultNamingContext"

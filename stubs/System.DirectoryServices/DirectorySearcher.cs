@@ -54,7 +54,7 @@ namespace System.DirectoryServices
             string[] attrs = PropertiesToLoad.Count == 0 ? null
                 : PropertiesToLoad.Cast<string>().Where(a => !a.Equals("adspath", StringComparison.OrdinalIgnoreCase)).DefaultIfEmpty("distinguishedName").ToArray();
 
-            var req = new SearchRequest(root.BoundDn, filter, (Protocols.SearchScope)(int)SearchScope, attrs);
+            var req = new SearchRequest(root.BoundDn, filter, (Protocols.SearchScope)SearchScope, attrs);
             if (SizeLimit > 0) req.SizeLimit = SizeLimit;
             if (ServerTimeLimit > TimeSpan.Zero) req.TimeLimit = ServerTimeLimit;
             if (ExtendedDN != ExtendedDN.None) req.Controls.Add(new ExtendedDNControl(ExtendedDN == ExtendedDN.Standard ? ExtendedDNFlag.StandardString : ExtendedDNFlag.HexString));

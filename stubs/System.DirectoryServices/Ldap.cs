@@ -58,8 +58,8 @@ namespace System.DirectoryServices
             if (server != null)
             {
                 server = server.Trim();
-                int pc = server.LastIndexOf(':'), rb = server.LastIndexOf(']');
-                if (pc > 0 && pc > rb && int.TryParse(server.Substring(pc + 1).Trim(), out int port)) { p.Port = port; server = server.Substring(0, pc).Trim(); }
+                int portColon = server.LastIndexOf(':'), closeBracket = server.LastIndexOf(']');
+                if (portColon > 0 && portColon > closeBracket && int.TryParse(server.Substring(portColon + 1).Trim(), out int port)) { p.Port = port; server = server.Substring(0, portColon).Trim(); }
                 if (server.StartsWith("[") && server.EndsWith("]")) server = server.Substring(1, server.Length - 2);
                 p.Server = server.Length == 0 ? null : server;
             }
@@ -207,8 +207,7 @@ namespace System.DirectoryServices
 
         internal static DirectoryServicesCOMException Com(uint hresult, string message, string serverMessage, Exception inner)
         {
-            var e = new DirectoryServicesCOMException(message, unchecked((int)hresult), serverMessage, inner);
-            return e;
+            return new DirectoryServicesCOMException(message, unchecked((int)hresult), serverMessage, inner);
         }
 
         /// <summary>LDAP result code to the Win32 error ADSI reports for it.</summary>

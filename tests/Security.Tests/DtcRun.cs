@@ -14,7 +14,6 @@ namespace Security.Tests
     public sealed class DtcRun : IDisposable
     {
         static readonly string AppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-        static readonly string Output = Path.GetRelativePath(Path.Combine(Services.Root, "tests/Security.Tests"), AppContext.BaseDirectory);
         public readonly string Root = Directory.CreateTempSubdirectory("dtc").FullName;
         public readonly string StateDir = Directory.CreateTempSubdirectory("svcstate").FullName;
         public string Service => Path.GetFileName(Root);
