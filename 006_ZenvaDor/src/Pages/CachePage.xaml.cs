@@ -42,10 +42,9 @@ public partial class CachePage : CustomPage
             e.Handled = true;
         };
         
-        // Both lists are loaded once here. Switching to the users tab only rebuilds the grid from
-        // the cached list, while returning to the groups tab reloads the full group list.
+        // The user list is loaded once here, and switching to the users tab only rebuilds the grid
+        // from it. Selecting the groups tab, here too, loads the full group list.
         LoadUserInfo();
-        LoadGroupInfo();
         // With the SQL cache turned off, the page opens on the settings tab instead of the group
         // list.
         if(SqlCacheEnabled())
@@ -54,6 +53,7 @@ public partial class CachePage : CustomPage
         }
         else
         {
+            LoadGroupInfo();
             SelectTab(SettingsTab);
         }
     }
@@ -658,9 +658,8 @@ public partial class CachePage : CustomPage
             mainGrid.Opacity = .5;
             mainGrid.IsEnabled = false;
             settingsModalWindow.ShowDialog();
-            // Reload after the settings modal, then move the tab styling back by hand, because
-            // SelectTab never unstyles the other tabs.
-            LoadGroupInfo();
+            // Back to the groups tab, which reloads the list, moving the tab styling back by hand,
+            // because SelectTab never unstyles the other tabs.
             UnselectTab(SettingsTab);
             SelectTab(GroupTab);
         }
