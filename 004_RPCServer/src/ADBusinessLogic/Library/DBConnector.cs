@@ -156,8 +156,16 @@ namespace ADBusinessLogic.Library
             // real value is read below.
             sshPort.Start();
 
+            _sshPort = LocalPort(sshPort);
+        }
+
+        /// <summary>
+        /// The local port a started forward listens on, which the OS picked for port 0.
+        /// </summary>
+        private static uint LocalPort(ForwardedPortLocal forwardedPort)
+        {
             // use reflection to get the port value (would have preferred to be able to get the property value, but it's private)
-            _sshPort = (uint)((IPEndPoint)((Socket)typeof(ForwardedPortLocal).GetField("_listener", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(sshPort)).LocalEndPoint).Port;
+            return (uint)((IPEndPoint)((Socket)typeof(ForwardedPortLocal).GetField("_listener", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(forwardedPort)).LocalEndPoint).Port;
         }
 
         /// <summary>
@@ -190,7 +198,6 @@ namespace ADBusinessLogic.Library
                 connBuilder.Server = "127.0.0.1";
 
                 string privateKey = null;
-
                 // read the key, connect & forward port
                 try
                 {
@@ -222,8 +229,7 @@ namespace ADBusinessLogic.Library
                     ssh.Connect();
                     ssh.AddForwardedPort(mySqlPortBinding);
                     mySqlPortBinding.Start();
-                    // the OS picked the local port: read it back as ConnectSsh does
-                    connBuilder.Port = (uint)((IPEndPoint)((Socket)typeof(ForwardedPortLocal).GetField("_listener", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(mySqlPortBinding)).LocalEndPoint).Port;
+                    connBuilder.Port = LocalPort(mySqlPortBinding);
                 }
                 catch
                 {
