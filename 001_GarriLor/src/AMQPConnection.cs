@@ -19,6 +19,7 @@ namespace GarriLor
         private int? _reconnectLimit;
         private bool _reconnect = true;
         private ILog _logger;
+        private AMQPConfig _config;
         private IConnection _connection;
         internal IModel Channel { get; private set; }
         internal event EventHandler<EventArgs> ConnectionRecovered;
@@ -27,6 +28,7 @@ namespace GarriLor
         internal AMQPConnection(AMQPConfig config, ILog logger)
         {
             _logger = logger;
+            _config = config;
 
             _logger?.LogDebug($"Setting up RabbitMQ ConnectionFactory.");
             try
@@ -187,8 +189,9 @@ namespace GarriLor
             string vHost = _factory.VirtualHost;
             ushort heartbeat = _factory.RequestedHeartbeat;
             AMQPConfig recoveryConfig = new AMQPConfig(hostName, userName, password,
-                                                vHost, _factory.RequestedFrameMax, heartbeat,
-                                                connectionName: $"{_connectionName}_recovery");
+                                                vHost, _factory.RequestedFrameMax, heartbeat, _reconnectLimit,
+                                                $"{_connectionName}_recovery", _config.ProxyHost, _config.ProxyPort,
+                                                _config.ProxyUser, _config.ProxyPass, _config.CertHash, _config.CertExpireDate);
             _logger?.LogDebug("creating a new amqpconnection...");
             var recoveryConnection = new AMQPConnection(recoveryConfig, _logger);
             _logger?.LogDebug("starting the new connection...");

@@ -114,5 +114,27 @@ namespace Security.Tests
             try { Assert.True(SpinWait.SpinUntil(() => ran == 50, 20000), $"{50 - ran} of the 50 waiting requests were lost"); }
             finally { handler.Stop(); }
         }
+
+        [Fact]
+        public void ExchangeCleanupConnectsWithTheHandlersPin()
+        {
+            // An exchange left without auto_delete fails the handler's declaration (406). The cleanup deletes it over a
+            // connection of its own, made as the handler's: a host name the certificate does not hold, with its pin.
+            string queue = "test-" + Guid.NewGuid(), exchange = "x-" + Guid.NewGuid(), host = Services.Get("RMQ_HOST");
+            var factory = new ConnectionFactory { HostName = host, Port = 5671, UserName = Services.Get("RMQ_USER"), Password = Services.Get("RMQ_PASS"),
+                VirtualHost = Services.Get("RMQ_VHOST"), Ssl = new SslOption { Enabled = true, ServerName = host, Version = System.Security.Authentication.SslProtocols.Tls12 } };
+            using (var connection = factory.CreateConnection())
+            using (var channel = connection.CreateModel())
+                channel.ExchangeDeclare(exchange, ExchangeType.Fanout, false, false, null);
+            var cert = System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadCertificateFromFile(Path.Combine(Path.GetDirectoryName(Services.Get("RMQ_CA_PEM")), "rmq.pem"));
+            var pinned = new GarriLor.Configs.AMQPConfig(Services.Get("RMQ_MISMATCH_HOST"), Services.Get("RMQ_USER"), Services.Get("RMQ_PASS"), Services.Get("RMQ_VHOST"),
+                expectedCertificateThumbprint: cert.GetCertHashString(), expectedCertificateExpirationDate: cert.GetExpirationDateString(), consumerGroupName: queue);
+            var handler = new RPCHandler(new Dictionary<string, List<string>> { { exchange, new List<string> { queue } } },
+                new Dictionary<string, RPCAction> { { "ping-v2", new RPCAction("ping-v2", new Action<Sender>(sender => sender.Send("response", 200, "pong"))) } }, Services.Keys, pinned);
+            handler.Connect();
+            bool Declared() { Thread.Sleep(200); try { using var c = factory.CreateConnection(); using var ch = c.CreateModel(); ch.QueueDeclarePassive(queue); return true; } catch (Exception) { return false; } }
+            try { Assert.True(SpinWait.SpinUntil(Declared, 20000), "the handler never declared its queue"); Assert.Equal("pong", (string)((JObject)Call(queue, ResponseType.SingleResponse, "ping", null))["response"]); }
+            finally { handler.Stop(); }
+        }
     }
 }
