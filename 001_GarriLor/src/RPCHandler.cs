@@ -198,6 +198,8 @@ namespace GarriLor
                         _consumers.TryGetValue(original, out EventingBasicConsumer record) &&
                         record.ConsumerTag.Equals(consumer.ConsumerTag)) {
                         var newConsumer = new EventingBasicConsumer(_channel);
+                        newConsumer.Received += Consumer_Received;
+                        newConsumer.Shutdown += Consumer_Shutdown;
                         var newTag = _channel.BasicConsume(original, true, newConsumer);
                         _consumers[original] = newConsumer;
                         _consumerTags.Add(newTag, original);
