@@ -112,9 +112,9 @@ namespace RPCServer.Library
                             {
                                 Configs.cache.UpdateCahe($"found:{path}", true);
                             }
-                            foreach (System.Security.AccessControl.FileSystemAccessRule rule in rules!)
+                            foreach (var identityRules in rules!.Cast<System.Security.AccessControl.FileSystemAccessRule>().GroupBy(rule => rule.IdentityReference.Value))
                             {
-                                Configs.cache.UpdateCahe($"{rule.IdentityReference.Value}:{path}", rule);
+                                Configs.cache.UpdateCahe($"{identityRules.Key}:{path}", identityRules.ToArray());
                             }
                             Configs.logger.Debug($"Successfully pre-cached {path}");
                             // A path whose ACL has no rules still counts as success, although no

@@ -104,8 +104,7 @@ public class FileContext() {
         
         foreach (string sid in sids)
         {
-            FileSystemAccessRule? rule = GetAccessRule(sid, path, cache, ref rules, ref attempted);
-            if (rule != null)
+            foreach (FileSystemAccessRule rule in GetAccessRule(sid, path, cache, ref rules, ref attempted) ?? [])
             {
                 if (rule.AccessControlType == AccessControlType.Deny)
                 {
@@ -122,17 +121,16 @@ public class FileContext() {
     }
 
     /// <summary>
-    /// Returns the rule for one SID on path, or null. Only one rule per identity is kept: when an
-    /// identity has several entries, the last one in ACL order wins, both in the cache and in the
-    /// returned value.
+    /// Returns the rules for one SID on path, in ACL order, or null. All entries of an identity
+    /// are kept, both in the cache and in the returned value, so an allow never hides a deny.
     /// </summary>
-    public FileSystemAccessRule? GetAccessRule(string sid, string path, bool cache, ref AuthorizationRuleCollection? rules, ref bool attempted)
+    public FileSystemAccessRule[]? GetAccessRule(string sid, string path, bool cache, ref AuthorizationRuleCollection? rules, ref bool attempted)
     {
-        FileSystemAccessRule? accessRule = null;
+        FileSystemAccessRule[]? accessRule = null;
         CacheItem? cachedSidAccess = Configs.cache.GetFromCache($"{sid}:{path}");
-        if (cachedSidAccess != null && cachedSidAccess.Value.GetType() == typeof(FileSystemAccessRule))
+        if (cachedSidAccess != null && cachedSidAccess.Value.GetType() == typeof(FileSystemAccessRule[]))
         {
-            return (FileSystemAccessRule)cachedSidAccess.Value;
+            return (FileSystemAccessRule[])cachedSidAccess.Value;
         }
         else
         {
@@ -194,15 +192,15 @@ public class FileContext() {
             {
                 Configs.cache.UpdateCahe($"found:{path}", true);
             }
-            foreach (FileSystemAccessRule rule in rules)
+            foreach (var identityRules in rules.Cast<FileSystemAccessRule>().GroupBy(rule => rule.IdentityReference.Value))
             {
                 if (cache)
                 {
-                    Configs.cache.UpdateCahe($"{rule.IdentityReference.Value}:{path}", rule);
+                    Configs.cache.UpdateCahe($"{identityRules.Key}:{path}", identityRules.ToArray());
                 }
-                if (sid.Equals(rule.IdentityReference.Value))
+                if (sid.Equals(identityRules.Key))
                 {
-                    accessRule = rule;
+                    accessRule = identityRules.ToArray();
                 }
             }
         }
