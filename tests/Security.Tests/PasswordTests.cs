@@ -126,6 +126,8 @@ namespace Security.Tests
                 Assert.Equal((200, Updated), V1(name, dn, given, pw, false));
                 Assert.Equal("ok", Bind(name, pw));
             }
+            // A name the directory does not hold is not found, not a lost connection.
+            Assert.Equal((404, "Could not find the requested item."), V1("no" + name, dn, "", NewPassword(), false));
         }
 
         [Fact]

@@ -360,7 +360,7 @@ namespace RPCServer.Library
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!ex.Message.StartsWith("404:"))
             {
                 Configs.logger.Error(ex.Message);
                 throw new Exception("412:Unable to make LDAP connection.");
