@@ -119,15 +119,14 @@ namespace ADBusinessLogic
                 {
                     gs.current = gs.groupsToCheck.Dequeue();
 
-                    string distinguishedName = gs.current["distinguishedname"];
+                    // One key for visited throughout: with isGuid every level is keyed (and looked up) by GUID.
+                    string distinguishedName = gs.current[isGuid ? "objectguid" : "distinguishedname"];
                     if (!gs.visited.Contains(distinguishedName))
                     {
                         gs.visited.Add(distinguishedName);
 
                         try
                         {
-                            // With isGuid true the returned "distinguishedname" entries hold
-                            // GUIDs, and later levels are looked up by "<GUID=...>" paths.
                             gs.groupsOfCurrent = GetGroupsOfUserByID(distinguishedName, domain, isGuid);
 
                             foreach (Dictionary<string, string> group in gs.groupsOfCurrent)
@@ -204,16 +203,16 @@ namespace ADBusinessLogic
                     Dictionary<string, string> result = new Dictionary<string, string>();
                     result.Add("objectguid", tmpInfo[0].Substring(6, 36));
                     // A group without a SID yields only two parts, which makes tmpInfo[2] fail;
-                    // that exception is caught below and the rest of the list is lost.
+                    // that exception is logged below and rethrown.
                     result.Add("distinguishedname", isGuid ? tmpInfo[0].Substring(6, 36) : tmpInfo[2]);
                     groups.Add(result);
                 }
             }
             catch (Exception e)
             {
-                // Errors give back the groups gathered so far, or an empty list, instead of
-                // throwing.
+                // Errors are rethrown, so the walks skip only a "404:Domain not found." group.
                 Configs.logger.Debug(e.Message);
+                throw;
             }
 
             Configs.logger.Debug(groups.Count.ToString());
@@ -257,8 +256,8 @@ namespace ADBusinessLogic
 
                         foreach (var group in groupsOfUser)
                         {
-                            // Each DN is added to the OR filter without escaping.
-                            stBuilder.Append("(member=" + group["distinguishedname"] + ")");
+                            // Each DN is escaped before it is added to the OR filter.
+                            stBuilder.Append("(member=" + Library.LdapFilter.Escape(group["distinguishedname"]) + ")");
                         }
 
                         stBuilder.Append("))");
@@ -284,6 +283,7 @@ namespace ADBusinessLogic
                         if (!e.Message.Contains("404:Domain not found.")) {
                             throw;
                         }
+                        break;
                     }
                 }
 

@@ -153,8 +153,8 @@ namespace ADBusinessLogic.Controllers
                         groupSender.visited.Add(userCurrent);
 
                         try {
-                            // GetGroupsOfUserByID logs and swallows its own errors. A failed
-                            // lookup yields no parents, and the current group is still sent.
+                            // GetGroupsOfUserByID logs and rethrows its errors. A group in a
+                            // domain that is not found is skipped; any other error ends the walk.
                             groupSender.groupsOfCurrent = GetGroupsOfUserByID(userCurrent, domain, isGuid);
                             foreach (Dictionary<string, string> group in groupSender.groupsOfCurrent) {
                                 if (!groupSender.visited.Contains(group["distinguishedname"])) {
@@ -201,7 +201,7 @@ namespace ADBusinessLogic.Controllers
                     // Each memberOf value is split on ';' and read as "<GUID=...>;...;DN". The
                     // 36-character GUID text follows the 6-character "<GUID=" prefix, and the DN
                     // is the third part. A value in any other shape throws, and the catch below
-                    // returns only the groups collected before it.
+                    // rethrows it.
                     dicElement.Add("objectguid", parts[0].Substring(6, 36));
                     // In GUID mode the "distinguishedname" key holds the GUID. The visited set and
                     // the next lookup through "<GUID=...>" are then keyed by GUID.
@@ -210,6 +210,7 @@ namespace ADBusinessLogic.Controllers
                 }
             } catch (Exception e) {
                 ControllerLog.WriteLog(e.Message, LogType.Debug);
+                throw;
             }
 
             return groups;
@@ -482,7 +483,7 @@ namespace ADBusinessLogic.Controllers
                 Configs.logger.Debug("Checking domain " + forest);
                 // Unlike the "ldap" variant, an error here for any domain aborts the whole count
                 // and reaches the caller's catch.
-                LdapConnection lc = new LdapConnection(forest);
+                using LdapConnection lc = new LdapConnection(forest);
                 lc.Bind(creds); //Bind using pre-configured credentials for LDAP
                 var searchRequest = new SearchRequest(Helper.GetBaseDN(forest),
                         ldapFilter, System.DirectoryServices.Protocols.SearchScope.Subtree, null);

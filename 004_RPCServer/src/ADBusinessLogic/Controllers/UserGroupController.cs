@@ -231,6 +231,7 @@ namespace ADBusinessLogic.Controllers
             catch (Exception ex)
             {
                 ControllerLog.WriteLog(ex.Message, LogType.Debug);
+                throw;
             }
 
             return response;
@@ -531,7 +532,7 @@ namespace ADBusinessLogic.Controllers
 
                 RPCServer.Library.Configs.logger.Debug("Checking domain " + domain);
 
-                LdapConnection lConnection = new LdapConnection(domain);
+                using LdapConnection lConnection = new LdapConnection(domain);
                 lConnection.SessionOptions.ProtocolVersion = 3; // the control below needs LDAPv3 (libldap on Linux starts at v2)
 
                 // Binds with the configured LDAP account. Neither the bind nor the search is
