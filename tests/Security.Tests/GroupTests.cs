@@ -197,6 +197,10 @@ namespace Security.Tests
             Assert.Equal(new HashSet<string> { alice }, Cached(engineering));
             Assert.Empty(Sql("SELECT groupGuid FROM groupcacheinfo WHERE groupGuid = @0 UNION SELECT groupGUID FROM groupcache WHERE groupGUID = @0", dropped));
             Assert.Equal(new HashSet<string> { staff, engineering }, Guids(Call("getUserGroups", new { userName = "alice", domain = Domain }, "v3", "sql")));
+            // Named groups are cached alone: engineering, on the building's list, is not cached again with staff.
+            Sql("DELETE FROM groupcache WHERE groupGUID = @0", engineering);
+            Assert.Equal("Groups successfully cached", Cache(new { groupGUIDs = new[] { staff } }, "am"));
+            Assert.Empty(Cached(engineering));
 
             // A computer among the members (the am method gets it as a ComputerPrincipal) is taken like a user.
             string id = Guid.NewGuid().ToString("N").Substring(0, 8), group = "gc" + id, computer = "pc" + id;

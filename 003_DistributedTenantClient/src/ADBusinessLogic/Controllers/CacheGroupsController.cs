@@ -56,7 +56,7 @@ namespace ADBusinessLogic.Controllers
 
         private static string GroupsListHash = string.Empty;
         /// <summary>
-        /// This list is static and shared. GetGroupsList replaces it, the UI path appends to it,
+        /// This list is static and shared. GetGroupsList and the UI path replace it,
         /// and SortGroupsList and CleanupGroupCache filter against it.
         /// </summary>
         private static List<string> GroupsList = new List<string>();
@@ -253,7 +253,7 @@ namespace ADBusinessLogic.Controllers
         /// <summary>
         /// This is the entry point for UI requests. An empty groupGUIDs array caches the whole
         /// building list, which also prunes the cache through GetGroupsList. Otherwise the given
-        /// GUIDs are appended to the shared GroupsList. The caller gets an answer within about 5
+        /// GUIDs replace the shared GroupsList. The caller gets an answer within about 5
         /// seconds while caching goes on on a pool thread.
         /// </summary>
         public static void CacheGroupInSQL(string[] groupGUIDs, Sender sender, string method = "am", bool overrideThreshold = false)
@@ -262,7 +262,7 @@ namespace ADBusinessLogic.Controllers
             {
                 ControllerLog.WriteLog($"Caching the following groups1:{groupGUIDs.Length} : {GroupsList.Count} {String.Join(",", GroupsList)}", LogType.Debug);
                 if (groupGUIDs.Length == 0) GetGroupsList();
-                else GroupsList.AddRange(groupGUIDs);
+                else GroupsList = new List<string>(groupGUIDs);
                 ControllerLog.WriteLog($"Caching the following groups2:{groupGUIDs.Length} : {GroupsList.Count} {String.Join(",", GroupsList)}", LogType.Debug);
 
                 var autoResetEvent = new AutoResetEvent(false);

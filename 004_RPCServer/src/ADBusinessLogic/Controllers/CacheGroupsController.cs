@@ -218,8 +218,7 @@ namespace ADBusinessLogic.Controllers
         }
 
         /// <summary>
-        /// Given GUIDs are appended to the shared GroupsList, which this method does not clear. Any
-        /// groups already in it are cached again as well.
+        /// Given GUIDs replace the shared GroupsList, so only they are cached.
         /// </summary>
         public static void CacheGroupInSQL(string[] groupGUIDs, Sender sender, string method = "am", bool overrideThreshold = false){
             try
@@ -235,7 +234,7 @@ namespace ADBusinessLogic.Controllers
                 }
                 else
                 {
-                    GroupsList.AddRange(groupGUIDs); // add given groups from the list of groups we are going to cache
+                    GroupsList = new List<string>(groupGUIDs); // the given groups are the list of groups we are going to cache
                 }
 
                 ControllerLog.WriteLog($"Caching the following groups2:{groupGUIDs.Length} : {GroupsList.Count} " + String.Join(",", GroupsList), LogType.Debug);
