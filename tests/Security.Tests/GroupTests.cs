@@ -59,8 +59,8 @@ namespace Security.Tests
         [Fact]
         public void AGroupReachedDirectlyAndThroughNestingIsListedOnce()
         {
-            // Made for this test: a user in groups A and B, each inside the other.
-            string id = Guid.NewGuid().ToString("N").Substring(0, 8), user = "gu" + id, a = "ga" + id, b = "gb" + id;
+            // Made for this test: a user in groups A and B, each inside the other; A's name holds parentheses.
+            string id = Guid.NewGuid().ToString("N").Substring(0, 8), user = "gu" + id, a = "ga(" + id + ")", b = "gb" + id;
             PasswordWorker.SambaTool("user", "create", user, "Group#Pass1");
             try
             {
@@ -71,6 +71,9 @@ namespace Security.Tests
                 string GuidOf(string group) => (string)Call("getGroup", new { groupName = group, domain = Domain }, "v2")["response"]["groupGuid"];
                 var guids = Call("getUserGroups", new { userName = user, domain = Domain }, "v3", "guid")["response"]["guids"].Select(g => (string)g);
                 Assert.Equal(new[] { GuidOf(a), GuidOf(b) }.Order(), guids.Order());
+                // The search method puts each DN, escaped, in its member filter.
+                var search = Call("testGroupMethods", new { username = user, domain = Domain })["response"]["getUserGroups"].Single(t => (string)t["method"] == "search");
+                Assert.Equal(new[] { GuidOf(a), GuidOf(b) }.Order(), Guids((JObject)search).Order());
             }
             finally
             {

@@ -338,11 +338,13 @@ namespace RPCServer.Models
             {
                 foreach (string domain in DCManager.domains)
                 {
+                    de?.Dispose();
                     de = ADSearcher.GetSubdomainEntry(protocol, domain, null);
 
-                    string filter = $"(&(objectCategory={objectCategory})(member={distinguishedName}))";
+                    string filter = $"(&(objectCategory={objectCategory})(member={LdapFilter.Escape(distinguishedName)}))";
 
-                    foreach (SearchResult sr in ADSearcher.SearchDeForAll(de, filter, new string[0]))
+                    using SearchResultCollection results = ADSearcher.SearchDeForAll(de, filter, new string[0]);
+                    foreach (SearchResult sr in results)
                     {
                         group = new Dictionary<string, string>();
 
