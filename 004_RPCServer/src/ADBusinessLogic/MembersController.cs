@@ -315,7 +315,7 @@ namespace ADBusinessLogic
             // subtree is searched.
             baseDN = Helper.GetOUPath(groupDN);
 
-            LdapConnection ldapCon = new LdapConnection(domain);
+            using LdapConnection ldapCon = new LdapConnection(domain);
             NetworkCredential netCred = new NetworkCredential(
                 Configs.dorrivioConfig.ldapUser, 
                 Configs.dorrivioConfig.ldapPass, 

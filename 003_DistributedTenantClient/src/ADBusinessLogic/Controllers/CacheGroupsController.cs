@@ -585,7 +585,7 @@ namespace ADBusinessLogic.Controllers
             string ouDomainPath = Helper.GetOUPath(searchGroupDN);
 
             // The domain name is used as the LDAP server, and the credentials come from dorrivioConfig.
-            LdapConnection searchProtocol = new LdapConnection(domain);
+            using LdapConnection searchProtocol = new LdapConnection(domain);
             NetworkCredential cred = new NetworkCredential(dorrivioConfig.LdapUser, dorrivioConfig.LdapPass, dorrivioConfig.LdapDomain);
             searchProtocol.Credential = cred;
 

@@ -590,7 +590,7 @@ namespace ADBusinessLogic.Controllers
             // extract the base path to search from the group's distinguished name
             string ouPath = RPCServer.Library.Helper.GetOUPath(searchGroupDN);
 
-            LdapConnection ldap = new LdapConnection(domain);
+            using LdapConnection ldap = new LdapConnection(domain);
             ldap.SessionOptions.ProtocolVersion = 3; // the controls below need LDAPv3 (libldap on Linux starts at v2)
             NetworkCredential ldapUser = new NetworkCredential(RPCServer.Library.Configs.dorrivioConfig.LdapUser, RPCServer.Library.Configs.dorrivioConfig.LdapPass, RPCServer.Library.Configs.dorrivioConfig.LdapDomain);
 

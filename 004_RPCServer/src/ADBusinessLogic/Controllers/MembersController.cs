@@ -366,7 +366,7 @@ namespace ADBusinessLogic.Controllers
             string ouPath = null;
 
             ouPath = Helper.GetOUPath(groupDN);
-            LdapConnection ldap = new LdapConnection(domain);
+            using LdapConnection ldap = new LdapConnection(domain);
             ldap.SessionOptions.ProtocolVersion = 3; // the controls below need LDAPv3 (libldap on Linux starts at v2)
             NetworkCredential credential = new NetworkCredential(Configs.dorrivioConfig.LdapUser, Configs.dorrivioConfig.LdapPass, Configs.dorrivioConfig.LdapDomain);
 
@@ -667,7 +667,7 @@ namespace ADBusinessLogic.Controllers
 
 
             ouPath = Helper.GetOUPath(groupDN);
-            LdapConnection ldap = new LdapConnection(domain);
+            using LdapConnection ldap = new LdapConnection(domain);
             ldap.SessionOptions.ProtocolVersion = 3; // the controls below need LDAPv3 (libldap on Linux starts at v2)
             NetworkCredential credential = new NetworkCredential(Configs.dorrivioConfig.LdapUser, Configs.dorrivioConfig.LdapPass, Configs.dorrivioConfig.LdapDomain);
 

@@ -578,6 +578,7 @@ namespace RPCServer.Services
             finally
             {
                 de?.Dispose();
+                connection.Dispose();
             }
         }
 
