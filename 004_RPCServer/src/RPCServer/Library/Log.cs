@@ -198,11 +198,12 @@ namespace RPCServer.Library
             catch (Exception ex)
             {
                 Debug(ex.ToString());
+                throw;
             }
             finally
             {
                 // Sends whatever arrived after the last timer tick, so no captured line is lost.
-                if (end < memTarget.Logs.Count)
+                if (cs != null && end < memTarget.Logs.Count)
                 {
                     lock (lockObj)
                     {
@@ -211,7 +212,7 @@ namespace RPCServer.Library
                 }
 
                 // Call Cache task.
-                Done = cs.Done();
+                Done = cs?.Done();
 
                 // Stop push timer.
                 cs?.timer.Stop();
