@@ -674,7 +674,7 @@ namespace RPCServer.Services
                             _fileContext.DeleteDirectory(fullDest, overwrite);
                         }
 
-                        _fileContext.WriteFolder(fullDest);
+                        _fileContext.Move(fullSource, fullDest);
                     }
                     else
                     {
@@ -830,6 +830,7 @@ namespace RPCServer.Services
                         }
 
                         _fileContext.WriteFolder(fullDest);
+                        _fileContext.CopyFolder(new DirectoryInfo(fullSource), new DirectoryInfo(fullDest), overwrite);
                     }
                     else
                     {
