@@ -829,7 +829,6 @@ namespace RPCServer.Services
                             _fileContext.DeleteDirectory(fullDest, overwrite);
                         }
 
-                        _fileContext.WriteFolder(fullDest);
                         _fileContext.CopyFolder(new DirectoryInfo(fullSource), new DirectoryInfo(fullDest), overwrite);
                     }
                     else
