@@ -59,8 +59,8 @@ namespace Security.Tests
         [Fact]
         public void AGroupReachedDirectlyAndThroughNestingIsListedOnce()
         {
-            // Made for this test: a user in groups A and B, each inside the other; A's name holds parentheses.
-            string id = Guid.NewGuid().ToString("N").Substring(0, 8), user = "gu" + id, a = "ga(" + id + ")", b = "gb" + id;
+            // Made for this test: a user in groups A and B, each inside the other, and A inside C; A's name holds an open parenthesis.
+            string id = Guid.NewGuid().ToString("N").Substring(0, 8), user = "gu" + id, a = "ga(" + id, b = "gb" + id, c = "gc" + id;
             PasswordWorker.SambaTool("user", "create", user, "Group#Pass1");
             try
             {
@@ -68,16 +68,20 @@ namespace Security.Tests
                 PasswordWorker.SambaTool("group", "add", b);
                 PasswordWorker.SambaTool("group", "addmembers", a, user + "," + b);
                 PasswordWorker.SambaTool("group", "addmembers", b, user + "," + a);
+                PasswordWorker.SambaTool("group", "add", c);
+                PasswordWorker.SambaTool("group", "addmembers", c, a);
                 string GuidOf(string group) => (string)Call("getGroup", new { groupName = group, domain = Domain }, "v2")["response"]["groupGuid"];
-                var guids = Call("getUserGroups", new { userName = user, domain = Domain }, "v3", "guid")["response"]["guids"].Select(g => (string)g);
-                Assert.Equal(new[] { GuidOf(a), GuidOf(b) }.Order(), guids.Order());
-                // The search method puts each DN, escaped, in its member filter.
-                var search = Call("testGroupMethods", new { username = user, domain = Domain })["response"]["getUserGroups"].Single(t => (string)t["method"] == "search");
-                Assert.Equal(new[] { GuidOf(a), GuidOf(b) }.Order(), Guids((JObject)search).Order());
+                var all = new[] { GuidOf(a), GuidOf(b), GuidOf(c) }.Order();
+                foreach (var method in new[] { "guid", "bulk" })
+                    Assert.Equal(all, Guids(Call("getUserGroups", new { userName = user, domain = Domain }, "v3", method)).Order());
+                // The search and bulk methods put each DN, escaped, in their member filters, and find C through A.
+                var tested = Call("testGroupMethods", new { username = user, domain = Domain })["response"]["getUserGroups"];
+                foreach (var method in new[] { "search", "bulk" })
+                    Assert.Equal(all, Guids((JObject)tested.Single(t => (string)t["method"] == method)).Order());
             }
             finally
             {
-                foreach (var (kind, name) in new[] { ("user", user), ("group", a), ("group", b) })
+                foreach (var (kind, name) in new[] { ("user", user), ("group", a), ("group", b), ("group", c) })
                     try { PasswordWorker.SambaTool(kind, "delete", name); } catch (Exception) { }
             }
         }

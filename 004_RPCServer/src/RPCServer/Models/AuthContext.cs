@@ -405,13 +405,13 @@ namespace RPCServer.Models
             Dictionary<string, string> group;
             DirectoryEntry de = null;
             SearchResultCollection src = null;
-            // One OR filter covers all input groups. Two groups give
+            // One OR filter covers all input groups, each DN escaped. Two groups give
             // (&(objectCategory=group)(|(member=A)(member=B))), which finds their parents one
             // level up in a single query.
             string filter = "(&(objectCategory=group)(|";
             foreach (Dictionary<string, string> g in groups)
             {
-                filter += $"(member={g["dn"]})";
+                filter += $"(member={LdapFilter.Escape(g["dn"])})";
             }
             filter += "))";
             try
