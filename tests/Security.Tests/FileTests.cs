@@ -176,6 +176,8 @@ namespace Security.Tests
                     return uploadId;
                 }
                 var target = Path.Combine(worker.Root, "report.txt");
+                // A chunk for an upload that has no record is refused, not waited on.
+                Assert.Equal(404, Status(worker.Send("writeChunkToFile", new { uploadId = Guid.NewGuid().ToString(), chunk = 1, data = new { data = "" } })));
                 var wrong = Upload(target);
                 // endWriteFile moves the file as the user who began the upload, who is not signed in.
                 Assert.Equal(412, Status(worker.Send("endWriteFile", new { uploadId = wrong, checksum = Sha256("hello world") }, "v2")));

@@ -1170,8 +1170,8 @@ namespace RPCServer.Services
             Dictionary<string, object> upload = null;
 
             // This polls the upload record until its stored chunkCount equals this chunk number,
-            // so a chunk that arrives early waits for its turn. An empty record leaves c unchanged
-            // and the polling goes on.
+            // so a chunk that arrives early waits for its turn. A missing record, or one that
+            // ClearOldUploads removed because the earlier chunk never came, ends the wait.
             while (c != chunk)
             {
                 upload = DBConnector.FindUpload(uploadId);
@@ -1182,6 +1182,11 @@ namespace RPCServer.Services
                     // OverflowException.
                     c = Convert.ToInt16(upload["chunkCount"]);
                 }
+                else
+                {
+                    throw new Exception("404:Could not find upload.");
+                }
+                if (c != chunk) System.Threading.Thread.Sleep(100);
             }
 
             _fileUploader.WriteChunkToFile(tmpPath, data);
