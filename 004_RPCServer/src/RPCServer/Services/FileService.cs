@@ -188,7 +188,10 @@ namespace RPCServer.Services
                                 driveObj.Add("DriveName", d["driveName"].ToString());
                                 driveObj.Add("AccessLevel", accessLevel);
 
-                                result.Add(JObject.FromObject(driveObj));
+                                lock (result)
+                                {
+                                    result.Add(JObject.FromObject(driveObj));
+                                }
                             }
 
                             accessLevel = 0;
@@ -1491,8 +1494,8 @@ namespace RPCServer.Services
             try
             {
                 // The timer handler runs on another thread and flushes whatever has gathered so
-                // far. It locks the same array as the final flush, so each send and its Clear
-                // finish before the other flush runs.
+                // far. It locks the same array as each Add and the final flush, so each send and
+                // its Clear finish before the other flush or an Add runs.
                 cs.timer.Elapsed += (sender, e) =>
                 {
                     lock (filesArr)
@@ -1529,7 +1532,10 @@ namespace RPCServer.Services
                     fileObj.Add("Size", f.Length);
                     fileObj.Add("AccessLevel", accessLevel);
 
-                    filesArr.Add(fileObj);
+                    lock (filesArr)
+                    {
+                        filesArr.Add(fileObj);
+                    }
                 }
 
                 if (filesArr.Count > 0)
@@ -1655,7 +1661,10 @@ namespace RPCServer.Services
                     folderObj.Add("ParentFolderId", parentFolderKey);
                     folderObj.Add("AccessLevel", accessLevel);
 
-                    folderArr.Add(folderObj);
+                    lock (folderArr)
+                    {
+                        folderArr.Add(folderObj);
+                    }
                 }
 
                 if (folderArr.Count > 0)
