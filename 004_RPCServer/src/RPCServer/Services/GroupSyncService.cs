@@ -117,7 +117,7 @@ namespace RPCServer.Services
                         msgSender.Send("done", 504, data);
                         timer.Dispose();
                         if (cs != null) cs.Dispose();
-                        GsList.Remove(id);
+                        lock (GsList) GsList.Remove(id);
                     };
                 }
                 catch (Exception ex)
@@ -189,7 +189,7 @@ namespace RPCServer.Services
                     msgSender.Send("done", 410, data);
                     if (cs != null) cs.Dispose();
                     timer.Dispose();
-                    GsList.Remove(id);
+                    lock (GsList) GsList.Remove(id);
                 }
             }
 
@@ -205,7 +205,7 @@ namespace RPCServer.Services
                     msgSender.Send("done", 410, data);
                     if (cs != null) cs.Dispose();
                     timer.Dispose();
-                    GsList.Remove(id);
+                    lock (GsList) GsList.Remove(id);
                 }
             }
 
@@ -336,7 +336,7 @@ namespace RPCServer.Services
                     msgSender.Send("done", 410, data);
                     if (cs != null) cs.Dispose();
                     timer.Dispose();
-                    GsList.Remove(id);
+                    lock (GsList) GsList.Remove(id);
                 }
             }
 
@@ -845,17 +845,20 @@ namespace RPCServer.Services
         public static void TestGS(string ldapGuid, string method, Sender sender)
         {
             string id = Guid.NewGuid().ToString();
-            // A new id is drawn until it is not already a key in GsList, so Add below cannot hit a
-            // duplicate key.
-            while (true)
+            // GsList is locked by every reader and writer. A new id is drawn until it is not
+            // already a key in GsList, so Add below cannot hit a duplicate key.
+            lock (GsList)
             {
-                if (!GsList.ContainsKey(id)) break;
-                id = Guid.NewGuid().ToString();
+                while (true)
+                {
+                    if (!GsList.ContainsKey(id)) break;
+                    id = Guid.NewGuid().ToString();
+                }
+                // The constructor already starts the worker task and the hard timer, whose Remove
+                // waits on the lock until the entry is added to GsList.
+                GroupSync gs = new GroupSync(id, ldapGuid, sender, method);
+                GsList.Add(gs.id, gs);
             }
-            // The constructor already starts the worker task and the hard timer before the entry
-            // is added to GsList.
-            GroupSync gs = new GroupSync(id, ldapGuid, sender, method);
-            GsList.Add(gs.id, gs);
         }
 
         public static Dictionary<string, string> GetUserInfo(string ldapGuid)
