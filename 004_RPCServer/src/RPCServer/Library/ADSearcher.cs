@@ -644,9 +644,10 @@ namespace RPCServer.Library
             {
                 // Reading NativeObject forces the bind; the constructor alone does not contact the
                 // server. The timer starts only after a successful bind, and _reported is cleared
-                // so the next failure is logged at Error again.
+                // so the next failure is logged at Error again. Only an entry for the tracked DC
+                // clears its broken flag.
                 var existenceTest = de.NativeObject;
-                dCStatus?.StartTimer();
+                dCStatus?.StartTimer(de);
                 _reported = false;
             }
             catch (Exception ex)
@@ -767,9 +768,12 @@ namespace RPCServer.Library
             DCName = dcName.ToLower();
         }
 
-        public void StartTimer()
+        public void StartTimer(DirectoryEntry directoryEntry)
         {
-            DCManager.Domains[DomainName].domainControllers[DCName].isDCBroken = false;
+            if (directoryEntry.Path.ToLower().Contains(DCName + "." + DomainName))
+            {
+                DCManager.Domains[DomainName].domainControllers[DCName].isDCBroken = false;
+            }
             timer = new Stopwatch();
             timer.Start();
         }
