@@ -296,22 +296,22 @@ namespace RPCServer.Library
 
         public void LogInformation(string s, params object[] args)
         {
-            logger.Info(s);
+            logger.Info(s, args);
         }
 
         public void LogDebug(string s, params object[] args)
         {
-            logger.Debug(s);
+            logger.Debug(s, args);
         }
 
         public void LogError(string s, params object[] args)
         {
-            logger.Error(s);
+            logger.Error(s, args);
         }
 
         public void LogTrace(string s, params object[] args)
         {
-            logger.Trace(s);
+            logger.Trace(s, args);
         }
     }
 }
