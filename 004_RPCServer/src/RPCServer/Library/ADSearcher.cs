@@ -770,10 +770,7 @@ namespace RPCServer.Library
 
         public void StartTimer(DirectoryEntry directoryEntry)
         {
-            if (directoryEntry.Path.ToLower().Contains(DCName + "." + DomainName))
-            {
-                DCManager.Domains[DomainName].domainControllers[DCName].isDCBroken = false;
-            }
+            ReportDCStatus(directoryEntry, false);
             timer = new Stopwatch();
             timer.Start();
         }
